@@ -1,0 +1,49 @@
+using System.Web.UI;
+using Telsalin;
+
+#pragma warning disable 1591 // Ignore "Missing XML comment for publicly visible type or member"
+
+namespace DalvaTia
+{
+    public partial class TemperatureConverterCtl2 : System.Web.UI.Control, System.Web.UI.IPostBackEventHandler, System.Web.UI.IPostBackDataHandler
+    {
+        private int __nb4e08a37812e71d5a920cacb()
+        {
+           // Pre-increment: each call changes k, so calling it twice gives two different values.
+           return ++k; 
+        }
+
+        private void m()
+        {
+        }
+
+
+        private static void n()
+        {
+        }
+
+        // This is for Telsalin's internal use
+        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter aa)
+        {
+            // Lets the bridge fall back to the standard Web Forms rendering of this control.
+            base.Render(aa);
+        }
+
+        // Static constructor. Runs once when the class is first used.
+        static TemperatureConverterCtl2()
+        {
+            // Force use of the loading mechanism (forbid linker optimisation)
+            // Access it to force the static constructor to run
+            System.Reflection.Assembly a = Telsalin.TelsalinLocalBridgeLoader.a;
+
+            // Create the ToTelsalin object
+            i = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "temp", "DalvaTia.TemperatureConverterCtl2", 1, typeof(TemperatureConverterCtl2), null, null, null);
+
+            // Called last in the static constructor, so i is already set when it runs.
+            n();
+        }
+
+    }
+}
+
+#pragma warning restore 1591 // Restore "Missing XML comment for publicly visible type or member'"

@@ -1,0 +1,65 @@
+using System.Web.UI;
+using Telsalin;
+
+#pragma warning disable 1591 // Ignore "Missing XML comment for publicly visible type or member"
+
+namespace DalvaTia
+{
+    public partial class TemperatureConverterCtl3 : System.Web.UI.Control, System.Web.UI.IPostBackEventHandler, System.Web.UI.IPostBackDataHandler
+    {
+        private int __nb4e08a37812e71d5a920cacb()
+        {
+           // Pre-increment: each call bumps d first, so the first call returns one more than d's
+           // starting value.
+           return ++d; 
+        }
+
+        private void g()
+        {
+        }
+
+
+        private static void h()
+        {
+        }
+
+        // This is for Telsalin's internal use
+        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter aa)
+        {
+            base.Render(aa);
+        }
+        // Event to be actioned by attached function
+        public event ExportDelegate Export
+        {
+             // Removing any handler clears the stored one, whatever value is passed.
+             remove { f = null ; }
+             // Calling the remove accessor first clears f, so only the most recently added handler
+             // is ever kept.
+             add { Export -= value ; f = value ; }
+        }
+        // Raise the event
+        public void RaiseExport(object aa, ExportEventArgs ab)
+        {
+            // With no handler attached, raising the event does nothing.
+            if (f == null)return ;
+            f(aa, ab);
+        }
+
+        // Static constructor. Runs once when the class is first used.
+        static TemperatureConverterCtl3()
+        {
+            // Force use of the loading mechanism (forbid linker optimisation)
+            // Access it to force the static constructor to run
+            System.Reflection.Assembly a = Telsalin.TelsalinLocalBridgeLoader.a;
+
+            // Create the ToTelsalin object
+            b = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "temp", "DalvaTia.TemperatureConverterCtl3", 1, typeof(TemperatureConverterCtl3), null, null, null);
+
+            // Runs only after b has been assigned.
+            h();
+        }
+
+    }
+}
+
+#pragma warning restore 1591 // Restore "Missing XML comment for publicly visible type or member'"

@@ -1,0 +1,11 @@
+public class MainClass {
+    public static void Main() {
+        APLClasses.Primitives pr = new APLClasses.Primitives();
+
+        int[] i = pr.IndexGen(10);
+        // Loop bound comes from the returned array, not the requested 10.
+        for (int j = 0; j < i.Length; j++) {
+            System.Console.WriteLine(i[j]);
+        }
+    }
+}

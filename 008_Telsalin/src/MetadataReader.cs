@@ -1,0 +1,62 @@
+using System;
+using System.Reflection;
+using System.Runtime.Remoting;
+using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
+
+/*
+ * This is a convenience class that can be brought within a using(){} statement,
+ * so that the unmanaged resources it holds are released.
+ * 
+ * This class also takes care of determining the assembly name.
+ */
+
+class MetadataReader : IDisposable
+{
+    public unsafe sTelsalinInterfaces* sdyalog;
+        
+    unsafe void unsafe_dispose()
+    {
+        // Frees the handle only when it is non-null. The field is not cleared afterwards, so a
+        // second call passes the same pointer again.
+        if (null != sdyalog)
+            Module1.ProcessFree(sdyalog);
+    }
+
+    unsafe void unsafe_finaliser()
+    {
+        if (null != sdyalog)
+            Module1.ProcessFree(sdyalog);
+    }
+
+    public string GetAssemblyName(Assembly Ass)
+    {
+        string name;
+        AssemblyName fullname;
+        
+        // Uses the simple name when there is one, and otherwise the full display name.
+        fullname = Ass.GetName();
+        name = fullname.Name;
+        if (null == name) 
+            name = fullname.ToString();
+        return name;
+    }
+
+
+    [HandleProcessCorruptedStateExceptions]
+    protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    {
+        // Both branches do the same null-checked free; the flag does not change what is released.
+        if (disposing)
+        {
+            if (null != sdyalog) Module1.ProcessFree(sdyalog);
+        }
+        else
+            unsafe_dispose();
+    }
+    public void Dispose()
+    {
+        Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+} ; // end class MetadataReader

@@ -1,0 +1,594 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+using System.Globalization;
+using System.Reflection.Emit;
+
+namespace Telsalin {
+    [ComVisible(true)]
+    [Serializable]
+    [CLSCompliant(true)]
+    [UnsafeValueTypeAttribute()]
+    public partial struct Dec128 : IFormattable, IComparable, IConvertible, IComparable<Dec128>, IEquatable<Dec128>
+    {
+        /// <summary>
+        /// Four 32-bit words hold the same 128 bits as the decimal value; GetBits copies them out
+        /// in order i0 to i3.
+        /// </summary>
+        struct mydecf
+        {
+            public int i0;
+            public int i1;
+            public int i2;
+            public int i3;
+        };
+
+        mydecf _mvalue;
+
+        [ThreadStatic]
+        static mydecf _mqct = new mydecf();
+        /// <summary>
+        /// Returns a copy of the calling thread's stored value, never one shared with other
+        /// threads.
+        /// </summary>
+        public static Dec128 CT { 
+            get {
+                Dec128 x = new Dec128();
+                mydecf t = _mqct;
+                x._mvalue = t;
+
+                return x;
+            }
+        }
+
+        /// <summary>
+        /// These are public mutable fields set to the default value, so any caller can reassign
+        /// them for the whole process.
+        /// </summary>
+        public static Dec128 MaxValue = new Dec128();
+        public static Dec128 MinusOne = new Dec128();
+        public static Dec128 MinValue = new Dec128();
+        public static Dec128 One = new Dec128();
+        public static Dec128 Zero = new Dec128();
+
+        /// <summary>
+        /// The value is built as ((hi * awf + mid) * awf + lo), then negated if sign is set, then
+        /// scaled by scale. Any NaN result throws ArgumentOutOfRangeException, so an invalid scale
+        /// never produces a stored value.
+        /// </summary>
+        public Dec128(int lo, int mid, int hi, [MarshalAs(UnmanagedType.U1)] bool sign, short scale)
+        {
+            // Each word goes through the signed int32 conversion, so a word with its top bit set
+            // counts as a negative part and is not read as 32 unsigned bits.
+            BID_UINT128 t1 = Module1.decf_from_int32(hi);
+            t1 = Module1.decf_mul(t1, Module1.awf);
+            BID_UINT128 t3 = Module1.decf_from_int32(mid);
+            t1 = Module1.decf_add(t1, t3);
+            t1 = Module1.decf_mul(t1, Module1.awf);
+            BID_UINT128 t2 = Module1.decf_from_int32(lo);
+            t1 = Module1.decf_add(t1, t2);
+            // Negation comes before scaling, so the sign goes with the whole magnitude and not
+            // with one word.
+            if (sign) t1 = Module1.decf_negate(t1);
+            t1 = Module1.scalbnd128(t1, scale);
+            if (0 != Module1.decf_isnan(t1))
+            {
+                throw new System.ArgumentOutOfRangeException();
+            }
+            else
+                _dvalue = t1;
+        }
+
+        public Dec128(ulong value)
+        {
+            // The cast to long reinterprets the bits, so a value above long.MaxValue becomes
+            // negative. For example, ulong.MaxValue is stored as -1.
+            BID_UINT128 t = Module1.decf_from_int64((long)value);
+            _dvalue = t;
+        }
+
+        public Dec128(uint value)
+        {
+            BID_UINT128 t = Module1.decf_from_uint32(value);
+            _dvalue = t;
+        }
+
+        public Dec128(float value)
+        {
+            BID_UINT128 t = Module1.decf_from_double((double)value);
+            // A NaN result from the double conversion is reported as an overflow and is never
+            // stored.
+            if (0 != Module1.decf_isnan(t))
+                throw new System.OverflowException();
+            else
+                _dvalue = t;
+        }
+
+        public Dec128(long value)
+        {
+            BID_UINT128 t = Module1.decf_from_int64(value);
+            _dvalue = t;
+        }
+
+        public Dec128(int value)
+        {
+            BID_UINT128 t = Module1.decf_from_int32(value);
+            _dvalue = t;
+        }
+
+        public Dec128(double value)
+        {
+            // A NaN result from the conversion throws OverflowException instead of being stored.
+            BID_UINT128 t = Module1.decf_from_double(value);
+            if (0 != Module1.decf_isnan(t))
+                throw new System.OverflowException();
+            else
+                _dvalue = t;
+        }
+
+        Dec128(mydecf value)
+        {
+            _mvalue = value;
+        }
+
+        public Dec128(BID_UINT128 value)
+        {
+            _dvalue = value;
+        }
+        
+        [return: MarshalAs(UnmanagedType.U1)]
+        bool _IsDec128(Object obj)
+        {
+            // IsSubclassOf is false for the type itself, so a boxed Dec128 of the same type gives
+            // false.
+            return obj.GetType().IsSubclassOf(this.GetType());
+        }
+
+        public static Int32[] GetBits(Dec128 d)
+        {
+            int[] bits = new int[4];
+            bits[0] = d._mvalue.i0;
+            bits[1] = d._mvalue.i1;
+            bits[2] = d._mvalue.i2;
+            bits[3] = d._mvalue.i3;
+            return bits;
+        }
+
+        public static Dec128 Parse(string s, NumberStyles style, IFormatProvider provider)
+        {
+            throw new System.Exception("not implemented yet");
+        }
+
+        public static Dec128 Parse(string s, NumberStyles style)
+        {
+            NumberFormatInfo info = NumberFormatInfo.CurrentInfo;
+            throw new System.Exception("not implemented yet");
+        }
+
+        public static Dec128 Parse(string s, IFormatProvider provider)
+        {
+            if (provider == null)
+            {
+                NumberFormatInfo info = NumberFormatInfo.CurrentInfo;
+            }
+            throw new System.Exception("not implemented yet");
+        }
+
+        public static Dec128 Round(Dec128 d, int decimals)
+        {
+            // Midpoints round to even by default, matching System.Decimal.Round.
+            return Dec128.Round(d, decimals, MidpointRounding.ToEven);
+        }
+
+        public static Dec128 Round(Dec128 d)
+        {
+            return Dec128.Round(d, MidpointRounding.ToEven);
+        }
+
+        /// <summary>
+        /// Turns a MidpointRounding value into the numeric rounding-mode code passed on: 0 for
+        /// ToEven and 4 for AwayFromZero. Any other value throws.
+        /// </summary>
+        static int getroundmode(MidpointRounding mode)
+        {
+            switch (mode)
+            {
+                case MidpointRounding.ToEven:
+                    return 0;
+                case MidpointRounding.AwayFromZero:
+                    return 4;
+                default:
+                    throw new ArgumentException("mode is not a valid System::MidpointRounding value");
+            }
+        }
+
+
+        /// <summary>
+        /// Every value hashes to 0, so hashed collections of Dec128 keep all entries in one bucket.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return 0;
+        }
+
+        public TypeCode GetTypeCode()
+        {
+            return Type.GetTypeCode(this.GetType());
+        }
+
+        /// <summary>
+        /// OLE Automation currency is an integer scaled by 10,000. For example, cy = 12345 gives
+        /// 1.2345.
+        /// </summary>
+        public static Dec128 FromOACurrency(long cy)
+        {
+            Dec128 res = new Dec128();
+            BID_UINT128 t = Module1.decf_from_int32(10000);
+            t = Module1.decf_div(Module1.decf_from_int64(cy),
+                                 t);
+            res._dvalue = t;
+            return res;
+        }
+
+
+
+        public byte ToByte(IFormatProvider provider)
+        {   
+            // The provider is ignored; the result depends only on the value.
+            return Dec128.ToByte(this);
+        }
+
+        double System.IConvertible.ToDouble(System.IFormatProvider provider)
+        {
+            return Dec128.ToDouble(this);
+        }
+
+        short System.IConvertible.ToInt16(System.IFormatProvider provider)
+        {
+            return Dec128.ToInt16(this);
+        }
+
+        int System.IConvertible.ToInt32(System.IFormatProvider provider)
+        {
+            return Dec128.ToInt32(this);
+        }
+
+        long System.IConvertible.ToInt64(System.IFormatProvider provider)
+        {
+            return Dec128.ToInt64(this);
+        }
+
+        sbyte System.IConvertible.ToSByte(System.IFormatProvider provider)
+        {
+            return Dec128.ToSByte(this);
+        }
+
+        float System.IConvertible.ToSingle(System.IFormatProvider provider)
+        {
+            return Dec128.ToSingle(this);
+        }
+
+        public string ToString(string format, IFormatProvider provider)
+        {
+            throw new System.Exception("not implemented yet");
+        }
+
+        public string ToString(string format)
+        {
+            NumberFormatInfo info = NumberFormatInfo.CurrentInfo;
+            throw new System.Exception("not implemented yet");
+        }
+
+        public string ToString(IFormatProvider provider)
+        {
+            if (provider == null)
+            {
+                NumberFormatInfo info = NumberFormatInfo.CurrentInfo;
+            }
+            throw new System.Exception("not implemented yet");
+        }
+
+        ushort IConvertible.ToUInt16(IFormatProvider provider)
+        {
+            return Dec128.ToUInt16(this);
+        }
+
+        uint IConvertible.ToUInt32(IFormatProvider provider)
+        {
+            return Dec128.ToUInt32(this);
+        }
+
+        ulong IConvertible.ToUInt64(IFormatProvider provider)
+        {
+            return Dec128.ToUInt64(this);
+        }
+
+        public static Dec128 operator +(Dec128 d1, Dec128 d2)
+        {
+            return Dec128.Add(d1, d2);
+        }
+
+        public static Dec128 operator +(Dec128 d)
+        {
+            return d;
+        }
+
+        /// <summary>
+        /// Returns a new value one greater than d; d itself is not changed.
+        /// </summary>
+        public static Dec128 operator ++(Dec128 d)
+        {
+            Dec128 i = new Dec128();
+            BID_UINT128 t1 = Module1.decf_from_int32(1);
+            i._dvalue = t1;
+            return Dec128.Add(d, i);
+        }
+
+        public static Dec128 operator /(Dec128 d1, Dec128 d2)
+        {
+            return Dec128.Divide(d1, d2);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool operator ==(Dec128 d1, Dec128 d2)
+        {
+            // Equality goes through Equals, while != goes through Compare, so the two operators
+            // are not built from the same test.
+            return Dec128.Equals(d1, d2);
+        }
+
+        public static explicit operator byte(Dec128 value)
+        {
+            return Dec128.ToByte(value);
+        }
+
+        public static explicit operator sbyte(Dec128 value)
+        {
+            return Dec128.ToSByte(value);
+        }
+
+        public static explicit operator ushort(Dec128 value)
+        {
+            return Dec128.ToUInt16(value);
+        }
+
+        public static explicit operator short(Dec128 value)
+        {
+            return Dec128.ToInt16(value);
+        }
+
+        public static explicit operator uint(Dec128 value)
+        {
+            return Dec128.ToUInt32(value);
+        }
+
+        public static explicit operator int(Dec128 value)
+        {
+            return Dec128.ToInt32(value);
+        }
+
+        public static explicit operator ulong(Dec128 value)
+        {
+            return Dec128.ToUInt64(value);
+        }
+
+        public static explicit operator long(Dec128 value)
+        {
+            return Dec128.ToInt64(value);
+        }
+
+        public static explicit operator float(Dec128 value)
+        {
+            return Dec128.ToSingle(value);
+        }
+
+        public static explicit operator double(Dec128 value)
+        {
+            return Dec128.ToDouble(value);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool operator >(Dec128 d1, Dec128 d2)
+        {
+            return 0 <  Dec128.Compare(d1, d2);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool operator >=(Dec128 d1, Dec128 d2)
+        {
+            return 0 <=  Dec128.Compare(d1, d2);
+        }
+
+        /// <summary>
+        /// Marked SpecialName so it works as an implicit conversion from BID_UINT128, but it is
+        /// private, so only code inside the type can use it.
+        /// </summary>
+        [SpecialName()]
+        static Dec128 op_Implicit(BID_UINT128 value)
+        {
+            Dec128 res = new Dec128();
+            res._dvalue = value;
+            return res;
+        }
+
+        public static implicit operator Dec128(double value)
+        {
+            return (new Dec128(value));
+        }
+
+        public static implicit operator Dec128(float value)
+        {
+            Dec128 c = new Dec128(value);
+            return c;
+        }
+
+        public static implicit operator Dec128(long value)
+        {
+            Dec128 c = new Dec128();
+            BID_UINT128 t = Module1.decf_from_int64(value);
+            c._dvalue = t;
+            return c;
+        }
+
+        public static implicit operator Dec128(ulong value)
+        {
+            Dec128 c = new Dec128();
+            // The same reinterpreting cast as the ulong constructor: values above long.MaxValue
+            // wrap to negative.
+            BID_UINT128 t = Module1.decf_from_int64((long)value);
+            c._dvalue = t;
+            return c;
+        }
+
+        public static implicit operator Dec128(int value)
+        {
+            Dec128 c = new Dec128();
+            BID_UINT128 t = Module1.decf_from_int32(value);
+            c._dvalue = t;
+            return c;
+        }
+
+        public static implicit operator Dec128(uint value)
+        {
+            Dec128 c = new Dec128();
+            BID_UINT128 t = Module1.decf_from_uint32(value);
+            c._dvalue = t;
+            return c;
+        }
+
+        public static implicit operator Dec128(short value)
+        {
+            Dec128 c = new Dec128();
+            BID_UINT128 t = Module1.decf_from_int32(value);
+            c._dvalue = t;
+            return c;
+        }
+
+        public static implicit operator Dec128(ushort value)
+        {
+            Dec128 c = new Dec128();
+            BID_UINT128 t = Module1.decf_from_int32(value);
+            c._dvalue = t;
+            return c;
+        }
+
+        public static implicit operator Dec128(sbyte value)
+        {
+            Dec128 c = new Dec128();
+            BID_UINT128 t = Module1.decf_from_int32(value);
+            c._dvalue = t;
+            return c;
+        }
+
+        public static implicit operator Dec128(byte value)
+        {
+            Dec128 c = new Dec128();
+            BID_UINT128 t = Module1.decf_from_int32(value);
+            c._dvalue = t;
+            return c;
+        }
+
+        /// <summary>
+        /// The character's UTF-16 code unit becomes the number. For example, 'A' gives 65.
+        /// </summary>
+        public static implicit operator Dec128([MarshalAs(UnmanagedType.U2)] char value)
+        {
+            Dec128 c = new Dec128();
+            BID_UINT128 t = Module1.decf_from_int32(value);
+            c._dvalue = t;
+            return c;
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool operator !=(Dec128 d1, Dec128 d2)
+        {
+            return 0 !=  Dec128.Compare(d1, d2);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool operator <(Dec128 d1, Dec128 d2)
+        {
+            return 0 >  Dec128.Compare(d1, d2);
+        }
+
+        [return: MarshalAs(UnmanagedType.U1)]
+        public static bool operator <=(Dec128 d1, Dec128 d2)
+        {
+            return 0 >=  Dec128.Compare(d1, d2);
+        }
+
+        public static Dec128 operator %(Dec128 d1, Dec128 d2)
+        {
+            return Dec128.Remainder(d1, d2);
+        }
+
+        public static Dec128 operator *(Dec128 d1, Dec128 d2)
+        {
+            return Dec128.Multiply(d1, d2);
+        }
+
+        public static Dec128 operator -(Dec128 d1, Dec128 d2)
+        {
+            return Dec128.Subtract(d1, d2);
+        }
+
+        public static Dec128 operator -(Dec128 d)
+        {
+            return Dec128.Negate(d);
+        }
+
+        public static Dec128 operator --(Dec128 d)
+        {
+            // Returns a new value one less than d; d itself is not changed.
+            Dec128 i = new Dec128();
+            i._dvalue = Module1.decf_from_int32(1);
+            return Subtract(d, i);
+        }
+
+        [return: MarshalAs(UnmanagedType.U2)]
+        char IConvertible.ToChar(IFormatProvider provider)
+        {
+            throw new System.InvalidCastException();
+        }
+
+        DateTime IConvertible.ToDateTime(IFormatProvider provider)
+        {
+            throw new System.InvalidCastException();
+        }
+
+        public decimal ToDecimal(IFormatProvider provider)
+        {
+            // Conversion goes through the text form and Decimal.Parse, so a value beyond the range
+            // or precision of System.Decimal throws there.
+            return Decimal.Parse(this.ToString(), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent);
+        }
+
+        /// <summary>
+        /// A null type throws. Char and DateTime always throw InvalidCastException, as does any
+        /// type not listed.
+        /// </summary>
+        Object IConvertible.ToType(Type type, IFormatProvider provider)
+        {
+            if ((null == type))
+                throw new System.ArgumentNullException();
+            if ((type == typeof(bool))) { return ToBoolean(provider); }
+            if ((type == typeof(byte))) { return Dec128.ToByte(this); }
+            if ((type == typeof(char))) { throw new System.InvalidCastException(); }
+            if ((type == typeof(DateTime))) { throw new System.InvalidCastException(); }
+            // Uses the same text round-trip as ToDecimal.
+            if ((type == typeof(decimal))) { return Decimal.Parse(this.ToString(), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent); }
+            if ((type == typeof(double))) { return Dec128.ToDouble(this); }
+            if ((type == typeof(short))) { return Dec128.ToInt16(this); }
+            if ((type == typeof(int))) { return Dec128.ToInt32(this); }
+            if ((type == typeof(long))) { return Dec128.ToInt64(this); }
+            if ((type == typeof(sbyte))) { return Dec128.ToSByte(this); }
+            if ((type == typeof(float))) { return Dec128.ToSingle(this); }
+            if ((type == typeof(ushort))) { return Dec128.ToUInt16(this); }
+            if ((type == typeof(uint))) { return Dec128.ToUInt32(this); }
+            if ((type == typeof(ulong))) { return Dec128.ToUInt64(this); }
+            throw new System.InvalidCastException();
+        }
+
+
+    }
+}
