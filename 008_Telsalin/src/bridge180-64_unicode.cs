@@ -9,34 +9,10 @@ internal unsafe delegate int del__Sync(void* pThis, sTelsalinInterfaces* __unnam
 
 internal unsafe delegate int del__ToString(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
 
-internal unsafe delegate int del_AbortNetThread(void* pThis);
-
-internal unsafe delegate int del_BridgeStop(void* pThis, sTelsalinInterfaces* __unnamed001);
-
-internal unsafe delegate int del_Break(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
-
-internal unsafe delegate int del_CallBaseConstructor(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, void* __unnamed004, void* __unnamed005, LOCALP* __unnamed006, [MarshalAs(UnmanagedType.FunctionPtr)] del_CallBaseConstructor_del_unnamed007 __unnamed007);
-
-internal unsafe delegate int del_CallDispose(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
-
-internal unsafe delegate int del_CheckThreadAbort(void* pThis);
-
-internal unsafe delegate int del_Cast(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
-
-/// <summary>
-/// A C# char is a 2-byte UTF-16 unit, so the native parameter in this position must be 16 bits wide
-/// as well.
-/// </summary>
-internal unsafe delegate int del_ClassImplementsMember(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, void* info, char dct);
-
-internal unsafe delegate int del_ClearAppDomain(void* pThis, sTelsalinInterfaces* __unnamed001);
-
 /// <summary>
 /// Unlike most callbacks here, this one takes no pThis and no interface block.
 /// </summary>
 internal delegate int del_CloseAppDomain();
-
-internal unsafe delegate int del_Compact(void* pThis, sTelsalinInterfaces* __unnamed001);
 
 internal unsafe delegate int del_Component(void* pThis, void* form, tagGCHANDLE* hControl, void* evtHandler, tagGCHANDLE* dhDelegate, tagGCHANDLE* netParent, IUnknown* unkObj, char* eventName, byte* argList);
 
@@ -103,78 +79,11 @@ internal unsafe delegate int del_ConstPocketToType(void* pThis, LOCALP* __unname
 
 internal unsafe delegate int del_ConstpLocalToEnum(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, LOCALP* lp);
 
-internal unsafe delegate int del_CreateTelsalinException(void* pThis, LOCALP* argUtils, int errnum, sStructMemberInfo* psi);
-
-/// <summary>
-/// Each char* here points to UTF-16 text, 2 bytes per unit, because C# char is 16 bits.
-/// </summary>
-internal unsafe delegate int del_CreateException(void* pThis, LOCALP* argUtils, char* pfile, int plineno, char* pmessage, sStructMemberInfo* psi);
-
-internal unsafe delegate tagGCHANDLE* del_CreateNetThread(void* pThis, sTelsalinInterfaces* sdyalog);
-
 internal unsafe delegate tagGCHANDLE* del_CreatePHTaskException(void* pThis, LOCALP* __unnamed001, PH_TASK* __unnamed002, sStructMemberInfo* __unnamed003);
-
-internal unsafe delegate int del_CreateTypedDelegate(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003);
 
 internal unsafe delegate int del_CrtToGeneral(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, tagGCHANDLE** handle, tagGCHANDLE* type);
 
-internal unsafe delegate int del_DataBoundSendChanged(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, int __unnamed003);
-
-internal unsafe delegate int del_Destroy(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
-
-internal unsafe delegate int del_DisplayException(void* pThis, tagGCHANDLE* __unnamed001);
-
-internal unsafe delegate tagGCHANDLE* del_DupHandle(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
-
-internal unsafe delegate int del_EmitDestroy(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004, tagGCHANDLE** __unnamed005);
-
-internal unsafe delegate tagGCHANDLE* del_EmitEvent(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, tagGCHANDLE* __unnamed004, void* clist, int __unnamed006, int __unnamed007, int __unnamed008, int __unnamed009, int __unnamed010, int __unnamed011, LOCALP* __unnamed012);
-
-internal unsafe delegate tagGCHANDLE* del_EmitField(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004, uint __unnamed005, void* __unnamed006, int __unnamed007, int __unnamed008, LOCALP* __unnamed009, tagGCHANDLE* __unnamed010);
-
-internal unsafe delegate tagGCHANDLE* del_EmitFunction(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004, uint meth, void* alias, LOCALP* sig, int res, int res_rank, int values, char* meta, int scope, int strict, int special, int locals);
-
-/// <summary>
-/// A bool parameter with no MarshalAs marshals as a 4-byte BOOL by default. The native signature
-/// has to use a 4-byte type in that position.
-/// </summary>
-internal unsafe delegate int del_EnumeratorCreate(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, bool __unnamed004);
-
-internal unsafe delegate int del_EnumeratorGetAll(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003, LOCALP* __unnamed004);
-
-internal unsafe delegate int del_EnumeratorGetNext(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003, LOCALP* __unnamed004);
-
 internal unsafe delegate int del_ErrorFound(void* pThis, sTelsalinInterfaces* __unnamed001, int __unnamed002, int __unnamed003);
-
-internal unsafe delegate int del_ExecuteMethod(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, tagGCHANDLE* __unnamed004, LOCALP* __unnamed005, LOCALP* __unnamed006, char* __unnamed007, tagGCHANDLE* __unnamed008);
-
-internal unsafe delegate int del_ExitApplication(void* pThis, sTelsalinInterfaces* __unnamed001, int __unnamed002);
-
-internal unsafe delegate int del_FinalizeNamespace(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, tagGCHANDLE* __unnamed004, int __unnamed005);
-
-internal unsafe delegate int del_FinalizeWorkspace(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
-
-/// <summary>
-/// Both bool parameters use the default 4-byte BOOL marshaling. void*** is passed through
-/// unmarshaled as a raw pointer.
-/// </summary>
-internal unsafe delegate int del_FindBaseConstructorMatch(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, tagGCHANDLE** __unnamed004, void*** __unnamed005, LOCALP* __unnamed006, bool __unnamed007, bool __unnamed008);
-
-internal unsafe delegate int del_FindMethodMatch(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, LOCALP* __unnamed004, tagGCHANDLE** __unnamed005, tagGCHANDLE** __unnamed006, bool __unnamed007, bool __unnamed008, int* __unnamed009, tagGCHANDLE** __unnamed010, byte* __unnamed011);
-
-/// <summary>
-/// Returns int*, not a status. The native side owns the memory it points to, as far as this
-/// declaration shows.
-/// </summary>
-internal unsafe delegate int* del_FindNetDefaultProp(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ti, tagGCHANDLE* hmi, byte* dfltp, int att);
-
-internal unsafe delegate int del_FindOverrideTargets(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ti, tagGCHANDLE* hMember, tagGCHANDLE** parents, tagGCHANDLE** hres);
-
-/// <summary>
-/// bool** is a raw pointer, so the bool it leads to is read as a 1-byte C# bool, not as a marshaled
-/// BOOL. The two plain bool parameters still marshal as 4 bytes each.
-/// </summary>
-internal unsafe delegate int del_FindPropMatch(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, int __unnamed003, LOCALP* __unnamed004, char** __unnamed005, tagGCHANDLE** __unnamed006, bool __unnamed007, bool __unnamed008, int* __unnamed009, tagGCHANDLE** __unnamed010, bool** __unnamed011);
 
 /// <summary>
 /// numtargets is an out-parameter written through the pointer, and the result is returned as an int
@@ -188,23 +97,7 @@ internal unsafe delegate int del_FreeNetThread(void* pThis);
 
 internal unsafe delegate int del_Get(void* pThis, sTelsalinInterfaces* sdyalog, PopupModeInfo* info, int isnew);
 
-internal unsafe delegate int del_GetAppDomainHandle(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
-
-internal unsafe delegate int del_GetBaseImplementation(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, LOCALP* __unnamed004, tagGCHANDLE** __unnamed005);
-
 internal unsafe delegate tagGCHANDLE* del_GetBridge_IDispatch_Interface(void* pThis, sTelsalinInterfaces* __unnamed001);
-
-/// <summary>
-/// The 48-byte stat struct is returned by value, so its Size must match the native return type
-/// exactly.
-/// </summary>
-internal unsafe delegate stat del_GetBridgeInfo(void* pThis);
-
-internal unsafe delegate int del_GetClassTree(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, UtilsStructArg* __unnamed003, UtilsStructArg* __unnamed004, tagGCHANDLE** __unnamed005, tagGCHANDLE** __unnamed006);
-
-internal unsafe delegate int del_GetConstructors(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003, tagGCHANDLE** __unnamed004, tagGCHANDLE** __unnamed005);
-
-internal unsafe delegate int del_GetControlHandle(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* hobject, tagGCHANDLE** tg);
 
 internal unsafe delegate int del_GetDataTableContents(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003, LOCALP* __unnamed004);
 
@@ -532,10 +425,6 @@ internal struct tagDelegates
     public del_DataBoundSendChanged DataBoundSendChanged;
     public del_GetAppDomainHandle GetAppDomainHandle;
     public del_CallDispose CallDispose;
-    /// <summary>
-    /// This entry's delegate is declared at the end of the file and takes no pThis, unlike most of
-    /// its neighbours. Its signature differs, so it cannot be swapped with a pThis-style delegate.
-    /// </summary>
     public del_DumpObjectsToPocket DumpObjectsToPocket;
     public del_ReleaseSemaphore ReleaseSemaphore;
     public del_OutputDebugText OutputDebugText;
@@ -584,6 +473,25 @@ internal struct tagNET_FROM_APL
 }
 
 /// <summary>
-/// The signature has no pThis, unlike most callbacks here. The interface block comes first instead.
+/// Opaque native blocks that only the unused callbacks above take by pointer.
 /// </summary>
-internal unsafe delegate int del_DumpObjectsToPocket(sTelsalinInterfaces* objs, LOCALP* localp, LOCALP* top);
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+[NativeCppClass]
+internal struct sStructMemberInfo
+{
+    private long alignment;
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+[NativeCppClass]
+internal struct PH_TASK
+{
+    private long alignment;
+}
+
+[StructLayout(LayoutKind.Sequential, Size = 8)]
+[NativeCppClass]
+internal struct PopupModeInfo
+{
+    private long alignment;
+}
