@@ -922,6 +922,9 @@ internal partial class Module1
 
     internal static unsafe void BignumClamp(double_conversion.Bignum* this_ptr, int size)
     {
+        // size is the count of bigits in use; leading zero bigits are dropped from it.
+        this_ptr->used_digits_ = size;
+        BignumClampUsed(this_ptr);
     }
 
     /// <summary>
