@@ -319,7 +319,7 @@ public partial class AppDomainThunksImplementation
 
     unsafe private static int InUse(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle)
     {
-        return Module1.IsAllocated(handle);
+        return (int)Module1.IsAllocated(handle);
     }
 
     unsafe private static tagGCHANDLE* NewWorkspace(void* pThis, sTelsalinInterfaces* sdyalog, tagDYALOGWORKSPACEINFO* info, long ptrs)

@@ -91,21 +91,6 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// The engine is a managed assembly here, so there is no library to unmap: the handle block
-	/// made by LoadCachedLibrary is released.
-	/// </summary>
-	internal static unsafe int FreeLibrary(HINSTANCE__* h)
-	{
-		if (null == h)
-		{
-			return 0;
-		}
-		GCHandle.FromIntPtr(*(IntPtr*)h).Free();
-		Marshal.FreeHGlobal((IntPtr)h);
-		return 1;
-	}
-
-	/// <summary>
 	/// Copies s and a terminating NUL into buf, at most len chars in all; returns the chars copied
 	/// before the NUL.
 	/// </summary>
