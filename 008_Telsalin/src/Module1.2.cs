@@ -335,9 +335,9 @@ internal partial class Module1
         return (uint)(((MethodInfo)null != rc) ? 1 : 0);
     }
 
-    internal unsafe static Pocket* ObjectToPock(sTelsalinInterfaces* sdyalog, object obj)
+    internal unsafe static long ObjectToPock(sTelsalinInterfaces* sdyalog, object obj)
     {
-        return ObjectToPockCore(sdyalog, obj, (int)1, (uint)0);
+        return (long)ObjectToPockCore(sdyalog, obj, (int)1, (uint)0);
     }
 
     internal unsafe static Pocket* ObjectToNewPock(sTelsalinInterfaces* sdyalog, object obj, uint gchandle_flags)

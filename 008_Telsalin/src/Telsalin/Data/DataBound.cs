@@ -514,7 +514,7 @@ namespace Telsalin.Data
     /// Keeps a cache of its property values. A value is fetched again from the interpreter only
     /// when its dirty flag is set.
     /// </summary>
-    public class DataBoundNamespace : DataBoundPropertyNotifyHandler, ITelsalinCollection
+    public partial class DataBoundNamespace : DataBoundPropertyNotifyHandler, ITelsalinCollection
     {
         private bool[] _prop_dirty;
         private Object[] _prop_value;
