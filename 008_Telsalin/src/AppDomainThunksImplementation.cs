@@ -52,7 +52,7 @@ public partial class AppDomainThunksImplementation
 
     private unsafe static tagGCHANDLE* Load(void *pThis, sTelsalinInterfaces* sdyalog,  tagGCHANDLE* ac, char* name,  tagGCHANDLE* type, LOCALP* Args)
     {
-        return Module1._Load(sdyalog, ac, name, type, Args, 0);
+        return Module1._Load(sdyalog, ac, name, type, Args, null);
     }
 
 
@@ -63,22 +63,22 @@ public partial class AppDomainThunksImplementation
 
     private unsafe static int GetProperty(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* method, LOCALP* args)
     {
-        return Module1._GetProperty(sdyalog, handle, method, args, 0);
+        return Module1._GetProperty(sdyalog, handle, method, args, null);
     }
 
     private unsafe static int SetProperty(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* method, LOCALP* args, int indexable)
     {
-        return Module1._SetProperty(sdyalog, handle, method, args, 0, indexable);
+        return Module1._SetProperty(sdyalog, handle, method, args, null, indexable);
     }
 
     private unsafe static int GetField(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* method, LOCALP* args)
     {
-        return Module1._GetField(sdyalog, handle, method, args, 0);
+        return Module1._GetField(sdyalog, handle, method, args, null);
     }
 
     private unsafe static int SetField(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* method, LOCALP* args)
     {
-        return Module1._SetField(sdyalog, handle, method, args, 0);
+        return Module1._SetField(sdyalog, handle, method, args, null);
     }
 
     /// <summary>

@@ -208,6 +208,19 @@ public class TelsalinWeakReferences
 {
 	private ulong _space;
 	private ulong _classdef;
+
+	/// <summary>
+	/// Tells the engine to drop the weak references it holds for the namespace and its class.
+	/// </summary>
+	internal unsafe void Destroy(sTelsalinInterfaces* sdyalog)
+	{
+		if (null != sdyalog && (0 != _space || 0 != _classdef))
+		{
+			Module1.EngineFunction<Module1.engReleaseWeak>(sdyalog->telsalin, Module1.ENG_RELEASEWEAK)(sdyalog, _space, _classdef);
+		}
+		_space = 0;
+		_classdef = 0;
+	}
 }
 
 [StructLayout(LayoutKind.Sequential, Size=24)]

@@ -405,7 +405,7 @@ internal partial class Module1 {
             MethodInfo meth = ((MethodInfo)(GetSavedObject(imethod)));
             obj = GetSavedObject(handle);
             args = ((object[])(GetSavedObject(iargs)));
-            *((long*)(irslt)) = SaveObject(meth.Invoke(obj, args));
+            *((long*)(irslt)) = (long)SaveObject(meth.Invoke(obj, args));
             DestroyHandle(imethod);
             DestroyHandle(iargs);
         } catch (Exception e) {

@@ -1,3 +1,4 @@
+using h = CrtImplementationDetails;
     internal partial class Module1
     {
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]

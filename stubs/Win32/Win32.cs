@@ -27,7 +27,7 @@ internal partial class Module1
 		byte* p = (byte*)Marshal.AllocHGlobal((IntPtr)(long)size);
 		if (0 != (flags & 8))
 		{
-			new Span<byte>(p, (int)size).Clear();
+			for (ulong i = 0; i < size; i++) p[i] = 0;
 		}
 		return p;
 	}
