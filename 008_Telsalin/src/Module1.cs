@@ -478,9 +478,11 @@ internal partial class Module1
                                 mi = mInfo[find_loop_index];
                                 if (mi != null && mInfo[loop_index] != null && 0 == string.Compare(mInfo[loop_index].ToString(), mi.ToString()))
                                 {
-                                    mInfo[find_loop_index].DeclaringType.IsSubclassOf(mInfo[loop_index].DeclaringType);
-                                    mInfo[loop_index] = (MemberInfo)null;
-                                    i += -1;
+                                    if (mInfo[find_loop_index].DeclaringType.IsSubclassOf(mInfo[loop_index].DeclaringType))
+                                    {
+                                        mInfo[loop_index] = (MemberInfo)null;
+                                        i += -1;
+                                    }
                                 }
                             }
                             find_loop_index = find_loop_index + 1;
