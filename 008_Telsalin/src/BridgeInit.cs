@@ -209,6 +209,12 @@ public class TelsalinWeakReferences
 	private ulong _space;
 	private ulong _classdef;
 
+	internal TelsalinWeakReferences(ulong space, ulong classdef)
+	{
+		_space = space;
+		_classdef = classdef;
+	}
+
 	/// <summary>
 	/// Tells the engine to drop the weak references it holds for the namespace and its class.
 	/// </summary>

@@ -483,13 +483,13 @@ internal partial class Module1
 
 	/// <summary>
 	/// Runs operator method opname (op_Addition, op_UnaryNegation, …) of the operands' types on
-	/// them (r alone for a monadic operator, fn 1); null when neither type has one that fits.
+	/// them (r alone when there is no left operand); null when neither type has one that fits.
 	/// </summary>
 	internal unsafe static object bdp(sTelsalinInterfaces* sdyalog, LOCALP* args, tagGCHANDLE* l, tagGCHANDLE* r, char* opname, int fn)
 	{
 		string name = new string(opname);
 		object left = GetSavedObject(l), right = GetSavedObject(r);
-		bool monadic = 1 == fn || null == l;
+		bool monadic = null == l;
 		object[] operands = monadic ? new object[] { right } : new object[] { left, right };
 		List<Type> owners = new List<Type>();
 		foreach (object o in operands)

@@ -26,6 +26,7 @@ internal partial class Module1
 	internal unsafe delegate int engShutdown(sTelsalinInterfaces* s);
 	internal unsafe delegate int engSetException(sTelsalinInterfaces* s, tagGCHANDLE* exception, char* message);
 	internal unsafe delegate int engReleaseWeak(sTelsalinInterfaces* s, ulong space, ulong classdef);
+	internal unsafe delegate int metaAddType(sTelsalinInterfaces* s, char* assembly, char* type);
 
 	/// <summary>
 	/// Slots of the telsalin table.

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
 /// <summary>
@@ -7,10 +8,17 @@ using System.Runtime.InteropServices;
 /// </summary>
 internal partial class Module1
 {
+	/// <summary>
+	/// The handles in use, for the diagnostic dump.
+	/// </summary>
+	static readonly HashSet<long> liveHandles = new HashSet<long>();
+
 	internal unsafe static tagGCHANDLE* DoSaveObject(object o, GCHandleType type)
 	{
 		tagGCHANDLE* h = AllocHandle();
 		*(long*)h = (long)GCHandle.ToIntPtr(GCHandle.Alloc(o, type));
+		lock (liveHandles)
+			liveHandles.Add((long)h);
 		return h;
 	}
 
@@ -41,6 +49,8 @@ internal partial class Module1
 			GCHandle.FromIntPtr((IntPtr)(*(long*)h)).Free();
 			*(long*)h = 0;
 		}
+		lock (liveHandles)
+			liveHandles.Remove((long)h);
 		HeapFree(GetProcessHeap(), 0u, h);
 		return 0;
 	}
@@ -51,5 +61,25 @@ internal partial class Module1
 	internal unsafe static tagGCHANDLE* DupSavedObject(tagGCHANDLE* h)
 	{
 		return SaveObject(GetSavedObject(h));
+	}
+
+	/// <summary>
+	/// Diagnostic: a vector of the type names of the objects held by handles (at most max of them
+	/// when max is positive; a null target shows as "null") into lp.
+	/// </summary>
+	internal unsafe static void CreateDumpObjectsPocket(void* vdyalog, void* lp, int max)
+	{
+		List<string> names = new List<string>();
+		lock (liveHandles)
+		{
+			foreach (long h in liveHandles)
+			{
+				if (max > 0 && names.Count >= max)
+					break;
+				object o = GetSavedObject((tagGCHANDLE*)h);
+				names.Add(null == o ? "null" : o.GetType().FullName);
+			}
+		}
+		*(long*)lp = ObjectListToPock((sTelsalinInterfaces*)vdyalog, names);
 	}
 }

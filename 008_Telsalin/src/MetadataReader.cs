@@ -29,6 +29,49 @@ class MetadataReader : IDisposable
             Module1.ProcessFree(sdyalog);
     }
 
+    /// <summary>
+    /// Works on its own copy of the interface block, which Dispose or the finaliser frees.
+    /// </summary>
+    public unsafe MetadataReader(sTelsalinInterfaces* s)
+    {
+        sdyalog = (sTelsalinInterfaces*)Module1.ProcessAlloc((ulong)sizeof(sTelsalinInterfaces));
+        *sdyalog = *s;
+    }
+
+    ~MetadataReader()
+    {
+        unsafe_finaliser();
+    }
+
+    /// <summary>
+    /// Gives the engine the public types of the assembly, for name lookup; returns how many.
+    /// </summary>
+    public unsafe int ReadAssembly(Assembly Ass)
+    {
+        int n = 0;
+        Type[] types;
+        try
+        {
+            types = Ass.GetExportedTypes();
+        }
+        catch (Exception)
+        {
+            return 0;
+        }
+        fixed (char* ass = GetAssemblyName(Ass))
+        {
+            foreach (Type t in types)
+            {
+                fixed (char* name = t.FullName)
+                {
+                    Module1.EngineFunction<Module1.metaAddType>(sdyalog->meta, 0)(sdyalog, ass, name);
+                }
+                n++;
+            }
+        }
+        return n;
+    }
+
     public string GetAssemblyName(Assembly Ass)
     {
         string name;

@@ -515,9 +515,22 @@ internal partial class Module1
     }
     internal unsafe static void AVtoW3(sTelsalinInterfaces* sdyalog, char* cp, ulong len)
     {
+        // ⎕AV positions to Unicode, through the engine's table (unchanged until it is set).
+        if (null != AVTable)
+            for (ulong i = 0; i < len; i++)
+                if (cp[i] < 256)
+                    cp[i] = AVTable[cp[i]];
     }
     internal unsafe static void W3toAV(sTelsalinInterfaces* sdyalog, char* cp, ulong len)
     {
+        // Unicode to ⎕AV positions; characters outside ⎕AV stay as they are.
+        if (null != AVTable)
+            for (ulong i = 0; i < len; i++)
+            {
+                int k = Array.IndexOf(AVTable, cp[i]);
+                if (k >= 0)
+                    cp[i] = (char)k;
+            }
     }
 
     internal unsafe static int ReadAssembly(sTelsalinInterfaces* sdyalog, Assembly Ass)
