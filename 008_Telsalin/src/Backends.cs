@@ -310,7 +310,7 @@ internal partial class Module1
 		Type helper = GetDelegateType("TelsalinEvent_" + ((uint)handlerType.AssemblyQualifiedName.GetHashCode()).ToString("x8"), fnName, handlerType.GetMethod("Invoke"));
 		TelsalinWeakReferences weaks = new TelsalinWeakReferences(*(ulong*)&space, *(ulong*)&classdef);
 		object target = Activator.CreateInstance(helper, new object[] { (nint)sdyalog, (nint)0, 0, idx, fnName, o, weaks });
-		Delegate d = Delegate.CreateDelegate(handlerType, target, "Invoke");
+		Delegate d = Delegate.CreateDelegate(handlerType, target, helper.GetMethod("Invoke", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic));
 		ei.AddEventHandler(o, d);
 		events[eventName] = d;
 		return 1;

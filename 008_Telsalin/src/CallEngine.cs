@@ -478,7 +478,7 @@ internal partial class Module1
 		string name = "TelsalinDelegate_" + ((uint)t.AssemblyQualifiedName.GetHashCode()).ToString("x8");
 		Type helper = GetDelegateType(name, fn, invoke);
 		object target = Activator.CreateInstance(helper, new object[] { (nint)sdyalog, (nint)0, 0, n, fn, null, null });
-		return Delegate.CreateDelegate(t, target, "Invoke");
+		return Delegate.CreateDelegate(t, target, helper.GetMethod("Invoke", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic));
 	}
 
 	/// <summary>
