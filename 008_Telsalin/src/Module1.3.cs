@@ -386,6 +386,10 @@ internal partial class Module1 {
                 do {
                     string s = (id.Key as string);
                     Delegate eh = (id.Value as Delegate);
+                    // 1 when a handler is attached to the named event.
+                    if (null != eh && s == new string(name)) {
+                        return 1;
+                    }
                 } while (id.MoveNext());
             }
         }

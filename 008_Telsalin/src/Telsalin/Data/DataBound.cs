@@ -680,10 +680,11 @@ namespace Telsalin.Data
         {
             get
             {
-                return (null);
+                return (HandlerGetValue(_name));
             }
             set
             {
+                HandlerReplace(_name, value);
             }
         }
 
@@ -873,6 +874,8 @@ namespace Telsalin.Data
         }
         virtual public void DoCollectionChangedEventReset()
         {
+            if (onCollectionChanged != null)
+                onCollectionChanged(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
         }
 
         // ICollection
