@@ -222,7 +222,7 @@ public class TelsalinWeakReferences
 	{
 		if (null != sdyalog && (0 != _space || 0 != _classdef))
 		{
-			Module1.EngineFunction<Module1.engReleaseWeak>(sdyalog->telsalin, Module1.ENG_RELEASEWEAK)(sdyalog, _space, _classdef);
+			Module1.EngReleaseWeak(sdyalog, _space, _classdef);
 		}
 		_space = 0;
 		_classdef = 0;

@@ -26,8 +26,6 @@ internal unsafe struct DataHandlerUpdateFields
 
 internal partial class Module1
 {
-	internal unsafe delegate int objDataBind(sTelsalinInterfaces* s, int op, int* id, int* token, char* name, int i, int j, int* pick, int npick, LOCALP* value);
-
 	/// <summary>
 	/// A data-binding request to the engine (the objects table): op on the bound item id/token
 	/// (which the engine may update), by name and index or by row and pick vector. v goes as an
@@ -43,7 +41,7 @@ internal partial class Module1
 		int did = id, dtoken = token;
 		fixed (char* n = name)
 		{
-			r = EngineFunction<objDataBind>(s->objects, 0)(s, op, &did, &dtoken, n, i, j, pick, npick, lp);
+			r = ObjDataBind(s, op, &did, &dtoken, n, i, j, pick, npick, lp);
 		}
 		id = did;
 		token = dtoken;

@@ -12,22 +12,6 @@ using Telsalin;
 /// </summary>
 internal partial class Module1
 {
-	internal unsafe delegate int engLoadWorkspace(sTelsalinInterfaces* s, byte* image, long length, char* name);
-	internal unsafe delegate int engFindClass(sTelsalinInterfaces* s, char* name);
-	internal unsafe delegate int engCreateInstance(sTelsalinInterfaces* s, int cls, tagGCHANDLE* weakInst);
-	internal unsafe delegate int engReleaseInstance(sTelsalinInterfaces* s, int inst);
-	internal unsafe delegate int engCall(sTelsalinInterfaces* s, int inst, char* fn, Pocket* arg, Pocket** result);
-	internal unsafe delegate int engAccessField(sTelsalinInterfaces* s, int inst, int cls, char* name, Pocket* value, Pocket** result);
-	internal unsafe delegate int engErrorMessage(sTelsalinInterfaces* s, char* buf, int len);
-	internal unsafe delegate int engUnloadDomain(sTelsalinInterfaces* s, char* domain, char* assembly, int domainId);
-	internal unsafe delegate int engShowSession(sTelsalinInterfaces* s);
-	internal unsafe delegate int engSetSysError(sTelsalinInterfaces* s, int code);
-	internal unsafe delegate int engOutput(sTelsalinInterfaces* s, int nest, char* text, int kind);
-	internal unsafe delegate int engShutdown(sTelsalinInterfaces* s);
-	internal unsafe delegate int engSetException(sTelsalinInterfaces* s, tagGCHANDLE* exception, char* message);
-	internal unsafe delegate int engReleaseWeak(sTelsalinInterfaces* s, ulong space, ulong classdef);
-	internal unsafe delegate int metaAddType(sTelsalinInterfaces* s, char* assembly, char* type);
-
 	/// <summary>
 	/// Slots of the telsalin table.
 	/// </summary>
@@ -35,31 +19,126 @@ internal partial class Module1
 		ENG_CALL = 4, ENG_ACCESSFIELD = 5, ENG_ERRORMESSAGE = 6, ENG_UNLOADDOMAIN = 7, ENG_SHOWSESSION = 8,
 		ENG_SETSYSERROR = 9, ENG_OUTPUT = 10, ENG_SHUTDOWN = 11, ENG_SETEXCEPTION = 12, ENG_RELEASEWEAK = 13;
 
-	static readonly Dictionary<IntPtr, Delegate> engineDelegates = new Dictionary<IntPtr, Delegate>();
-
 	/// <summary>
-	/// The function in slot of a table, as a delegate of type T (made once per function).
+	/// Function slot of one of the engine's tables.
 	/// </summary>
-	internal static unsafe T EngineFunction<T>(void* table, int slot) where T : class
+	static unsafe IntPtr Slot(void* table, int slot)
 	{
-		IntPtr fp = ((IntPtr*)table)[slot];
-		lock (engineDelegates)
-		{
-			Delegate d;
-			if (!engineDelegates.TryGetValue(fp, out d))
-			{
-				d = Marshal.GetDelegateForFunctionPointer(fp, typeof(T));
-				engineDelegates.Add(fp, d);
-			}
-			return d as T;
-		}
+		return ((IntPtr*)table)[slot];
 	}
 
-	internal static unsafe T Engine<T>(sTelsalinInterfaces* s, int slot) where T : class
+	/// <summary>
+	/// The block, when its engine has not had a syserror.
+	/// </summary>
+	static unsafe sTelsalinInterfaces* Live(sTelsalinInterfaces* s)
 	{
 		if (0 != s->syserror)
 			throw new TelsalinHadSyserrorException();
-		return EngineFunction<T>(s->telsalin, slot);
+		return s;
+	}
+
+	internal static unsafe int EngLoadWorkspace(sTelsalinInterfaces* s, byte* image, long length, char* name)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, byte*, long, char*, int>)Slot(Live(s)->telsalin, ENG_LOADWORKSPACE))(s, image, length, name);
+	}
+
+	internal static unsafe int EngFindClass(sTelsalinInterfaces* s, char* name)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, char*, int>)Slot(Live(s)->telsalin, ENG_FINDCLASS))(s, name);
+	}
+
+	internal static unsafe int EngCreateInstance(sTelsalinInterfaces* s, int cls, tagGCHANDLE* weakInst)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int, tagGCHANDLE*, int>)Slot(Live(s)->telsalin, ENG_CREATEINSTANCE))(s, cls, weakInst);
+	}
+
+	internal static unsafe int EngReleaseInstance(sTelsalinInterfaces* s, int inst)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int, int>)Slot(s->telsalin, ENG_RELEASEINSTANCE))(s, inst);
+	}
+
+	internal static unsafe int EngCall(sTelsalinInterfaces* s, int inst, char* fn, Pocket* arg, Pocket** result)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int, char*, Pocket*, Pocket**, int>)Slot(Live(s)->telsalin, ENG_CALL))(s, inst, fn, arg, result);
+	}
+
+	internal static unsafe int EngAccessField(sTelsalinInterfaces* s, int inst, int cls, char* name, Pocket* value, Pocket** result)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int, int, char*, Pocket*, Pocket**, int>)Slot(Live(s)->telsalin, ENG_ACCESSFIELD))(s, inst, cls, name, value, result);
+	}
+
+	internal static unsafe int EngErrorMessage(sTelsalinInterfaces* s, char* buf, int len)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, char*, int, int>)Slot(s->telsalin, ENG_ERRORMESSAGE))(s, buf, len);
+	}
+
+	internal static unsafe int EngUnloadDomain(sTelsalinInterfaces* s, char* domain, char* assembly, int domainId)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, char*, char*, int, int>)Slot(s->telsalin, ENG_UNLOADDOMAIN))(s, domain, assembly, domainId);
+	}
+
+	internal static unsafe int EngShowSession(sTelsalinInterfaces* s)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int>)Slot(Live(s)->telsalin, ENG_SHOWSESSION))(s);
+	}
+
+	internal static unsafe int EngSetSysError(sTelsalinInterfaces* s, int code)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int, int>)Slot(s->telsalin, ENG_SETSYSERROR))(s, code);
+	}
+
+	internal static unsafe int EngOutput(sTelsalinInterfaces* s, int nest, char* text, int kind)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int, char*, int, int>)Slot(s->telsalin, ENG_OUTPUT))(s, nest, text, kind);
+	}
+
+	internal static unsafe int EngShutdown(sTelsalinInterfaces* s)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int>)Slot(s->telsalin, ENG_SHUTDOWN))(s);
+	}
+
+	internal static unsafe int EngSetException(sTelsalinInterfaces* s, tagGCHANDLE* exception, char* message)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, tagGCHANDLE*, char*, int>)Slot(s->telsalin, ENG_SETEXCEPTION))(s, exception, message);
+	}
+
+	internal static unsafe int EngReleaseWeak(sTelsalinInterfaces* s, ulong space, ulong classdef)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, ulong, ulong, int>)Slot(s->telsalin, ENG_RELEASEWEAK))(s, space, classdef);
+	}
+
+	/// <summary>
+	/// The memory table: a new pocket, one reference more, one less.
+	/// </summary>
+	internal static unsafe Pocket* MemAlloc(sTelsalinInterfaces* s, long bytes)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, long, Pocket*>)Slot(s->memory, 0))(s, bytes);
+	}
+
+	internal static unsafe int MemAddRef(sTelsalinInterfaces* s, Pocket* p)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, Pocket*, int>)Slot(s->memory, 1))(s, p);
+	}
+
+	internal static unsafe int MemRelease(sTelsalinInterfaces* s, Pocket* p)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, Pocket*, int>)Slot(s->memory, 2))(s, p);
+	}
+
+	/// <summary>
+	/// The metadata table: a .NET type the engine can name.
+	/// </summary>
+	internal static unsafe int MetaAddType(sTelsalinInterfaces* s, char* assembly, char* type)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, char*, char*, int>)Slot(s->meta, 0))(s, assembly, type);
+	}
+
+	/// <summary>
+	/// The objects table: a data-binding request.
+	/// </summary>
+	internal static unsafe int ObjDataBind(sTelsalinInterfaces* s, int op, int* id, int* token, char* name, int i, int j, int* pick, int npick, LOCALP* value)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, int, int*, int*, char*, int, int, int*, int, LOCALP*, int>)Slot(Live(s)->objects, 0))(s, op, id, token, name, i, j, pick, npick, value);
 	}
 
 	/// <summary>
@@ -193,7 +272,7 @@ internal partial class Module1
 			}
 		}
 		sTelsalinInterfaces* s = (sTelsalinInterfaces*)AllocAndInitSTelsalinForDLL(h, null);
-		EngineFunction<engShutdown>(s->telsalin, ENG_SHUTDOWN)(s);
+		EngShutdown(s);
 		ProcessFree(s);
 		ProcessFree(h);
 		return 1;
@@ -205,7 +284,7 @@ internal partial class Module1
 	internal static unsafe string EngineErrorMessage(sTelsalinInterfaces* s)
 	{
 		char* buf = stackalloc char[1024];
-		int n = EngineFunction<engErrorMessage>(s->telsalin, ENG_ERRORMESSAGE)(s, buf, 1024);
+		int n = EngErrorMessage(s, buf, 1024);
 		return new string(buf, 0, n);
 	}
 
@@ -227,7 +306,7 @@ internal partial class Module1
 		fixed (byte* image = ws)
 		fixed (char* n = name)
 		{
-			int err = Engine<engLoadWorkspace>(s, ENG_LOADWORKSPACE)(s, image, ws.Length, n);
+			int err = EngLoadWorkspace(s, image, ws.Length, n);
 			if (0 != err)
 				ThrowEngineError(s, err);
 		}
@@ -235,7 +314,7 @@ internal partial class Module1
 
 	internal static unsafe int SyncCreateInstance(sTelsalinInterfaces* s, int cls, tagGCHANDLE* weakInst, int flags)
 	{
-		return Engine<engCreateInstance>(s, ENG_CREATEINSTANCE)(s, cls, weakInst);
+		return EngCreateInstance(s, cls, weakInst);
 	}
 
 	/// <summary>
@@ -249,7 +328,7 @@ internal partial class Module1
 		int err;
 		fixed (char* n = name)
 		{
-			err = Engine<engAccessField>(s, ENG_ACCESSFIELD)(s, inst, cls, n, p, &result);
+			err = EngAccessField(s, inst, cls, n, p, &result);
 		}
 		if (null != p)
 			PockRelease(s, p);
@@ -269,7 +348,7 @@ internal partial class Module1
 
 	internal static unsafe int SyncUnloadDomain(sTelsalinInterfaces* s, char* domain, char* assembly, int domainId)
 	{
-		return EngineFunction<engUnloadDomain>(s->telsalin, ENG_UNLOADDOMAIN)(s, domain, assembly, domainId);
+		return EngUnloadDomain(s, domain, assembly, domainId);
 	}
 
 	internal static unsafe void OutputStatusString(sTelsalinInterfaces* s, int nest, string text, int kind = 2)
@@ -278,7 +357,7 @@ internal partial class Module1
 			return;
 		fixed (char* t = text ?? "")
 		{
-			EngineFunction<engOutput>(s->telsalin, ENG_OUTPUT)(s, nest, t, kind);
+			EngOutput(s, nest, t, kind);
 		}
 	}
 
@@ -288,14 +367,14 @@ internal partial class Module1
 	/// </summary>
 	internal static unsafe void InterpreterHadSyserror(sTelsalinInterfaces* s, int code)
 	{
-		EngineFunction<engSetSysError>(s->telsalin, ENG_SETSYSERROR)(s, code);
+		EngSetSysError(s, code);
 		s->syserror = code;
 	}
 
 	internal static unsafe void sdyalog_ShowSession(IntPtr sdyalog)
 	{
 		sTelsalinInterfaces* s = (sTelsalinInterfaces*)sdyalog;
-		Engine<engShowSession>(s, ENG_SHOWSESSION)(s);
+		EngShowSession(s);
 	}
 
 	internal static unsafe void sdyalog_SetSysError(IntPtr sdyalog, int code)
@@ -316,7 +395,7 @@ internal partial class Module1
 			en = 90;
 		fixed (char* m = e.Message)
 		{
-			EngineFunction<engSetException>(s->telsalin, ENG_SETEXCEPTION)(s, SaveObject(e), m);
+			EngSetException(s, SaveObject(e), m);
 		}
 		return en;
 	}

@@ -64,7 +64,7 @@ class MetadataReader : IDisposable
             {
                 fixed (char* name = t.FullName)
                 {
-                    Module1.EngineFunction<Module1.metaAddType>(sdyalog->meta, 0)(sdyalog, ass, name);
+                    Module1.MetaAddType(sdyalog, ass, name);
                 }
                 n++;
             }

@@ -14,9 +14,6 @@ internal partial class Module1
 {
 	internal const int POCK_KIND = 8, POCK_ELTYPE = 12, POCK_RANK = 16, POCK_COUNT = 24, POCK_SHAPE = 32;
 
-	internal unsafe delegate Pocket* memAlloc(sTelsalinInterfaces* s, long bytes);
-	internal unsafe delegate int memRef(sTelsalinInterfaces* s, Pocket* p);
-
 	internal static unsafe POCKTYPES PockKind(Pocket* p) { return (POCKTYPES)(*(int*)((byte*)p + POCK_KIND)); }
 	internal static unsafe ELTYPES PockElType(Pocket* p) { return (ELTYPES)(*(int*)((byte*)p + POCK_ELTYPE)); }
 	internal static unsafe int PockRank(Pocket* p) { return *(int*)((byte*)p + POCK_RANK); }
@@ -49,7 +46,7 @@ internal partial class Module1
 		long count = 1;
 		foreach (long n in shape) count *= n;
 		long bytes = POCK_SHAPE + 8 * shape.Length + ((count * ElementWidth(et) + 7) & ~7L);
-		Pocket* p = EngineFunction<memAlloc>(s->memory, 0)(s, bytes);
+		Pocket* p = MemAlloc(s, bytes);
 		*(int*)((byte*)p + POCK_KIND) = (int)kind;
 		*(int*)((byte*)p + POCK_ELTYPE) = (int)et;
 		*(int*)((byte*)p + POCK_RANK) = shape.Length;
@@ -59,8 +56,8 @@ internal partial class Module1
 		return p;
 	}
 
-	internal static unsafe void PockAddRef(sTelsalinInterfaces* s, Pocket* p) { EngineFunction<memRef>(s->memory, 1)(s, p); }
-	internal static unsafe void PockRelease(sTelsalinInterfaces* s, Pocket* p) { EngineFunction<memRef>(s->memory, 2)(s, p); }
+	internal static unsafe void PockAddRef(sTelsalinInterfaces* s, Pocket* p) { MemAddRef(s, p); }
+	internal static unsafe void PockRelease(sTelsalinInterfaces* s, Pocket* p) { MemRelease(s, p); }
 
 	/// <summary>
 	/// Element i of a simple numeric pocket, as a long (doubles and decimals are truncated).
@@ -474,8 +471,7 @@ internal partial class Module1
 			return PockToType(s, (long)ElementPocket(p, el), -1, t);
 		if (PockKind(p) == POCKTYPES.internalTYPEXTRNID)
 			return ConvertReference(PockReference(p), t);
-		Func<long, int, Type, object> converter = FindConverter(s, PockElType(p), t);
-		object r = null == converter ? null : converter(pocket, el, t);
+		object r = FindConverter(s, PockElType(p), t)(s, p, el, t);
 		if (null == r)
 			throw new InvalidCastException("Cannot convert APL value to " + t.FullName);
 		return r;
@@ -493,7 +489,12 @@ internal partial class Module1
 		throw new InvalidCastException("Cannot convert " + o.GetType().FullName + " to " + t.FullName);
 	}
 
-	static readonly Dictionary<string, MethodInfo> converterMethods = new Dictionary<string, MethodInfo>();
+	/// <summary>
+	/// The shape of the APL{type}To{target} converters.
+	/// </summary>
+	internal unsafe delegate object APLConverter(sTelsalinInterfaces* s, Pocket* p, int el, Type t);
+
+	static readonly Dictionary<string, APLConverter> converterMethods = new Dictionary<string, APLConverter>();
 
 	/// <summary>
 	/// The name of the target in converter names: Enum, Dec128, Object, or t's TypeCode; arrays
@@ -522,26 +523,26 @@ internal partial class Module1
 	/// The converter for an element type and target: the Module1 method of that name, else the
 	/// general number, character or nested conversion.
 	/// </summary>
-	static unsafe Func<long, int, Type, object> FindConverter(sTelsalinInterfaces* s, ELTYPES et, Type t)
+	static unsafe APLConverter FindConverter(sTelsalinInterfaces* s, ELTYPES et, Type t)
 	{
 		string name = SourceName(et) + "To" + TargetName(t);
-		MethodInfo m;
+		APLConverter c;
 		lock (converterMethods)
 		{
-			if (!converterMethods.TryGetValue(name, out m))
+			if (!converterMethods.TryGetValue(name, out c))
 			{
-				m = typeof(Module1).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic);
-				converterMethods.Add(name, m);
+				MethodInfo m = typeof(Module1).GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic);
+				c = null == m ? null : (APLConverter)Delegate.CreateDelegate(typeof(APLConverter), m);
+				converterMethods.Add(name, c);
 			}
 		}
-		IntPtr sp = (IntPtr)s;
-		if (null != m)
-			return (pocket, el, type) => m.Invoke(null, new object[] { Pointer.Box((void*)sp, typeof(sTelsalinInterfaces*)), Pointer.Box((void*)pocket, typeof(Pocket*)), el, type });
+		if (null != c)
+			return c;
 		if (et == ELTYPES.APLPNTR)
-			return (pocket, el, type) => APLPNTRToObject((sTelsalinInterfaces*)sp, (Pocket*)pocket, el, type);
+			return APLPNTRToObject;
 		if (IsCharType(et))
-			return (pocket, el, type) => APLCHARToObject((sTelsalinInterfaces*)sp, (Pocket*)pocket, el, type);
-		return (pocket, el, type) => APLNumberTo((Pocket*)pocket, el, type);
+			return APLCHARToObject;
+		return (sp, p, el, type) => APLNumberTo(p, el, type);
 	}
 
 	/// <summary>

@@ -327,7 +327,7 @@ public partial class ToTelsalin : INamespaceDisposer, IDisposable
 	    
 			if (path.StartsWith("file:///"))
 			{
-				path = path.Substring(8);
+				path = new Uri(path).LocalPath;
 			}
 			f = File.OpenRead(path);
 			

@@ -33,7 +33,7 @@ public partial class ToTelsalin
 		{
 			fixed (char* name = fn)
 			{
-				err = Module1.Engine<Module1.engCall>(this.sdyalog, Module1.ENG_CALL)(this.sdyalog, inst, name, arg, &result);
+				err = Module1.EngCall(this.sdyalog, inst, name, arg, &result);
 			}
 		}
 		finally
@@ -69,7 +69,7 @@ public partial class ToTelsalin
 		Module1.LoadDataWorkspace(this.sdyalog, ws, WS);
 		fixed (char* cls = name)
 		{
-			this.idx_class = Module1.Engine<Module1.engFindClass>(this.sdyalog, Module1.ENG_FINDCLASS)(this.sdyalog, cls);
+			this.idx_class = Module1.EngFindClass(this.sdyalog, cls);
 		}
 		if (0 == this.idx_class)
 		{
@@ -85,7 +85,7 @@ public partial class ToTelsalin
 	{
 		if (null != this.sdyalog && Module1.TelsalinInterpreter_CheckStillLoaded(this._interpreter))
 		{
-			Module1.EngineFunction<Module1.engReleaseInstance>(this.sdyalog->telsalin, Module1.ENG_RELEASEINSTANCE)(this.sdyalog, inst);
+			Module1.EngReleaseInstance(this.sdyalog, inst);
 		}
 		if (null != this._interpreter)
 		{

@@ -1,0 +1,507 @@
+// Stand-in for the APL interpreter engine: evaluating statements and running functions.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TelsalinEngine
+{
+    /// <summary>
+    /// An instance of an APL class: its fields, and the .NET object that stands for it (a weak
+    /// handle the bridge made).
+    /// </summary>
+    public sealed class Instance
+    {
+        public int Index;
+        public ClassDef Class;
+        public Dictionary<string, Arr> Fields = new Dictionary<string, Arr>();
+        public IntPtr Weak;
+        public override string ToString() { return "#." + Class.Name; }
+    }
+
+    /// <summary>
+    /// One running function (or a field initialiser): its local names, its object and ⎕IO.
+    /// </summary>
+    public sealed class Frame
+    {
+        public Interpreter I;
+        public Instance Self;
+        public ClassDef Class;
+        public Dictionary<string, Arr> Vars = new Dictionary<string, Arr>();
+        public HashSet<string> Localized = new HashSet<string>();
+        public int IO = 1;
+
+        public Arr Get(string name)
+        {
+            Arr v;
+            if (Vars.TryGetValue(name, out v)) return v;
+            if (null != Self && Self.Fields.TryGetValue(name, out v)) return v;
+            Dictionary<string, Arr> shared = I.SharedFields(Class, name);
+            if (null != shared && shared.TryGetValue(name, out v)) return v;
+            throw new AplError(6, "VALUE ERROR: " + name);
+        }
+
+        public void Set(string name, Arr value)
+        {
+            if (Localized.Contains(name) || Vars.ContainsKey(name)) { Vars[name] = value; return; }
+            FieldDef f = null == Class ? null : Class.FindField(name);
+            if (null != f && !f.Shared && null != Self) { Self.Fields[name] = value; return; }
+            if (null != f && f.Shared) { I.SharedFields(Class, name)[name] = value; return; }
+            Vars[name] = value;
+        }
+
+        public FnDef Function(string name)
+        {
+            return null == Class ? null : Class.FindFunction(name);
+        }
+    }
+
+    public sealed class UserFn : Fn
+    {
+        readonly Interpreter I;
+        readonly FnDef def;
+        readonly Instance self;
+        readonly int io;
+
+        public UserFn(Interpreter I, FnDef def, Instance self, int io)
+        {
+            this.I = I;
+            this.def = def;
+            this.self = self;
+            this.io = io;
+        }
+
+        public override Arr Monadic(Arr r) { return I.Run(def, self, null, r, io); }
+        public override Arr Dyadic(Arr l, Arr r)
+        {
+            if (null == def.Left) throw new AplError(2, "SYNTAX ERROR: " + def.Name + " takes no left argument");
+            return I.Run(def, self, l, r, io);
+        }
+    }
+
+    /// <summary>
+    /// ⎕SIGNAL and ⎕UCS.
+    /// </summary>
+    public sealed class SysFn : Fn
+    {
+        readonly string name;
+        public SysFn(string name) { this.name = name; }
+
+        public static string Message(int en)
+        {
+            switch (en)
+            {
+                case 1: return "WS FULL";
+                case 2: return "SYNTAX ERROR";
+                case 3: return "INDEX ERROR";
+                case 4: return "RANK ERROR";
+                case 5: return "LENGTH ERROR";
+                case 6: return "VALUE ERROR";
+                case 11: return "DOMAIN ERROR";
+                case 16: return "NONCE ERROR";
+                case 90: return "EXCEPTION";
+            }
+            return "ERROR " + en;
+        }
+
+        public override Arr Monadic(Arr r)
+        {
+            if (name == "⎕SIGNAL")
+            {
+                if (0 == r.Count || 0 == r.Int(0)) return Arr.Empty;
+                throw new AplError(r.Int(0), Message(r.Int(0)));
+            }
+            if (name == "⎕UCS")
+                return new Arr(r.Shape, Array.ConvertAll(r.Items, o => o is char ? (object)(double)(char)o : (object)(char)(int)(double)o));
+            throw new AplError(2, "SYNTAX ERROR: " + name);
+        }
+
+        public override Arr Dyadic(Arr l, Arr r)
+        {
+            if (name == "⎕SIGNAL")
+            {
+                if (0 == r.Count || 0 == r.Int(0)) return Arr.Empty;
+                throw new AplError(r.Int(0), l.Text());
+            }
+            throw new AplError(2, "SYNTAX ERROR: " + name);
+        }
+    }
+
+    public sealed class Interpreter
+    {
+        readonly Engine engine;
+        public Interpreter(Engine engine) { this.engine = engine; }
+
+        public Dictionary<string, Arr> SharedFields(ClassDef cls, string name)
+        {
+            for (ClassDef c = cls; null != c; c = c.Base)
+            {
+                FieldDef f = c.Fields.Find(x => x.Name == name && x.Shared);
+                if (null != f) return engine.SharedOf(c);
+            }
+            return null;
+        }
+
+        abstract class Item { }
+        sealed class ValItem : Item { public Func<Arr> Eval; }
+        sealed class FnItem : Item { public Fn F; }
+        sealed class AssignItem : Item { public string Name; public List<Tok> Index; }
+
+        static int Match(List<Tok> toks, int i, T open, T close)
+        {
+            int depth = 0;
+            for (int j = i; j < toks.Count; j++)
+            {
+                if (toks[j].Kind == open) depth++;
+                else if (toks[j].Kind == close && 0 == --depth) return j;
+            }
+            throw new AplError(2, "SYNTAX ERROR: unbalanced " + open);
+        }
+
+        static readonly HashSet<string> sysFns = new HashSet<string> { "⎕SIGNAL", "⎕UCS" };
+
+        List<Item> Build(List<Tok> toks, Frame f)
+        {
+            List<Item> items = new List<Item>();
+            int i = 0;
+            while (i < toks.Count)
+            {
+                Tok t = toks[i];
+                if ((t.Kind == T.Name || t.Kind == T.Sys) && i + 1 < toks.Count && toks[i + 1].Kind == T.Assign)
+                {
+                    items.Add(new AssignItem { Name = t.Text });
+                    i += 2;
+                    continue;
+                }
+                if (t.Kind == T.Name && i + 1 < toks.Count && toks[i + 1].Kind == T.LBrk)
+                {
+                    int close = Match(toks, i + 1, T.LBrk, T.RBrk);
+                    if (close + 1 < toks.Count && toks[close + 1].Kind == T.Assign)
+                    {
+                        items.Add(new AssignItem { Name = t.Text, Index = toks.GetRange(i + 2, close - i - 2) });
+                        i = close + 2;
+                        continue;
+                    }
+                }
+                switch (t.Kind)
+                {
+                    case T.Num:
+                    case T.Str:
+                        items.Add(new ValItem { Eval = () => t.Value });
+                        i++;
+                        break;
+                    case T.LPar:
+                        {
+                            int close = Match(toks, i, T.LPar, T.RPar);
+                            List<Tok> sub = toks.GetRange(i + 1, close - i - 1);
+                            items.Add(new ValItem { Eval = () => Eval(sub, f) });
+                            i = close + 1;
+                            break;
+                        }
+                    case T.Name:
+                        {
+                            FnDef def = f.Function(t.Text);
+                            if (null == def)
+                            {
+                                string name = t.Text;
+                                items.Add(new ValItem { Eval = () => f.Get(name) });
+                            }
+                            else if (null == def.Right)
+                                items.Add(new ValItem { Eval = () => Run(def, f.Self, null, null, f.IO) ?? throw new AplError(6, "VALUE ERROR: " + def.Name + " gives no result") });
+                            else
+                                items.Add(new FnItem { F = new UserFn(this, def, f.Self, f.IO) });
+                            i++;
+                            break;
+                        }
+                    case T.Sys:
+                        if (sysFns.Contains(t.Text))
+                            items.Add(new FnItem { F = new SysFn(t.Text) });
+                        else
+                        {
+                            string name = t.Text;
+                            items.Add(new ValItem { Eval = () => GetSys(name, f) });
+                        }
+                        i++;
+                        break;
+                    case T.Prim:
+                        {
+                            char g = t.Text[0];
+                            FnItem last = items.Count > 0 ? items[items.Count - 1] as FnItem : null;
+                            if ((g == '/' || g == '¨') && null != last)
+                                last.F = new Derived(last.F, g);
+                            else
+                                items.Add(new FnItem { F = new Prim(g, f) });
+                            i++;
+                            break;
+                        }
+                    case T.LBrk:
+                        {
+                            int close = Match(toks, i, T.LBrk, T.RBrk);
+                            ValItem target = items.Count > 0 ? items[items.Count - 1] as ValItem : null;
+                            if (null == target) throw new AplError(2, "SYNTAX ERROR");
+                            List<Tok> index = toks.GetRange(i + 1, close - i - 1);
+                            Func<Arr> array = target.Eval;
+                            target.Eval = () => Index(array(), index, f);
+                            i = close + 1;
+                            break;
+                        }
+                    default:
+                        throw new AplError(2, "SYNTAX ERROR: " + t.Text);
+                }
+            }
+            return items;
+        }
+
+        Arr GetSys(string name, Frame f)
+        {
+            switch (name)
+            {
+                case "⎕IO": return Arr.Number(f.IO);
+            }
+            throw new AplError(6, "VALUE ERROR: " + name);
+        }
+
+        void Assign(AssignItem a, Arr value, Frame f)
+        {
+            if (a.Name == "⎕IO")
+            {
+                int io = value.Int(0);
+                if (io != 0 && io != 1) throw new AplError(11, "DOMAIN ERROR");
+                f.IO = io;
+                return;
+            }
+            if (null == a.Index)
+            {
+                f.Set(a.Name, value);
+                return;
+            }
+            Arr old = f.Get(a.Name);
+            Arr idx = Eval(a.Index, f);
+            object[] items = (object[])old.Items.Clone();
+            for (int k = 0; k < idx.Count; k++)
+            {
+                int p = (int)(double)idx.Items[k] - f.IO;
+                if (p < 0 || p >= items.Length) throw new AplError(3, "INDEX ERROR");
+                items[p] = value.IsScalar ? value.Items[0] : value.Items[k];
+            }
+            f.Set(a.Name, new Arr(old.Shape, items));
+        }
+
+        /// <summary>
+        /// a[i] for a vector, a[i;j] for a matrix (an empty index takes the whole axis).
+        /// </summary>
+        Arr Index(Arr a, List<Tok> index, Frame f)
+        {
+            List<List<Tok>> axes = new List<List<Tok>> { new List<Tok>() };
+            int depth = 0;
+            foreach (Tok t in index)
+            {
+                if (t.Kind == T.LBrk || t.Kind == T.LPar) depth++;
+                if (t.Kind == T.RBrk || t.Kind == T.RPar) depth--;
+                if (t.Kind == T.Semi && 0 == depth) axes.Add(new List<Tok>()); else axes[axes.Count - 1].Add(t);
+            }
+            if (axes.Count != Math.Max(a.Rank, 1)) throw new AplError(4, "RANK ERROR");
+            int[][] picks = new int[axes.Count][];
+            for (int ax = axes.Count - 1; ax >= 0; ax--)
+            {
+                int len = a.Rank == 0 ? 1 : a.Shape[ax];
+                if (0 == axes[ax].Count) { picks[ax] = Enumerable.Range(0, len).ToArray(); continue; }
+                Arr v = Eval(axes[ax], f);
+                picks[ax] = Array.ConvertAll(v.Items, o => (int)(double)o - f.IO);
+                foreach (int p in picks[ax]) if (p < 0 || p >= len) throw new AplError(3, "INDEX ERROR");
+            }
+            if (1 == picks.Length)
+            {
+                Arr i0 = 0 == axes[0].Count ? null : Eval(axes[0], f);
+                object[] items = Array.ConvertAll(picks[0], p => a.Items[p]);
+                return new Arr(null == i0 ? new int[] { items.Length } : i0.Shape, items);
+            }
+            List<object> r = new List<object>();
+            foreach (int p in picks[0]) foreach (int q in picks[1]) r.Add(a.Items[p * a.Shape[1] + q]);
+            return new Arr(new int[] { picks[0].Length, picks[1].Length }, r.ToArray());
+        }
+
+        /// <summary>
+        /// Consecutive values left of position p (inclusive) as one array, evaluated right to left;
+        /// p moves to the item before them. Null when items[p] is not a value.
+        /// </summary>
+        static Arr Strand(List<Item> items, ref int p)
+        {
+            List<Arr> parts = new List<Arr>();
+            while (p >= 0 && items[p] is ValItem)
+            {
+                parts.Add(((ValItem)items[p]).Eval());
+                p--;
+            }
+            if (0 == parts.Count) return null;
+            if (1 == parts.Count) return parts[0];
+            parts.Reverse();
+            return Arr.Vector(parts.Select(x => x.AsItem()).ToArray());
+        }
+
+        /// <summary>
+        /// An expression, right to left: functions apply to the value on their right and, when a
+        /// value stands on their left, to that too; name← assigns and passes the value on.
+        /// </summary>
+        public Arr Eval(List<Tok> toks, Frame f)
+        {
+            List<Item> items = Build(toks, f);
+            int p = items.Count - 1;
+            Arr right = Strand(items, ref p);
+            if (null == right) throw new AplError(2, "SYNTAX ERROR");
+            while (p >= 0)
+            {
+                Item item = items[p];
+                if (item is AssignItem)
+                {
+                    Assign((AssignItem)item, right, f);
+                    p--;
+                    continue;
+                }
+                Fn fn = ((FnItem)item).F;
+                p--;
+                Arr left = (p >= 0) ? Strand(items, ref p) : null;
+                right = null == left ? fn.Monadic(right) : fn.Dyadic(left, right);
+            }
+            return right;
+        }
+
+        enum K { Expr, If, ElseIf, Else, EndIf, While, EndWhile, Return }
+
+        sealed class Stmt
+        {
+            public K Kind;
+            public List<Tok> Toks;
+            public int Next;
+            public int End;
+        }
+
+        /// <summary>
+        /// The statements of a body with their control words, and for each control word where its
+        /// structure continues and ends.
+        /// </summary>
+        static List<Stmt> Compile(List<string> body)
+        {
+            List<Stmt> stmts = new List<Stmt>();
+            foreach (string line in body)
+            {
+                if (line.StartsWith("⍝")) continue;
+                if (line.StartsWith(":"))
+                {
+                    int sp = line.IndexOf(' ');
+                    string word = (sp < 0 ? line : line.Substring(0, sp)).ToLowerInvariant();
+                    string rest = sp < 0 ? "" : line.Substring(sp + 1);
+                    K k;
+                    switch (word)
+                    {
+                        case ":if": k = K.If; break;
+                        case ":elseif": k = K.ElseIf; break;
+                        case ":else": k = K.Else; break;
+                        case ":endif": case ":end": k = K.EndIf; break;
+                        case ":while": k = K.While; break;
+                        case ":endwhile": k = K.EndWhile; break;
+                        case ":return": k = K.Return; break;
+                        default: throw new AplError(2, "SYNTAX ERROR: " + word);
+                    }
+                    stmts.Add(new Stmt { Kind = k, Toks = Lexer.Read(rest) });
+                    continue;
+                }
+                List<Tok> toks = Lexer.Read(line);
+                List<Tok> cur = new List<Tok>();
+                foreach (Tok t in toks)
+                {
+                    if (t.Kind == T.Diamond) { if (cur.Count > 0) stmts.Add(new Stmt { Kind = K.Expr, Toks = cur }); cur = new List<Tok>(); }
+                    else cur.Add(t);
+                }
+                if (cur.Count > 0) stmts.Add(new Stmt { Kind = K.Expr, Toks = cur });
+            }
+            Stack<List<int>> open = new Stack<List<int>>();
+            for (int i = 0; i < stmts.Count; i++)
+            {
+                switch (stmts[i].Kind)
+                {
+                    case K.If: case K.While: open.Push(new List<int> { i }); break;
+                    case K.ElseIf: case K.Else: open.Peek().Add(i); break;
+                    case K.EndIf: case K.EndWhile:
+                        List<int> s = open.Pop();
+                        s.Add(i);
+                        for (int k = 0; k < s.Count - 1; k++) { stmts[s[k]].Next = s[k + 1]; stmts[s[k]].End = i; }
+                        stmts[i].End = s[0];
+                        break;
+                }
+            }
+            if (open.Count > 0) throw new AplError(2, "SYNTAX ERROR: unclosed control structure");
+            return stmts;
+        }
+
+        bool Cond(Stmt s, Frame f)
+        {
+            Arr c = Eval(s.Toks, f);
+            if (1 != c.Count || !(c.Items[0] is double) || ((double)c.Items[0] != 0 && (double)c.Items[0] != 1))
+                throw new AplError(11, "DOMAIN ERROR");
+            return 1 == (double)c.Items[0];
+        }
+
+        void Exec(List<string> body, Frame f)
+        {
+            List<Stmt> stmts = Compile(body);
+            int pc = 0;
+            while (pc < stmts.Count)
+            {
+                Stmt s = stmts[pc];
+                switch (s.Kind)
+                {
+                    case K.Expr: Eval(s.Toks, f); pc++; break;
+                    case K.If:
+                        {
+                            int k = pc;
+                            while (true)
+                            {
+                                Stmt b = stmts[k];
+                                if (b.Kind == K.If || b.Kind == K.ElseIf)
+                                {
+                                    if (Cond(b, f)) { pc = k + 1; break; }
+                                    k = b.Next;
+                                }
+                                else { pc = k + 1; break; }
+                            }
+                            break;
+                        }
+                    case K.ElseIf: case K.Else: pc = s.End + 1; break;
+                    case K.EndIf: pc++; break;
+                    case K.While: pc = Cond(s, f) ? pc + 1 : s.End + 1; break;
+                    case K.EndWhile: pc = s.End; break;
+                    case K.Return: return;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Runs a function of an instance (null: of its class) with its arguments; its result, or
+        /// null when it has none.
+        /// </summary>
+        public Arr Run(FnDef def, Instance self, Arr left, Arr right, int io)
+        {
+            Frame f = new Frame { I = this, Self = self, Class = def.Owner, IO = io };
+            foreach (string n in new string[] { def.Result, def.Left, def.Right })
+                if (null != n) f.Localized.Add(n);
+            foreach (string n in def.Locals) f.Localized.Add(n);
+            if (null != def.Right && null != right) f.Vars[def.Right] = right;
+            if (null != def.Left && null != left) f.Vars[def.Left] = left;
+            Exec(def.Body, f);
+            if (null == def.Result) return null;
+            Arr r;
+            if (f.Vars.TryGetValue(def.Result, out r)) return r;
+            if (def.ShyResult) return null;
+            throw new AplError(6, "VALUE ERROR: " + def.Name + " did not set its result");
+        }
+
+        /// <summary>
+        /// Evaluates a field's initial value for an instance (or its class).
+        /// </summary>
+        public Arr Initial(FieldDef field, ClassDef cls, Instance self)
+        {
+            Frame f = new Frame { I = this, Self = self, Class = cls };
+            return Eval(Lexer.Read(field.Init), f);
+        }
+    }
+}

@@ -1,0 +1,251 @@
+// Stand-in for the APL interpreter engine: the primitive functions it evaluates.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TelsalinEngine
+{
+    /// <summary>
+    /// Something that can be applied: a primitive, a user function, a system function or a
+    /// derived function.
+    /// </summary>
+    public abstract class Fn
+    {
+        public virtual Arr Monadic(Arr r) { throw new AplError(2, "SYNTAX ERROR"); }
+        public virtual Arr Dyadic(Arr l, Arr r) { throw new AplError(2, "SYNTAX ERROR"); }
+    }
+
+    public sealed class Prim : Fn
+    {
+        readonly char glyph;
+        readonly Frame frame;
+
+        public Prim(char glyph, Frame frame)
+        {
+            this.glyph = glyph;
+            this.frame = frame;
+        }
+
+        static object Num(object o)
+        {
+            if (o is double) return o;
+            throw new AplError(11, "DOMAIN ERROR");
+        }
+
+        static double D(object o) { return (double)Num(o); }
+        static object B(bool b) { return b ? 1.0 : 0.0; }
+
+        static bool Bool(object o)
+        {
+            double d = D(o);
+            if (d != 0 && d != 1) throw new AplError(11, "DOMAIN ERROR");
+            return d == 1;
+        }
+
+        /// <summary>
+        /// A scalar function applied item by item, into nested items, with scalar extension.
+        /// </summary>
+        public static Arr Pervade(Arr l, Arr r, Func<object, object, object> f)
+        {
+            if (l.IsScalar && l.Items[0] is Arr) l = (Arr)l.Items[0];
+            if (r.IsScalar && r.Items[0] is Arr) r = (Arr)r.Items[0];
+            if (!l.IsScalar && !r.IsScalar && !l.Shape.SequenceEqual(r.Shape))
+                throw new AplError(l.Rank == r.Rank ? 5 : 4, l.Rank == r.Rank ? "LENGTH ERROR" : "RANK ERROR");
+            Arr shape = l.IsScalar ? r : l;
+            object[] items = new object[shape.Count];
+            for (int i = 0; i < items.Length; i++)
+            {
+                object a = l.IsScalar ? l.Items[0] : l.Items[i];
+                object b = r.IsScalar ? r.Items[0] : r.Items[i];
+                items[i] = (a is Arr || b is Arr) ? Pervade(Arr.Enclosed(a), Arr.Enclosed(b), f).AsItem() : f(a, b);
+            }
+            return new Arr(shape.Shape, items);
+        }
+
+        static Arr Pervade1(Arr r, Func<object, object> f)
+        {
+            return new Arr(r.Shape, Array.ConvertAll(r.Items, o => o is Arr ? Pervade1((Arr)o, f).AsItem() : f(o)));
+        }
+
+        static bool Same(object a, object b)
+        {
+            if (a is Arr || b is Arr) return Match(Arr.Enclosed(a), Arr.Enclosed(b));
+            return Equals(a, b);
+        }
+
+        public static bool Match(Arr a, Arr b)
+        {
+            if (!a.Shape.SequenceEqual(b.Shape)) return false;
+            for (int i = 0; i < a.Count; i++)
+                if (!Same(a.Items[i], b.Items[i])) return false;
+            return true;
+        }
+
+        public override Arr Monadic(Arr r)
+        {
+            switch (glyph)
+            {
+                case '+': return Pervade1(r, o => Num(o));
+                case '-': return Pervade1(r, o => -D(o));
+                case '×': return Pervade1(r, o => (double)Math.Sign(D(o)));
+                case '÷': return Pervade1(r, o => { if (D(o) == 0) throw new AplError(11, "DOMAIN ERROR"); return 1 / D(o); });
+                case '⌈': return Pervade1(r, o => Math.Ceiling(D(o)));
+                case '⌊': return Pervade1(r, o => Math.Floor(D(o)));
+                case '|': return Pervade1(r, o => Math.Abs(D(o)));
+                case '*': return Pervade1(r, o => Math.Exp(D(o)));
+                case '~': return Pervade1(r, o => B(!Bool(o)));
+                case '⍳':
+                    {
+                        int n = r.Int(0);
+                        if (n < 0) throw new AplError(11, "DOMAIN ERROR");
+                        object[] items = new object[n];
+                        for (int i = 0; i < n; i++) items[i] = (double)(i + frame.IO);
+                        return Arr.Vector(items);
+                    }
+                case '⍴': return Arr.Vector(Array.ConvertAll(r.Shape, n => (object)(double)n));
+                case ',': return Arr.Vector((object[])r.Items.Clone());
+                case '⊂': return r.IsScalar && !(r.Items[0] is Arr) ? r : Arr.Scalar(r);
+                case '⊃': return 0 == r.Count ? Arr.Empty : Arr.Enclosed(r.Items[0]);
+                case '≢': return Arr.Number(r.IsScalar ? 1 : r.Shape[0]);
+                case '≡': return Arr.Number(Depth(r));
+                case '∊':
+                    {
+                        List<object> all = new List<object>();
+                        Enlist(r, all);
+                        return Arr.Vector(all.ToArray());
+                    }
+                case '⌽': { object[] items = (object[])r.Items.Clone(); Array.Reverse(items); return new Arr(r.Shape, items); }
+                case '↑': return 0 == r.Count ? Arr.Empty : Arr.Enclosed(r.Items[0]);
+                case '⍕': return Arr.String(r.Format());
+                case '⊢': case '⊣': return r;
+            }
+            throw new AplError(2, "SYNTAX ERROR: monadic " + glyph);
+        }
+
+        static int Depth(Arr a)
+        {
+            int d = 0;
+            foreach (object o in a.Items) if (o is Arr) d = Math.Max(d, Depth((Arr)o));
+            return a.IsScalar && !(a.Items[0] is Arr) ? 0 : d + 1;
+        }
+
+        static void Enlist(Arr a, List<object> all)
+        {
+            foreach (object o in a.Items)
+                if (o is Arr) Enlist((Arr)o, all); else all.Add(o);
+        }
+
+        public override Arr Dyadic(Arr l, Arr r)
+        {
+            switch (glyph)
+            {
+                case '+': return Pervade(l, r, (a, b) => D(a) + D(b));
+                case '-': return Pervade(l, r, (a, b) => D(a) - D(b));
+                case '×': return Pervade(l, r, (a, b) => D(a) * D(b));
+                case '÷': return Pervade(l, r, (a, b) => { if (D(b) == 0) { if (D(a) == 0) return 1.0; throw new AplError(11, "DOMAIN ERROR"); } return D(a) / D(b); });
+                case '⌈': return Pervade(l, r, (a, b) => Math.Max(D(a), D(b)));
+                case '⌊': return Pervade(l, r, (a, b) => Math.Min(D(a), D(b)));
+                case '|': return Pervade(l, r, (a, b) => D(a) == 0 ? D(b) : D(b) - D(a) * Math.Floor(D(b) / D(a)));
+                case '*': return Pervade(l, r, (a, b) => Math.Pow(D(a), D(b)));
+                case '=': return Pervade(l, r, (a, b) => B(Equals(a, b)));
+                case '≠': return Pervade(l, r, (a, b) => B(!Equals(a, b)));
+                case '<': return Pervade(l, r, (a, b) => B(D(a) < D(b)));
+                case '≤': return Pervade(l, r, (a, b) => B(D(a) <= D(b)));
+                case '>': return Pervade(l, r, (a, b) => B(D(a) > D(b)));
+                case '≥': return Pervade(l, r, (a, b) => B(D(a) >= D(b)));
+                case '∧': return Pervade(l, r, (a, b) => B(Bool(a) && Bool(b)));
+                case '∨': return Pervade(l, r, (a, b) => B(Bool(a) || Bool(b)));
+                case '≡': return Arr.Number(Match(l, r) ? 1 : 0);
+                case '≢': return Arr.Number(Match(l, r) ? 0 : 1);
+                case '∊': return new Arr(l.Shape, Array.ConvertAll(l.Items, a => B(r.Items.Any(b => Same(a, b)))));
+                case '~': return Arr.Vector(l.Items.Where(a => !r.Items.Any(b => Same(a, b))).ToArray());
+                case '⍳': return new Arr(r.Shape, Array.ConvertAll(r.Items, b => { int k = Array.FindIndex(l.Items, a => Same(a, b)); return (object)(double)((k < 0 ? l.Count : k) + frame.IO); }));
+                case ',':
+                    {
+                        object[] a = l.IsScalar ? l.Items : l.Items, b = r.Items;
+                        return Arr.Vector(a.Concat(b).ToArray());
+                    }
+                case '⍴':
+                    {
+                        int[] shape = Array.ConvertAll(l.Items, o => (int)D(o));
+                        int n = shape.Aggregate(1, (x, y) => x * y);
+                        object[] items = new object[n];
+                        for (int i = 0; i < n; i++) items[i] = 0 == r.Count ? (r.IsText() ? (object)' ' : 0.0) : r.Items[i % r.Count];
+                        return new Arr(shape, items);
+                    }
+                case '⊃':
+                    {
+                        Arr a = r;
+                        foreach (object k in l.Items)
+                            a = Arr.Enclosed(a.Items[(int)D(k) - frame.IO]);
+                        return a;
+                    }
+                case '↑':
+                    {
+                        int n = l.Int(0), c = r.Count;
+                        object fill = r.IsText() ? (object)' ' : 0.0;
+                        object[] items = new object[Math.Abs(n)];
+                        for (int i = 0; i < items.Length; i++)
+                        {
+                            int k = n >= 0 ? i : c + n + i;
+                            items[i] = k >= 0 && k < c ? r.Items[k] : fill;
+                        }
+                        return Arr.Vector(items);
+                    }
+                case '↓':
+                    {
+                        int n = l.Int(0);
+                        return Arr.Vector(n >= 0 ? r.Items.Skip(n).ToArray() : r.Items.Take(Math.Max(0, r.Count + n)).ToArray());
+                    }
+                case '/':
+                    {
+                        List<object> items = new List<object>();
+                        for (int i = 0; i < r.Count; i++)
+                            for (int k = 0, n = l.IsScalar ? l.Int(0) : l.Int(i); k < n; k++) items.Add(r.Items[i]);
+                        return Arr.Vector(items.ToArray());
+                    }
+                case '⊢': return r;
+                case '⊣': return l;
+            }
+            throw new AplError(2, "SYNTAX ERROR: dyadic " + glyph);
+        }
+    }
+
+    /// <summary>
+    /// f/ (reduce along the last axis of a vector) and f¨ (each).
+    /// </summary>
+    public sealed class Derived : Fn
+    {
+        readonly Fn f;
+        readonly char op;
+
+        public Derived(Fn f, char op)
+        {
+            this.f = f;
+            this.op = op;
+        }
+
+        public override Arr Monadic(Arr r)
+        {
+            if (op == '/')
+            {
+                if (0 == r.Count) throw new AplError(11, "DOMAIN ERROR");
+                Arr acc = Arr.Enclosed(r.Items[r.Count - 1]);
+                for (int i = r.Count - 2; i >= 0; i--)
+                    acc = f.Dyadic(Arr.Enclosed(r.Items[i]), acc);
+                return acc;
+            }
+            return new Arr(r.Shape, Array.ConvertAll(r.Items, o => f.Monadic(Arr.Enclosed(o)).AsItem()));
+        }
+
+        public override Arr Dyadic(Arr l, Arr r)
+        {
+            if (op == '/') throw new AplError(2, "SYNTAX ERROR");
+            Arr shape = l.IsScalar ? r : l;
+            object[] items = new object[shape.Count];
+            for (int i = 0; i < items.Length; i++)
+                items[i] = f.Dyadic(Arr.Enclosed(l.IsScalar ? l.Items[0] : l.Items[i]), Arr.Enclosed(r.IsScalar ? r.Items[0] : r.Items[i])).AsItem();
+            return new Arr(shape.Shape, items);
+        }
+    }
+}
