@@ -563,6 +563,8 @@ internal partial class Module1
 			return a;
 		}
 		long i0 = -1 == el ? 0 : el;
+		if (-1 == el && t == typeof(object))
+			return PockToObject(null, p);
 		if (-1 == el && 1 != PockCount(p))
 			return null;
 		Type target = t.IsEnum ? Enum.GetUnderlyingType(t) : t;
