@@ -17,7 +17,7 @@ internal partial class Module1
 	/// </summary>
 	internal const int ENG_LOADWORKSPACE = 0, ENG_FINDCLASS = 1, ENG_CREATEINSTANCE = 2, ENG_RELEASEINSTANCE = 3,
 		ENG_CALL = 4, ENG_ACCESSFIELD = 5, ENG_ERRORMESSAGE = 6, ENG_UNLOADDOMAIN = 7, ENG_SHOWSESSION = 8,
-		ENG_SETSYSERROR = 9, ENG_OUTPUT = 10, ENG_SHUTDOWN = 11, ENG_SETEXCEPTION = 12, ENG_RELEASEWEAK = 13;
+		ENG_SETSYSERROR = 9, ENG_OUTPUT = 10, ENG_SHUTDOWN = 11, ENG_SETEXCEPTION = 12, ENG_RELEASEWEAK = 13, ENG_SETTING = 14;
 
 	/// <summary>
 	/// Function slot of one of the engine's tables.
@@ -105,6 +105,11 @@ internal partial class Module1
 	internal static unsafe int EngReleaseWeak(sTelsalinInterfaces* s, ulong space, ulong classdef)
 	{
 		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, ulong, ulong, int>)Slot(s->telsalin, ENG_RELEASEWEAK))(s, space, classdef);
+	}
+
+	internal static unsafe int EngSetting(sTelsalinInterfaces* s, char* name, char* value)
+	{
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, char*, char*, int>)Slot(s->telsalin, ENG_SETTING))(s, name, value);
 	}
 
 	/// <summary>

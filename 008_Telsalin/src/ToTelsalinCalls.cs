@@ -18,6 +18,10 @@ public partial class ToTelsalin
 	/// </summary>
 	public unsafe object Call(string fn, object x, int inst, int nargs, object args, Type retType, bool flag)
 	{
+		if (null != this._interpreter)
+		{
+			Module1.CheckSyserror((int)this._interpreter.Syserror);
+		}
 		if (null == this.sdyalog || !Module1.TelsalinInterpreter_CheckStillLoaded(this._interpreter))
 		{
 			throw new TelsalinUnloadedException();

@@ -41,6 +41,7 @@ namespace TelsalinEngine
         delegate int OutputFn(IntPtr s, int nest, IntPtr text, int kind);
         delegate int SetExceptionFn(IntPtr s, IntPtr exception, IntPtr message);
         delegate int ReleaseWeakFn(IntPtr s, ulong space, ulong classdef);
+        delegate int SettingFn(IntPtr s, IntPtr name, IntPtr value);
         delegate IntPtr AllocFn(IntPtr s, long bytes);
         delegate int RefFn(IntPtr s, IntPtr p);
         delegate int AddTypeFn(IntPtr s, IntPtr assembly, IntPtr type);
@@ -74,7 +75,7 @@ namespace TelsalinEngine
                 (ReleaseInstanceFn)ReleaseInstance, (CallFn)Call, (AccessFieldFn)AccessField,
                 (ErrorMessageFn)ErrorMessage, (UnloadDomainFn)UnloadDomain, (SessionFn)ShowSession,
                 (SetSysErrorFn)SetSysError, (OutputFn)Output, (SessionFn)Shutdown,
-                (SetExceptionFn)SetException, (ReleaseWeakFn)ReleaseWeak);
+                (SetExceptionFn)SetException, (ReleaseWeakFn)ReleaseWeak, (SettingFn)Setting);
             IntPtr memory = Table((AllocFn)Alloc, (RefFn)AddRef, (RefFn)Release);
             IntPtr meta = Table((AddTypeFn)AddType);
             IntPtr empty = Table();
@@ -364,6 +365,17 @@ namespace TelsalinEngine
         int ReleaseWeak(IntPtr s, ulong space, ulong classdef)
         {
             return ReleaseInstance(s, (int)space);
+        }
+
+        /// <summary>
+        /// The host's settings (name=value) the engine runs with.
+        /// </summary>
+        public readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
+
+        int Setting(IntPtr s, IntPtr name, IntPtr value)
+        {
+            lock (this) Settings[Marshal.PtrToStringUni(name)] = Marshal.PtrToStringUni(value);
+            return 0;
         }
 
         IntPtr Alloc(IntPtr s, long bytes) { return Pockets.Alloc(bytes); }

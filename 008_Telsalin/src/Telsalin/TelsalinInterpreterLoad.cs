@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace Telsalin
@@ -16,7 +17,8 @@ namespace Telsalin
         /// <summary>
         /// Loads and starts the engine: from DllPath or beside DefaultDllPath / the bridge, and,
         /// when DeleteOnUnload is set, from a copy under TmpDir named with Prefix that Unload
-        /// deletes. The owning thread is recorded when SingleThreaded is set.
+        /// deletes; the engine gets the Settings. The owning thread is recorded when
+        /// SingleThreaded is set.
         /// </summary>
         public unsafe IntPtr Load(int opts, ref string verInfo)
         {
@@ -35,6 +37,14 @@ namespace Telsalin
             if (null == hDll_)
                 throw new TelsalinLoadException("Could not load Telsalin APL engine. " + err);
             sdyalog_ = (IntPtr)Module1.AllocAndInitSTelsalinForDLL(hDll_, this);
+            foreach (KeyValuePair<string, string> setting in Settings)
+            {
+                fixed (char* name = setting.Key)
+                fixed (char* value = setting.Value)
+                {
+                    Module1.EngSetting((sTelsalinInterfaces*)sdyalog_, name, value);
+                }
+            }
             if (SingleThreaded)
                 tid = Module1.GetCurrentThreadId();
             unload = 0;
