@@ -208,7 +208,7 @@ internal partial class Module1
 			case ELTYPES.APLINTG: ((short*)d)[i] = (short)Convert.ToInt64(v); break;
 			case ELTYPES.APLLONG: ((int*)d)[i] = (int)Convert.ToInt64(v); break;
 			case ELTYPES.APLDOUB: ((double*)d)[i] = Convert.ToDouble(v); break;
-			case ELTYPES.APLDECF_BID: ((BID_UINT128*)d)[i] = v is Dec128 ? ((Dec128)v)._dvalue : new Dec128(Convert.ToDouble(v))._dvalue; break;
+			case ELTYPES.APLDECF_BID: ((BID_UINT128*)d)[i] = v is Dec128 ? ((Dec128)v)._dvalue : Dec128.Parse(((decimal)v).ToString(System.Globalization.CultureInfo.InvariantCulture), System.Globalization.CultureInfo.InvariantCulture)._dvalue; break;
 			case ELTYPES.APLWCHAR16: ((char*)d)[i] = Convert.ToChar(v); break;
 		}
 	}
@@ -457,7 +457,8 @@ internal partial class Module1
 	/// Element el of p (el -1: p itself) converted to t. The conversion is chosen from p's element
 	/// type and t: a registered converter, the .NET object of a reference, else the converter
 	/// named APL{element type}To{target}; a converter that gives null means the value does not
-	/// convert (InvalidCastException). Targets by reference take their element type.
+	/// convert (InvalidCastException). An object[] target takes each item as an object; targets
+	/// by reference take their element type.
 	/// </summary>
 	internal static unsafe object PockToType(sTelsalinInterfaces* s, long pocket, int el, Type t)
 	{
@@ -471,6 +472,12 @@ internal partial class Module1
 			return PockToType(s, (long)ElementPocket(p, el), -1, t);
 		if (PockKind(p) == POCKTYPES.internalTYPEXTRNID)
 			return ConvertReference(PockReference(p), t);
+		if (-1 == el && t == typeof(object[]))
+		{
+			Array items = CreateSimpleArray(p, t);
+			FillRavel(items, i => NaturalElement(s, p, i));
+			return items;
+		}
 		object r = FindConverter(s, PockElType(p), t)(s, p, el, t);
 		if (null == r)
 			throw new InvalidCastException("Cannot convert APL value to " + t.FullName);

@@ -42,14 +42,14 @@ namespace Telsalin {
         }
 
         /// <summary>
-        /// These are public mutable fields set to the default value, so any caller can reassign
-        /// them for the whole process.
+        /// These are public mutable fields, so any caller can reassign them for the whole process.
+        /// MaxValue has 34 nines and the largest exponent.
         /// </summary>
-        public static Dec128 MaxValue = new Dec128();
-        public static Dec128 MinusOne = new Dec128();
-        public static Dec128 MinValue = new Dec128();
-        public static Dec128 One = new Dec128();
-        public static Dec128 Zero = new Dec128();
+        public static Dec128 MaxValue = Dec128.Parse("9.999999999999999999999999999999999E6144", CultureInfo.InvariantCulture);
+        public static Dec128 MinusOne = new Dec128(-1);
+        public static Dec128 MinValue = Dec128.Negate(MaxValue);
+        public static Dec128 One = new Dec128(1);
+        public static Dec128 Zero = new Dec128(0);
 
         /// <summary>
         /// The value is built as ((hi * awf + mid) * awf + lo), then negated if sign is set, then
@@ -154,15 +154,38 @@ namespace Telsalin {
             return bits;
         }
 
+        /// <summary>
+        /// Reads a number written with the provider's signs and separators, as far as style
+        /// allows (leading sign, decimal point, thousands separators, exponent, white space).
+        /// Infinity and NaN are read too.
+        /// </summary>
         public static Dec128 Parse(string s, NumberStyles style, IFormatProvider provider)
         {
-            throw new System.Exception("not implemented yet");
+            if (null == s)
+                throw new ArgumentNullException("s");
+            NumberFormatInfo info = NumberFormatInfo.GetInstance(provider);
+            string t = s;
+            if (0 != (style & NumberStyles.AllowLeadingWhite)) t = t.TrimStart();
+            if (0 != (style & NumberStyles.AllowTrailingWhite)) t = t.TrimEnd();
+            if (0 != (style & NumberStyles.AllowThousands)) t = t.Replace(info.NumberGroupSeparator, "");
+            if (t.StartsWith(info.NegativeSign)) t = "-" + t.Substring(info.NegativeSign.Length);
+            else if (t.StartsWith(info.PositiveSign)) t = "+" + t.Substring(info.PositiveSign.Length);
+            t = t.Replace(info.NumberDecimalSeparator, ".");
+            bool special = t.TrimStart('+', '-').ToLowerInvariant().StartsWith("inf") || t.Equals("nan", StringComparison.OrdinalIgnoreCase);
+            if (!special && ((0 == (style & NumberStyles.AllowLeadingSign) && (t.StartsWith("-") || t.StartsWith("+")))
+                || (0 == (style & NumberStyles.AllowDecimalPoint) && t.Contains("."))
+                || (0 == (style & NumberStyles.AllowExponent) && t.IndexOfAny(new char[] { 'e', 'E' }) >= 0)))
+                throw new FormatException("Input string was not in a correct format.");
+            BID_UINT128 v = Module1.bid128_from_string(t);
+            if (0 != Module1.decf_isnan(v) && !t.Equals("nan", StringComparison.OrdinalIgnoreCase))
+                throw new FormatException("Input string was not in a correct format.");
+            return new Dec128(v);
         }
 
         public static Dec128 Parse(string s, NumberStyles style)
         {
             NumberFormatInfo info = NumberFormatInfo.CurrentInfo;
-            throw new System.Exception("not implemented yet");
+            return Parse(s, style, info);
         }
 
         public static Dec128 Parse(string s, IFormatProvider provider)
@@ -170,8 +193,9 @@ namespace Telsalin {
             if (provider == null)
             {
                 NumberFormatInfo info = NumberFormatInfo.CurrentInfo;
+                provider = info;
             }
-            throw new System.Exception("not implemented yet");
+            return Parse(s, NumberStyles.Float | NumberStyles.AllowThousands, provider);
         }
 
         public static Dec128 Round(Dec128 d, int decimals)
@@ -204,11 +228,12 @@ namespace Telsalin {
 
 
         /// <summary>
-        /// Every value hashes to 0, so hashed collections of Dec128 keep all entries in one bucket.
+        /// Equal values hash alike whatever their exponents: the hash is taken from the canonical
+        /// encoding.
         /// </summary>
         public override int GetHashCode()
         {
-            return 0;
+            return new Dec128(Module1.decf_canonise(_dvalue))._mvalue.GetHashCode();
         }
 
         public TypeCode GetTypeCode()
@@ -268,15 +293,50 @@ namespace Telsalin {
             return Dec128.ToSingle(this);
         }
 
+        /// <summary>
+        /// G (or none): all the digits, plainly when the exponent is not positive and the value
+        /// is not below 1E-6, else in scientific form; Fn: rounded to n decimals; Nn: the same
+        /// with group separators; En: scientific with n decimals. Signs and separators come from
+        /// the provider.
+        /// </summary>
         public string ToString(string format, IFormatProvider provider)
         {
-            throw new System.Exception("not implemented yet");
+            NumberFormatInfo nfi = NumberFormatInfo.GetInstance(provider);
+            if (0 != Module1.decf_isnan(_dvalue)) return nfi.NaNSymbol;
+            if (0 != Module1.decf_isinf(_dvalue)) return 0 != Module1.decf_signbit(_dvalue) ? nfi.NegativeInfinitySymbol : nfi.PositiveInfinitySymbol;
+            char kind = string.IsNullOrEmpty(format) ? 'G' : char.ToUpperInvariant(format[0]);
+            int n = -1;
+            if (null != format && format.Length > 1 && !int.TryParse(format.Substring(1), NumberStyles.None, CultureInfo.InvariantCulture, out n))
+                throw new FormatException("Format specifier was invalid.");
+            Dec128 v = this;
+            if ('F' == kind || 'N' == kind)
+                v = Dec128.Round(this, n < 0 ? nfi.NumberDecimalDigits : n, MidpointRounding.AwayFromZero);
+            bool negative;
+            string digits;
+            int scale;
+            v.Digits(out negative, out digits, out scale);
+            string sign = negative ? nfi.NegativeSign : "";
+            int adjusted = digits.Length - 1 - scale;
+            switch (kind)
+            {
+                case 'G':
+                    if (scale >= 0 && adjusted >= -6)
+                        return sign + Plain(digits, scale, nfi, null);
+                    return sign + Scientific(digits.TrimEnd('0').Length > 0 ? digits.Substring(0, Math.Max(1, digits.TrimEnd('0').Length)) : "0", -1, adjusted, nfi);
+                case 'F':
+                    return sign + Plain(digits, scale, nfi, null);
+                case 'N':
+                    return sign + Plain(digits, scale, nfi, nfi.NumberGroupSeparator);
+                case 'E':
+                    return sign + Scientific(digits, n < 0 ? 6 : n, adjusted, nfi);
+            }
+            throw new FormatException("Format specifier was invalid.");
         }
 
         public string ToString(string format)
         {
             NumberFormatInfo info = NumberFormatInfo.CurrentInfo;
-            throw new System.Exception("not implemented yet");
+            return ToString(format, info);
         }
 
         public string ToString(IFormatProvider provider)
@@ -284,8 +344,9 @@ namespace Telsalin {
             if (provider == null)
             {
                 NumberFormatInfo info = NumberFormatInfo.CurrentInfo;
+                provider = info;
             }
-            throw new System.Exception("not implemented yet");
+            return ToString(null, provider);
         }
 
         ushort IConvertible.ToUInt16(IFormatProvider provider)

@@ -153,5 +153,28 @@ namespace Telsalin
                     whole = whole.Insert(i, group);
             return 0 == scale ? whole : whole + nfi.NumberDecimalSeparator + digits.Substring(digits.Length - scale);
         }
+
+        /// <summary>
+        /// d.ddd…E±x with the digits' first digit before the point and decimals digits after it
+        /// (-1: as many as there are), rounding half away from zero when digits are dropped.
+        /// </summary>
+        static string Scientific(string digits, int decimals, int adjusted, NumberFormatInfo nfi)
+        {
+            if (decimals >= 0 && digits.Length > decimals + 1)
+            {
+                Dec128 m = Dec128.Parse(digits.Substring(0, decimals + 1) + "." + digits.Substring(decimals + 1), CultureInfo.InvariantCulture);
+                string r = Dec128.Round(m, MidpointRounding.AwayFromZero).ToString(null, CultureInfo.InvariantCulture);
+                if (r.Length > decimals + 1)
+                {
+                    adjusted++;
+                    r = r.Substring(0, decimals + 1);
+                }
+                digits = r;
+            }
+            if (decimals >= 0)
+                digits = digits.PadRight(decimals + 1, '0');
+            string mantissa = digits.Length > 1 ? digits.Substring(0, 1) + nfi.NumberDecimalSeparator + digits.Substring(1) : digits;
+            return mantissa + "E" + (adjusted < 0 ? nfi.NegativeSign : nfi.PositiveSign) + Math.Abs(adjusted).ToString(CultureInfo.InvariantCulture);
+        }
     }
 }
