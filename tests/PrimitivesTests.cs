@@ -49,6 +49,16 @@ namespace Telsalin.Tests
         }
 
         [Fact]
+        public void NewChoosesTheConstructorTheArgumentFits()
+        {
+            var bySize = (System.Text.StringBuilder)Probe.Call("Builder", typeof(object), 64);
+            Assert.Equal(64, bySize.Capacity);
+            Assert.Equal("", bySize.ToString());
+            var byText = (System.Text.StringBuilder)Probe.Call("Builder", typeof(object), "abc");
+            Assert.Equal("abc", byText.ToString());
+        }
+
+        [Fact]
         public void DisposeReleasesTheInstanceOnce()
         {
             var p = new aplclasses5::APLClasses.Primitives(0);

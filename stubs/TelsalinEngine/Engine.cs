@@ -56,6 +56,8 @@ namespace TelsalinEngine
         public readonly IntPtr Tables;
         readonly IntPtr thunks;
         readonly Interpreter interpreter;
+        public readonly Net Net;
+        public string LastMessage { get { return lastMessage; } }
         readonly Dictionary<string, Workspace> workspaces = new Dictionary<string, Workspace>();
         readonly Dictionary<int, object> objects = new Dictionary<int, object>();
         readonly Dictionary<ClassDef, Dictionary<string, Arr>> shared = new Dictionary<ClassDef, Dictionary<string, Arr>>();
@@ -70,6 +72,7 @@ namespace TelsalinEngine
         {
             this.thunks = thunks;
             interpreter = new Interpreter(this);
+            Net = new Net(this);
             IntPtr telsalin = Table(
                 (LoadWorkspaceFn)LoadWorkspace, (FindClassFn)FindClass, (CreateInstanceFn)CreateInstance,
                 (ReleaseInstanceFn)ReleaseInstance, (CallFn)Call, (AccessFieldFn)AccessField,
@@ -95,14 +98,14 @@ namespace TelsalinEngine
             return block;
         }
 
-        IntPtr Callback(int slot)
+        public IntPtr Callback(int slot)
         {
             IntPtr fp = Marshal.ReadIntPtr(thunks, slot * IntPtr.Size);
             if (IntPtr.Zero == fp) throw new AplError(90, "The .NET bridge has been unloaded");
             return fp;
         }
 
-        IntPtr PThis { get { return Marshal.ReadIntPtr(thunks, CB_COUNT * IntPtr.Size); } }
+        public IntPtr PThis { get { return Marshal.ReadIntPtr(thunks, CB_COUNT * IntPtr.Size); } }
 
         /// <summary>
         /// Lets the bridge free a handle the engine owns.
@@ -209,19 +212,33 @@ namespace TelsalinEngine
                 object o;
                 ClassDef c = objects.TryGetValue(cls, out o) ? o as ClassDef : null;
                 if (null == c) throw new AplError(6, "VALUE ERROR: no class " + cls);
-                Instance inst = new Instance { Index = next++, Class = c, Weak = weak };
-                List<ClassDef> chain = new List<ClassDef>();
-                for (ClassDef k = c; null != k; k = k.Base) chain.Insert(0, k);
-                foreach (ClassDef k in chain)
-                    foreach (FieldDef f in k.Fields)
-                        if (!f.Shared && null != f.Init) inst.Fields[f.Name] = interpreter.Initial(f, k, inst);
-                objects[inst.Index] = inst;
-                foreach (FnDef ctor in c.Constructors())
-                    if (null == ctor.Right) interpreter.Run(ctor, inst, null, null, 1);
-                index = inst.Index;
+                index = NewInstance(c, weak, null).Index;
                 return 0;
             });
             return 0 == err ? index : 0;
+        }
+
+        /// <summary>
+        /// A new instance: fields get their initial values, then the constructor runs that takes
+        /// the arguments (the niladic one when there are none).
+        /// </summary>
+        public Instance NewInstance(ClassDef c, IntPtr weak, Arr args)
+        {
+            Instance inst = new Instance { Index = next++, Class = c, Weak = weak };
+            List<ClassDef> chain = new List<ClassDef>();
+            for (ClassDef k = c; null != k; k = k.Base) chain.Insert(0, k);
+            foreach (ClassDef k in chain)
+                foreach (FieldDef f in k.Fields)
+                    if (!f.Shared && null != f.Init) inst.Fields[f.Name] = interpreter.Initial(f, k, inst);
+            objects[inst.Index] = inst;
+            foreach (FnDef ctor in c.Constructors())
+                if ((null == ctor.Right) == (null == args))
+                {
+                    interpreter.Run(ctor, inst, null, args, 1);
+                    return inst;
+                }
+            if (null != args) throw new AplError(5, "LENGTH ERROR: no constructor of " + c.Name + " takes an argument");
+            return inst;
         }
 
         int ReleaseInstance(IntPtr s, int inst)

@@ -29,14 +29,25 @@ namespace TelsalinEngine
         public Dictionary<string, Arr> Vars = new Dictionary<string, Arr>();
         public HashSet<string> Localized = new HashSet<string>();
         public int IO = 1;
+        public List<string> Using;
 
+        public bool TryGet(string name, out Arr v)
+        {
+            if (Vars.TryGetValue(name, out v)) return true;
+            if (null != Self && Self.Fields.TryGetValue(name, out v)) return true;
+            Dictionary<string, Arr> shared = I.SharedFields(Class, name);
+            return null != shared && shared.TryGetValue(name, out v);
+        }
+
+        /// <summary>
+        /// A variable or field; else an APL class of the workspace, or a .NET type through ⎕USING.
+        /// </summary>
         public Arr Get(string name)
         {
             Arr v;
-            if (Vars.TryGetValue(name, out v)) return v;
-            if (null != Self && Self.Fields.TryGetValue(name, out v)) return v;
-            Dictionary<string, Arr> shared = I.SharedFields(Class, name);
-            if (null != shared && shared.TryGetValue(name, out v)) return v;
+            if (TryGet(name, out v)) return v;
+            object r = I.ClassOrType(this, name);
+            if (null != r) return Arr.Scalar(r);
             throw new AplError(6, "VALUE ERROR: " + name);
         }
 
@@ -131,6 +142,8 @@ namespace TelsalinEngine
         readonly Engine engine;
         public Interpreter(Engine engine) { this.engine = engine; }
 
+        public Engine Engine { get { return engine; } }
+
         public Dictionary<string, Arr> SharedFields(ClassDef cls, string name)
         {
             for (ClassDef c = cls; null != c; c = c.Base)
@@ -158,6 +171,101 @@ namespace TelsalinEngine
         }
 
         static readonly HashSet<string> sysFns = new HashSet<string> { "⎕SIGNAL", "⎕UCS" };
+
+        /// <summary>
+        /// An APL class of the workspace or a .NET type (through ⎕USING) by name, else null.
+        /// </summary>
+        public object ClassOrType(Frame f, string name)
+        {
+            if (null != f.Class)
+                foreach (ClassDef c in f.Class.Workspace.Classes.Values)
+                    if (c.Name == name || c.Name.EndsWith("." + name)) return new ClassRef(c);
+            return engine.Net.FindType(f.Using ?? new List<string>(), name);
+        }
+
+        /// <summary>
+        /// ⎕NEW class or ⎕NEW (class args): an instance of an APL class or a .NET object.
+        /// </summary>
+        sealed class NewFn : Fn
+        {
+            readonly Engine engine;
+            public NewFn(Engine engine) { this.engine = engine; }
+
+            public override Arr Monadic(Arr r)
+            {
+                object cls = r.Items.Length > 0 ? r.Items[0] : null;
+                Arr args = null;
+                if (!r.IsScalar)
+                {
+                    if (2 != r.Count) throw new AplError(5, "LENGTH ERROR");
+                    args = Arr.Enclosed(r.Items[1]);
+                }
+                if (cls is Arr) cls = ((Arr)cls).AsItem();
+                if (cls is TypeRef) return engine.Net.New((TypeRef)cls, args);
+                if (cls is ClassRef) return Arr.Scalar(engine.NewInstance(((ClassRef)cls).Class, IntPtr.Zero, args));
+                throw new AplError(11, "DOMAIN ERROR: ⎕NEW needs a class");
+            }
+        }
+
+        /// <summary>
+        /// The target of a dotted name (all but its last part) and that last part: a variable's
+        /// value, or a class or type, followed by members.
+        /// </summary>
+        object Target(string dotted, Frame f, out string member)
+        {
+            string[] parts = dotted.Split('.');
+            member = parts[parts.Length - 1];
+            object target = null;
+            int used = 0;
+            Arr v;
+            if (f.TryGet(parts[0], out v)) { target = v.AsItem(); used = 1; }
+            else
+                for (int k = parts.Length - 1; k >= 1 && null == target; k--)
+                {
+                    target = ClassOrType(f, string.Join(".", parts, 0, k));
+                    used = k;
+                }
+            if (null == target) throw new AplError(6, "VALUE ERROR: " + dotted);
+            for (int i = used; i < parts.Length - 1; i++)
+                target = MemberValue(target, parts[i], f).AsItem();
+            return target;
+        }
+
+        Arr MemberValue(object target, string name, Frame f)
+        {
+            Instance inst = target as Instance;
+            if (null != inst)
+            {
+                Frame g = new Frame { I = this, Self = inst, Class = inst.Class, Using = f.Using };
+                return g.Get(name);
+            }
+            return engine.Net.Get(target as Ref, target as TypeRef, name);
+        }
+
+        /// <summary>
+        /// A dotted name as an item: a method (a function), else a field or property (a value).
+        /// </summary>
+        Item Dotted(string name, Frame f)
+        {
+            object whole = ClassOrType(f, name);
+            if (null != whole) return new ValItem { Eval = () => Arr.Scalar(whole) };
+            string member;
+            object target = Target(name, f, out member);
+            Instance inst = target as Instance;
+            if (null != inst)
+            {
+                FnDef def = inst.Class.FindFunction(member);
+                if (null != def && null != def.Right) return new FnItem { F = new UserFn(this, def, inst, f.IO) };
+                if (null != def) return new ValItem { Eval = () => Run(def, inst, null, null, f.IO) };
+                return new ValItem { Eval = () => MemberValue(inst, member, f) };
+            }
+            IntPtr list;
+            int kind = engine.Net.Member(target as Ref, target as TypeRef, member, out list);
+            if (3 == kind) return new FnItem { F = new NetMethod(engine.Net, target as Ref, target as TypeRef, list) };
+            engine.DestroyHandle(list);
+            if (0 == kind) throw new AplError(6, "VALUE ERROR: " + name);
+            return new ValItem { Eval = () => engine.Net.Get(target as Ref, target as TypeRef, member) };
+        }
 
         List<Item> Build(List<Tok> toks, Frame f)
         {
@@ -198,6 +306,13 @@ namespace TelsalinEngine
                             break;
                         }
                     case T.Name:
+                        if (t.Text.IndexOf('.') > 0)
+                        {
+                            Arr whole;
+                            items.Add(Dotted(t.Text, f));
+                            i++;
+                            break;
+                        }
                         {
                             FnDef def = f.Function(t.Text);
                             if (null == def)
@@ -213,7 +328,9 @@ namespace TelsalinEngine
                             break;
                         }
                     case T.Sys:
-                        if (sysFns.Contains(t.Text))
+                        if (t.Text == "⎕NEW")
+                            items.Add(new FnItem { F = new NewFn(engine) });
+                        else if (sysFns.Contains(t.Text))
                             items.Add(new FnItem { F = new SysFn(t.Text) });
                         else
                         {
@@ -256,6 +373,10 @@ namespace TelsalinEngine
             switch (name)
             {
                 case "⎕IO": return Arr.Number(f.IO);
+                case "⎕USING": return Arr.Vector((f.Using ?? new List<string>()).ConvertAll(u => (object)Arr.String(u)).ToArray());
+                case "⎕THIS":
+                    if (null == f.Self) throw new AplError(6, "VALUE ERROR: ⎕THIS");
+                    return Arr.Scalar(f.Self);
             }
             throw new AplError(6, "VALUE ERROR: " + name);
         }
@@ -267,6 +388,21 @@ namespace TelsalinEngine
                 int io = value.Int(0);
                 if (io != 0 && io != 1) throw new AplError(11, "DOMAIN ERROR");
                 f.IO = io;
+                return;
+            }
+            if (a.Name == "⎕USING")
+            {
+                f.Using = new List<string>();
+                if (value.IsText()) f.Using.Add(value.Text());
+                else foreach (object u in value.Items) f.Using.Add(Arr.Enclosed(u).Text());
+                return;
+            }
+            if (null == a.Index && a.Name.IndexOf('.') > 0 && !f.Localized.Contains(a.Name))
+            {
+                string member;
+                object target = Target(a.Name, f, out member);
+                if (target is Instance) ((Instance)target).Fields[member] = value;
+                else engine.Net.Set(target as Ref, target as TypeRef, member, value);
                 return;
             }
             if (null == a.Index)
@@ -347,6 +483,8 @@ namespace TelsalinEngine
             List<Item> items = Build(toks, f);
             int p = items.Count - 1;
             Arr right = Strand(items, ref p);
+            if (null == right && p >= 0 && items[p] is FnItem && ((FnItem)items[p]).F is NetMethod)
+                right = ((NetMethod)((FnItem)items[p--]).F).Niladic();
             if (null == right) throw new AplError(2, "SYNTAX ERROR");
             while (p >= 0)
             {
@@ -481,7 +619,7 @@ namespace TelsalinEngine
         /// </summary>
         public Arr Run(FnDef def, Instance self, Arr left, Arr right, int io)
         {
-            Frame f = new Frame { I = this, Self = self, Class = def.Owner, IO = io };
+            Frame f = new Frame { I = this, Self = self, Class = def.Owner, IO = io, Using = new List<string>(def.Owner.Using) };
             foreach (string n in new string[] { def.Result, def.Left, def.Right })
                 if (null != n) f.Localized.Add(n);
             foreach (string n in def.Locals) f.Localized.Add(n);
@@ -500,7 +638,7 @@ namespace TelsalinEngine
         /// </summary>
         public Arr Initial(FieldDef field, ClassDef cls, Instance self)
         {
-            Frame f = new Frame { I = this, Self = self, Class = cls };
+            Frame f = new Frame { I = this, Self = self, Class = cls, Using = new List<string>(cls.Using) };
             return Eval(Lexer.Read(field.Init), f);
         }
     }

@@ -142,12 +142,16 @@ namespace TelsalinEngine
         /// </summary>
         public static IntPtr FromArr(Engine e, IntPtr s, Arr a)
         {
-            if (a.IsScalar && a.Items[0] is Ref)
+            if (a.IsScalar && (a.Items[0] is Ref || a.Items[0] is TypeRef || a.Items[0] is Instance))
             {
+                object o = a.Items[0];
+                IntPtr h = o is Ref ? ((Ref)o).Handle : o is TypeRef ? ((TypeRef)o).Type.Handle : ((Instance)o).Weak;
                 IntPtr r = New(XTRNID, PNTR, new int[0], 1);
-                Marshal.WriteIntPtr(Data(r), e.DupHandle(((Ref)a.Items[0]).Handle));
+                Marshal.WriteIntPtr(Data(r), e.DupHandle(h));
                 return r;
             }
+            if (a.IsScalar && !(a.Items[0] is double || a.Items[0] is char || a.Items[0] is Decf || a.Items[0] is Arr))
+                throw new AplError(11, "DOMAIN ERROR: " + a.Items[0] + " cannot be passed to .NET");
             int et = ElType(a);
             IntPtr p = New(TYPESIMPLE, et, a.Shape, a.Count);
             IntPtr d = Data(p);

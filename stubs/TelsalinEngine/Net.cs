@@ -1,0 +1,222 @@
+// Stand-in for the APL interpreter engine: using .NET through the bridge's callbacks
+// (⎕USING, ⎕NEW, and dotted names on .NET references and types).
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+namespace TelsalinEngine
+{
+    /// <summary>
+    /// A .NET type named through ⎕USING (a Ref to the Type object).
+    /// </summary>
+    public sealed class TypeRef
+    {
+        public readonly Ref Type;
+        public readonly string Name;
+        public TypeRef(Ref type, string name) { Type = type; Name = name; }
+        public override string ToString() { return "(" + Name + ")"; }
+    }
+
+    /// <summary>
+    /// An APL class named in APL code.
+    /// </summary>
+    public sealed class ClassRef
+    {
+        public readonly ClassDef Class;
+        public ClassRef(ClassDef c) { Class = c; }
+        public override string ToString() { return "#." + Class.Name; }
+    }
+
+    public sealed unsafe class Net
+    {
+        const int CB_LOAD = 1, CB_ISMEMBER = 5, CB_GETPROPERTY = 9, CB_SETPROPERTY = 10, CB_GETFIELD = 13,
+            CB_SETFIELD = 14, CB_ISTYPE = 15, CB_EXECUTEMETHOD = 31, CB_LOADASSEMBLIES = 34;
+
+        readonly Engine engine;
+        readonly Dictionary<string, IntPtr> caches = new Dictionary<string, IntPtr>();
+
+        public Net(Engine engine) { this.engine = engine; }
+
+        IntPtr S { get { return engine.CurrentS; } }
+
+        /// <summary>
+        /// The assemblies of a ⎕USING (the parts after the commas; an entry without one means
+        /// mscorlib), as the bridge's assembly cache.
+        /// </summary>
+        IntPtr Cache(List<string> usings)
+        {
+            List<string> files = new List<string>();
+            foreach (string u in usings)
+            {
+                int comma = u.IndexOf(',');
+                string file = comma >= 0 && comma + 1 < u.Length ? u.Substring(comma + 1).Trim() : "mscorlib.dll";
+                if (!files.Contains(file)) files.Add(file);
+            }
+            if (0 == files.Count) files.Add("mscorlib.dll");
+            string key = string.Join(",", files);
+            IntPtr ac;
+            if (!caches.TryGetValue(key, out ac))
+            {
+                fixed (char* names = key)
+                    ac = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, IntPtr>)engine.Callback(CB_LOADASSEMBLIES))(engine.PThis, S, IntPtr.Zero, IntPtr.Zero, names);
+                caches[key] = ac;
+            }
+            return ac;
+        }
+
+        /// <summary>
+        /// A .NET type by (dotted) name, tried under each ⎕USING namespace; null when none has it.
+        /// </summary>
+        public TypeRef FindType(List<string> usings, string name)
+        {
+            IntPtr ac = Cache(usings);
+            List<string> prefixes = new List<string> { "" };
+            foreach (string u in usings)
+            {
+                string ns = u.Split(',')[0].Trim();
+                if (ns.Length > 0) prefixes.Add(ns + ".");
+            }
+            prefixes.Add("System.");
+            foreach (string prefix in prefixes)
+            {
+                IntPtr handle = IntPtr.Zero;
+                fixed (char* full = prefix + name)
+                {
+                    int found = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, char*, IntPtr*, int>)engine.Callback(CB_ISTYPE))(engine.PThis, S, ac, full, &handle);
+                    if (0 != found) return new TypeRef(new Ref(handle), prefix + name);
+                }
+            }
+            return null;
+        }
+
+        static IntPtr Slot(Arr value)
+        {
+            IntPtr slot = Marshal.AllocHGlobal(64);
+            for (int i = 0; i < 64; i += 8) Marshal.WriteInt64(slot, i, 0);
+            return slot;
+        }
+
+        IntPtr ArgSlot(Arr args)
+        {
+            IntPtr slot = Slot(args);
+            if (null != args) Marshal.WriteIntPtr(slot, Pockets.FromArr(engine, S, args));
+            return slot;
+        }
+
+        /// <summary>
+        /// Takes the pocket a callback left in a slot as an array, and frees the slot.
+        /// </summary>
+        Arr Take(IntPtr slot)
+        {
+            IntPtr p = Marshal.ReadIntPtr(slot);
+            Arr r = IntPtr.Zero == p ? null : Pockets.ToArr(engine, p);
+            if (IntPtr.Zero != p) Pockets.Release(engine, p);
+            Marshal.FreeHGlobal(slot);
+            return r;
+        }
+
+        void Check(int err)
+        {
+            if (0 != err) throw new AplError(err, engine.LastMessage);
+        }
+
+        /// <summary>
+        /// ⎕NEW: a .NET object of the type with the constructor the arguments fit.
+        /// </summary>
+        public Arr New(TypeRef type, Arr args)
+        {
+            IntPtr slot = ArgSlot(args);
+            IntPtr obj = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, char*, IntPtr, IntPtr, IntPtr>)engine.Callback(CB_LOAD))(engine.PThis, S, IntPtr.Zero, null, type.Type.Handle, slot);
+            Take(slot);
+            if (IntPtr.Zero == obj) throw new AplError(11, "DOMAIN ERROR: no constructor of " + type.Name + " takes these arguments");
+            return Arr.Scalar(new Ref(obj));
+        }
+
+        /// <summary>
+        /// What a member of an object (or, with a type, a static member) is: 1 field, 2 property,
+        /// 3 method, 0 none; list gets the bridge's member list.
+        /// </summary>
+        public int Member(Ref obj, TypeRef type, string name, out IntPtr list)
+        {
+            int syn;
+            IntPtr l;
+            int kind;
+            fixed (char* n = name)
+                kind = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, int*, IntPtr*, int, int>)engine.Callback(CB_ISMEMBER))(engine.PThis, S, null == obj ? IntPtr.Zero : obj.Handle, null == type ? IntPtr.Zero : type.Type.Handle, n, &syn, &l, 8);
+            list = l;
+            return kind;
+        }
+
+        public Arr Get(Ref obj, TypeRef type, string name)
+        {
+            IntPtr list;
+            int kind = Member(obj, type, name, out list);
+            if (1 != kind && 2 != kind) { engine.DestroyHandle(list); throw new AplError(6, "VALUE ERROR: " + name); }
+            IntPtr slot = Slot(null);
+            int err = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)engine.Callback(1 == kind ? CB_GETFIELD : CB_GETPROPERTY))(engine.PThis, S, null == obj ? IntPtr.Zero : obj.Handle, list, slot);
+            engine.DestroyHandle(list);
+            Arr r = Take(slot);
+            Check(err);
+            return r;
+        }
+
+        public void Set(Ref obj, TypeRef type, string name, Arr value)
+        {
+            IntPtr list;
+            int kind = Member(obj, type, name, out list);
+            if (1 != kind && 2 != kind) { engine.DestroyHandle(list); throw new AplError(6, "VALUE ERROR: " + name); }
+            IntPtr slot = ArgSlot(value);
+            IntPtr h = null == obj ? IntPtr.Zero : obj.Handle;
+            int err = 1 == kind
+                ? ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)engine.Callback(CB_SETFIELD))(engine.PThis, S, h, list, slot)
+                : ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int, int>)engine.Callback(CB_SETPROPERTY))(engine.PThis, S, h, list, slot, 0);
+            engine.DestroyHandle(list);
+            Take(slot);
+            Check(err);
+        }
+
+        /// <summary>
+        /// Calls the method (an overload the arguments fit) with args (null: none); its result, or
+        /// null for void.
+        /// </summary>
+        public Arr Call(Ref obj, TypeRef type, IntPtr list, Arr args)
+        {
+            IntPtr block = Marshal.AllocHGlobal(168);
+            for (int i = 0; i < 168; i += 8) Marshal.WriteInt64(block, i, 0);
+            IntPtr argSlot = ArgSlot(args), result = Slot(null);
+            Marshal.WriteIntPtr(block, 0, null == obj ? IntPtr.Zero : obj.Handle);
+            Marshal.WriteIntPtr(block, 8, null == type ? IntPtr.Zero : type.Type.Handle);
+            Marshal.WriteIntPtr(block, 16, list);
+            Marshal.WriteIntPtr(block, 24, argSlot);
+            Marshal.WriteIntPtr(block, 32, result);
+            int err = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, int>)engine.Callback(CB_EXECUTEMETHOD))(engine.PThis, S, block);
+            Marshal.FreeHGlobal(block);
+            Take(argSlot);
+            Arr r = Take(result);
+            Check(err);
+            return r;
+        }
+    }
+
+    /// <summary>
+    /// A .NET method as an APL function (no argument when called niladically).
+    /// </summary>
+    public sealed class NetMethod : Fn
+    {
+        readonly Net net;
+        readonly Ref obj;
+        readonly TypeRef type;
+        readonly IntPtr list;
+
+        public NetMethod(Net net, Ref obj, TypeRef type, IntPtr list)
+        {
+            this.net = net;
+            this.obj = obj;
+            this.type = type;
+            this.list = list;
+        }
+
+        public Arr Niladic() { return net.Call(obj, type, list, null) ?? Arr.Empty; }
+        public override Arr Monadic(Arr r) { return net.Call(obj, type, list, r) ?? Arr.Empty; }
+    }
+}
