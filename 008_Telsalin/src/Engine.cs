@@ -150,12 +150,13 @@ internal partial class Module1
 	/// File name of the engine, set by bed from the flavour (bits, release, unicode).
 	/// </summary>
 	static string engineFileName = "TelsalinEngine.dll";
-	static int engineRelease = 1;
 
+	/// <summary>
+	/// The engine comes in one release build; bits and character width pick its file.
+	/// </summary>
 	internal static void bed(int bits, int intel, int unicode)
 	{
 		engineFileName = "TelsalinEngine" + (64 == bits ? "" : bits.ToString()) + (0 != unicode ? "" : "_classic") + ".dll";
-		engineRelease = intel;
 	}
 
 	/// <summary>
@@ -170,7 +171,7 @@ internal partial class Module1
 		if (!string.IsNullOrEmpty(configured))
 			return configured;
 		string dir = (null != interpreter && !string.IsNullOrEmpty(interpreter.DefaultDllPath)) ? interpreter.DefaultDllPath
-			: Path.GetDirectoryName(typeof(Module1).Assembly.Location);
+			: NormalizeDir(typeof(Module1).Assembly.Location);
 		return Path.Combine(dir, engineFileName);
 	}
 

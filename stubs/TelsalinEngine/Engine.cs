@@ -90,6 +90,7 @@ namespace TelsalinEngine
         IntPtr Table(params Delegate[] fns)
         {
             IntPtr block = Marshal.AllocHGlobal(Math.Max(1, fns.Length) * IntPtr.Size);
+            Marshal.WriteIntPtr(block, IntPtr.Zero);
             for (int i = 0; i < fns.Length; i++)
             {
                 rooted.Add(fns[i]);

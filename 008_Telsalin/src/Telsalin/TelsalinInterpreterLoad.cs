@@ -26,13 +26,21 @@ namespace Telsalin
             if (null != hDll_)
                 return sdyalog_;
             string path = Module1.EnginePath(this);
+            string err = null;
             if (DeleteOnUnload)
             {
                 tmpcopy_ = Path.Combine(TmpDir, Prefix + "_ad_" + Guid.NewGuid().ToString("N") + "_" + Path.GetFileName(path));
-                File.Copy(path, tmpcopy_);
+                char* from = Module1.StringToHGlobal(path);
+                char* to = Module1.StringToHGlobal(tmpcopy_);
+                int copied = Module1.CopyFile(from, to, 1);
+                if (0 == copied)
+                    Module1.FormatLastError("CopyFile", Module1.Q(path) + ", " + Module1.Q(tmpcopy_), ref err);
+                Module1.FreeHGlobal(from);
+                Module1.FreeHGlobal(to);
+                if (0 == copied)
+                    throw new TelsalinLoadException("Could not load Telsalin APL engine. " + err);
                 path = tmpcopy_;
             }
-            string err = null;
             hDll_ = Module1.StartEngine(path, ref err);
             if (null == hDll_)
                 throw new TelsalinLoadException("Could not load Telsalin APL engine. " + err);
@@ -68,7 +76,9 @@ namespace Telsalin
             tid = 0;
             if (DeleteOnUnload && null != tmpcopy_)
             {
-                File.Delete(tmpcopy_);
+                char* copy = Module1.StringToHGlobal(tmpcopy_);
+                Module1.DeleteFile(copy);
+                Module1.FreeHGlobal(copy);
                 tmpcopy_ = null;
             }
             unload = 1;
