@@ -23,5 +23,14 @@ namespace Telsalin.Tests
             object[] r = (object[])Probe.Call("Echo", typeof(object[]), 1.5, "x", new[] { 7, 8 });
             Assert.Equal(new object[] { 1.5, "x", new[] { 7, 8 } }, r);
         }
+    
+        [Fact]
+        public void AplUsesMethodsPropertiesAndStaticsOfNetObjects()
+        {
+            var b = new System.Text.StringBuilder("a");
+            object[] r = (object[])Probe.Call("Grow", typeof(object[]), b);
+            Assert.Equal(new object[] { 3, 100, 9, "axy" }, r);
+            Assert.Equal("axy", b.ToString());
+        }
     }
 }

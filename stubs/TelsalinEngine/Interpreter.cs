@@ -481,10 +481,18 @@ namespace TelsalinEngine
         public Arr Eval(List<Tok> toks, Frame f)
         {
             List<Item> items = Build(toks, f);
+            // A .NET method with no value on its right is called without arguments.
+            for (int k = 0; k < items.Count; k++)
+            {
+                FnItem m = items[k] as FnItem;
+                if (null != m && m.F is NetMethod && (k + 1 == items.Count || !(items[k + 1] is ValItem)))
+                {
+                    NetMethod method = (NetMethod)m.F;
+                    items[k] = new ValItem { Eval = () => method.Niladic() };
+                }
+            }
             int p = items.Count - 1;
             Arr right = Strand(items, ref p);
-            if (null == right && p >= 0 && items[p] is FnItem && ((FnItem)items[p]).F is NetMethod)
-                right = ((NetMethod)((FnItem)items[p--]).F).Niladic();
             if (null == right) throw new AplError(2, "SYNTAX ERROR");
             while (p >= 0)
             {
