@@ -670,8 +670,13 @@ namespace Telsalin.Data
                 if (index == -1)
                     collectionChangedEventArgs = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset);
                 else
+                {
+                    // A Replace notice needs the item and its index; the old value is gone, so the
+                    // current one stands for both.
+                    Object item = HandlerGetItem(_name, index);
                     collectionChangedEventArgs = new NotifyCollectionChangedEventArgs(
-                        NotifyCollectionChangedAction.Replace, (Object)index);
+                        NotifyCollectionChangedAction.Replace, item, item, index);
+                }
                 onCollectionChanged(this, collectionChangedEventArgs);
             }
         }
