@@ -241,16 +241,6 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// A pocket that holds o as a .NET reference, whatever o is.
-	/// </summary>
-	internal unsafe static long ObjectToRefPock(sTelsalinInterfaces* sdyalog, object o)
-	{
-		Pocket* p = PockAlloc(sdyalog, POCKTYPES.internalTYPEXTRNID, ELTYPES.APLPNTR, new long[0]);
-		*(tagGCHANDLE**)PockData(p) = SaveObject(o);
-		return (long)p;
-	}
-
-	/// <summary>
 	/// Stores a method's result in slot: as an APL value, or as a reference when the method's
 	/// rules say so (an interface result, Array.CreateInstance, ByRef.ToStringVector).
 	/// </summary>
@@ -262,7 +252,7 @@ internal partial class Module1
 		bool asObject = should_save_as_object(result, (MethodInfo)mb, &itype);
 		if (null != itype)
 			DestroyHandle(itype);
-		*(long*)slot = asObject ? ObjectToRefPock(sdyalog, result) : ObjectToPock(sdyalog, result);
+		*(long*)slot = asObject ? (long)RefPock(sdyalog, result, GCHandleType.Normal) : ObjectToPock(sdyalog, result);
 	}
 
 	/// <summary>

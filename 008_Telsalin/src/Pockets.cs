@@ -303,9 +303,16 @@ internal partial class Module1
 				return p;
 			}
 		}
-		p = ScalarPock(s, ELTYPES.APLPNTR);
-		*(int*)((byte*)p + POCK_KIND) = (int)POCKTYPES.internalTYPEXTRNID;
-		*(tagGCHANDLE**)PockData(p) = DoSaveObject(obj, 0 == gcflags ? GCHandleType.Normal : GCHandleType.Weak);
+		return RefPock(s, obj, 0 == gcflags ? GCHandleType.Normal : GCHandleType.Weak);
+	}
+
+	/// <summary>
+	/// A pocket that holds o as a .NET reference, by a handle of the given kind.
+	/// </summary>
+	internal static unsafe Pocket* RefPock(sTelsalinInterfaces* s, object o, GCHandleType type)
+	{
+		Pocket* p = PockAlloc(s, POCKTYPES.internalTYPEXTRNID, ELTYPES.APLPNTR, new long[0]);
+		*(tagGCHANDLE**)PockData(p) = DoSaveObject(o, type);
 		return p;
 	}
 

@@ -15,11 +15,6 @@ internal struct AppDomainThunksNative
 internal partial class Module1
 {
 	/// <summary>
-	/// Slots in the callback table: the 97 callbacks in tagDelegates order, then pThis.
-	/// </summary>
-	internal const int THUNK_COUNT = 97;
-
-	/// <summary>
 	/// C++ operator new: zeroed process memory.
 	/// </summary>
 	internal static unsafe void* @new(ulong size)

@@ -89,7 +89,7 @@ namespace TelsalinEngine
             return null;
         }
 
-        static IntPtr Slot(Arr value)
+        static IntPtr Slot()
         {
             IntPtr slot = Marshal.AllocHGlobal(64);
             for (int i = 0; i < 64; i += 8) Marshal.WriteInt64(slot, i, 0);
@@ -98,7 +98,7 @@ namespace TelsalinEngine
 
         IntPtr ArgSlot(Arr args)
         {
-            IntPtr slot = Slot(args);
+            IntPtr slot = Slot();
             if (null != args) Marshal.WriteIntPtr(slot, Pockets.FromArr(engine, S, args));
             return slot;
         }
@@ -152,7 +152,7 @@ namespace TelsalinEngine
             IntPtr list;
             int kind = Member(obj, type, name, out list);
             if (1 != kind && 2 != kind) { engine.DestroyHandle(list); throw new AplError(6, "VALUE ERROR: " + name); }
-            IntPtr slot = Slot(null);
+            IntPtr slot = Slot();
             int err = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)engine.Callback(1 == kind ? CB_GETFIELD : CB_GETPROPERTY))(engine.PThis, S, null == obj ? IntPtr.Zero : obj.Handle, list, slot);
             engine.DestroyHandle(list);
             Arr r = Take(slot);
@@ -183,7 +183,7 @@ namespace TelsalinEngine
         {
             IntPtr block = Marshal.AllocHGlobal(168);
             for (int i = 0; i < 168; i += 8) Marshal.WriteInt64(block, i, 0);
-            IntPtr argSlot = ArgSlot(args), result = Slot(null);
+            IntPtr argSlot = ArgSlot(args), result = Slot();
             Marshal.WriteIntPtr(block, 0, null == obj ? IntPtr.Zero : obj.Handle);
             Marshal.WriteIntPtr(block, 8, null == type ? IntPtr.Zero : type.Type.Handle);
             Marshal.WriteIntPtr(block, 16, list);

@@ -111,8 +111,10 @@ internal partial class Module1
 
 	internal static string ExeFilePath()
 	{
-		string exe = System.Reflection.Assembly.GetEntryAssembly()?.Location ?? AppDomain.CurrentDomain.BaseDirectory;
-		return Path.GetDirectoryName(exe.TrimEnd(Path.DirectorySeparatorChar) + (exe.EndsWith(Path.DirectorySeparatorChar.ToString()) ? Path.DirectorySeparatorChar + "x" : ""));
+		System.Reflection.Assembly entry = System.Reflection.Assembly.GetEntryAssembly();
+		if (null != entry)
+			return Path.GetDirectoryName(entry.Location);
+		return AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
 	}
 
 	/// <summary>
