@@ -34,6 +34,28 @@ namespace Telsalin.Tests
         }
 
         [Fact]
+        public void EachAssemblyGetsTheClassOfItsOwnWorkspace()
+        {
+            using (var six = new aplclasses6::APLClasses.Primitives())
+            using (var five = new aplclasses5::APLClasses.Primitives(0))
+            using (var one = new aplclasses1::APLClasses.Primitives())
+            {
+                Assert.Equal(new[] { 1, 2, 3 }, six.IndexGen(3));
+                Assert.Equal(new[] { 0, 1, 2 }, five.IndexGen(3));
+                Assert.Equal(new[] { 1, 2, 3 }, one.IndexGen(3));
+            }
+        }
+
+        [Fact]
+        public void AplArraysFollowTheGeneralRules()
+        {
+            // A scalar index drops its axis; catenation extends a matrix; an enclosure stays
+            // enclosed; an empty sum is 0; ⍬ is the empty numeric vector.
+            object[] r = (object[])Probe.Call("Rules", typeof(object[]));
+            Assert.Equal(new object[] { new[] { 3 }, new[] { 2, 4 }, 2, 0, new[] { 0 } }, r);
+        }
+
+        [Fact]
         public void AplErrorsReachTheCallerWithNumberAndMessage()
         {
             var refused = Assert.Throws<TelsalinErrorException>(() => new aplclasses5::APLClasses.Primitives(2));

@@ -42,9 +42,9 @@ internal partial class Module1
 		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, byte*, long, char*, int>)Slot(Live(s)->telsalin, ENG_LOADWORKSPACE))(s, image, length, name);
 	}
 
-	internal static unsafe int EngFindClass(sTelsalinInterfaces* s, char* name)
+	internal static unsafe int EngFindClass(sTelsalinInterfaces* s, char* workspace, char* name)
 	{
-		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, char*, int>)Slot(Live(s)->telsalin, ENG_FINDCLASS))(s, name);
+		return ((delegate* unmanaged[Cdecl]<sTelsalinInterfaces*, char*, char*, int>)Slot(Live(s)->telsalin, ENG_FINDCLASS))(s, workspace, name);
 	}
 
 	internal static unsafe int EngCreateInstance(sTelsalinInterfaces* s, int cls, tagGCHANDLE* weakInst)

@@ -118,7 +118,7 @@ internal partial class Module1
     /// <summary>
     /// A saved type handle wins over the name lookup. Delegate types need a function as their first
     /// argument; other types use the constructor FindMatch picks. Errors are recorded on map when
-    /// it is present and dropped otherwise; either way the result is null.
+    /// it is present and handed to the engine otherwise; either way the result is null.
     /// </summary>
     internal static unsafe tagGCHANDLE* _Load(sTelsalinInterfaces* sdyalog, tagGCHANDLE* ac, char* name, tagGCHANDLE* type, LOCALP* args, ThreadMap* map)
     {
@@ -172,7 +172,8 @@ internal partial class Module1
     
                 if (map != null)
                     SetRequestException(map, e1);
-                
+                else
+                    ReturnException(sdyalog, e1);
             }
         }
         

@@ -71,9 +71,10 @@ public partial class ToTelsalin
 	public unsafe void Load(byte[] ws, Assembly ass, Type type, string name, string WS, TelsalinInterpreter Interpreter)
 	{
 		Module1.LoadDataWorkspace(this.sdyalog, ws, WS);
+		fixed (char* wsName = WS)
 		fixed (char* cls = name)
 		{
-			this.idx_class = Module1.EngFindClass(this.sdyalog, cls);
+			this.idx_class = Module1.EngFindClass(this.sdyalog, wsName, cls);
 		}
 		if (0 == this.idx_class)
 		{

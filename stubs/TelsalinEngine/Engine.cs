@@ -29,7 +29,7 @@ namespace TelsalinEngine
     public sealed class Engine
     {
         delegate int LoadWorkspaceFn(IntPtr s, IntPtr image, long length, IntPtr name);
-        delegate int FindClassFn(IntPtr s, IntPtr name);
+        delegate int FindClassFn(IntPtr s, IntPtr workspace, IntPtr name);
         delegate int CreateInstanceFn(IntPtr s, int cls, IntPtr weak);
         delegate int ReleaseInstanceFn(IntPtr s, int inst);
         delegate int CallFn(IntPtr s, int inst, IntPtr fn, IntPtr arg, IntPtr result);
@@ -62,7 +62,8 @@ namespace TelsalinEngine
         readonly Dictionary<int, object> objects = new Dictionary<int, object>();
         readonly Dictionary<ClassDef, Dictionary<string, Arr>> shared = new Dictionary<ClassDef, Dictionary<string, Arr>>();
         readonly HashSet<string> netTypes = new HashSet<string>();
-        int next = 1;
+        readonly List<Ref> tracked = new List<Ref>();
+        int next = 1, depth;
         string lastMessage = "";
         int sysError;
         bool stopped;
@@ -122,6 +123,40 @@ namespace TelsalinEngine
             return ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr>)Callback(CB_DUPHANDLE))(PThis, CurrentS, h);
         }
 
+        /// <summary>
+        /// A .NET object the engine holds through a handle of its own, freed by Sweep once no
+        /// field holds it.
+        /// </summary>
+        public Ref Track(IntPtr h)
+        {
+            Ref r = new Ref(h);
+            tracked.Add(r);
+            return r;
+        }
+
+        /// <summary>
+        /// After the outermost entry: frees the handles of the .NET objects that no instance or
+        /// shared field holds.
+        /// </summary>
+        void Sweep()
+        {
+            HashSet<Ref> held = new HashSet<Ref>();
+            foreach (object o in objects.Values)
+                if (o is Instance) foreach (Arr v in ((Instance)o).Fields.Values) Mark(v, held);
+            foreach (Dictionary<string, Arr> d in shared.Values)
+                foreach (Arr v in d.Values) Mark(v, held);
+            foreach (Ref r in tracked)
+                if (!held.Contains(r)) DestroyHandle(r.Handle);
+            tracked.RemoveAll(r => !held.Contains(r));
+        }
+
+        static void Mark(object o, HashSet<Ref> held)
+        {
+            if (o is Ref) held.Add((Ref)o);
+            else if (o is TypeRef) held.Add(((TypeRef)o).Type);
+            else if (o is Arr) foreach (object i in ((Arr)o).Items) Mark(i, held);
+        }
+
         public Dictionary<string, Arr> SharedOf(ClassDef c)
         {
             Dictionary<string, Arr> d;
@@ -145,6 +180,7 @@ namespace TelsalinEngine
             {
                 IntPtr outer = CurrentS;
                 CurrentS = s;
+                depth++;
                 try
                 {
                     if (stopped) throw new AplError(1, "The engine has been stopped");
@@ -163,6 +199,7 @@ namespace TelsalinEngine
                 }
                 finally
                 {
+                    if (0 == --depth) Sweep();
                     CurrentS = outer;
                 }
             }
@@ -187,18 +224,15 @@ namespace TelsalinEngine
             });
         }
 
-        int FindClass(IntPtr s, IntPtr name)
+        /// <summary>
+        /// The class of that name in the workspace loaded under that name.
+        /// </summary>
+        int FindClass(IntPtr s, IntPtr workspace, IntPtr name)
         {
-            string n = Marshal.PtrToStringUni(name);
+            Workspace ws;
+            ClassDef c;
             lock (this)
-            {
-                foreach (Workspace ws in workspaces.Values)
-                {
-                    ClassDef c;
-                    if (ws.Classes.TryGetValue(n, out c)) return c.Index;
-                }
-            }
-            return 0;
+                return workspaces.TryGetValue(Marshal.PtrToStringUni(workspace), out ws) && ws.Classes.TryGetValue(Marshal.PtrToStringUni(name), out c) ? c.Index : 0;
         }
 
         /// <summary>
@@ -328,7 +362,9 @@ namespace TelsalinEngine
                 {
                     object o = objects[k];
                     ClassDef c = o as ClassDef ?? ((Instance)o).Class;
-                    if (c.Workspace == ws) objects.Remove(k);
+                    if (c.Workspace != ws) continue;
+                    objects.Remove(k);
+                    if (o is Instance) DestroyHandle(((Instance)o).Weak);
                 }
                 return 0;
             });
@@ -362,6 +398,7 @@ namespace TelsalinEngine
         /// A .NET exception reached APL: it stays for ⎕EXCEPTION, its message for ⎕DM.
         /// </summary>
         public IntPtr LastException;
+        public int Exceptions;
 
         int SetException(IntPtr s, IntPtr exception, IntPtr message)
         {
@@ -369,6 +406,7 @@ namespace TelsalinEngine
             {
                 IntPtr old = LastException;
                 LastException = exception;
+                Exceptions++;
                 lastMessage = Marshal.PtrToStringUni(message);
                 CurrentS = s;
                 DestroyHandle(old);

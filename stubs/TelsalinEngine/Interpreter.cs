@@ -202,7 +202,7 @@ namespace TelsalinEngine
                 }
                 if (cls is Arr) cls = ((Arr)cls).AsItem();
                 if (cls is TypeRef) return engine.Net.New((TypeRef)cls, args);
-                if (cls is ClassRef) return Arr.Scalar(engine.NewInstance(((ClassRef)cls).Class, IntPtr.Zero, args));
+                if (cls is ClassRef) return Arr.Scalar(engine.NewInstance(((ClassRef)cls).Class, engine.Net.NewObject(), args));
                 throw new AplError(11, "DOMAIN ERROR: ⎕NEW needs a class");
             }
         }
@@ -261,7 +261,7 @@ namespace TelsalinEngine
             }
             IntPtr list;
             int kind = engine.Net.Member(target as Ref, target as TypeRef, member, out list);
-            if (3 == kind) return new FnItem { F = new NetMethod(engine.Net, target as Ref, target as TypeRef, list) };
+            if (3 == kind) return new FnItem { F = new NetMethod(engine.Net, target as Ref, target as TypeRef, engine.Track(list)) };
             engine.DestroyHandle(list);
             if (0 == kind) throw new AplError(6, "VALUE ERROR: " + name);
             return new ValItem { Eval = () => engine.Net.Get(target as Ref, target as TypeRef, member) };
@@ -436,24 +436,29 @@ namespace TelsalinEngine
                 if (t.Kind == T.Semi && 0 == depth) axes.Add(new List<Tok>()); else axes[axes.Count - 1].Add(t);
             }
             if (axes.Count != Math.Max(a.Rank, 1)) throw new AplError(4, "RANK ERROR");
-            int[][] picks = new int[axes.Count][];
-            for (int ax = axes.Count - 1; ax >= 0; ax--)
+            int[][] picks = new int[axes.Count][], shapes = new int[axes.Count][];
+            int[] strides = new int[axes.Count];
+            for (int ax = axes.Count - 1, stride = 1; ax >= 0; ax--)
             {
                 int len = a.Rank == 0 ? 1 : a.Shape[ax];
-                if (0 == axes[ax].Count) { picks[ax] = Enumerable.Range(0, len).ToArray(); continue; }
+                strides[ax] = stride;
+                stride *= len;
+                if (0 == axes[ax].Count) { picks[ax] = Enumerable.Range(0, len).ToArray(); shapes[ax] = new int[] { len }; continue; }
                 Arr v = Eval(axes[ax], f);
                 picks[ax] = Array.ConvertAll(v.Items, o => (int)(double)o - f.IO);
+                shapes[ax] = v.Shape;
                 foreach (int p in picks[ax]) if (p < 0 || p >= len) throw new AplError(3, "INDEX ERROR");
             }
-            if (1 == picks.Length)
-            {
-                Arr i0 = 0 == axes[0].Count ? null : Eval(axes[0], f);
-                object[] items = Array.ConvertAll(picks[0], p => a.Items[p]);
-                return new Arr(null == i0 ? new int[] { items.Length } : i0.Shape, items);
-            }
+            // The result's shape is the index arrays' shapes joined: a scalar index drops its axis.
             List<object> r = new List<object>();
-            foreach (int p in picks[0]) foreach (int q in picks[1]) r.Add(a.Items[p * a.Shape[1] + q]);
-            return new Arr(new int[] { picks[0].Length, picks[1].Length }, r.ToArray());
+            Action<int, int> pick = null;
+            pick = (ax, offset) =>
+            {
+                if (ax == picks.Length) { r.Add(a.Items[offset]); return; }
+                foreach (int p in picks[ax]) pick(ax + 1, offset + p * strides[ax]);
+            };
+            pick(0, 0);
+            return new Arr(shapes.SelectMany(x => x).ToArray(), r.ToArray(), a.Proto);
         }
 
         /// <summary>
@@ -481,11 +486,12 @@ namespace TelsalinEngine
         public Arr Eval(List<Tok> toks, Frame f)
         {
             List<Item> items = Build(toks, f);
-            // A .NET method with no value on its right is called without arguments.
+            // A .NET method with neither a value nor a function on its right is called without
+            // arguments.
             for (int k = 0; k < items.Count; k++)
             {
                 FnItem m = items[k] as FnItem;
-                if (null != m && m.F is NetMethod && (k + 1 == items.Count || !(items[k + 1] is ValItem)))
+                if (null != m && m.F is NetMethod && (k + 1 == items.Count || items[k + 1] is AssignItem))
                 {
                     NetMethod method = (NetMethod)m.F;
                     items[k] = new ValItem { Eval = () => method.Niladic() };

@@ -30,7 +30,7 @@ namespace TelsalinEngine
     public sealed unsafe class Net
     {
         const int CB_LOAD = 1, CB_ISMEMBER = 5, CB_GETPROPERTY = 9, CB_SETPROPERTY = 10, CB_GETFIELD = 13,
-            CB_SETFIELD = 14, CB_ISTYPE = 15, CB_EXECUTEMETHOD = 31, CB_LOADASSEMBLIES = 34;
+            CB_SETFIELD = 14, CB_ISTYPE = 15, CB_EXECUTEMETHOD = 31, CB_INUSE = 39, CB_LOADASSEMBLIES = 34;
 
         readonly Engine engine;
         readonly Dictionary<string, IntPtr> caches = new Dictionary<string, IntPtr>();
@@ -83,7 +83,7 @@ namespace TelsalinEngine
                 fixed (char* full = prefix + name)
                 {
                     int found = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, char*, IntPtr*, int>)engine.Callback(CB_ISTYPE))(engine.PThis, S, ac, full, &handle);
-                    if (0 != found) return new TypeRef(new Ref(handle), prefix + name);
+                    if (0 != found) return new TypeRef(engine.Track(handle), prefix + name);
                 }
             }
             return null;
@@ -125,11 +125,34 @@ namespace TelsalinEngine
         /// </summary>
         public Arr New(TypeRef type, Arr args)
         {
+            return Arr.Scalar(engine.Track(Construct(type, args)));
+        }
+
+        /// <summary>
+        /// The handle of a new object: the constructor's exception becomes an APL error with its
+        /// message; a null object (no constructor fits) is refused.
+        /// </summary>
+        IntPtr Construct(TypeRef type, Arr args)
+        {
             IntPtr slot = ArgSlot(args);
+            int raised = engine.Exceptions;
             IntPtr obj = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, char*, IntPtr, IntPtr, IntPtr>)engine.Callback(CB_LOAD))(engine.PThis, S, IntPtr.Zero, null, type.Type.Handle, slot);
             Take(slot);
-            if (IntPtr.Zero == obj) throw new AplError(11, "DOMAIN ERROR: no constructor of " + type.Name + " takes these arguments");
-            return Arr.Scalar(new Ref(obj));
+            if (raised != engine.Exceptions) throw new AplError(90, engine.LastMessage);
+            if (IntPtr.Zero == obj || 0 == ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, int>)engine.Callback(CB_INUSE))(engine.PThis, S, obj))
+            {
+                engine.DestroyHandle(obj);
+                throw new AplError(11, "DOMAIN ERROR: no constructor of " + type.Name + " takes these arguments");
+            }
+            return obj;
+        }
+
+        /// <summary>
+        /// A new System.Object that stands for an APL object in .NET.
+        /// </summary>
+        public IntPtr NewObject()
+        {
+            return Construct(FindType(new List<string>(), "Object"), null);
         }
 
         /// <summary>
@@ -142,7 +165,7 @@ namespace TelsalinEngine
             IntPtr l;
             int kind;
             fixed (char* n = name)
-                kind = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, int*, IntPtr*, int, int>)engine.Callback(CB_ISMEMBER))(engine.PThis, S, null == obj ? IntPtr.Zero : obj.Handle, null == type ? IntPtr.Zero : type.Type.Handle, n, &syn, &l, 8);
+                kind = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, int*, IntPtr*, int, int>)engine.Callback(CB_ISMEMBER))(engine.PThis, S, null == obj ? IntPtr.Zero : obj.Handle, null == type ? IntPtr.Zero : type.Type.Handle, n, &syn, &l, null == obj ? 0 : 8);
             list = l;
             return kind;
         }
@@ -206,9 +229,9 @@ namespace TelsalinEngine
         readonly Net net;
         readonly Ref obj;
         readonly TypeRef type;
-        readonly IntPtr list;
+        readonly Ref list;
 
-        public NetMethod(Net net, Ref obj, TypeRef type, IntPtr list)
+        public NetMethod(Net net, Ref obj, TypeRef type, Ref list)
         {
             this.net = net;
             this.obj = obj;
@@ -216,7 +239,7 @@ namespace TelsalinEngine
             this.list = list;
         }
 
-        public Arr Niladic() { return net.Call(obj, type, list, null) ?? Arr.Empty; }
-        public override Arr Monadic(Arr r) { return net.Call(obj, type, list, r) ?? Arr.Empty; }
+        public Arr Niladic() { return net.Call(obj, type, list.Handle, null) ?? Arr.Empty; }
+        public override Arr Monadic(Arr r) { return net.Call(obj, type, list.Handle, r) ?? Arr.Empty; }
     }
 }

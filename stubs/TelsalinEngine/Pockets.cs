@@ -65,7 +65,7 @@ namespace TelsalinEngine
         {
             int kind = Marshal.ReadInt32(p, KIND);
             if (kind == XTRNID)
-                return Arr.Scalar(new Ref(e.DupHandle(Marshal.ReadIntPtr(Data(p)))));
+                return Arr.Scalar(e.Track(e.DupHandle(Marshal.ReadIntPtr(Data(p)))));
             int et = Marshal.ReadInt32(p, ELTYPE);
             int rank = Marshal.ReadInt32(p, RANK);
             int n = (int)Marshal.ReadInt64(p, COUNT);
@@ -90,7 +90,7 @@ namespace TelsalinEngine
                     default: throw new AplError(11, "DOMAIN ERROR: element type " + et);
                 }
             }
-            return new Arr(shape, items);
+            return new Arr(shape, items, et == WCHAR8 || et == WCHAR16 || et == WCHAR32 ? (object)' ' : null);
         }
 
         static IntPtr New(int kind, int et, int[] shape, int count)
@@ -126,7 +126,7 @@ namespace TelsalinEngine
                     max = Math.Max(max, d);
                 }
             }
-            if (0 == a.Count) return BOOL;
+            if (0 == a.Count) return a.Proto is char ? WCHAR16 : BOOL;
             if (allChar) return WCHAR16;
             if (allDecf) return DECF;
             if (!allNum) return PNTR;

@@ -47,8 +47,6 @@ namespace TelsalinEngine
         /// </summary>
         public static Arr Pervade(Arr l, Arr r, Func<object, object, object> f)
         {
-            if (l.IsScalar && l.Items[0] is Arr) l = (Arr)l.Items[0];
-            if (r.IsScalar && r.Items[0] is Arr) r = (Arr)r.Items[0];
             if (!l.IsScalar && !r.IsScalar && !l.Shape.SequenceEqual(r.Shape))
                 throw new AplError(l.Rank == r.Rank ? 5 : 4, l.Rank == r.Rank ? "LENGTH ERROR" : "RANK ERROR");
             Arr shape = l.IsScalar ? r : l;
@@ -103,9 +101,9 @@ namespace TelsalinEngine
                         return Arr.Vector(items);
                     }
                 case '⍴': return Arr.Vector(Array.ConvertAll(r.Shape, n => (object)(double)n));
-                case ',': return Arr.Vector((object[])r.Items.Clone());
+                case ',': return Arr.Like(r, r.Items);
                 case '⊂': return r.IsScalar && !(r.Items[0] is Arr) ? r : Arr.Scalar(r);
-                case '⊃': return 0 == r.Count ? Arr.Empty : Arr.Enclosed(r.Items[0]);
+                case '⊃': return Arr.Enclosed(0 == r.Count ? r.Proto : r.Items[0]);
                 case '≢': return Arr.Number(r.IsScalar ? 1 : r.Shape[0]);
                 case '≡': return Arr.Number(Depth(r));
                 case '∊':
@@ -114,8 +112,8 @@ namespace TelsalinEngine
                         Enlist(r, all);
                         return Arr.Vector(all.ToArray());
                     }
-                case '⌽': { object[] items = (object[])r.Items.Clone(); Array.Reverse(items); return new Arr(r.Shape, items); }
-                case '↑': return 0 == r.Count ? Arr.Empty : Arr.Enclosed(r.Items[0]);
+                case '⌽': { object[] items = (object[])r.Items.Clone(); Array.Reverse(items); return new Arr(r.Shape, items, r.Proto); }
+                case '↑': return Arr.Enclosed(0 == r.Count ? r.Proto : r.Items[0]);
                 case '⍕': return Arr.String(r.Format());
                 case '⊢': case '⊣': return r;
             }
@@ -158,20 +156,16 @@ namespace TelsalinEngine
                 case '≡': return Arr.Number(Match(l, r) ? 1 : 0);
                 case '≢': return Arr.Number(Match(l, r) ? 0 : 1);
                 case '∊': return new Arr(l.Shape, Array.ConvertAll(l.Items, a => B(r.Items.Any(b => Same(a, b)))));
-                case '~': return Arr.Vector(l.Items.Where(a => !r.Items.Any(b => Same(a, b))).ToArray());
+                case '~': return Arr.Like(l, l.Items.Where(a => !r.Items.Any(b => Same(a, b))));
                 case '⍳': return new Arr(r.Shape, Array.ConvertAll(r.Items, b => { int k = Array.FindIndex(l.Items, a => Same(a, b)); return (object)(double)((k < 0 ? l.Count : k) + frame.IO); }));
-                case ',':
-                    {
-                        object[] a = l.IsScalar ? l.Items : l.Items, b = r.Items;
-                        return Arr.Vector(a.Concat(b).ToArray());
-                    }
+                case ',': return Catenate(l, r);
                 case '⍴':
                     {
                         int[] shape = Array.ConvertAll(l.Items, o => (int)D(o));
                         int n = shape.Aggregate(1, (x, y) => x * y);
                         object[] items = new object[n];
-                        for (int i = 0; i < n; i++) items[i] = 0 == r.Count ? (r.IsText() ? (object)' ' : 0.0) : r.Items[i % r.Count];
-                        return new Arr(shape, items);
+                        for (int i = 0; i < n; i++) items[i] = 0 == r.Count ? r.Proto : r.Items[i % r.Count];
+                        return new Arr(shape, items, r.Proto);
                     }
                 case '⊃':
                     {
@@ -183,31 +177,71 @@ namespace TelsalinEngine
                 case '↑':
                     {
                         int n = l.Int(0), c = r.Count;
-                        object fill = r.IsText() ? (object)' ' : 0.0;
+                        object fill = r.Proto;
                         object[] items = new object[Math.Abs(n)];
                         for (int i = 0; i < items.Length; i++)
                         {
                             int k = n >= 0 ? i : c + n + i;
                             items[i] = k >= 0 && k < c ? r.Items[k] : fill;
                         }
-                        return Arr.Vector(items);
+                        return new Arr(new int[] { items.Length }, items, fill);
                     }
                 case '↓':
                     {
                         int n = l.Int(0);
-                        return Arr.Vector(n >= 0 ? r.Items.Skip(n).ToArray() : r.Items.Take(Math.Max(0, r.Count + n)).ToArray());
+                        return Arr.Like(r, n >= 0 ? r.Items.Skip(n) : r.Items.Take(Math.Max(0, r.Count + n)));
                     }
                 case '/':
                     {
                         List<object> items = new List<object>();
                         for (int i = 0; i < r.Count; i++)
                             for (int k = 0, n = l.IsScalar ? l.Int(0) : l.Int(i); k < n; k++) items.Add(r.Items[i]);
-                        return Arr.Vector(items.ToArray());
+                        return Arr.Like(r, items);
                     }
                 case '⊢': return r;
                 case '⊣': return l;
             }
             throw new AplError(2, "SYNTAX ERROR: dyadic " + glyph);
+        }
+
+        /// <summary>
+        /// Catenation along the last axis; a scalar, or an array of rank one less, is extended
+        /// along it.
+        /// </summary>
+        static Arr Catenate(Arr l, Arr r)
+        {
+            Arr big = l.Rank >= r.Rank ? l : r;
+            if (big.Rank <= 1) return Arr.Like(l.Count > 0 ? l : r, l.Items.Concat(r.Items));
+            int[] lead = big.Shape.Take(big.Rank - 1).ToArray();
+            foreach (Arr a in new[] { l, r })
+                if (!a.IsScalar && !(a.Rank == big.Rank ? a.Shape.Take(a.Rank - 1) : a.Shape).SequenceEqual(lead))
+                    throw new AplError(a.Rank == big.Rank || a.Rank == big.Rank - 1 ? 5 : 4, a.Rank == big.Rank || a.Rank == big.Rank - 1 ? "LENGTH ERROR" : "RANK ERROR");
+            Func<Arr, int> cols = a => a.Rank == big.Rank ? a.Shape[a.Rank - 1] : 1;
+            Func<Arr, int, int, object> at = (a, row, j) => a.IsScalar ? a.Items[0] : a.Items[a.Rank == big.Rank ? row * cols(a) + j : row];
+            int rows = big.Count / Math.Max(1, big.Shape[big.Rank - 1]), lc = cols(l), rc = cols(r);
+            if (0 == big.Shape[big.Rank - 1]) rows = lead.Aggregate(1, (x, y) => x * y);
+            List<object> items = new List<object>();
+            for (int row = 0; row < rows; row++)
+            {
+                for (int j = 0; j < lc; j++) items.Add(at(l, row, j));
+                for (int j = 0; j < rc; j++) items.Add(at(r, row, j));
+            }
+            return new Arr(lead.Concat(new[] { lc + rc }).ToArray(), items.ToArray(), l.Proto);
+        }
+
+        /// <summary>
+        /// The identity of a scalar function: what its reduction of an empty vector gives.
+        /// </summary>
+        public Arr Identity()
+        {
+            switch (glyph)
+            {
+                case '+': case '-': case '|': case '∨': case '≠': case '<': case '>': return Arr.Number(0);
+                case '×': case '÷': case '*': case '∧': case '=': case '≤': case '≥': return Arr.Number(1);
+                case '⌈': return Arr.Number(-double.MaxValue);
+                case '⌊': return Arr.Number(double.MaxValue);
+            }
+            throw new AplError(11, "DOMAIN ERROR");
         }
     }
 
@@ -229,7 +263,11 @@ namespace TelsalinEngine
         {
             if (op == '/')
             {
-                if (0 == r.Count) throw new AplError(11, "DOMAIN ERROR");
+                if (0 == r.Count)
+                {
+                    if (!(f is Prim)) throw new AplError(11, "DOMAIN ERROR");
+                    return ((Prim)f).Identity();
+                }
                 Arr acc = Arr.Enclosed(r.Items[r.Count - 1]);
                 for (int i = r.Count - 2; i >= 0; i--)
                     acc = f.Dyadic(Arr.Enclosed(r.Items[i]), acc);

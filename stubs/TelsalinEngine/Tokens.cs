@@ -84,6 +84,12 @@ namespace TelsalinEngine
                     toks.Add(new Tok { Kind = T.Str, Text = str, Value = str.Length == 1 ? Arr.Scalar(str[0]) : Arr.String(str) });
                     continue;
                 }
+                if (c == '⍬')
+                {
+                    toks.Add(new Tok { Kind = T.Num, Text = "", Value = Arr.Empty });
+                    i++;
+                    continue;
+                }
                 if (c == '⎕')
                 {
                     int st = i++;

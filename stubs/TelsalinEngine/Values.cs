@@ -15,17 +15,33 @@ namespace TelsalinEngine
     {
         public readonly int[] Shape;
         public readonly object[] Items;
+        readonly object proto;
 
-        public Arr(int[] shape, object[] items)
+        public Arr(int[] shape, object[] items, object proto = null)
         {
             Shape = shape;
             Items = items;
+            this.proto = proto;
         }
+
+        /// <summary>
+        /// The prototype: blank for a character first item, else 0; an empty array keeps the one
+        /// it was made with (numeric unless said).
+        /// </summary>
+        public object Proto { get { return Items.Length > 0 ? (Items[0] is char ? ' ' : (object)0.0) : proto ?? 0.0; } }
 
         public static Arr Scalar(object item) { return new Arr(new int[0], new object[] { item }); }
         public static Arr Vector(params object[] items) { return new Arr(new int[] { items.Length }, items); }
         public static Arr Number(double d) { return Scalar(d); }
-        public static Arr String(string s) { return s.Length == 1 ? Vector(s[0]) : Vector(Array.ConvertAll(s.ToCharArray(), c => (object)c)); }
+        public static Arr String(string s) { return new Arr(new int[] { s.Length }, Array.ConvertAll(s.ToCharArray(), c => (object)c), ' '); }
+        /// <summary>
+        /// A vector of these items with the prototype of a.
+        /// </summary>
+        public static Arr Like(Arr a, IEnumerable<object> items)
+        {
+            object[] all = new List<object>(items).ToArray();
+            return new Arr(new int[] { all.Length }, all, a.Proto);
+        }
         public static readonly Arr Empty = new Arr(new int[] { 0 }, new object[0]);
 
         public int Rank { get { return Shape.Length; } }
@@ -69,7 +85,7 @@ namespace TelsalinEngine
 
         public bool IsText()
         {
-            return Rank <= 1 && Array.TrueForAll(Items, o => o is char);
+            return Rank <= 1 && Array.TrueForAll(Items, o => o is char) && Proto is char;
         }
 
         /// <summary>
