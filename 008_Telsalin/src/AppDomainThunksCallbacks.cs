@@ -118,8 +118,8 @@ public partial class AppDomainThunksImplementation
     }
 
     /// <summary>
-    /// The value in lp converted to the saved type, as a new handle. A failed conversion is thrown
-    /// when raise is set, else gives null.
+    /// The value in lp converted to the saved type, as a new handle. A failed conversion gives null;
+    /// when raise is set its exception is handed to the engine too.
     /// </summary>
     private unsafe static tagGCHANDLE* delPockToType(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, tagGCHANDLE* type, int raise)
     {
@@ -127,17 +127,17 @@ public partial class AppDomainThunksImplementation
         {
             return Module1.SaveObject(Module1.PockToType(sdyalog, *(long*)lp, -1, (Type)Module1.GetSavedObject(type)));
         }
-        catch (Exception)
+        catch (Exception e)
         {
             if (0 != raise)
-                throw;
+                Module1.ReturnException(sdyalog, Module1.GetInnerException(e));
             return null;
         }
     }
 
     /// <summary>
     /// Each item of the vector in lp converted to the type at the same position of the saved
-    /// Type[], as a handle to an object[].
+    /// Type[], as a handle to an object[]; a failure as in delPockToType.
     /// </summary>
     private unsafe static tagGCHANDLE* delPockToTypes(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, tagGCHANDLE* types, int raise)
     {
@@ -149,10 +149,10 @@ public partial class AppDomainThunksImplementation
                 values[i] = Module1.PockToType(sdyalog, *(long*)lp, 1 == ts.Length ? -1 : i, ts[i]);
             return Module1.SaveObject(values);
         }
-        catch (Exception)
+        catch (Exception e)
         {
             if (0 != raise)
-                throw;
+                Module1.ReturnException(sdyalog, Module1.GetInnerException(e));
             return null;
         }
     }

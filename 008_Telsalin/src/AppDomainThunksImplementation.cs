@@ -84,13 +84,22 @@ public partial class AppDomainThunksImplementation
     /// <summary>
     /// If the handle refers to nothing, this returns 0 without registering a handler. The events
     /// table is read with "as", so a saved object that is not a Hashtable is passed on as null.
+    /// A failure is handed to the engine and gives 0.
     /// </summary>
     private unsafe static int SetEventHandlerWeak(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, int idx, tagGCHANDLE* events, WEAK_REFERENCE space, WEAK_REFERENCE classdef, byte* name, byte* fn)
     {
-        object o = Module1.GetSavedObject(handle);
-        Type t = null != o ? o.GetType() : null;
-        Hashtable h = Module1.GetSavedObject(events) as Hashtable;
-        return null != o ? Module1._SetEventHandlerWeak(sdyalog, t, o, idx, h, space, classdef, name, fn) : 0;
+        try
+        {
+            object o = Module1.GetSavedObject(handle);
+            Type t = null != o ? o.GetType() : null;
+            Hashtable h = Module1.GetSavedObject(events) as Hashtable;
+            return null != o ? Module1._SetEventHandlerWeak(sdyalog, t, o, idx, h, space, classdef, name, fn) : 0;
+        }
+        catch (Exception e)
+        {
+            Module1.ReturnException(sdyalog, Module1.GetInnerException(e));
+            return 0;
+        }
     }
 
     private unsafe static int GetEventHandler(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, int idx, tagGCHANDLE* events, char* name)

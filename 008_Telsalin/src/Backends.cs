@@ -228,7 +228,15 @@ internal partial class Module1
 	internal unsafe static int _RaiseEvent(sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, char* name, LOCALP* args)
 	{
 		object o = GetSavedObject(handle);
-		Delegate d = EventDelegate(o, new string(name));
+		Delegate d;
+		try
+		{
+			d = EventDelegate(o, new string(name));
+		}
+		catch (Exception e)
+		{
+			return ReturnException(sdyalog, e);
+		}
 		if (null == d)
 			return 0;
 		tagGCHANDLE* iargs;

@@ -93,22 +93,27 @@ internal partial class Module1
 	/// </summary>
 	static unsafe int CoercionCost(sTelsalinInterfaces* sdyalog, Pocket* p, int el, Type t)
 	{
+		// A ByRef wrapper is scored against the by-reference parameter itself.
+		int byref = t.IsByRef && PockKind(p) == POCKTYPES.internalTYPEXTRNID ? PntrCoercionCost(sdyalog, p, t, TypeCode.Object) : 0;
 		if (t.IsByRef)
 			t = t.GetElementType();
 		TypeCode tcode = Type.GetTypeCode(t);
 		if (PockKind(p) == POCKTYPES.internalTYPEFPTR)
 			return DelegateCoercionCost(p, t, tcode);
 		if (PockKind(p) == POCKTYPES.internalTYPEXTRNID)
-			return PntrCoercionCost(sdyalog, p, t, tcode);
+			return Math.Max(byref, PntrCoercionCost(sdyalog, p, t, tcode));
 		int cost;
+		// Numbers for an array parameter are scored against its element type.
+		Type et = t.IsArray && -1 == el && PockRank(p) > 0 ? t.GetElementType() : t;
+		TypeCode ecode = Type.GetTypeCode(et);
 		switch (PockElType(p))
 		{
-			case ELTYPES.APLBOOL: cost = BoolCoercionCost(p, t, tcode); break;
-			case ELTYPES.APLSINT: cost = SintCoercionCost(p, t, tcode); break;
-			case ELTYPES.APLINTG: cost = IntgCoercionCost(p, t, tcode); break;
-			case ELTYPES.APLLONG: cost = LongCoercionCost(p, t, tcode); break;
-			case ELTYPES.APLDOUB: cost = DoubCoercionCost(p, t, tcode); break;
-			case ELTYPES.APLDECF_BID: cost = DecfCoercionCost(p, t, tcode); break;
+			case ELTYPES.APLBOOL: cost = BoolCoercionCost(p, et, ecode); break;
+			case ELTYPES.APLSINT: cost = SintCoercionCost(p, et, ecode); break;
+			case ELTYPES.APLINTG: cost = IntgCoercionCost(p, et, ecode); break;
+			case ELTYPES.APLLONG: cost = LongCoercionCost(p, et, ecode); break;
+			case ELTYPES.APLDOUB: cost = DoubCoercionCost(p, et, ecode); break;
+			case ELTYPES.APLDECF_BID: cost = DecfCoercionCost(p, et, ecode); break;
 			case ELTYPES.APLPNTR: cost = PntrCoercionCost(sdyalog, p, t, tcode); break;
 			default: cost = DefaultCoercionCost(sdyalog, p, t, tcode); break;
 		}
@@ -268,6 +273,19 @@ internal partial class Module1
 		else
 			SetRequestException(map, e);
 		return 0;
+	}
+
+	/// <summary>
+	/// A member list typed by its members when they are all fields or all methods, as the
+	/// back-ends that take it cast it (FieldInfo[], MethodBase[]).
+	/// </summary>
+	internal static MemberInfo[] TypedMembers(MemberInfo[] list)
+	{
+		if (Array.TrueForAll(list, m => m is FieldInfo))
+			return Array.ConvertAll(list, m => (FieldInfo)m);
+		if (Array.TrueForAll(list, m => m is MethodBase))
+			return Array.ConvertAll(list, m => (MethodBase)m);
+		return list;
 	}
 
 	static unsafe MethodBase[] MethodsOf(tagGCHANDLE* methods)

@@ -295,8 +295,9 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Turns an engine error into the exception the .NET caller sees: the .NET exception the APL
-	/// code let through, else TelsalinErrorException with the APL message and error number.
+	/// Turns an engine error into the exception the .NET caller sees: TelsalinErrorException with
+	/// the APL message and error number; for a .NET exception the APL code let through, its
+	/// message and error 90.
 	/// </summary>
 	internal static unsafe void ThrowEngineError(sTelsalinInterfaces* s, int err)
 	{

@@ -721,7 +721,7 @@ internal partial class Module1
             if (to_return != 0)
             {
                 if ((lst != null))
-                    *lst = SaveObject(mbi);
+                    *lst = SaveObject(TypedMembers(mbi));
             }
             else
             {

@@ -63,6 +63,7 @@ namespace TelsalinEngine
         readonly Dictionary<ClassDef, Dictionary<string, Arr>> shared = new Dictionary<ClassDef, Dictionary<string, Arr>>();
         readonly HashSet<string> netTypes = new HashSet<string>();
         readonly List<Ref> tracked = new List<Ref>();
+        readonly Dictionary<object, List<KeyValuePair<Ref, Ref>>> eventTables = new Dictionary<object, List<KeyValuePair<Ref, Ref>>>();
         int next = 1, depth;
         string lastMessage = "";
         int sysError;
@@ -145,6 +146,8 @@ namespace TelsalinEngine
                 if (o is Instance) foreach (Arr v in ((Instance)o).Fields.Values) Mark(v, held);
             foreach (Dictionary<string, Arr> d in shared.Values)
                 foreach (Arr v in d.Values) Mark(v, held);
+            foreach (List<KeyValuePair<Ref, Ref>> l in eventTables.Values)
+                foreach (KeyValuePair<Ref, Ref> t in l) { held.Add(t.Key); held.Add(t.Value); }
             foreach (Ref r in tracked)
                 if (!held.Contains(r)) DestroyHandle(r.Handle);
             tracked.RemoveAll(r => !held.Contains(r));
@@ -155,6 +158,17 @@ namespace TelsalinEngine
             if (o is Ref) held.Add((Ref)o);
             else if (o is TypeRef) held.Add(((TypeRef)o).Type);
             else if (o is Arr) foreach (object i in ((Arr)o).Items) Mark(i, held);
+        }
+
+        /// <summary>
+        /// The objects whose events an APL instance or class handles, each with the bridge's
+        /// table of its handlers; kept until the instance is released.
+        /// </summary>
+        public List<KeyValuePair<Ref, Ref>> EventTables(object owner)
+        {
+            List<KeyValuePair<Ref, Ref>> l;
+            if (!eventTables.TryGetValue(owner, out l)) eventTables[owner] = l = new List<KeyValuePair<Ref, Ref>>();
+            return l;
         }
 
         public Dictionary<string, Arr> SharedOf(ClassDef c)
@@ -284,6 +298,7 @@ namespace TelsalinEngine
                 if (objects.TryGetValue(inst, out o) && o is Instance)
                 {
                     objects.Remove(inst);
+                    eventTables.Remove(o);
                     DestroyHandle(((Instance)o).Weak);
                 }
                 return 0;
@@ -364,6 +379,7 @@ namespace TelsalinEngine
                     ClassDef c = o as ClassDef ?? ((Instance)o).Class;
                     if (c.Workspace != ws) continue;
                     objects.Remove(k);
+                    eventTables.Remove(o);
                     if (o is Instance) DestroyHandle(((Instance)o).Weak);
                 }
                 return 0;

@@ -155,7 +155,10 @@ namespace TelsalinEngine
         }
 
         abstract class Item { }
-        sealed class ValItem : Item { public Func<Arr> Eval; }
+        /// <summary>
+        /// A value; Spread marks a numeric literal, whose numbers are items of a strand each.
+        /// </summary>
+        sealed class ValItem : Item { public Func<Arr> Eval; public bool Spread; }
         sealed class FnItem : Item { public Fn F; }
         sealed class AssignItem : Item { public string Name; public List<Tok> Index; }
 
@@ -294,7 +297,7 @@ namespace TelsalinEngine
                 {
                     case T.Num:
                     case T.Str:
-                        items.Add(new ValItem { Eval = () => t.Value });
+                        items.Add(new ValItem { Eval = () => t.Value, Spread = t.Kind == T.Num });
                         i++;
                         break;
                     case T.LPar:
@@ -402,7 +405,8 @@ namespace TelsalinEngine
                 string member;
                 object target = Target(a.Name, f, out member);
                 if (target is Instance) ((Instance)target).Fields[member] = value;
-                else engine.Net.Set(target as Ref, target as TypeRef, member, value);
+                else if (!(target is Ref && engine.Net.SetHandler((Ref)target, member, (object)f.Self ?? f.Class, null == f.Self ? f.Class.Index : f.Self.Index, value)))
+                    engine.Net.Set(target as Ref, target as TypeRef, member, value);
                 return;
             }
             if (null == a.Index)
@@ -468,15 +472,18 @@ namespace TelsalinEngine
         static Arr Strand(List<Item> items, ref int p)
         {
             List<Arr> parts = new List<Arr>();
+            List<bool> spread = new List<bool>();
             while (p >= 0 && items[p] is ValItem)
             {
                 parts.Add(((ValItem)items[p]).Eval());
+                spread.Add(((ValItem)items[p]).Spread);
                 p--;
             }
             if (0 == parts.Count) return null;
             if (1 == parts.Count) return parts[0];
             parts.Reverse();
-            return Arr.Vector(parts.Select(x => x.AsItem()).ToArray());
+            spread.Reverse();
+            return Arr.Vector(parts.SelectMany((x, k) => spread[k] ? x.Items : new object[] { x.AsItem() }).ToArray());
         }
 
         /// <summary>

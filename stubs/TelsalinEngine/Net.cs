@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using System.Text;
 
 namespace TelsalinEngine
 {
@@ -30,7 +31,8 @@ namespace TelsalinEngine
     public sealed unsafe class Net
     {
         const int CB_LOAD = 1, CB_ISMEMBER = 5, CB_GETPROPERTY = 9, CB_SETPROPERTY = 10, CB_GETFIELD = 13,
-            CB_SETFIELD = 14, CB_ISTYPE = 15, CB_EXECUTEMETHOD = 31, CB_INUSE = 39, CB_LOADASSEMBLIES = 34;
+            CB_SETFIELD = 14, CB_ISTYPE = 15, CB_EXECUTEMETHOD = 31, CB_INUSE = 39,
+            CB_NAMEISEVENT = 2, CB_SETEVENTHANDLER = 11, CB_SAMEREFERENCE = 42, CB_LOADASSEMBLIES = 34;
 
         readonly Engine engine;
         readonly Dictionary<string, IntPtr> caches = new Dictionary<string, IntPtr>();
@@ -196,6 +198,39 @@ namespace TelsalinEngine
             engine.DestroyHandle(list);
             Take(slot);
             Check(err);
+        }
+
+        /// <summary>
+        /// obj.onName←'fn': when the object has event Name, APL function fn of the instance (or
+        /// of the class) handles it, with the sender and the event's arguments; '' detaches it.
+        /// The bridge keeps the handlers in one Hashtable for each object and owner. False when
+        /// the object has no such event.
+        /// </summary>
+        public bool SetHandler(Ref obj, string member, object owner, int idx, Arr fn)
+        {
+            if (!member.StartsWith("on") || member.Length < 3) return false;
+            string name = member.Substring(2);
+            int isEvent;
+            fixed (char* n = name)
+                isEvent = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, int>)engine.Callback(CB_NAMEISEVENT))(engine.PThis, S, obj.Handle, IntPtr.Zero, n);
+            if (0 == isEvent) return false;
+            List<KeyValuePair<Ref, Ref>> tables = engine.EventTables(owner);
+            Ref table = null;
+            foreach (KeyValuePair<Ref, Ref> t in tables)
+                if (0 != ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, int>)engine.Callback(CB_SAMEREFERENCE))(engine.PThis, S, t.Key.Handle, obj.Handle)) table = t.Value;
+            if (null == table)
+            {
+                table = engine.Track(Construct(FindType(new List<string>(), "Collections.Hashtable"), null));
+                tables.Add(new KeyValuePair<Ref, Ref>(obj, table));
+            }
+            byte[] ev = Encoding.UTF8.GetBytes(name + "\0"), handler = Encoding.UTF8.GetBytes(fn.Text() + "\0");
+            int raised = engine.Exceptions, done;
+            fixed (byte* e = ev)
+            fixed (byte* h = handler)
+                done = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, int, IntPtr, long, long, byte*, byte*, int>)engine.Callback(CB_SETEVENTHANDLER))(engine.PThis, S, obj.Handle, idx, table.Handle, 0, 0, e, h);
+            if (raised != engine.Exceptions) throw new AplError(90, engine.LastMessage);
+            if (0 == done) throw new AplError(11, "DOMAIN ERROR: " + member);
+            return true;
         }
 
         /// <summary>

@@ -77,6 +77,21 @@ namespace Telsalin
             }
         }
 
+        /// <summary>
+        /// An empty reference for an out parameter, or one holding a value for a ref parameter
+        /// (the value's type is the type read back).
+        /// </summary>
+        public ByRef()
+        {
+            _ByRef(null, null, 0);
+        }
+
+        public ByRef(object v)
+        {
+            _type = null == v ? null : v.GetType();
+            _ByRef(v, null, 0);
+        }
+
         public virtual void _ByRef(object v, object o, int flags)
         {
             _value = v;
