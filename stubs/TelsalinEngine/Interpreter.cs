@@ -221,7 +221,8 @@ namespace TelsalinEngine
             object target = null;
             int used = 0;
             Arr v;
-            if (f.TryGet(parts[0], out v)) { target = v.AsItem(); used = 1; }
+            if (parts[0][0] == '⎕') { target = GetSys(parts[0], f).AsItem(); used = 1; }
+            else if (f.TryGet(parts[0], out v)) { target = v.AsItem(); used = 1; }
             else
                 for (int k = parts.Length - 1; k >= 1 && null == target; k--)
                 {
@@ -246,6 +247,15 @@ namespace TelsalinEngine
         }
 
         /// <summary>
+        /// A member the APL class of an instance does not have is one of the .NET object that
+        /// stands for the instance.
+        /// </summary>
+        static bool ByNet(Instance inst, string member)
+        {
+            return IntPtr.Zero != inst.Weak && null == inst.Class.FindFunction(member) && null == inst.Class.FindField(member);
+        }
+
+        /// <summary>
         /// A dotted name as an item: a method (a function), else a field or property (a value).
         /// </summary>
         Item Dotted(string name, Frame f)
@@ -260,7 +270,8 @@ namespace TelsalinEngine
                 FnDef def = inst.Class.FindFunction(member);
                 if (null != def && null != def.Right) return new FnItem { F = new UserFn(this, def, inst, f.IO) };
                 if (null != def) return new ValItem { Eval = () => Run(def, inst, null, null, f.IO) };
-                return new ValItem { Eval = () => MemberValue(inst, member, f) };
+                if (!ByNet(inst, member)) return new ValItem { Eval = () => MemberValue(inst, member, f) };
+                target = engine.Track(engine.DupHandle(inst.Weak));
             }
             IntPtr list;
             int kind = engine.Net.Member(target as Ref, target as TypeRef, member, out list);
@@ -404,7 +415,8 @@ namespace TelsalinEngine
             {
                 string member;
                 object target = Target(a.Name, f, out member);
-                if (target is Instance) ((Instance)target).Fields[member] = value;
+                if (target is Instance && !ByNet((Instance)target, member)) ((Instance)target).Fields[member] = value;
+                else if (target is Instance) engine.Net.Set(engine.Track(engine.DupHandle(((Instance)target).Weak)), null, member, value);
                 else if (!(target is Ref && engine.Net.SetHandler((Ref)target, member, (object)f.Self ?? f.Class, null == f.Self ? f.Class.Index : f.Self.Index, value)))
                     engine.Net.Set(target as Ref, target as TypeRef, member, value);
                 return;

@@ -94,7 +94,12 @@ namespace TelsalinEngine
                 {
                     int st = i++;
                     while (i < s.Length && char.IsLetter(s[i])) i++;
-                    toks.Add(new Tok { Kind = T.Sys, Text = s.Substring(st, i - st).ToUpperInvariant() });
+                    string sys = s.Substring(st, i - st).ToUpperInvariant();
+                    // ⎕THIS.Member: a dotted name that starts with a system name.
+                    int end = i;
+                    while (end < s.Length && (NameChar(s[end]) || (s[end] == '.' && end + 1 < s.Length && NameStart(s[end + 1])))) end++;
+                    toks.Add(new Tok { Kind = end > i ? T.Name : T.Sys, Text = sys + s.Substring(i, end - i) });
+                    i = end;
                     continue;
                 }
                 if (NameStart(c))

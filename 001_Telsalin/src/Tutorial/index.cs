@@ -4,7 +4,7 @@ namespace Tutorial
     using Telsalin;
     using System.Reflection;
 
-    public class index : Control
+    public partial class index : Control
     {
 
         private static ToTelsalin staticBridge;

@@ -8,7 +8,7 @@ namespace DalvaTia
     /// <summary>
     /// Registers itself with the bridge once per class and passes rendering on to the base control.
     /// </summary>
-    public class SimpleCtl : System.Web.UI.Control
+    public partial class SimpleCtl : System.Web.UI.Control
     {
         // Static field to hold the ToTelsalin object. It is instantiated in the
         // static constructor below.

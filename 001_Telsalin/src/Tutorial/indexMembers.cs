@@ -1,0 +1,35 @@
+namespace Tutorial
+{
+    using System.Web.UI;
+
+    public partial class index
+    {
+        public index()
+        {
+            instanceBridge = staticBridge;
+            value = instanceBridge.InstanceCreate(this, null);
+            InitializeInstance();
+        }
+
+        /// <summary>
+        /// The APL Render writes the control.
+        /// </summary>
+        protected override void Render(HtmlTextWriter writer)
+        {
+            instanceBridge.Call("Render", null, __nb4e08a37812e71d5a920cacb(), 1, writer, null, false);
+        }
+
+        /// <summary>
+        /// Releases the APL instance; a second call does nothing.
+        /// </summary>
+        public override void Dispose()
+        {
+            if (!flag)
+            {
+                flag = true;
+                instanceBridge.InstanceRelease(value);
+            }
+            base.Dispose();
+        }
+    }
+}

@@ -1,0 +1,35 @@
+using System.Web.UI;
+
+namespace DalvaTia
+{
+    public partial class SimpleCtl
+    {
+        public SimpleCtl()
+        {
+            v = u;
+            w = v.InstanceCreate(this, null);
+            y();
+        }
+
+        /// <summary>
+        /// The APL Render writes the control.
+        /// </summary>
+        protected override void Render(HtmlTextWriter writer)
+        {
+            v.Call("Render", null, __nb4e08a37812e71d5a920cacb(), 1, writer, null, false);
+        }
+
+        /// <summary>
+        /// Releases the APL instance; a second call does nothing.
+        /// </summary>
+        public override void Dispose()
+        {
+            if (!x)
+            {
+                x = true;
+                v.InstanceRelease(w);
+            }
+            base.Dispose();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+<%@ Page Language="C#" %>
+<%@ Register TagPrefix="apl" Namespace="DalvaTia" Assembly="temp" %>
+<html>
+<body>
+  <apl:SimpleCtl runat="server" />
+</body>
+</html>

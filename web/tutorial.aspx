@@ -1,0 +1,7 @@
+<%@ Page Language="C#" %>
+<%@ Register TagPrefix="apl" Namespace="Tutorial" Assembly="tutorial" %>
+<html>
+<body>
+  <apl:index runat="server" />
+</body>
+</html>
