@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Telsalin.Tests
 {
@@ -27,6 +29,25 @@ namespace Telsalin.Tests
                 p.StandardOutput.ReadToEnd();
                 p.WaitForExit();
             }
+        }
+
+        /// <summary>
+        /// Posts the page back as a browser would: a GET for its hidden state, then a POST of that
+        /// state with the fields (name, value, name, value, …).
+        /// </summary>
+        public string PostBack(string page, params string[] fields)
+        {
+            string html = Fetch(page);
+            StringBuilder form = new StringBuilder();
+            foreach (string hidden in new[] { "__VIEWSTATE", "__EVENTVALIDATION" })
+            {
+                Match m = Regex.Match(html, "name=\"" + hidden + "\" id=\"" + hidden + "\" value=\"([^\"]*)\"");
+                if (m.Success)
+                    form.Append(hidden).Append('=').Append(Uri.EscapeDataString(m.Groups[1].Value)).Append('&');
+            }
+            for (int i = 0; i < fields.Length; i += 2)
+                form.Append(Uri.EscapeDataString(fields[i])).Append('=').Append(Uri.EscapeDataString(fields[i + 1])).Append('&');
+            return Fetch(page, form.ToString());
         }
 
         /// <summary>

@@ -22,5 +22,31 @@ namespace Telsalin.Tests
         {
             Assert.Contains("<h2>Writing controls in APL</h2><ol><li>Write the class in APL</li><li>Build it into an assembly</li><li>Use it in a page</li></ol>", site.Fetch("tutorial.aspx"));
         }
+
+        [Fact]
+        public void Converter1ConvertsOnButtonClick()
+        {
+            Assert.Contains("name=\"conv$ToF\"", site.Fetch("converter1.aspx"));
+            Assert.Contains("value=\"212\" name=\"conv$F\"", site.PostBack("converter1.aspx", "conv$C", "100", "conv$F", "", "conv$ToF", "C to F"));
+            Assert.Contains("value=\"100\" name=\"conv$C\"", site.PostBack("converter1.aspx", "conv$C", "", "conv$F", "212", "conv$ToC", "F to C"));
+        }
+
+        [Fact]
+        public void Converter2ConvertsInTheDirectionOfThePostBack()
+        {
+            string[] toF = { "conv", "|", "conv$C", "100", "conv$F", "", "__EVENTTARGET", "conv", "__EVENTARGUMENT", "ToF" };
+            Assert.Contains("name=\"conv$F\" value=\"212\"", site.PostBack("converter2.aspx", toF));
+            string[] toC = { "conv", "100|212", "conv$C", "100", "conv$F", "212", "__EVENTTARGET", "conv", "__EVENTARGUMENT", "ToC" };
+            Assert.Contains("name=\"conv$C\" value=\"100\"", site.PostBack("converter2.aspx", toC));
+            // One box edited without a button: the other follows it.
+            Assert.Contains("name=\"conv$C\" value=\"-40\"", site.PostBack("converter2.aspx", "conv", "100|212", "conv$C", "100", "conv$F", "-40"));
+        }
+
+        [Fact]
+        public void Converter3ExportsBothValuesToThePage()
+        {
+            string html = site.PostBack("converter3.aspx", "conv", "100|212", "conv$C", "100", "conv$F", "212", "__EVENTTARGET", "conv", "__EVENTARGUMENT", "Export");
+            Assert.Contains("Exported: 100 C = 212 F", html);
+        }
     }
 }

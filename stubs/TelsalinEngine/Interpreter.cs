@@ -238,11 +238,12 @@ namespace TelsalinEngine
         Arr MemberValue(object target, string name, Frame f)
         {
             Instance inst = target as Instance;
-            if (null != inst)
+            if (null != inst && !ByNet(inst, name))
             {
                 Frame g = new Frame { I = this, Self = inst, Class = inst.Class, Using = f.Using };
                 return g.Get(name);
             }
+            if (null != inst) target = engine.Track(engine.DupHandle(inst.Weak));
             return engine.Net.Get(target as Ref, target as TypeRef, name);
         }
 

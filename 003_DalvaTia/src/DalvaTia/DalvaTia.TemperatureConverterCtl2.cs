@@ -9,8 +9,7 @@ namespace DalvaTia
     {
         private int __nb4e08a37812e71d5a920cacb()
         {
-           // Pre-increment: each call changes k, so calling it twice gives two different values.
-           return ++k; 
+           return k; 
         }
 
         private void m()

@@ -9,9 +9,7 @@ namespace DalvaTia
     {
         private int __nb4e08a37812e71d5a920cacb()
         {
-           // Pre-increment: each call bumps d first, so the first call returns one more than d's
-           // starting value.
-           return ++d; 
+           return d; 
         }
 
         private void g()

@@ -10,16 +10,13 @@ namespace DalvaTia
     /// Registers itself with the bridge once per class and passes child-control creation on to the
     /// base control.
     /// </summary>
-    public class TemperatureConverterCtl1 : Control, INamingContainer
+    public partial class TemperatureConverterCtl1 : Control, INamingContainer
     {
         private static ToTelsalin o;
         private ToTelsalin p;
         private int q;
         private bool r;
 
-        /// <summary>
-        /// Returns q unchanged, unlike the Ctl2 and Ctl3 versions, which increment their counter.
-        /// </summary>
         private int __nb4e08a37812e71d5a920cacb()
         {
            return q; 

@@ -1,0 +1,81 @@
+using System.Collections.Specialized;
+using System.Web.UI;
+using Telsalin;
+
+namespace DalvaTia
+{
+    public partial class TemperatureConverterCtl3
+    {
+        private static ToTelsalin b;
+        private ToTelsalin c;
+        private int d;
+        private bool e;
+        private ExportDelegate f;
+
+        public TemperatureConverterCtl3()
+        {
+            c = b;
+            d = c.InstanceCreate(this, null);
+            g();
+        }
+
+        /// <summary>
+        /// The APL Render writes the boxes and the buttons that post back.
+        /// </summary>
+        protected override void Render(HtmlTextWriter writer)
+        {
+            c.Call("Render", null, __nb4e08a37812e71d5a920cacb(), 1, writer, null, false);
+        }
+
+        public bool LoadPostData(string postDataKey, NameValueCollection postCollection)
+        {
+            return (bool)c.Call("LoadPostData", null, __nb4e08a37812e71d5a920cacb(), 2, new object[] { postDataKey, postCollection }, typeof(bool), false);
+        }
+
+        public void RaisePostDataChangedEvent()
+        {
+            c.Call("RaisePostDataChangedEvent", null, __nb4e08a37812e71d5a920cacb(), 0, null, null, false);
+        }
+
+        public void RaisePostBackEvent(string eventArgument)
+        {
+            c.Call("RaisePostBackEvent", null, __nb4e08a37812e71d5a920cacb(), 1, eventArgument, null, false);
+        }
+
+        /// <summary>
+        /// Releases the APL instance; a second call does nothing.
+        /// </summary>
+        public override void Dispose()
+        {
+            if (!e)
+            {
+                e = true;
+                c.InstanceRelease(d);
+            }
+            base.Dispose();
+        }
+    }
+}
+
+namespace DalvaTia
+{
+    /// <summary>
+    /// Handles the Export event of TemperatureConverterCtl3.
+    /// </summary>
+    public delegate void ExportDelegate(object sender, ExportEventArgs e);
+
+    /// <summary>
+    /// The two temperatures TemperatureConverterCtl3 exports.
+    /// </summary>
+    public class ExportEventArgs : System.EventArgs
+    {
+        public ExportEventArgs(string centigrade, string fahrenheit)
+        {
+            Centigrade = centigrade;
+            Fahrenheit = fahrenheit;
+        }
+
+        public string Centigrade { get; private set; }
+        public string Fahrenheit { get; private set; }
+    }
+}
