@@ -264,11 +264,15 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Ties the calling thread to an APL thread: its handle goes into the thread map at offset 16.
+	/// A .NET thread for an APL thread: a background thread that stays until it is aborted; its
+	/// handle goes into the thread map at offset 16.
 	/// </summary>
 	internal unsafe static int _CreateNetThread(sTelsalinInterfaces* sdyalog, void* map)
 	{
-		*(tagGCHANDLE**)((byte*)map + 16) = SaveObject(Thread.CurrentThread);
+		Thread t = new Thread(() => Thread.Sleep(Timeout.Infinite));
+		t.IsBackground = true;
+		t.Start();
+		*(tagGCHANDLE**)((byte*)map + 16) = SaveObject(t);
 		return 1;
 	}
 

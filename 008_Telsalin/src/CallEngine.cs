@@ -491,18 +491,23 @@ internal partial class Module1
 
 	/// <summary>
 	/// Runs operator method opname (op_Addition, op_UnaryNegation, …) of the operands' types on
-	/// them (r alone when there is no left operand); null when neither type has one that fits.
+	/// them (r alone when there is no left operand). An operand without a handle is the APL value
+	/// in args; a number fits a numeric parameter, and two plain numbers use Decimal's operators.
+	/// = and ≠ without an operator method compare with Equals. Null when nothing fits.
 	/// </summary>
 	internal unsafe static object bdp(sTelsalinInterfaces* sdyalog, LOCALP* args, tagGCHANDLE* l, tagGCHANDLE* r, char* opname, int fn)
 	{
 		string name = new string(opname);
-		object left = GetSavedObject(l), right = GetSavedObject(r);
-		bool monadic = null == l;
+		object value = null != args && 0 != *(long*)args ? PockToObject(sdyalog, *(long*)args) : null;
+		object left = null != l ? GetSavedObject(l) : null == r ? null : value, right = null != r ? GetSavedObject(r) : value;
+		bool monadic = null == l && null == left;
 		object[] operands = monadic ? new object[] { right } : new object[] { left, right };
 		List<Type> owners = new List<Type>();
 		foreach (object o in operands)
 			if (null != o && !owners.Contains(o.GetType()))
 				owners.Add(o.GetType());
+		if (Array.TrueForAll(operands, IsNumber))
+			owners.Add(typeof(decimal));
 		foreach (Type t in owners)
 		{
 			foreach (MethodInfo m in FindMethods(t, BindingFlags.Static | BindingFlags.Public | BindingFlags.FlattenHierarchy, name))
@@ -510,13 +515,32 @@ internal partial class Module1
 				ParameterInfo[] ps = m.GetParameters();
 				if (ps.Length != operands.Length)
 					continue;
+				object[] values = new object[ps.Length];
 				bool fits = true;
-				for (int i = 0; i < ps.Length; i++)
-					fits &= null == operands[i] ? !ps[i].ParameterType.IsValueType : ps[i].ParameterType.IsInstanceOfType(operands[i]);
+				for (int i = 0; i < ps.Length && fits; i++)
+				{
+					Type pt = ps[i].ParameterType;
+					values[i] = operands[i];
+					if (null == operands[i])
+						fits = !pt.IsValueType;
+					else if (!pt.IsInstanceOfType(operands[i]))
+					{
+						fits = IsNumber(operands[i]) && (pt.IsPrimitive || pt == typeof(decimal));
+						if (fits)
+							values[i] = Convert.ChangeType(operands[i], pt);
+					}
+				}
 				if (fits)
-					return m.Invoke(null, operands);
+					return m.Invoke(null, values);
 			}
 		}
+		if (!monadic && ('=' == fn || '≠' == fn))
+			return Equals(left, right) == ('=' == fn);
 		return null;
+	}
+
+	static bool IsNumber(object o)
+	{
+		return o is IConvertible && (o.GetType().IsPrimitive && !(o is bool) && !(o is char) || o is decimal);
 	}
 }

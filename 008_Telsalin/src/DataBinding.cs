@@ -187,7 +187,11 @@ internal partial class Module1
 			DataTable table = (DataTable)GetSavedObject(handle);
 			Pocket* p = *(Pocket**)data;
 			int cols = table.Columns.Count;
-			int rows = 2 == PockRank(p) ? (int)PockShape(p, 0) : 1 == PockRank(p) && PockCount(p) == cols ? 1 : 0;
+			// A matrix of the table's columns, or one row as a vector; anything else leaves the
+			// table as it is.
+			if (!(2 == PockRank(p) && PockShape(p, 1) == cols || 1 == PockRank(p) && PockCount(p) == cols))
+				throw new ArgumentException("The data must have " + cols + " columns");
+			int rows = 2 == PockRank(p) ? (int)PockShape(p, 0) : 1;
 			bool[] nulls = 0 == *(long*)flags ? null : (bool[])PockToType(s, *(long*)flags, -1, typeof(bool[]));
 			table.Rows.Clear();
 			for (int r = 0; r < rows; r++)
