@@ -45,6 +45,7 @@ namespace TelsalinEngine
         delegate IntPtr AllocFn(IntPtr s, long bytes);
         delegate int RefFn(IntPtr s, IntPtr p);
         delegate int AddTypeFn(IntPtr s, IntPtr assembly, IntPtr type);
+        unsafe delegate int DataBindFn(IntPtr s, int op, int* id, int* token, IntPtr name, int i, int j, int* pick, int npick, IntPtr value);
 
         /// <summary>
         /// Slots of the bridge's callback table the engine uses; after the callbacks comes the
@@ -57,6 +58,7 @@ namespace TelsalinEngine
         readonly IntPtr thunks;
         readonly Interpreter interpreter;
         public readonly Net Net;
+        public readonly DataBinder Binder;
         public string LastMessage { get { return lastMessage; } }
         readonly Dictionary<string, Workspace> workspaces = new Dictionary<string, Workspace>();
         readonly Dictionary<int, object> objects = new Dictionary<int, object>();
@@ -75,6 +77,7 @@ namespace TelsalinEngine
             this.thunks = thunks;
             interpreter = new Interpreter(this);
             Net = new Net(this);
+            Binder = new DataBinder(this);
             IntPtr telsalin = Table(
                 (LoadWorkspaceFn)LoadWorkspace, (FindClassFn)FindClass, (CreateInstanceFn)CreateInstance,
                 (ReleaseInstanceFn)ReleaseInstance, (CallFn)Call, (AccessFieldFn)AccessField,
@@ -84,8 +87,10 @@ namespace TelsalinEngine
             IntPtr memory = Table((AllocFn)Alloc, (RefFn)AddRef, (RefFn)Release);
             IntPtr meta = Table((AddTypeFn)AddType);
             IntPtr empty = Table();
+            IntPtr objects;
+            unsafe { objects = Table((DataBindFn)DataBind); }
             Tables = Marshal.AllocHGlobal(6 * IntPtr.Size);
-            IntPtr[] t = { telsalin, empty, memory, empty, empty, meta };
+            IntPtr[] t = { telsalin, objects, memory, empty, empty, meta };
             Marshal.Copy(t, 0, Tables, 6);
         }
 
@@ -146,6 +151,7 @@ namespace TelsalinEngine
                 if (o is Instance) foreach (Arr v in ((Instance)o).Fields.Values) Mark(v, held);
             foreach (Dictionary<string, Arr> d in shared.Values)
                 foreach (Arr v in d.Values) Mark(v, held);
+            foreach (Binding b in Binder.Bindings) held.Add(b.Handler);
             foreach (List<KeyValuePair<Ref, Ref>> l in eventTables.Values)
                 foreach (KeyValuePair<Ref, Ref> t in l) { held.Add(t.Key); held.Add(t.Value); }
             foreach (Ref r in tracked)
@@ -315,10 +321,14 @@ namespace TelsalinEngine
             {
                 Marshal.WriteIntPtr(result, IntPtr.Zero);
                 object o;
-                if (!objects.TryGetValue(inst, out o)) throw new AplError(6, "VALUE ERROR: no instance " + inst);
+                string name = Marshal.PtrToStringUni(fn);
+                // Instance 0 is the root: a shared function of any class (a delegate made for a
+                // function reference).
+                if (0 == inst) o = System.Linq.Enumerable.FirstOrDefault(Classes(), k => null != k.FindFunction(name));
+                else objects.TryGetValue(inst, out o);
+                if (null == o) throw new AplError(6, "VALUE ERROR: no instance " + inst);
                 Instance self = o as Instance;
                 ClassDef c = null != self ? self.Class : (ClassDef)o;
-                string name = Marshal.PtrToStringUni(fn);
                 FnDef def = c.FindFunction(name);
                 if (null == def) throw new AplError(6, "VALUE ERROR: " + name);
                 Arr right = IntPtr.Zero == arg ? null : Pockets.ToArr(this, arg);
@@ -462,6 +472,29 @@ namespace TelsalinEngine
                 finally { CurrentS = outer; }
             }
             return 0;
+        }
+
+        /// <summary>
+        /// A data-binding request of a bridge handler (the objects table).
+        /// </summary>
+        unsafe int DataBind(IntPtr s, int op, int* id, int* token, IntPtr name, int i, int j, int* pick, int npick, IntPtr value)
+        {
+            int result = 0;
+            int err = Guard(s, () =>
+            {
+                result = Binder.Serve(op, id, token, Marshal.PtrToStringUni(name), i, pick, npick, value);
+                return 0;
+            });
+            return 0 == err ? result : -1;
+        }
+
+        /// <summary>
+        /// The classes of every loaded workspace.
+        /// </summary>
+        public IEnumerable<ClassDef> Classes()
+        {
+            foreach (Workspace ws in workspaces.Values)
+                foreach (ClassDef c in ws.Classes.Values) yield return c;
         }
 
         int AddType(IntPtr s, IntPtr assembly, IntPtr type)

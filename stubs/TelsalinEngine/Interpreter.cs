@@ -55,8 +55,8 @@ namespace TelsalinEngine
         {
             if (Localized.Contains(name) || Vars.ContainsKey(name)) { Vars[name] = value; return; }
             FieldDef f = null == Class ? null : Class.FindField(name);
-            if (null != f && !f.Shared && null != Self) { Self.Fields[name] = value; return; }
-            if (null != f && f.Shared) { I.SharedFields(Class, name)[name] = value; return; }
+            if (null != f && !f.Shared && null != Self) { Self.Fields[name] = value; I.Engine.Binder.Changed(Self.Fields, name); return; }
+            if (null != f && f.Shared) { I.SharedFields(Class, name)[name] = value; I.Engine.Binder.Changed(I.SharedFields(Class, name), name); return; }
             Vars[name] = value;
         }
 
@@ -345,6 +345,8 @@ namespace TelsalinEngine
                     case T.Sys:
                         if (t.Text == "⎕NEW")
                             items.Add(new FnItem { F = new NewFn(engine) });
+                        else if (t.Text == "⎕BIND")
+                            items.Add(new FnItem { F = new BindFn(engine, f) });
                         else if (sysFns.Contains(t.Text))
                             items.Add(new FnItem { F = new SysFn(t.Text) });
                         else
@@ -416,7 +418,11 @@ namespace TelsalinEngine
             {
                 string member;
                 object target = Target(a.Name, f, out member);
-                if (target is Instance && !ByNet((Instance)target, member)) ((Instance)target).Fields[member] = value;
+                if (target is Instance && !ByNet((Instance)target, member))
+                {
+                    ((Instance)target).Fields[member] = value;
+                    engine.Binder.Changed(((Instance)target).Fields, member);
+                }
                 else if (target is Instance) engine.Net.Set(engine.Track(engine.DupHandle(((Instance)target).Weak)), null, member, value);
                 else if (!(target is Ref && engine.Net.SetHandler((Ref)target, member, (object)f.Self ?? f.Class, null == f.Self ? f.Class.Index : f.Self.Index, value)))
                     engine.Net.Set(target as Ref, target as TypeRef, member, value);

@@ -138,6 +138,16 @@ namespace TelsalinEngine
         }
 
         /// <summary>
+        /// A reference to the function of that name.
+        /// </summary>
+        public static IntPtr FunctionRef(string name)
+        {
+            IntPtr p = New(FPTR, WCHAR16, new int[] { name.Length }, name.Length);
+            for (int i = 0; i < name.Length; i++) Marshal.WriteInt16(Data(p), 2 * i, (short)name[i]);
+            return p;
+        }
+
+        /// <summary>
         /// A new pocket for an array (the receiver releases it).
         /// </summary>
         public static IntPtr FromArr(Engine e, IntPtr s, Arr a)

@@ -39,6 +39,20 @@ namespace Telsalin
                 Module1.PockAddRef(ws.sdyalog, (Pocket*)pocket);
         }
 
+        /// <summary>
+        /// The pocket as a .NET value, or a .NET value as a new pocket (the standard conversions):
+        /// what a type converter reads and writes.
+        /// </summary>
+        public object Value
+        {
+            get { return Module1.PockToObject(ws.sdyalog, (Pocket*)p); }
+            set
+            {
+                Cutp();
+                p = (IntPtr)Module1.ObjectToPockCore(ws.sdyalog, value, 0, 0);
+            }
+        }
+
         public void Cutp()
         {
             if (IntPtr.Zero != p)

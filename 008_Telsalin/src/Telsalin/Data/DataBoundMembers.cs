@@ -55,8 +55,17 @@ namespace Telsalin.Data
         }
     }
 
-    public partial class TelsalinCollection<T>
+    /// <summary>
+    /// A collection held in a cell of a row of another collection.
+    /// </summary>
+    internal interface INestedCollection
     {
+        void SetPosition(ITelsalinCollection parent, int row, int col);
+    }
+
+    public partial class TelsalinCollection<T> : INestedCollection
+    {
+        private int _parent_row, _parent_col;
         private Dictionary<long, T> _RowsByToken;
         private Dictionary<int, T> _RowsByIndex;
         private int _made;
@@ -77,12 +86,33 @@ namespace Telsalin.Data
         }
 
         /// <summary>
-        /// The path to this collection: its parent collection's path (a top-level collection has
-        /// none).
+        /// The path to this collection: its parent collection's path, then the row and column of
+        /// the cell that holds it (a top-level collection has none).
         /// </summary>
         public unsafe int GetPickVector(int* pick)
         {
-            return null == _parent_collection ? 0 : _parent_collection.GetPickVector(pick);
+            if (null == _parent_collection)
+                return 0;
+            int n = _parent_collection.GetPickVector(pick);
+            pick[n] = _parent_row;
+            pick[n + 1] = _parent_col;
+            return n + 2;
+        }
+
+        void INestedCollection.SetPosition(ITelsalinCollection parent, int row, int col)
+        {
+            SetParentCollection(parent);
+            _parent_row = row;
+            _parent_col = col;
+        }
+
+        /// <summary>
+        /// The data changed in the interpreter: the row objects are made anew for the new count and
+        /// views reload.
+        /// </summary>
+        public override void SetCount(DATA_UPDATE_REASON why, int rows)
+        {
+            Reset(rows);
         }
 
         /// <summary>
@@ -111,7 +141,7 @@ namespace Telsalin.Data
             int npick = GetPickVector(pick);
             int r = HandlerAddRow(Count, pick, npick, item.GetDetachedValues());
             if (-1 == r)
-                return;
+                throw new DataException("The row could not be added");
             item.RowInit(this, r);
             item.SetToken(_token++);
             _RowsByToken.Add(item.GetToken(), item);
@@ -158,17 +188,25 @@ namespace Telsalin.Data
                 int n = CellPick(pick, col);
                 _prop_value[col] = _collection.GetHandler().HandlerGetCell(pick, n, type);
                 _prop_dirty[col] = false;
+                INestedCollection nested = _prop_value[col] as INestedCollection;
+                if (null != nested)
+                    nested.SetPosition(_collection, _row, col);
             }
             return _prop_value[col];
         }
 
+        /// <summary>
+        /// Sets a cell through the collection's handler; a value the interpreter refuses changes
+        /// nothing.
+        /// </summary>
         public unsafe void SetItem(int col, String name, Object value)
         {
             if (null != _collection)
             {
                 int* pick = stackalloc int[64];
                 int n = CellPick(pick, col);
-                _collection.GetHandler().HandlerSetCell(pick, n, value);
+                if (0 == _collection.GetHandler().HandlerSetCell(pick, n, value))
+                    return;
             }
             _prop_value[col] = value;
             _prop_dirty[col] = false;

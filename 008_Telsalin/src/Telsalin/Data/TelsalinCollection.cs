@@ -210,8 +210,7 @@ namespace Telsalin.Data
         [return: MarshalAs(UnmanagedType.U1)]
         private bool RemoveBy(int index)
         {
-            // Throws KeyNotFoundException if no row object was ever made for that index.
-            return RemoveBy(RowsByIndex()[index], index);
+            return RemoveBy(get_GenericItem(index), index);
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -323,8 +322,7 @@ namespace Telsalin.Data
 
         public virtual void GenericRemoveAt(int index)
         {
-            // Indexing the map throws if that row was never read.
-            T row = RowsByIndex()[index];
+            T row = get_GenericItem(index);
             RemoveBy(row, index);
         }
 
@@ -349,7 +347,7 @@ namespace Telsalin.Data
 
         public virtual void RemoveAt(int index)
         {
-            T irow = RowsByIndex()[index];
+            T irow = get_GenericItem(index);
             RemoveBy(irow, index);
         }
 

@@ -1,0 +1,92 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using Telsalin.TypeConverters;
+using Xunit;
+
+namespace Telsalin.Tests
+{
+    /// <summary>
+    /// A temperature that crosses to APL as its number of degrees, by a registered converter.
+    /// </summary>
+    public class Celsius
+    {
+        public readonly double Degrees;
+        public Celsius(double degrees) { Degrees = degrees; }
+
+        static Celsius()
+        {
+            Converters.SetToPocketConverter(typeof(Celsius), (ws, obj, t, lp) => { lp.Value = ((Celsius)obj).Degrees; return true; });
+            Converters.SetFromPocketConverter(typeof(Celsius), (TelsalinWorkspace ws, ref object obj, Type t, Localp lp) => { obj = new Celsius(Convert.ToDouble(lp.Value)); return true; });
+        }
+    }
+
+    /// <summary>
+    /// APL data bound for .NET (J16) through ⎕BIND and the bridge's handlers.
+    /// </summary>
+    public class DataBindingTests
+    {
+        static object Prop(object o, string name) { return o.GetType().GetProperty(name).GetValue(o); }
+
+        [Fact]
+        public void RowsNotifyInsertRemoveAndSet()
+        {
+            IList rows = (IList)Probe.Call("Rows", typeof(object));
+            List<string> cities = new List<string>();
+            foreach (object row in rows) cities.Add((string)Prop(row, "City"));
+            Assert.Equal(new[] { "Oslo", "Rome", "Cairo" }, cities);
+
+            // A cell set from .NET is what APL sees; the row tells its listeners.
+            object rome = rows[1];
+            List<string> changed = new List<string>();
+            ((INotifyPropertyChanged)rome).PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            rome.GetType().GetProperty("Degrees").SetValue(rome, 16.0);
+            Assert.Equal(16, Probe.Call("Cell", typeof(int), new[] { 2, 2 }));
+            Assert.Equal(new[] { "Degrees" }, changed);
+
+            // A row APL inserts reaches .NET as a collection change.
+            List<NotifyCollectionChangedAction> events = new List<NotifyCollectionChangedAction>();
+            ((INotifyCollectionChanged)rows).CollectionChanged += (s, e) => events.Add(e.Action);
+            Probe.Call("AddCity", null, new object[] { "Paris", 11 });
+            Assert.Equal("Reset", string.Join(",", events));
+            Assert.Equal(4, rows.Count);
+            Assert.Equal("Paris", Prop(rows[3], "City"));
+
+            // A row .NET removes is gone from APL.
+            rows.RemoveAt(0);
+            Assert.Equal("Reset,Remove", string.Join(",", events));
+            Assert.Equal("Rome", Probe.Call("Cell", typeof(string), new[] { 1, 1 }));
+
+            // A row .NET adds is appended in APL.
+            object lima = Activator.CreateInstance(rome.GetType());
+            lima.GetType().GetProperty("City").SetValue(lima, "Lima");
+            lima.GetType().GetProperty("Degrees").SetValue(lima, 19.0);
+            rows.Add(lima);
+            Assert.Equal("Reset,Remove,Add", string.Join(",", events));
+            Assert.Equal("Lima", Probe.Call("Cell", typeof(string), new[] { 4, 1 }));
+        }
+
+        [Fact]
+        public void NamespacePropertiesGetAndSet()
+        {
+            object info = Probe.Call("Info", typeof(object));
+            Assert.Equal("Cities", Prop(info, "Title"));
+            info.GetType().GetProperty("Count").SetValue(info, 7.0);
+            Assert.Equal(7, Probe.Call("CountNow", typeof(int)));
+            List<string> changed = new List<string>();
+            ((INotifyPropertyChanged)info).PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            Probe.Call("Retitle", null, "Towns");
+            Assert.Equal(new[] { "Title" }, changed);
+            Assert.Equal("Towns", Prop(info, "Title"));
+        }
+
+        [Fact]
+        public void ConverterIsUsedBothWays()
+        {
+            Celsius warmer = (Celsius)Probe.Call("Warmer", typeof(Celsius), new Celsius(20.5));
+            Assert.Equal(21.5, warmer.Degrees);
+        }
+    }
+}
