@@ -446,13 +446,16 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// Chooses the constructor of the block's type's base class that the arguments fit.
+	/// Chooses the constructor of the block's type's base class that the arguments fit; 1, else
+	/// the failure as CallFailed reports it.
 	/// </summary>
 	internal unsafe static int _FindBaseConstructorMatch(sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl)
 	{
 		NetFromAplFields* f = NetFromAplFields.Of(from_apl);
 		Type t = GetSavedType(GetSavedObject(f->handle), f->type);
-		return ChooseMatch(sdyalog, f, find_ctors(t.BaseType));
+		if (0 == ChooseMatch(sdyalog, f, find_ctors(t.BaseType)))
+			return CallFailed(sdyalog, f->map, new MissingMethodException("No base constructor of " + t.BaseType.FullName + " takes these arguments"));
+		return 1;
 	}
 
 	/// <summary>

@@ -347,6 +347,8 @@ namespace Telsalin
 			}
 			if (b is TypeBuilder)
 				bc = TypeBuilder.GetConstructor(b, ((TypeBuilder)b).GetConstructor(Type.EmptyTypes));
+			if (null == bc)
+				throw new MissingMethodException("No constructor of " + b.FullName + " takes the arguments of " + _FullName + "'s constructor");
 			il.Emit(OpCodes.Call, bc);
 			il.Emit(OpCodes.Ldarg_0);
 			il.Emit(OpCodes.Ldsfld, staticLink);
@@ -357,7 +359,8 @@ namespace Telsalin
 			il.Emit(OpCodes.Ldnull);
 			il.Emit(OpCodes.Callvirt, typeof(ToTelsalin).GetMethod("InstanceCreate"));
 			il.Emit(OpCodes.Stfld, handle);
-			if (null != def)
+			// The engine runs a niladic constructor when it makes the instance.
+			if (null != def && args.Length > 0)
 				EmitCall(il, def.Name, args, typeof(void), false, 1);
 			il.Emit(OpCodes.Ret);
 			hasConstructor = true;
@@ -374,17 +377,35 @@ namespace Telsalin
 				}
 				bool shared = 0 != (def.atts & MethodAttributes.Static);
 				MethodInfo over = shared ? null : Overridden(def);
+				// A method that implements an interface of the class is virtual.
+				bool implements = !shared && Array.Exists(_TypeBuilder.GetInterfaces(), i => !(i is TypeBuilder) && null != i.GetMethod(def.Name, def.ArgTypes));
 				MethodAttributes atts = shared ? MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.HideBySig
 					: null != over ? (over.Attributes & MethodAttributes.MemberAccessMask) | MethodAttributes.Virtual | MethodAttributes.HideBySig
-					: MethodAttributes.Public | MethodAttributes.HideBySig;
+					: MethodAttributes.Public | MethodAttributes.HideBySig | (implements ? MethodAttributes.Virtual | MethodAttributes.NewSlot : 0);
 				MethodBuilder mb = _TypeBuilder.DefineMethod(def.Name, atts, def.ReturnType, def.ArgTypes);
 				for (int i = 0; i < def.ArgNames.Length; i++)
 					mb.DefineParameter(i + 1, ParameterAttributes.None, def.ArgNames[i]);
 				ILGenerator il = mb.GetILGenerator();
 				EmitCall(il, def.Name, def.ArgTypes, def.ReturnType, shared, shared ? 0 : 1);
 				il.Emit(OpCodes.Ret);
+				if (null != over)
+					EmitBaseCall(over, def);
 			}
 			return 1;
+		}
+
+		/// <summary>
+		/// __base_Name: calls the base class's implementation of an overridden method (not
+		/// virtually), for the APL code's ⎕BASE.Name.
+		/// </summary>
+		void EmitBaseCall(MethodInfo over, FunctionDefinition def)
+		{
+			MethodBuilder mb = _TypeBuilder.DefineMethod("__base_" + def.Name, MethodAttributes.Public | MethodAttributes.HideBySig, def.ReturnType, def.ArgTypes);
+			ILGenerator il = mb.GetILGenerator();
+			for (int i = 0; i <= def.ArgTypes.Length; i++)
+				il.Emit(OpCodes.Ldarg, i);
+			il.Emit(OpCodes.Call, over);
+			il.Emit(OpCodes.Ret);
 		}
 
 		/// <summary>

@@ -1169,10 +1169,10 @@ internal partial class Module1
                     if (asmblies[xtr] == (Assembly)null)
                     {
                         aba = null;
-                        // A name containing a backslash is loaded from that path as given.
-                        // Otherwise the executable's folder is tried first, then the install
-                        // folder.
-                        if (-1 != item.IndexOf("\\"))
+                        // A name containing a backslash, or a rooted path, is loaded from that
+                        // path as given. Otherwise the executable's folder is tried first, then
+                        // the install folder.
+                        if (-1 != item.IndexOf("\\") || Path.IsPathRooted(item))
                             asmblies[xtr] = Assembly.LoadFrom(item);
                         else
                         {

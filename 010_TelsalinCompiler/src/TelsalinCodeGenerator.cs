@@ -307,8 +307,20 @@ namespace Telsalin.Compiler
 				arguments += "\"";
 			}
 
-			nativeReturnValue = Executor.ExecWaitWithCapture(options.UserToken, "\"" +
-				compilerLocation + "\" " + arguments, options.TempFiles, ref outputFile, ref tempfile);
+			// The compiler starts with its file name and arguments apart (a relative path in the
+			// settings is the application's); what it prints is added to the output file, as a
+			// captured run would leave it.
+			if(!Path.IsPathRooted(compilerLocation) && compilerLocation.IndexOfAny(new char[] { '/', '\\' }) >= 0)
+				compilerLocation = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, compilerLocation);
+			ProcessStartInfo start = new ProcessStartInfo(compilerLocation, arguments);
+			start.UseShellExecute = false;
+			start.RedirectStandardOutput = true;
+			using(Process compiler = Process.Start(start)) {
+				string printed = compiler.StandardOutput.ReadToEnd();
+				compiler.WaitForExit();
+				File.AppendAllText(outputFile, printed);
+				nativeReturnValue = compiler.ExitCode;
+			}
 		}
 
 		protected override CompilerResults FromFileBatch(CompilerParameters options,string[] fileNames) {

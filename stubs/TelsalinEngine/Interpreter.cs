@@ -90,7 +90,7 @@ namespace TelsalinEngine
     }
 
     /// <summary>
-    /// ⎕SIGNAL and ⎕UCS.
+    /// ⎕SIGNAL, ⎕UCS and ⎕OR (a reference to the function named).
     /// </summary>
     public sealed class SysFn : Fn
     {
@@ -123,6 +123,8 @@ namespace TelsalinEngine
             }
             if (name == "⎕UCS")
                 return new Arr(r.Shape, Array.ConvertAll(r.Items, o => o is char ? (object)(double)(char)o : (object)(char)(int)(double)o));
+            if (name == "⎕OR")
+                return Arr.Scalar(new FnRef(r.Text()));
             throw new AplError(2, "SYNTAX ERROR: " + name);
         }
 
@@ -160,7 +162,10 @@ namespace TelsalinEngine
         /// </summary>
         sealed class ValItem : Item { public Func<Arr> Eval; public bool Spread; }
         sealed class FnItem : Item { public Fn F; }
-        sealed class AssignItem : Item { public string Name; public List<Tok> Index; }
+        /// <summary>
+        /// name←, name[index]←, or (target).name← when Target is given.
+        /// </summary>
+        sealed class AssignItem : Item { public string Name; public List<Tok> Index; public List<Tok> Target; }
 
         static int Match(List<Tok> toks, int i, T open, T close)
         {
@@ -173,7 +178,26 @@ namespace TelsalinEngine
             throw new AplError(2, "SYNTAX ERROR: unbalanced " + open);
         }
 
-        static readonly HashSet<string> sysFns = new HashSet<string> { "⎕SIGNAL", "⎕UCS" };
+        static readonly HashSet<string> sysFns = new HashSet<string> { "⎕SIGNAL", "⎕UCS", "⎕OR" };
+
+        /// <summary>
+        /// Type ⎕DR obj: the object seen as that .NET type (its members are looked up there).
+        /// </summary>
+        sealed class CastFn : Fn
+        {
+            readonly Engine engine;
+            public CastFn(Engine engine) { this.engine = engine; }
+
+            public override Arr Dyadic(Arr l, Arr r)
+            {
+                object o = r.AsItem();
+                IntPtr h = o is Ref ? ((Ref)o).Handle : o is Instance ? ((Instance)o).Weak : IntPtr.Zero;
+                if (!(l.AsItem() is TypeRef) || IntPtr.Zero == h) return r;
+                Ref cast = engine.Track(engine.DupHandle(h));
+                cast.As = (TypeRef)l.AsItem();
+                return Arr.Scalar(cast);
+            }
+        }
 
         /// <summary>
         /// An APL class of the workspace or a .NET type (through ⎕USING) by name, else null.
@@ -202,6 +226,7 @@ namespace TelsalinEngine
                 {
                     if (2 != r.Count) throw new AplError(5, "LENGTH ERROR");
                     args = Arr.Enclosed(r.Items[1]);
+                    if (args.IsScalar && args.Items[0] is Arr) args = (Arr)args.Items[0];
                 }
                 if (cls is Arr) cls = ((Arr)cls).AsItem();
                 if (cls is TypeRef) return engine.Net.New((TypeRef)cls, args);
@@ -229,6 +254,11 @@ namespace TelsalinEngine
                     target = ClassOrType(f, string.Join(".", parts, 0, k));
                     used = k;
                 }
+            if (null == target && null != f.Self && IntPtr.Zero != f.Self.Weak)
+            {
+                target = engine.Net.Get(engine.Track(engine.DupHandle(f.Self.Weak)), null, parts[0], true).AsItem();
+                used = 1;
+            }
             if (null == target) throw new AplError(6, "VALUE ERROR: " + dotted);
             for (int i = used; i < parts.Length - 1; i++)
                 target = MemberValue(target, parts[i], f).AsItem();
@@ -244,6 +274,12 @@ namespace TelsalinEngine
                 return g.Get(name);
             }
             if (null != inst) target = engine.Track(engine.DupHandle(inst.Weak));
+            if (target is ClassRef)
+            {
+                Arr v;
+                if (!engine.SharedOf(((ClassRef)target).Class).TryGetValue(name, out v)) throw new AplError(6, "VALUE ERROR: " + name);
+                return v;
+            }
             return engine.Net.Get(target as Ref, target as TypeRef, name);
         }
 
@@ -263,8 +299,28 @@ namespace TelsalinEngine
         {
             object whole = ClassOrType(f, name);
             if (null != whole) return new ValItem { Eval = () => Arr.Scalar(whole) };
+            // ⎕BASE.Name: the base class's implementation, which the emitted class offers as
+            // __base_Name.
+            if (name.StartsWith("⎕BASE.", StringComparison.Ordinal) && null != f.Self && IntPtr.Zero != f.Self.Weak)
+                return MemberItem(engine.Track(engine.DupHandle(f.Self.Weak)), "__base_" + name.Substring(6), f, name);
             string member;
-            object target = Target(name, f, out member);
+            return MemberItem(Target(name, f, out member), member, f, name);
+        }
+
+        /// <summary>
+        /// A member of a target as an item: an APL function or field of an instance or class, else
+        /// a .NET method (a function) or field or property (a value).
+        /// </summary>
+        Item MemberItem(object target, string member, Frame f, string name)
+        {
+            ClassRef cls = target as ClassRef;
+            if (null != cls)
+            {
+                FnDef fn = cls.Class.FindFunction(member);
+                if (null != fn && null != fn.Right) return new FnItem { F = new UserFn(this, fn, null, f.IO) };
+                if (null != fn) return new ValItem { Eval = () => Run(fn, null, null, null, f.IO) };
+                return new ValItem { Eval = () => MemberValue(cls, member, f) };
+            }
             Instance inst = target as Instance;
             if (null != inst)
             {
@@ -275,11 +331,30 @@ namespace TelsalinEngine
                 target = engine.Track(engine.DupHandle(inst.Weak));
             }
             IntPtr list;
-            int kind = engine.Net.Member(target as Ref, target as TypeRef, member, out list);
+            bool nonPublic = null != f.Self && target is Ref && null == ((Ref)target).As && member.StartsWith("__base_", StringComparison.Ordinal);
+            int kind = engine.Net.Member(target as Ref, target as TypeRef, member, out list, nonPublic);
             if (3 == kind) return new FnItem { F = new NetMethod(engine.Net, target as Ref, target as TypeRef, engine.Track(list)) };
             engine.DestroyHandle(list);
             if (0 == kind) throw new AplError(6, "VALUE ERROR: " + name);
             return new ValItem { Eval = () => engine.Net.Get(target as Ref, target as TypeRef, member) };
+        }
+
+        /// <summary>
+        /// A name that is no variable, APL function, class or type: a member of the .NET object
+        /// of the running instance (its protected members too), else null.
+        /// </summary>
+        Item OwnMember(string name, Frame f)
+        {
+            if (null == f.Self || IntPtr.Zero == f.Self.Weak || f.Localized.Contains(name) || null != f.Class.FindField(name)) return null;
+            Arr v;
+            if (f.TryGet(name, out v) || null != ClassOrType(f, name)) return null;
+            Ref self = engine.Track(engine.DupHandle(f.Self.Weak));
+            IntPtr list;
+            int kind = engine.Net.Member(self, null, name, out list, true);
+            if (3 == kind) return new FnItem { F = new NetMethod(engine.Net, self, null, engine.Track(list)) };
+            engine.DestroyHandle(list);
+            if (0 == kind) return null;
+            return new ValItem { Eval = () => engine.Net.Get(self, null, name, true) };
         }
 
         List<Item> Build(List<Tok> toks, Frame f)
@@ -316,6 +391,22 @@ namespace TelsalinEngine
                         {
                             int close = Match(toks, i, T.LPar, T.RPar);
                             List<Tok> sub = toks.GetRange(i + 1, close - i - 1);
+                            // (expr).Name: a member of the value; (expr).Name←value sets it.
+                            if (close + 2 < toks.Count && toks[close + 1].Kind == T.Prim && toks[close + 1].Text == "." && toks[close + 2].Kind == T.Name)
+                            {
+                                string member = toks[close + 2].Text;
+                                if (close + 3 < toks.Count && toks[close + 3].Kind == T.Assign)
+                                {
+                                    items.Add(new AssignItem { Name = member, Target = sub });
+                                    i = close + 4;
+                                }
+                                else
+                                {
+                                    items.Add(MemberItem(Eval(sub, f).AsItem(), member, f, member));
+                                    i = close + 3;
+                                }
+                                break;
+                            }
                             items.Add(new ValItem { Eval = () => Eval(sub, f) });
                             i = close + 1;
                             break;
@@ -330,7 +421,10 @@ namespace TelsalinEngine
                         }
                         {
                             FnDef def = f.Function(t.Text);
-                            if (null == def)
+                            Item own = null == def ? OwnMember(t.Text, f) : null;
+                            if (null != own)
+                                items.Add(own);
+                            else if (null == def)
                             {
                                 string name = t.Text;
                                 items.Add(new ValItem { Eval = () => f.Get(name) });
@@ -345,6 +439,8 @@ namespace TelsalinEngine
                     case T.Sys:
                         if (t.Text == "⎕NEW")
                             items.Add(new FnItem { F = new NewFn(engine) });
+                        else if (t.Text == "⎕DR")
+                            items.Add(new FnItem { F = new CastFn(engine) });
                         else if (t.Text == "⎕BIND")
                             items.Add(new FnItem { F = new BindFn(engine, f) });
                         else if (sysFns.Contains(t.Text))
@@ -390,6 +486,7 @@ namespace TelsalinEngine
             switch (name)
             {
                 case "⎕IO": return Arr.Number(f.IO);
+                case "⎕NULL": return Arr.Scalar(new Ref(IntPtr.Zero));
                 case "⎕USING": return Arr.Vector((f.Using ?? new List<string>()).ConvertAll(u => (object)Arr.String(u)).ToArray());
                 case "⎕THIS":
                     if (null == f.Self) throw new AplError(6, "VALUE ERROR: ⎕THIS");
@@ -414,11 +511,17 @@ namespace TelsalinEngine
                 else foreach (object u in value.Items) f.Using.Add(Arr.Enclosed(u).Text());
                 return;
             }
-            if (null == a.Index && a.Name.IndexOf('.') > 0 && !f.Localized.Contains(a.Name))
+            if (null == a.Index && (null != a.Target || a.Name.IndexOf('.') > 0 && !f.Localized.Contains(a.Name)))
             {
-                string member;
-                object target = Target(a.Name, f, out member);
-                if (target is Instance && !ByNet((Instance)target, member))
+                string member = a.Name;
+                object target = null != a.Target ? Eval(a.Target, f).AsItem() : Target(a.Name, f, out member);
+                if (target is ClassRef)
+                {
+                    Dictionary<string, Arr> store = engine.SharedOf(((ClassRef)target).Class);
+                    store[member] = value;
+                    engine.Binder.Changed(store, member);
+                }
+                else if (target is Instance && !ByNet((Instance)target, member))
                 {
                     ((Instance)target).Fields[member] = value;
                     engine.Binder.Changed(((Instance)target).Fields, member);

@@ -31,7 +31,7 @@ namespace TelsalinEngine
     public sealed unsafe class Net
     {
         const int CB_LOAD = 1, CB_ISMEMBER = 5, CB_GETPROPERTY = 9, CB_SETPROPERTY = 10, CB_GETFIELD = 13,
-            CB_SETFIELD = 14, CB_ISTYPE = 15, CB_EXECUTEMETHOD = 31, CB_INUSE = 39,
+            CB_SETFIELD = 14, CB_GETTYPEOF = 43, CB_EXECUTEMETHOD = 31, CB_INUSE = 39,
             CB_NAMEISEVENT = 2, CB_SETEVENTHANDLER = 11, CB_SAMEREFERENCE = 42, CB_LOADASSEMBLIES = 34;
 
         readonly Engine engine;
@@ -67,7 +67,8 @@ namespace TelsalinEngine
         }
 
         /// <summary>
-        /// A .NET type by (dotted) name, tried under each ⎕USING namespace; null when none has it.
+        /// A .NET type by (dotted) name, tried under each ⎕USING namespace (in its assemblies,
+        /// else in those the process has loaded); null when none has it.
         /// </summary>
         public TypeRef FindType(List<string> usings, string name)
         {
@@ -81,12 +82,10 @@ namespace TelsalinEngine
             prefixes.Add("System.");
             foreach (string prefix in prefixes)
             {
-                IntPtr handle = IntPtr.Zero;
+                IntPtr handle;
                 fixed (char* full = prefix + name)
-                {
-                    int found = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, char*, IntPtr*, int>)engine.Callback(CB_ISTYPE))(engine.PThis, S, ac, full, &handle);
-                    if (0 != found) return new TypeRef(engine.Track(handle), prefix + name);
-                }
+                    handle = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, char*, IntPtr>)engine.Callback(CB_GETTYPEOF))(engine.PThis, S, ac, full);
+                if (IntPtr.Zero != handle) return new TypeRef(engine.Track(handle), prefix + name);
             }
             return null;
         }
@@ -159,23 +158,25 @@ namespace TelsalinEngine
 
         /// <summary>
         /// What a member of an object (or, with a type, a static member) is: 1 field, 2 property,
-        /// 3 method, 0 none; list gets the bridge's member list.
+        /// 3 method, 0 none; list gets the bridge's member list. A cast object is looked up in the
+        /// type it was cast to; nonPublic adds the object's own protected and private members.
         /// </summary>
-        public int Member(Ref obj, TypeRef type, string name, out IntPtr list)
+        public int Member(Ref obj, TypeRef type, string name, out IntPtr list, bool nonPublic = false)
         {
             int syn;
             IntPtr l;
             int kind;
+            if (null == type && null != obj) type = obj.As;
             fixed (char* n = name)
-                kind = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, int*, IntPtr*, int, int>)engine.Callback(CB_ISMEMBER))(engine.PThis, S, null == obj ? IntPtr.Zero : obj.Handle, null == type ? IntPtr.Zero : type.Type.Handle, n, &syn, &l, null == obj ? 0 : 8);
+                kind = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, int*, IntPtr*, int, int>)engine.Callback(CB_ISMEMBER))(engine.PThis, S, null == obj ? IntPtr.Zero : obj.Handle, null == type ? IntPtr.Zero : type.Type.Handle, n, &syn, &l, (null == obj ? 0 : 8) | (nonPublic ? 4 : 0));
             list = l;
             return kind;
         }
 
-        public Arr Get(Ref obj, TypeRef type, string name)
+        public Arr Get(Ref obj, TypeRef type, string name, bool nonPublic = false)
         {
             IntPtr list;
-            int kind = Member(obj, type, name, out list);
+            int kind = Member(obj, type, name, out list, nonPublic);
             if (1 != kind && 2 != kind) { engine.DestroyHandle(list); throw new AplError(6, "VALUE ERROR: " + name); }
             IntPtr slot = Slot();
             int err = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)engine.Callback(1 == kind ? CB_GETFIELD : CB_GETPROPERTY))(engine.PThis, S, null == obj ? IntPtr.Zero : obj.Handle, list, slot);
@@ -185,10 +186,10 @@ namespace TelsalinEngine
             return r;
         }
 
-        public void Set(Ref obj, TypeRef type, string name, Arr value)
+        public void Set(Ref obj, TypeRef type, string name, Arr value, bool nonPublic = false)
         {
             IntPtr list;
-            int kind = Member(obj, type, name, out list);
+            int kind = Member(obj, type, name, out list, nonPublic);
             if (1 != kind && 2 != kind) { engine.DestroyHandle(list); throw new AplError(6, "VALUE ERROR: " + name); }
             IntPtr slot = ArgSlot(value);
             IntPtr h = null == obj ? IntPtr.Zero : obj.Handle;
@@ -223,7 +224,7 @@ namespace TelsalinEngine
                 table = engine.Track(Construct(FindType(new List<string>(), "Collections.Hashtable"), null));
                 tables.Add(new KeyValuePair<Ref, Ref>(obj, table));
             }
-            byte[] ev = Encoding.UTF8.GetBytes(name + "\0"), handler = Encoding.UTF8.GetBytes(fn.Text() + "\0");
+            byte[] ev = Encoding.UTF8.GetBytes(name + "\0"), handler = Encoding.UTF8.GetBytes((fn.AsItem() is FnRef ? fn.AsItem().ToString() : fn.Text()) + "\0");
             int raised = engine.Exceptions, done;
             fixed (byte* e = ev)
             fixed (byte* h = handler)
@@ -243,6 +244,7 @@ namespace TelsalinEngine
             for (int i = 0; i < 168; i += 8) Marshal.WriteInt64(block, i, 0);
             IntPtr argSlot = ArgSlot(args), result = Slot();
             Marshal.WriteIntPtr(block, 0, null == obj ? IntPtr.Zero : obj.Handle);
+            if (null == type && null != obj) type = obj.As;
             Marshal.WriteIntPtr(block, 8, null == type ? IntPtr.Zero : type.Type.Handle);
             Marshal.WriteIntPtr(block, 16, list);
             Marshal.WriteIntPtr(block, 24, argSlot);

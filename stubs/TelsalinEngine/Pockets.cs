@@ -160,6 +160,7 @@ namespace TelsalinEngine
                 Marshal.WriteIntPtr(Data(r), e.DupHandle(h));
                 return r;
             }
+            if (a.IsScalar && a.Items[0] is FnRef) return FunctionRef(((FnRef)a.Items[0]).Name);
             if (a.IsScalar && !(a.Items[0] is double || a.Items[0] is char || a.Items[0] is Decf || a.Items[0] is Arr))
                 throw new AplError(11, "DOMAIN ERROR: " + a.Items[0] + " cannot be passed to .NET");
             int et = ElType(a);

@@ -82,7 +82,8 @@ namespace TelsalinEngine
         /// <summary>
         /// Reads a class script: :Namespace/:EndNamespace, :Class Name : Base,Interfaces/:EndClass,
         /// :Using, :Field [Public|Private] [Shared] [Type] Name[←expr], and ∇ functions with
-        /// :Access, :Implements Constructor and :Signature.
+        /// :Access, :Implements Constructor and :Signature. A class's own :Access line and
+        /// comments after a field are passed over.
         /// </summary>
         public static Workspace Parse(string name, string text)
         {
@@ -93,6 +94,7 @@ namespace TelsalinEngine
             FnDef fn = null;
             string[] lines = text.Replace("\r\n", "\n").Replace('\r', '\n').Split('\n');
             for (int n = 0; n < lines.Length; n++)
+            try
             {
                 string line = lines[n].Trim();
                 if (null != fn)
@@ -146,6 +148,8 @@ namespace TelsalinEngine
                     case ":field":
                         cls.Fields.Add(ParseField(rest));
                         break;
+                    case ":access":
+                        break;
                     default:
                         if (line.StartsWith("∇"))
                         {
@@ -157,6 +161,15 @@ namespace TelsalinEngine
                             throw new AplError(2, "SYNTAX ERROR: " + line);
                         break;
                 }
+            }
+            catch (AplError e)
+            {
+                if (0 == e.Line) e.Line = n + 1;
+                throw;
+            }
+            catch (Exception e)
+            {
+                throw new AplError(2, "SYNTAX ERROR: " + e.Message) { Line = n + 1 };
             }
             foreach (ClassDef c in ws.Classes.Values)
             {
@@ -200,9 +213,24 @@ namespace TelsalinEngine
             return false;
         }
 
+        /// <summary>
+        /// A line without its comment (a ⍝ outside quotes).
+        /// </summary>
+        static string Uncommented(string line)
+        {
+            bool quoted = false;
+            for (int i = 0; i < line.Length; i++)
+            {
+                if (line[i] == '\'') quoted = !quoted;
+                else if (line[i] == '⍝' && !quoted) return line.Substring(0, i).Trim();
+            }
+            return line;
+        }
+
         static FieldDef ParseField(string rest)
         {
             FieldDef f = new FieldDef();
+            rest = Uncommented(rest);
             int arrow = rest.IndexOf('←');
             if (arrow >= 0)
             {
@@ -217,7 +245,7 @@ namespace TelsalinEngine
                     case "public": f.Public = true; break;
                     case "private": f.Public = false; break;
                     case "shared": f.Shared = true; break;
-                    case "instance": case "readonly": break;
+                    case "instance": case "readonly": case "overridable": case "override": case "final": case "internal": case "abstract": break;
                     default: words.Add(w); break;
                 }
             }

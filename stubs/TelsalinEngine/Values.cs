@@ -131,8 +131,22 @@ namespace TelsalinEngine
     public sealed class Ref
     {
         public readonly IntPtr Handle;
+        /// <summary>
+        /// The type a cast (T ⎕DR obj) names: members are looked up there.
+        /// </summary>
+        public TypeRef As;
         public Ref(IntPtr handle) { Handle = handle; }
         public override string ToString() { return "#.[.NET object]"; }
+    }
+
+    /// <summary>
+    /// A reference to an APL function (⎕OR name): a .NET delegate or event handler runs it.
+    /// </summary>
+    public sealed class FnRef
+    {
+        public readonly string Name;
+        public FnRef(string name) { Name = name; }
+        public override string ToString() { return Name; }
     }
 
     /// <summary>
@@ -150,6 +164,10 @@ namespace TelsalinEngine
     public sealed class AplError : Exception
     {
         public readonly int En;
+        /// <summary>
+        /// The line of the script where a workspace failed to load (0: not known).
+        /// </summary>
+        public int Line;
         public AplError(int en, string message) : base(message) { En = en; }
     }
 }
