@@ -48,5 +48,24 @@ namespace Telsalin.Tests
             string html = site.PostBack("converter3.aspx", "conv", "100|212", "conv$C", "100", "conv$F", "212", "__EVENTTARGET", "conv", "__EVENTARGUMENT", "Export");
             Assert.Contains("Exported: 100 C = 212 F", html);
         }
+
+        [Fact]
+        public void AplPageIsCompiledAndAnswersFromThePostedValue()
+        {
+            Assert.Contains("<span id=\"Result\">42</span>", site.PostBack("apl/double.aspx", "Number", "21", "Go", "Double"));
+            // A syntax error in a copy of the page shows where it is in the page.
+            string page = System.IO.Path.Combine(Programs.Root, "web", "apl", "broken.aspx");
+            System.IO.File.WriteAllText(page, System.IO.File.ReadAllText(System.IO.Path.Combine(Programs.Root, "web", "apl", "double.aspx")).Replace("⍕2×", "'unclosed "));
+            try
+            {
+                System.Net.WebException e = Assert.Throws<System.Net.WebException>(() => site.Fetch("apl/broken.aspx"));
+                string html = new System.IO.StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                Assert.Contains("broken.aspx(4): error 2: SYNTAX ERROR", html);
+            }
+            finally
+            {
+                System.IO.File.Delete(page);
+            }
+        }
     }
 }

@@ -164,7 +164,7 @@ namespace Telsalin.Compiler
 						b.Append(AV.U(AV.KBD_SQUOTE));
 						consecNonAPL++;
 					}
-					b.Append("\"");
+					b.Append("''");
 					nonAplStreakLen = 0;
 					break;
 				case '\\':
