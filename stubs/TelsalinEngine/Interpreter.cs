@@ -331,8 +331,7 @@ namespace TelsalinEngine
                 target = engine.Track(engine.DupHandle(inst.Weak));
             }
             IntPtr list;
-            bool nonPublic = null != f.Self && target is Ref && null == ((Ref)target).As && member.StartsWith("__base_", StringComparison.Ordinal);
-            int kind = engine.Net.Member(target as Ref, target as TypeRef, member, out list, nonPublic);
+            int kind = engine.Net.Member(target as Ref, target as TypeRef, member, out list);
             if (3 == kind) return new FnItem { F = new NetMethod(engine.Net, target as Ref, target as TypeRef, engine.Track(list)) };
             engine.DestroyHandle(list);
             if (0 == kind) throw new AplError(6, "VALUE ERROR: " + name);
