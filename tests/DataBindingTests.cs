@@ -3,6 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using Telsalin.TypeConverters;
 using Xunit;
 
@@ -80,6 +83,48 @@ namespace Telsalin.Tests
             Probe.Call("Retitle", null, "Towns");
             Assert.Equal(new[] { "Title" }, changed);
             Assert.Equal("Towns", Prop(info, "Title"));
+        }
+
+        [Fact]
+        public void NamespacePropertiesArriveInTheirReportedTypes()
+        {
+            // Count holds a whole number, reported as Double: it reads as a double, before and
+            // after APL halves it; Title reads as a string.
+            object info = Probe.Call("Info", typeof(object));
+            Assert.IsType<string>(Prop(info, "Title"));
+            double count = (double)Prop(info, "Count");
+            Assert.Equal(count, Probe.Call("CountNow", typeof(double)));
+            Probe.Call("Halve", null);
+            Assert.Equal(count / 2, (double)Prop(info, "Count"));
+        }
+
+        [Fact]
+        public unsafe void MarkupRequestsAnswerFromTheNamedWorkspace()
+        {
+            // The markup extensions' requests 12 and 13, on the block LoadDataLibrary gives for a
+            // workspace file (its own copy, besides the one the probe loaded).
+            Assert.Equal("Stock", Probe.Call("ShelfTitle", typeof(string)));
+            Type module = typeof(ToTelsalin).Assembly.GetType("Module1");
+            const BindingFlags internals = BindingFlags.NonPublic | BindingFlags.Static;
+            IntPtr block = (IntPtr)Pointer.Unbox(module.GetMethod("LoadDataLibrary", internals).Invoke(null, new object[] { Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Telsalin.Tests.dws"), "Title" }));
+            MethodInfo bind = module.GetMethods(internals).First(m => m.Name == "SyncDoDataBind" && m.GetParameters()[4].ParameterType == typeof(string));
+            Func<int, string, Type, object> request = (op, name, t) =>
+            {
+                object[] args = { block, op, 0, 0, name, 0, 0, t, null };
+                bind.Invoke(null, args);
+                return args[8];
+            };
+
+            // A text variable: a namespace with that one property, read and written.
+            object title = request(12, "Title", null);
+            Assert.Equal("Stock", Prop(title, "Title"));
+            title.GetType().GetProperty("Title").SetValue(title, "Books");
+            // A function: a delegate that runs it, and sees the value written.
+            Func<double, string> label = (Func<double, string>)request(13, "Label", typeof(Func<double, string>));
+            Assert.Equal("Books 3", label(3));
+            // A matrix: its rows.
+            Assert.Equal(2, ((IList)request(12, "Grid", null)).Count);
+            Assert.Equal("Stock", Probe.Call("ShelfTitle", typeof(string)));
         }
 
         [Fact]

@@ -17,6 +17,10 @@ namespace TelsalinEngine
         public Dictionary<string, Arr> Store;
         public string Field;
         public string[] Props;
+        /// <summary>
+        /// The TypeCodes reported for the properties.
+        /// </summary>
+        public int[] Types;
         public Ref Handler;
     }
 
@@ -44,9 +48,9 @@ namespace TelsalinEngine
         /// </summary>
         public Ref Bind(Dictionary<string, Arr> store, string field, string[] props, int kind)
         {
-            Binding b = new Binding { Id = Bindings.Count + 1, Token = nextToken++, Kind = kind, Store = store, Field = field, Props = props };
             Arr value = null == field ? null : store[field];
             int[] types = props.Select((p, k) => TypeCodeOf(0 == kind ? store[p].AsItem() : value.Count > k ? value.Items[k] : null)).ToArray();
+            Binding b = new Binding { Id = Bindings.Count + 1, Token = nextToken++, Kind = kind, Store = store, Field = field, Props = props, Types = types };
             IntPtr info = Marshal.AllocHGlobal(64);
             for (int i = 0; i < 64; i += 8) Marshal.WriteInt64(info, i, 0);
             Marshal.WriteInt32(info, 16, b.Id);
@@ -168,7 +172,7 @@ namespace TelsalinEngine
             if (FixShallowCopy == op) return 0;
             if (0 == b.Kind)
             {
-                if (GetItem == op) { Answer(value, b.Store[name]); return 0; }
+                if (GetItem == op) { AnswerAs(value, b.Store[name], b.Types[Array.IndexOf(b.Props, name)]); return 0; }
                 if (SetItem == op) { b.Store[name] = v ?? Arr.Empty; return 1; }
                 throw new AplError(11, "DOMAIN ERROR: request " + op);
             }
@@ -233,19 +237,32 @@ namespace TelsalinEngine
         }
 
         /// <summary>
-        /// The markup's requests by name: 12 binds the shared field of that name, 13 refers to
-        /// the shared function of that name.
+        /// A namespace's value in the type reported for its property: numbers as doubles, a
+        /// character as text.
+        /// </summary>
+        void AnswerAs(IntPtr value, Arr a, int typeCode)
+        {
+            if ((int)TypeCode.String == typeCode && a.IsScalar && a.Items[0] is char) a = Arr.String(a.Items[0].ToString());
+            Marshal.WriteIntPtr(value, Pockets.FromArr(engine, engine.CurrentS, a, (int)TypeCode.Double == typeCode));
+        }
+
+        /// <summary>
+        /// The markup's requests by name, in the classes of the workspaces loaded through the
+        /// requesting block: 12 binds the shared field of that name (a matrix as rows, a nested
+        /// vector as a list, any other value as a namespace whose one property it is), 13 refers
+        /// to the function of that name.
         /// </summary>
         int ByName(int op, string name, IntPtr value)
         {
             foreach (ClassDef c in engine.Classes())
             {
-                if (Proxy == op && null != c.FindField(name))
+                if (Proxy == op && c.Fields.Exists(f => f.Name == name && f.Shared))
                 {
                     Dictionary<string, Arr> store = engine.SharedOf(c);
                     Arr data = store[name];
-                    Binding old = Bindings.Find(x => x.Store == store && x.Field == name);
-                    Ref h = null != old ? old.Handler : Bind(store, name, new string[0], 2 == data.Rank ? 2 : 1);
+                    int kind = 2 == data.Rank ? 2 : 1 == data.Rank && !data.IsText() && data.Items.Any(x => x is Arr) ? 1 : 0;
+                    Binding old = Bindings.Find(x => x.Store == store && (x.Field == name || 0 == x.Kind && x.Props.SequenceEqual(new[] { name })));
+                    Ref h = null != old ? old.Handler : 0 == kind ? Bind(store, null, new[] { name }, 0) : Bind(store, name, new string[0], kind);
                     Answer(value, Arr.Scalar(h));
                     return 0;
                 }

@@ -61,6 +61,7 @@ namespace TelsalinEngine
         public readonly DataBinder Binder;
         public string LastMessage { get { return lastMessage; } }
         readonly Dictionary<string, Workspace> workspaces = new Dictionary<string, Workspace>();
+        readonly Dictionary<IntPtr, List<Workspace>> loadedThrough = new Dictionary<IntPtr, List<Workspace>>();
         readonly Dictionary<int, object> objects = new Dictionary<int, object>();
         readonly Dictionary<ClassDef, Dictionary<string, Arr>> shared = new Dictionary<ClassDef, Dictionary<string, Arr>>();
         readonly HashSet<string> netTypes = new HashSet<string>();
@@ -230,16 +231,22 @@ namespace TelsalinEngine
             return Guard(s, () =>
             {
                 string wsName = Marshal.PtrToStringUni(name);
-                if (workspaces.ContainsKey(wsName)) return 0;
-                byte[] bytes = new byte[length];
-                Marshal.Copy(image, bytes, 0, (int)length);
-                Workspace ws = Workspace.Parse(wsName, new UTF8Encoding(false).GetString(bytes).TrimStart('\uFEFF'));
-                workspaces[wsName] = ws;
-                foreach (ClassDef c in ws.Classes.Values)
+                Workspace ws;
+                if (!workspaces.TryGetValue(wsName, out ws))
                 {
-                    c.Index = next++;
-                    objects[c.Index] = c;
+                    byte[] bytes = new byte[length];
+                    Marshal.Copy(image, bytes, 0, (int)length);
+                    ws = Workspace.Parse(wsName, new UTF8Encoding(false).GetString(bytes).TrimStart('\uFEFF'));
+                    workspaces[wsName] = ws;
+                    foreach (ClassDef c in ws.Classes.Values)
+                    {
+                        c.Index = next++;
+                        objects[c.Index] = c;
+                    }
                 }
+                List<Workspace> own;
+                if (!loadedThrough.TryGetValue(s, out own)) loadedThrough[s] = own = new List<Workspace>();
+                if (!own.Contains(ws)) own.Add(ws);
                 return 0;
             });
         }
@@ -383,6 +390,7 @@ namespace TelsalinEngine
                 string name = Marshal.PtrToStringUni(assembly);
                 if (!workspaces.TryGetValue(name, out ws)) return 0;
                 workspaces.Remove(name);
+                foreach (List<Workspace> own in loadedThrough.Values) own.Remove(ws);
                 foreach (int k in new List<int>(objects.Keys))
                 {
                     object o = objects[k];
@@ -489,11 +497,13 @@ namespace TelsalinEngine
         }
 
         /// <summary>
-        /// The classes of every loaded workspace.
+        /// The classes of the workspaces loaded through the running interface block, else of
+        /// every loaded workspace.
         /// </summary>
         public IEnumerable<ClassDef> Classes()
         {
-            foreach (Workspace ws in workspaces.Values)
+            List<Workspace> own;
+            foreach (Workspace ws in loadedThrough.TryGetValue(CurrentS, out own) ? own : (IEnumerable<Workspace>)workspaces.Values)
                 foreach (ClassDef c in ws.Classes.Values) yield return c;
         }
 

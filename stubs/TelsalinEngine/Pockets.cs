@@ -107,9 +107,9 @@ namespace TelsalinEngine
 
         /// <summary>
         /// The element type that holds every item: the narrowest integer type for whole numbers,
-        /// doubles, characters, decimals, else nested (PNTR).
+        /// doubles, characters, decimals, else nested (PNTR); numbers all as doubles when doubles is set.
         /// </summary>
-        static int ElType(Arr a)
+        static int ElType(Arr a, bool doubles)
         {
             bool allNum = true, allChar = true, allDecf = true, whole = true;
             double min = 0, max = 0;
@@ -130,7 +130,7 @@ namespace TelsalinEngine
             if (allChar) return WCHAR16;
             if (allDecf) return DECF;
             if (!allNum) return PNTR;
-            if (!whole) return DOUB;
+            if (!whole || doubles) return DOUB;
             if (min >= 0 && max <= 1) return BOOL;
             if (min >= sbyte.MinValue && max <= sbyte.MaxValue) return SINT;
             if (min >= short.MinValue && max <= short.MaxValue) return INTG;
@@ -148,9 +148,10 @@ namespace TelsalinEngine
         }
 
         /// <summary>
-        /// A new pocket for an array (the receiver releases it).
+        /// A new pocket for an array (the receiver releases it); with doubles, its numbers are
+        /// doubles whatever their values.
         /// </summary>
-        public static IntPtr FromArr(Engine e, IntPtr s, Arr a)
+        public static IntPtr FromArr(Engine e, IntPtr s, Arr a, bool doubles = false)
         {
             if (a.IsScalar && (a.Items[0] is Ref || a.Items[0] is TypeRef || a.Items[0] is Instance))
             {
@@ -163,7 +164,7 @@ namespace TelsalinEngine
             if (a.IsScalar && a.Items[0] is FnRef) return FunctionRef(((FnRef)a.Items[0]).Name);
             if (a.IsScalar && !(a.Items[0] is double || a.Items[0] is char || a.Items[0] is Decf || a.Items[0] is Arr))
                 throw new AplError(11, "DOMAIN ERROR: " + a.Items[0] + " cannot be passed to .NET");
-            int et = ElType(a);
+            int et = ElType(a, doubles);
             IntPtr p = New(TYPESIMPLE, et, a.Shape, a.Count);
             IntPtr d = Data(p);
             for (int i = 0; i < a.Count; i++)
