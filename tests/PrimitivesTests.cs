@@ -56,6 +56,52 @@ namespace Telsalin.Tests
         }
 
         [Fact]
+        public void OneItemArraysExtendAndNumbersCompareWithinTolerance()
+        {
+            object[] r = (object[])Probe.Call("Extension", typeof(object[]));
+            Assert.Equal(new object[] { new[] { 2, 3, 4 }, new[] { 1, 0, 0 }, 1, 2, 1, 1 }, r);
+        }
+
+        [Fact]
+        public void ReductionAndReverseWorkAlongTheLastAxis()
+        {
+            object[] r = (object[])Probe.Call("Reductions", typeof(object[]));
+            Assert.Equal(new[] { 6, 15 }, r[0]);
+            Assert.Equal(new[,] { { 3, 2, 1 }, { 6, 5, 4 } }, r[1]);
+            // The reduction of two vectors is one enclosed vector.
+            Assert.Equal(new int[0], r[2]);
+            Assert.Equal(new[] { 4, 6 }, r[3]);
+        }
+
+        [Fact]
+        public void EmptyVectorsKeepTheirPlaceInStrandsAndTheirPrototype()
+        {
+            Assert.Equal(new object[] { new[] { 3 }, 0, 1 }, (object[])Probe.Call("Strands", typeof(object[])));
+        }
+
+        [Fact]
+        public void NiladicFunctionWithoutResultRunsAsAStatement()
+        {
+            Assert.Equal(2, Probe.Call("Ticks", typeof(int)));
+        }
+
+        [Fact]
+        public void LengthAndIndexFaultsAreAplErrors()
+        {
+            foreach (int n in new[] { 1, 2, 4 })
+                Assert.Equal(5, Assert.Throws<TelsalinErrorException>(() => Probe.Call("Fault", typeof(object), n)).en);
+            Assert.Equal(3, Assert.Throws<TelsalinErrorException>(() => Probe.Call("Fault", typeof(object), 3)).en);
+        }
+
+        [Fact]
+        public void NetObjectsUnderPrimitivesGoThroughTheBridge()
+        {
+            var sb = new System.Text.StringBuilder("abc");
+            object[] r = (object[])Probe.Call("Objects", typeof(object[]), sb, sb, 1.5m);
+            Assert.Equal(new object[] { 1, 1, 1, 1, new System.TimeSpan(3, 30, 0), "abc", "1.5" }, r);
+        }
+
+        [Fact]
         public void AplErrorsReachTheCallerWithNumberAndMessage()
         {
             var refused = Assert.Throws<TelsalinErrorException>(() => new aplclasses5::APLClasses.Primitives(2));

@@ -43,6 +43,15 @@ namespace Telsalin.Tests
         }
 
         [Fact]
+        public void Converter2EncodesWhatWasTyped()
+        {
+            // A quote would end the attribute; both come back as text in the boxes.
+            string html = site.PostBack("converter2.aspx", "conv", "|", "conv$C", "\"5\" < 6", "conv$F", "");
+            Assert.Contains("name=\"conv$C\" value=\"&quot;5&quot; &lt; 6\"", html);
+            Assert.Contains("name=\"conv\" value=\"&quot;5&quot; &lt; 6|\"", html);
+        }
+
+        [Fact]
         public void Converter3ExportsBothValuesToThePage()
         {
             string html = site.PostBack("converter3.aspx", "conv", "100|212", "conv$C", "100", "conv$F", "212", "__EVENTTARGET", "conv", "__EVENTARGUMENT", "Export");

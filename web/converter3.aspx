@@ -3,7 +3,7 @@
 <script runat="server">
   void Exported(object sender, DalvaTia.ExportEventArgs e)
   {
-    Result.Text = "Exported: " + e.Centigrade + " C = " + e.Fahrenheit + " F";
+    Result.Text = HttpUtility.HtmlEncode("Exported: " + e.Centigrade + " C = " + e.Fahrenheit + " F");
   }
 </script>
 <html>

@@ -29,7 +29,7 @@ unsafe static class HostServices
     static IntPtr Value(Arr a)
     {
         IntPtr lp = Block(64);
-        Marshal.WriteIntPtr(lp, Pockets.FromArr(engine, s, a));
+        Marshal.WriteIntPtr(lp, Pockets.FromArr(engine, a));
         return lp;
     }
 

@@ -220,7 +220,7 @@ namespace TelsalinEngine
                     return i;
                 case Remove:
                 case IndexOf:
-                    int k = i >= 0 ? i : items.FindIndex(x => Prim.Match(Arr.Enclosed(x), v));
+                    int k = i >= 0 ? i : items.FindIndex(x => Prim.Match(Arr.Enclosed(x), v, engine.Net));
                     if (IndexOf == op || k < 0) return k;
                     items.RemoveAt(k);
                     break;
@@ -233,7 +233,7 @@ namespace TelsalinEngine
 
         void Answer(IntPtr value, Arr a)
         {
-            Marshal.WriteIntPtr(value, Pockets.FromArr(engine, engine.CurrentS, a));
+            Marshal.WriteIntPtr(value, Pockets.FromArr(engine, a));
         }
 
         /// <summary>
@@ -243,7 +243,7 @@ namespace TelsalinEngine
         void AnswerAs(IntPtr value, Arr a, int typeCode)
         {
             if ((int)TypeCode.String == typeCode && a.IsScalar && a.Items[0] is char) a = Arr.String(a.Items[0].ToString());
-            Marshal.WriteIntPtr(value, Pockets.FromArr(engine, engine.CurrentS, a, (int)TypeCode.Double == typeCode));
+            Marshal.WriteIntPtr(value, Pockets.FromArr(engine, a, (int)TypeCode.Double == typeCode));
         }
 
         /// <summary>

@@ -64,7 +64,6 @@ namespace TelsalinEngine
         readonly Dictionary<IntPtr, List<Workspace>> loadedThrough = new Dictionary<IntPtr, List<Workspace>>();
         readonly Dictionary<int, object> objects = new Dictionary<int, object>();
         readonly Dictionary<ClassDef, Dictionary<string, Arr>> shared = new Dictionary<ClassDef, Dictionary<string, Arr>>();
-        readonly HashSet<string> netTypes = new HashSet<string>();
         readonly List<Ref> tracked = new List<Ref>();
         readonly Dictionary<object, List<KeyValuePair<Ref, Ref>>> eventTables = new Dictionary<object, List<KeyValuePair<Ref, Ref>>>();
         int next = 1, depth;
@@ -236,7 +235,7 @@ namespace TelsalinEngine
                 {
                     byte[] bytes = new byte[length];
                     Marshal.Copy(image, bytes, 0, (int)length);
-                    ws = Workspace.Parse(wsName, new UTF8Encoding(false).GetString(bytes).TrimStart('\uFEFF'));
+                    ws = Workspace.Parse(new UTF8Encoding(false).GetString(bytes).TrimStart('\uFEFF'));
                     workspaces[wsName] = ws;
                     foreach (ClassDef c in ws.Classes.Values)
                     {
@@ -341,7 +340,7 @@ namespace TelsalinEngine
                 Arr right = IntPtr.Zero == arg ? null : Pockets.ToArr(this, arg);
                 if (null != right && null == def.Right) throw new AplError(5, "LENGTH ERROR: " + name + " takes no argument");
                 Arr r = interpreter.Run(def, self, null, right, 1);
-                if (null != r) Marshal.WriteIntPtr(result, Pockets.FromArr(this, s, r));
+                if (null != r) Marshal.WriteIntPtr(result, Pockets.FromArr(this, r));
                 return 0;
             });
         }
@@ -365,7 +364,7 @@ namespace TelsalinEngine
                 }
                 Arr v;
                 if (!store.TryGetValue(n, out v)) throw new AplError(6, "VALUE ERROR: " + n);
-                Marshal.WriteIntPtr(result, Pockets.FromArr(this, s, v));
+                Marshal.WriteIntPtr(result, Pockets.FromArr(this, v));
                 return 0;
             });
         }
@@ -429,21 +428,19 @@ namespace TelsalinEngine
         }
 
         /// <summary>
-        /// A .NET exception reached APL: it stays for ⎕EXCEPTION, its message for ⎕DM.
+        /// A .NET exception reached APL: its message is the last error's (the stand-in has no
+        /// ⎕EXCEPTION, so the exception's handle is freed); Exceptions counts them.
         /// </summary>
-        public IntPtr LastException;
         public int Exceptions;
 
         int SetException(IntPtr s, IntPtr exception, IntPtr message)
         {
             lock (this)
             {
-                IntPtr old = LastException;
-                LastException = exception;
                 Exceptions++;
                 lastMessage = Marshal.PtrToStringUni(message);
                 CurrentS = s;
-                DestroyHandle(old);
+                DestroyHandle(exception);
             }
             return 0;
         }
@@ -458,13 +455,10 @@ namespace TelsalinEngine
         }
 
         /// <summary>
-        /// The host's settings (name=value) the engine runs with.
+        /// A setting of the hosting interpreter: the stand-in has none that changes what it does.
         /// </summary>
-        public readonly Dictionary<string, string> Settings = new Dictionary<string, string>();
-
         int Setting(IntPtr s, IntPtr name, IntPtr value)
         {
-            lock (this) Settings[Marshal.PtrToStringUni(name)] = Marshal.PtrToStringUni(value);
             return 0;
         }
 
@@ -507,9 +501,11 @@ namespace TelsalinEngine
                 foreach (ClassDef c in ws.Classes.Values) yield return c;
         }
 
+        /// <summary>
+        /// A .NET type the engine can name: the stand-in finds types when it meets their names.
+        /// </summary>
         int AddType(IntPtr s, IntPtr assembly, IntPtr type)
         {
-            lock (netTypes) netTypes.Add(Marshal.PtrToStringUni(type));
             return 0;
         }
     }

@@ -159,8 +159,10 @@ namespace TelsalinEngine
         abstract class Item { }
         /// <summary>
         /// A value; Spread marks a numeric literal, whose numbers are items of a strand each.
+        /// Run, for a niladic function, calls it where it may give no result (alone in a
+        /// statement).
         /// </summary>
-        sealed class ValItem : Item { public Func<Arr> Eval; public bool Spread; }
+        sealed class ValItem : Item { public Func<Arr> Eval; public bool Spread; public Func<Arr> Run; }
         sealed class FnItem : Item { public Fn F; }
         /// <summary>
         /// name←, name[index]←, or (target).name← when Target is given.
@@ -318,7 +320,7 @@ namespace TelsalinEngine
             {
                 FnDef fn = cls.Class.FindFunction(member);
                 if (null != fn && null != fn.Right) return new FnItem { F = new UserFn(this, fn, null, f.IO) };
-                if (null != fn) return new ValItem { Eval = () => Run(fn, null, null, null, f.IO) };
+                if (null != fn) return Niladic(fn, null, f);
                 return new ValItem { Eval = () => MemberValue(cls, member, f) };
             }
             Instance inst = target as Instance;
@@ -326,7 +328,7 @@ namespace TelsalinEngine
             {
                 FnDef def = inst.Class.FindFunction(member);
                 if (null != def && null != def.Right) return new FnItem { F = new UserFn(this, def, inst, f.IO) };
-                if (null != def) return new ValItem { Eval = () => Run(def, inst, null, null, f.IO) };
+                if (null != def) return Niladic(def, inst, f);
                 if (!ByNet(inst, member)) return new ValItem { Eval = () => MemberValue(inst, member, f) };
                 target = engine.Track(engine.DupHandle(inst.Weak));
             }
@@ -336,6 +338,15 @@ namespace TelsalinEngine
             engine.DestroyHandle(list);
             if (0 == kind) throw new AplError(6, "VALUE ERROR: " + name);
             return new ValItem { Eval = () => engine.Net.Get(target as Ref, target as TypeRef, member) };
+        }
+
+        /// <summary>
+        /// A niladic function of an instance (null: of its class) as a value.
+        /// </summary>
+        ValItem Niladic(FnDef def, Instance self, Frame f)
+        {
+            Func<Arr> run = () => Run(def, self, null, null, f.IO);
+            return new ValItem { Run = run, Eval = () => run() ?? throw new AplError(6, "VALUE ERROR: " + def.Name + " gives no result") };
         }
 
         /// <summary>
@@ -383,7 +394,7 @@ namespace TelsalinEngine
                 {
                     case T.Num:
                     case T.Str:
-                        items.Add(new ValItem { Eval = () => t.Value, Spread = t.Kind == T.Num });
+                        items.Add(new ValItem { Eval = () => t.Value, Spread = t.Kind == T.Num && t.Value.Count > 0 });
                         i++;
                         break;
                     case T.LPar:
@@ -413,7 +424,6 @@ namespace TelsalinEngine
                     case T.Name:
                         if (t.Text.IndexOf('.') > 0)
                         {
-                            Arr whole;
                             items.Add(Dotted(t.Text, f));
                             i++;
                             break;
@@ -429,7 +439,7 @@ namespace TelsalinEngine
                                 items.Add(new ValItem { Eval = () => f.Get(name) });
                             }
                             else if (null == def.Right)
-                                items.Add(new ValItem { Eval = () => Run(def, f.Self, null, null, f.IO) ?? throw new AplError(6, "VALUE ERROR: " + def.Name + " gives no result") });
+                                items.Add(Niladic(def, f.Self, f));
                             else
                                 items.Add(new FnItem { F = new UserFn(this, def, f.Self, f.IO) });
                             i++;
@@ -613,7 +623,11 @@ namespace TelsalinEngine
         /// </summary>
         public Arr Eval(List<Tok> toks, Frame f)
         {
-            List<Item> items = Build(toks, f);
+            return Eval(Build(toks, f), f);
+        }
+
+        Arr Eval(List<Item> items, Frame f)
+        {
             // A .NET method with neither a value nor a function on its right is called without
             // arguments.
             for (int k = 0; k < items.Count; k++)
@@ -730,7 +744,15 @@ namespace TelsalinEngine
                 Stmt s = stmts[pc];
                 switch (s.Kind)
                 {
-                    case K.Expr: Eval(s.Toks, f); pc++; break;
+                    case K.Expr:
+                        {
+                            // A niladic function alone may give no result.
+                            List<Item> items = Build(s.Toks, f);
+                            ValItem alone = 1 == items.Count ? items[0] as ValItem : null;
+                            if (null != alone && null != alone.Run) alone.Run(); else Eval(items, f);
+                            pc++;
+                            break;
+                        }
                     case K.If:
                         {
                             int k = pc;

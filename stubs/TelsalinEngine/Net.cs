@@ -32,7 +32,8 @@ namespace TelsalinEngine
     {
         const int CB_LOAD = 1, CB_ISMEMBER = 5, CB_GETPROPERTY = 9, CB_SETPROPERTY = 10, CB_GETFIELD = 13,
             CB_SETFIELD = 14, CB_GETTYPEOF = 43, CB_EXECUTEMETHOD = 31, CB_INUSE = 39,
-            CB_NAMEISEVENT = 2, CB_SETEVENTHANDLER = 11, CB_SAMEREFERENCE = 42, CB_LOADASSEMBLIES = 34;
+            CB_NAMEISEVENT = 2, CB_SETEVENTHANDLER = 11, CB_SAMEREFERENCE = 42, CB_LOADASSEMBLIES = 34,
+            CB_CAST = 35, CB_TOSTRING = 47, CB_RUNOPERATOR = 56, CB_RUNMOPERATOR = 57;
 
         readonly Engine engine;
         readonly Dictionary<string, IntPtr> caches = new Dictionary<string, IntPtr>();
@@ -100,7 +101,7 @@ namespace TelsalinEngine
         IntPtr ArgSlot(Arr args)
         {
             IntPtr slot = Slot();
-            if (null != args) Marshal.WriteIntPtr(slot, Pockets.FromArr(engine, S, args));
+            if (null != args) Marshal.WriteIntPtr(slot, Pockets.FromArr(engine, args));
             return slot;
         }
 
@@ -186,10 +187,10 @@ namespace TelsalinEngine
             return r;
         }
 
-        public void Set(Ref obj, TypeRef type, string name, Arr value, bool nonPublic = false)
+        public void Set(Ref obj, TypeRef type, string name, Arr value)
         {
             IntPtr list;
-            int kind = Member(obj, type, name, out list, nonPublic);
+            int kind = Member(obj, type, name, out list);
             if (1 != kind && 2 != kind) { engine.DestroyHandle(list); throw new AplError(6, "VALUE ERROR: " + name); }
             IntPtr slot = ArgSlot(value);
             IntPtr h = null == obj ? IntPtr.Zero : obj.Handle;
@@ -232,6 +233,48 @@ namespace TelsalinEngine
             if (raised != engine.Exceptions) throw new AplError(90, engine.LastMessage);
             if (0 == done) throw new AplError(11, "DOMAIN ERROR: " + member);
             return true;
+        }
+
+        /// <summary>
+        /// A scalar primitive (its glyph) on items of which one or both are .NET objects, through
+        /// the bridge's operator entries (l null: monadic); an item that is no object goes as an
+        /// APL value. A null reference equals nothing but another one.
+        /// </summary>
+        public object Operator(char glyph, object l, object r)
+        {
+            Ref lr = l as Ref, rr = r as Ref;
+            if (null != lr && IntPtr.Zero == lr.Handle || null != rr && IntPtr.Zero == rr.Handle)
+            {
+                if ('=' != glyph && '≠' != glyph) throw new AplError(11, "DOMAIN ERROR");
+                return (null != lr && null != rr && lr.Handle == rr.Handle) == ('=' == glyph) ? 1.0 : 0.0;
+            }
+            object value = null != l && null == lr ? l : null == rr ? r : null;
+            IntPtr args = ArgSlot(null == value ? null : Arr.Scalar(value)), result = Slot();
+            int err = null == l
+                ? ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, int, int>)engine.Callback(CB_RUNMOPERATOR))(engine.PThis, S, args, rr.Handle, glyph)
+                : ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int, int>)engine.Callback(CB_RUNOPERATOR))(engine.PThis, S, args, null == lr ? IntPtr.Zero : lr.Handle, null == rr ? IntPtr.Zero : rr.Handle, result, glyph);
+            Arr monadic = Take(args), dyadic = Take(result), got = null == l ? monadic : dyadic;
+            if (0 != err || null == got) throw new AplError(0 == err || 11 == err ? 11 : err, 0 == err || 11 == err ? "DOMAIN ERROR" : engine.LastMessage);
+            return got.AsItem();
+        }
+
+        /// <summary>
+        /// ⍕ of an item: a .NET object's ToString through the bridge (in the type it was cast
+        /// to); a decimal float as the .NET number it stands for.
+        /// </summary>
+        public string Text(object item)
+        {
+            Ref obj = item as Ref;
+            if (item is Decf)
+            {
+                IntPtr args = ArgSlot(Arr.Scalar(item));
+                obj = engine.Track(((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, int, IntPtr, IntPtr, IntPtr, IntPtr>)engine.Callback(CB_CAST))(engine.PThis, S, 0, FindType(new List<string>(), "Object").Type.Handle, IntPtr.Zero, args));
+                Take(args);
+            }
+            if (null == obj) return item.ToString();
+            IntPtr slot = Slot();
+            ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)engine.Callback(CB_TOSTRING))(engine.PThis, S, obj.Handle, null == obj.As ? IntPtr.Zero : obj.As.Type.Handle, slot);
+            return Take(slot).Text();
         }
 
         /// <summary>

@@ -149,9 +149,10 @@ namespace TelsalinEngine
 
         /// <summary>
         /// A new pocket for an array (the receiver releases it); with doubles, its numbers are
-        /// doubles whatever their values.
+        /// doubles whatever their values. .NET references in it get new handles from engine e
+        /// (null will do for an array without them).
         /// </summary>
-        public static IntPtr FromArr(Engine e, IntPtr s, Arr a, bool doubles = false)
+        public static IntPtr FromArr(Engine e, Arr a, bool doubles = false)
         {
             if (a.IsScalar && (a.Items[0] is Ref || a.Items[0] is TypeRef || a.Items[0] is Instance))
             {
@@ -178,7 +179,7 @@ namespace TelsalinEngine
                     case DOUB: Marshal.WriteInt64(d, 8 * i, BitConverter.DoubleToInt64Bits((double)o)); break;
                     case WCHAR16: Marshal.WriteInt16(d, 2 * i, (short)(char)o); break;
                     case DECF: Marshal.WriteInt64(d, 16 * i, (long)((Decf)o).Lo); Marshal.WriteInt64(d, 16 * i + 8, (long)((Decf)o).Hi); break;
-                    case PNTR: Marshal.WriteIntPtr(d, 8 * i, FromArr(e, s, Arr.Enclosed(o))); break;
+                    case PNTR: Marshal.WriteIntPtr(d, 8 * i, FromArr(e, Arr.Enclosed(o))); break;
                 }
             }
             return p;

@@ -42,40 +42,71 @@ namespace TelsalinEngine
             return d == 1;
         }
 
+        Net Net { get { return frame.I.Engine.Net; } }
+
         /// <summary>
-        /// A scalar function applied item by item, into nested items, with scalar extension.
+        /// The shape two arguments agree on: a scalar or one-item argument is extended to the
+        /// other's.
         /// </summary>
-        public static Arr Pervade(Arr l, Arr r, Func<object, object, object> f)
+        public static Arr Agreed(Arr l, Arr r)
         {
-            if (!l.IsScalar && !r.IsScalar && !l.Shape.SequenceEqual(r.Shape))
+            bool lOne = 1 == l.Count, rOne = 1 == r.Count;
+            if (!lOne && !rOne && !l.Shape.SequenceEqual(r.Shape))
                 throw new AplError(l.Rank == r.Rank ? 5 : 4, l.Rank == r.Rank ? "LENGTH ERROR" : "RANK ERROR");
-            Arr shape = l.IsScalar ? r : l;
+            return lOne && (!rOne || r.Rank > l.Rank) ? r : l;
+        }
+
+        /// <summary>
+        /// A scalar function applied item by item, into nested items, with scalar extension; a
+        /// .NET object as an item goes through the bridge's operator for the glyph.
+        /// </summary>
+        Arr Pervade(Arr l, Arr r, Func<object, object, object> f)
+        {
+            Arr shape = Agreed(l, r);
             object[] items = new object[shape.Count];
             for (int i = 0; i < items.Length; i++)
             {
-                object a = l.IsScalar ? l.Items[0] : l.Items[i];
-                object b = r.IsScalar ? r.Items[0] : r.Items[i];
-                items[i] = (a is Arr || b is Arr) ? Pervade(Arr.Enclosed(a), Arr.Enclosed(b), f).AsItem() : f(a, b);
+                object a = l.Items[1 == l.Count ? 0 : i];
+                object b = r.Items[1 == r.Count ? 0 : i];
+                items[i] = (a is Arr || b is Arr) ? Pervade(Arr.Enclosed(a), Arr.Enclosed(b), f).AsItem() : a is Ref || b is Ref ? Net.Operator(glyph, a, b) : f(a, b);
             }
             return new Arr(shape.Shape, items);
         }
 
-        static Arr Pervade1(Arr r, Func<object, object> f)
+        Arr Pervade1(Arr r, Func<object, object> f)
         {
-            return new Arr(r.Shape, Array.ConvertAll(r.Items, o => o is Arr ? Pervade1((Arr)o, f).AsItem() : f(o)));
+            return new Arr(r.Shape, Array.ConvertAll(r.Items, o => o is Arr ? Pervade1((Arr)o, f).AsItem() : o is Ref ? Net.Operator(glyph, null, o) : f(o)));
         }
 
-        static bool Same(object a, object b)
+        /// <summary>
+        /// Two numbers equal within the comparison tolerance (relative, 1E¯14).
+        /// </summary>
+        static bool Tolerant(double a, double b)
         {
-            if (a is Arr || b is Arr) return Match(Arr.Enclosed(a), Arr.Enclosed(b));
+            return a == b || Math.Abs(a - b) <= 1e-14 * Math.Max(Math.Abs(a), Math.Abs(b));
+        }
+
+        /// <summary>
+        /// Two items alike: numbers within the tolerance, .NET objects by the bridge's =, nested
+        /// arrays when they match.
+        /// </summary>
+        static bool Same(object a, object b, Net net)
+        {
+            if (a is Arr || b is Arr) return Match(Arr.Enclosed(a), Arr.Enclosed(b), net);
+            if (a is Ref || b is Ref) return 1.0.Equals(net.Operator('=', a, b));
+            if (a is double && b is double) return Tolerant((double)a, (double)b);
             return Equals(a, b);
         }
 
-        public static bool Match(Arr a, Arr b)
+        /// <summary>
+        /// Same shape and alike items; empty arrays match when their prototypes do.
+        /// </summary>
+        public static bool Match(Arr a, Arr b, Net net)
         {
             if (!a.Shape.SequenceEqual(b.Shape)) return false;
+            if (0 == a.Count) return Same(a.Proto, b.Proto, net);
             for (int i = 0; i < a.Count; i++)
-                if (!Same(a.Items[i], b.Items[i])) return false;
+                if (!Same(a.Items[i], b.Items[i], net)) return false;
             return true;
         }
 
@@ -94,6 +125,7 @@ namespace TelsalinEngine
                 case '~': return Pervade1(r, o => B(!Bool(o)));
                 case '⍳':
                     {
+                        if (1 != r.Count) throw new AplError(5, "LENGTH ERROR");
                         int n = r.Int(0);
                         if (n < 0) throw new AplError(11, "DOMAIN ERROR");
                         object[] items = new object[n];
@@ -112,9 +144,16 @@ namespace TelsalinEngine
                         Enlist(r, all);
                         return Arr.Vector(all.ToArray());
                     }
-                case '⌽': { object[] items = (object[])r.Items.Clone(); Array.Reverse(items); return new Arr(r.Shape, items, r.Proto); }
+                case '⌽':
+                    {
+                        // Along the last axis.
+                        int n = r.IsScalar ? 1 : r.Shape[r.Rank - 1];
+                        object[] items = new object[r.Count];
+                        for (int i = 0; i < items.Length; i++) items[i] = r.Items[i - i % n + n - 1 - i % n];
+                        return new Arr(r.Shape, items, r.Proto);
+                    }
                 case '↑': return Arr.Enclosed(0 == r.Count ? r.Proto : r.Items[0]);
-                case '⍕': return Arr.String(r.Format());
+                case '⍕': return Arr.String(r.Format(Net.Text));
                 case '⊢': case '⊣': return r;
             }
             throw new AplError(2, "SYNTAX ERROR: monadic " + glyph);
@@ -145,19 +184,19 @@ namespace TelsalinEngine
                 case '⌊': return Pervade(l, r, (a, b) => Math.Min(D(a), D(b)));
                 case '|': return Pervade(l, r, (a, b) => D(a) == 0 ? D(b) : D(b) - D(a) * Math.Floor(D(b) / D(a)));
                 case '*': return Pervade(l, r, (a, b) => Math.Pow(D(a), D(b)));
-                case '=': return Pervade(l, r, (a, b) => B(Equals(a, b)));
-                case '≠': return Pervade(l, r, (a, b) => B(!Equals(a, b)));
+                case '=': return Pervade(l, r, (a, b) => B(Same(a, b, Net)));
+                case '≠': return Pervade(l, r, (a, b) => B(!Same(a, b, Net)));
                 case '<': return Pervade(l, r, (a, b) => B(D(a) < D(b)));
                 case '≤': return Pervade(l, r, (a, b) => B(D(a) <= D(b)));
                 case '>': return Pervade(l, r, (a, b) => B(D(a) > D(b)));
                 case '≥': return Pervade(l, r, (a, b) => B(D(a) >= D(b)));
                 case '∧': return Pervade(l, r, (a, b) => B(Bool(a) && Bool(b)));
                 case '∨': return Pervade(l, r, (a, b) => B(Bool(a) || Bool(b)));
-                case '≡': return Arr.Number(Match(l, r) ? 1 : 0);
-                case '≢': return Arr.Number(Match(l, r) ? 0 : 1);
-                case '∊': return new Arr(l.Shape, Array.ConvertAll(l.Items, a => B(r.Items.Any(b => Same(a, b)))));
-                case '~': return Arr.Like(l, l.Items.Where(a => !r.Items.Any(b => Same(a, b))));
-                case '⍳': return new Arr(r.Shape, Array.ConvertAll(r.Items, b => { int k = Array.FindIndex(l.Items, a => Same(a, b)); return (object)(double)((k < 0 ? l.Count : k) + frame.IO); }));
+                case '≡': return Arr.Number(Match(l, r, Net) ? 1 : 0);
+                case '≢': return Arr.Number(Match(l, r, Net) ? 0 : 1);
+                case '∊': return new Arr(l.Shape, Array.ConvertAll(l.Items, a => B(r.Items.Any(b => Same(a, b, Net)))));
+                case '~': return Arr.Like(l, l.Items.Where(a => !r.Items.Any(b => Same(a, b, Net))));
+                case '⍳': return new Arr(r.Shape, Array.ConvertAll(r.Items, b => { int k = Array.FindIndex(l.Items, a => Same(a, b, Net)); return (object)(double)((k < 0 ? l.Count : k) + frame.IO); }));
                 case ',': return Catenate(l, r);
                 case '⍴':
                     {
@@ -171,7 +210,11 @@ namespace TelsalinEngine
                     {
                         Arr a = r;
                         foreach (object k in l.Items)
-                            a = Arr.Enclosed(a.Items[(int)D(k) - frame.IO]);
+                        {
+                            int at = (int)D(k) - frame.IO;
+                            if (at < 0 || at >= a.Count) throw new AplError(3, "INDEX ERROR");
+                            a = Arr.Enclosed(a.Items[at]);
+                        }
                         return a;
                     }
                 case '↑':
@@ -193,9 +236,10 @@ namespace TelsalinEngine
                     }
                 case '/':
                     {
+                        if (1 != l.Count && l.Count != r.Count) throw new AplError(5, "LENGTH ERROR");
                         List<object> items = new List<object>();
                         for (int i = 0; i < r.Count; i++)
-                            for (int k = 0, n = l.IsScalar ? l.Int(0) : l.Int(i); k < n; k++) items.Add(r.Items[i]);
+                            for (int k = 0, n = l.Int(1 == l.Count ? 0 : i); k < n; k++) items.Add(r.Items[i]);
                         return Arr.Like(r, items);
                     }
                 case '⊢': return r;
@@ -246,7 +290,7 @@ namespace TelsalinEngine
     }
 
     /// <summary>
-    /// f/ (reduce along the last axis of a vector) and f¨ (each).
+    /// f/ (reduce along the last axis) and f¨ (each).
     /// </summary>
     public sealed class Derived : Fn
     {
@@ -263,15 +307,19 @@ namespace TelsalinEngine
         {
             if (op == '/')
             {
-                if (0 == r.Count)
+                // Each row along the last axis reduces to one item (an empty one to the identity).
+                int n = r.IsScalar ? 1 : r.Shape[r.Rank - 1];
+                int[] shape = r.Shape.Take(Math.Max(0, r.Rank - 1)).ToArray();
+                object[] items = new object[0 == n ? shape.Aggregate(1, (x, y) => x * y) : r.Count / n];
+                for (int row = 0; row < items.Length; row++)
                 {
-                    if (!(f is Prim)) throw new AplError(11, "DOMAIN ERROR");
-                    return ((Prim)f).Identity();
+                    if (0 == n && !(f is Prim)) throw new AplError(11, "DOMAIN ERROR");
+                    Arr acc = 0 == n ? ((Prim)f).Identity() : Arr.Enclosed(r.Items[row * n + n - 1]);
+                    for (int i = n - 2; i >= 0; i--)
+                        acc = f.Dyadic(Arr.Enclosed(r.Items[row * n + i]), acc);
+                    items[row] = acc.AsItem();
                 }
-                Arr acc = Arr.Enclosed(r.Items[r.Count - 1]);
-                for (int i = r.Count - 2; i >= 0; i--)
-                    acc = f.Dyadic(Arr.Enclosed(r.Items[i]), acc);
-                return acc;
+                return new Arr(shape, items);
             }
             return new Arr(r.Shape, Array.ConvertAll(r.Items, o => f.Monadic(Arr.Enclosed(o)).AsItem()));
         }
@@ -279,10 +327,10 @@ namespace TelsalinEngine
         public override Arr Dyadic(Arr l, Arr r)
         {
             if (op == '/') throw new AplError(2, "SYNTAX ERROR");
-            Arr shape = l.IsScalar ? r : l;
+            Arr shape = Prim.Agreed(l, r);
             object[] items = new object[shape.Count];
             for (int i = 0; i < items.Length; i++)
-                items[i] = f.Dyadic(Arr.Enclosed(l.IsScalar ? l.Items[0] : l.Items[i]), Arr.Enclosed(r.IsScalar ? r.Items[0] : r.Items[i])).AsItem();
+                items[i] = f.Dyadic(Arr.Enclosed(l.Items[1 == l.Count ? 0 : i]), Arr.Enclosed(r.Items[1 == r.Count ? 0 : i])).AsItem();
             return new Arr(shape.Shape, items);
         }
     }

@@ -75,7 +75,6 @@ namespace TelsalinEngine
     /// </summary>
     public sealed class Workspace
     {
-        public string Name;
         public Dictionary<string, ClassDef> Classes = new Dictionary<string, ClassDef>();
         public List<string> Using = new List<string>();
 
@@ -85,10 +84,9 @@ namespace TelsalinEngine
         /// :Access, :Implements Constructor and :Signature. A class's own :Access line and
         /// comments after a field are passed over.
         /// </summary>
-        public static Workspace Parse(string name, string text)
+        public static Workspace Parse(string text)
         {
             Workspace ws = new Workspace();
-            ws.Name = name;
             List<string> ns = new List<string>();
             Stack<ClassDef> classes = new Stack<ClassDef>();
             FnDef fn = null;

@@ -89,13 +89,14 @@ namespace TelsalinEngine
         }
 
         /// <summary>
-        /// APL display of a simple array (as ⍕ gives it, rows on lines).
+        /// APL display of a simple array (as ⍕ gives it, rows on lines); text gives the text of
+        /// an item that is no number, character or array.
         /// </summary>
-        public string Format()
+        public string Format(Func<object, string> text = null)
         {
             if (IsText()) return new string(Array.ConvertAll(Items, o => (char)o));
             List<string> parts = new List<string>();
-            foreach (object o in Items) parts.Add(FormatItem(o));
+            foreach (object o in Items) parts.Add(FormatItem(o, text));
             if (Rank <= 1) return string.Join(" ", parts);
             int cols = Shape[Rank - 1];
             StringBuilder sb = new StringBuilder();
@@ -107,7 +108,7 @@ namespace TelsalinEngine
             return sb.ToString();
         }
 
-        public static string FormatItem(object o)
+        public static string FormatItem(object o, Func<object, string> text = null)
         {
             if (o is double)
             {
@@ -119,9 +120,9 @@ namespace TelsalinEngine
             if (o is Arr)
             {
                 Arr a = (Arr)o;
-                return a.IsText() ? a.Format() : "(" + a.Format() + ")";
+                return a.IsText() ? a.Format() : "(" + a.Format(text) + ")";
             }
-            return o.ToString();
+            return null == text ? o.ToString() : text(o);
         }
     }
 

@@ -1,7 +1,8 @@
 // Stand-in for the APL script compiler executable that TelsalinCodeGenerator runs. It reads the
-// APL script (checking it with the engine stand-in's reader), has the engine define the classes
-// and drives the bridge's emit callbacks to write the assembly, with the script embedded as its
-// workspace. Errors go to the /e: file as "file(line): error CODE: text".
+// APL script with the engine stand-in's workspace reader (which checks it), takes the classes,
+// functions and fields from what it read, and drives the bridge's emit callbacks to write the
+// assembly, with the script embedded as its workspace. Errors go to the /e: file as
+// "file(line): error CODE: text".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -14,7 +15,6 @@ using TelsalinEngine;
 unsafe static class Telsalinc
 {
     static IntPtr s, thunks, pThis;
-    static Engine engine;
 
     static IntPtr Fn(int slot) { return Marshal.ReadIntPtr(thunks, 8 * slot); }
 
@@ -63,7 +63,7 @@ unsafe static class Telsalinc
         string[] lines = text.Replace("\r\n", "\n").Split('\n');
         try
         {
-            Workspace.Parse(Path.GetFileNameWithoutExtension(file), text);
+            Workspace.Parse(text);
         }
         catch (AplError e)
         {
@@ -111,7 +111,7 @@ unsafe static class Telsalinc
     {
         IntPtr lp = Marshal.AllocHGlobal(64);
         for (int i = 0; i < 64; i += 8) Marshal.WriteInt64(lp, i, 0);
-        if (null != a) Marshal.WriteIntPtr(lp, Pockets.FromArr(engine, s, a));
+        if (null != a) Marshal.WriteIntPtr(lp, Pockets.FromArr(null, a));
         return lp;
     }
 
@@ -153,7 +153,6 @@ unsafe static class Telsalinc
         s = new TelsalinInterpreter().Load();
         thunks = (IntPtr)AppDomainThunks.Thunks;
         pThis = Fn(97);
-        engine = new Engine(thunks) { CurrentS = s };
         IntPtr ac;
         fixed (char* names = string.Join(",", refs.Count > 0 ? refs : new List<string> { "mscorlib.dll" }))
             ac = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, IntPtr>)Fn(34))(pThis, s, IntPtr.Zero, IntPtr.Zero, names);
@@ -174,7 +173,7 @@ unsafe static class Telsalinc
             ws = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, long, IntPtr>)Fn(18))(pThis, s, info, 0);
         }
         if (IntPtr.Zero == ws) throw new InvalidOperationException("The assembly " + output + " could not be started");
-        Workspace parsed = Workspace.Parse(assembly, script);
+        Workspace parsed = Workspace.Parse(script);
         foreach (ClassDef c in parsed.Classes.Values)
         {
             IntPtr ns;
