@@ -1,6 +1,8 @@
 using System;
 using System.CodeDom;
 using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Telsalin.Compiler;
@@ -20,7 +22,7 @@ namespace Telsalin.Tests
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "Script.apl");
             File.WriteAllText(file, script);
-            CompilerParameters options = new CompilerParameters { OutputAssembly = Path.Combine(dir, "Emitted.dll"), GenerateInMemory = true };
+            CompilerParameters options = new CompilerParameters { OutputAssembly = Path.Combine(dir, Path.GetFileName(dir) + ".dll"), GenerateInMemory = true };
             return new TelsalinCodeProvider().CompileAssemblyFromFile(options, file);
         }
 
@@ -64,6 +66,32 @@ namespace Telsalin.Tests
             object adder = Activator.CreateInstance(results.CompiledAssembly.GetType("Emitted.Adder"));
             Assert.Equal(42, adder.GetType().GetMethod("Add2").Invoke(adder, new object[] { 40 }));
             Assert.Equal("APL Emitted.Adder", adder.ToString());
+        }
+
+        [Fact]
+        public void EmittedEventIsRaisedFromApl()
+        {
+            CompilerResults results = Compile(string.Join("\n",
+                ":Namespace Emitted",
+                ":Class Shelf",
+                "    :Using System.ComponentModel,System.dll",
+                "    :Event Public System.ComponentModel.PropertyChangedEventHandler Changed",
+                "    ∇ Touch name",
+                "      :Access Public",
+                "      :Signature Touch System.String name",
+                "      ⎕NQ ⎕THIS 'Changed' ⎕THIS (⎕NEW PropertyChangedEventArgs (⊂name))",
+                "    ∇",
+                ":EndClass",
+                ":EndNamespace"));
+            Assert.False(results.Errors.HasErrors, string.Join("\n", results.Output.Cast<string>()));
+            Type shelf = results.CompiledAssembly.GetType("Emitted.Shelf");
+            object o = Activator.CreateInstance(shelf);
+            // With no handler attached, raising does nothing.
+            shelf.GetMethod("Touch").Invoke(o, new object[] { "Title" });
+            List<string> seen = new List<string>();
+            shelf.GetEvent("Changed").AddEventHandler(o, new PropertyChangedEventHandler((sender, e) => seen.Add((sender == o) + " " + e.PropertyName)));
+            shelf.GetMethod("Touch").Invoke(o, new object[] { "Count" });
+            Assert.Equal(new[] { "True Count" }, seen);
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace Telsalin.Tests
             Assert.Contains("String members To*: ToLower ToLowerInvariant ToUpper ToUpperInvariant ToCharArray ToString", output.Value);
             Assert.Contains("Display form: String Join(Char separator, String[] value)", output.Value);
             Assert.Contains("Metadata installed for StringBuilder: True", output.Value);
+            Assert.Matches(@"Class tree of ArrayList, 2 levels: \(System\.Collections\.ArrayList [^)]*System\.Collections\.IList[^)]*\) \(System\.Object\)", output.Value);
         }
 
         [Fact]

@@ -116,6 +116,11 @@ unsafe static class HostServices
             n = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, char*, int>)Fn(38))(pThis, s, name);
         Console.WriteLine("Metadata installed for StringBuilder: " + (n > 0));
 
+        // A class tree: each class from the type down to Object, with the interfaces it adds.
+        lp = Block(64);
+        n = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)Fn(78))(pThis, s, IntPtr.Zero, Type("System.Collections.ArrayList"), lp);
+        Console.WriteLine("Class tree of ArrayList, " + n + " levels: " + Pockets.ToArr(engine, Marshal.ReadIntPtr(lp)).Format(engine.Net.Text));
+
         // Autocomplete.
         lp = Block(64);
         fixed (char* usings = "")

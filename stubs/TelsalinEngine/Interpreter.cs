@@ -202,6 +202,26 @@ namespace TelsalinEngine
         }
 
         /// <summary>
+        /// ⎕NQ obj 'Name' arg…: raises event Name of the object (of an instance, its .NET object)
+        /// with the arguments that follow, as the parameters of the event's delegate.
+        /// </summary>
+        sealed class NqFn : Fn
+        {
+            readonly Engine engine;
+            public NqFn(Engine engine) { this.engine = engine; }
+
+            public override Arr Monadic(Arr r)
+            {
+                if (r.Count < 2) throw new AplError(5, "LENGTH ERROR");
+                object target = Arr.Enclosed(r.Items[0]).AsItem();
+                Ref obj = target as Ref ?? (target is Instance ? engine.Track(engine.DupHandle(((Instance)target).Weak)) : null);
+                if (null == obj) throw new AplError(11, "DOMAIN ERROR: ⎕NQ needs an object");
+                engine.Net.Raise(obj, Arr.Enclosed(r.Items[1]).Text(), Arr.Vector(r.Items.Skip(2).ToArray()));
+                return Arr.Empty;
+            }
+        }
+
+        /// <summary>
         /// An APL class of the workspace or a .NET type (through ⎕USING) by name, else null.
         /// </summary>
         public object ClassOrType(Frame f, string name)
@@ -452,6 +472,8 @@ namespace TelsalinEngine
                             items.Add(new FnItem { F = new CastFn(engine) });
                         else if (t.Text == "⎕BIND")
                             items.Add(new FnItem { F = new BindFn(engine, f) });
+                        else if (t.Text == "⎕NQ")
+                            items.Add(new FnItem { F = new NqFn(engine) });
                         else if (sysFns.Contains(t.Text))
                             items.Add(new FnItem { F = new SysFn(t.Text) });
                         else

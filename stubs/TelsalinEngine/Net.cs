@@ -33,7 +33,7 @@ namespace TelsalinEngine
         const int CB_LOAD = 1, CB_ISMEMBER = 5, CB_GETPROPERTY = 9, CB_SETPROPERTY = 10, CB_GETFIELD = 13,
             CB_SETFIELD = 14, CB_GETTYPEOF = 43, CB_EXECUTEMETHOD = 31, CB_INUSE = 39,
             CB_NAMEISEVENT = 2, CB_SETEVENTHANDLER = 11, CB_SAMEREFERENCE = 42, CB_LOADASSEMBLIES = 34,
-            CB_CAST = 35, CB_TOSTRING = 47, CB_RUNOPERATOR = 56, CB_RUNMOPERATOR = 57;
+            CB_CAST = 35, CB_TOSTRING = 47, CB_RUNOPERATOR = 56, CB_RUNMOPERATOR = 57, CB_RAISEEVENT = 23;
 
         readonly Engine engine;
         readonly Dictionary<string, IntPtr> caches = new Dictionary<string, IntPtr>();
@@ -256,6 +256,20 @@ namespace TelsalinEngine
             Arr monadic = Take(args), dyadic = Take(result), got = null == l ? monadic : dyadic;
             if (0 != err || null == got) throw new AplError(0 == err || 11 == err ? 11 : err, 0 == err || 11 == err ? "DOMAIN ERROR" : engine.LastMessage);
             return got.AsItem();
+        }
+
+        /// <summary>
+        /// Raises event name of the object with the arguments (a vector, one item a parameter of
+        /// the event's delegate); nothing happens when no handler is attached.
+        /// </summary>
+        public void Raise(Ref obj, string name, Arr args)
+        {
+            IntPtr slot = ArgSlot(args);
+            int err;
+            fixed (char* n = name)
+                err = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, char*, IntPtr, int>)engine.Callback(CB_RAISEEVENT))(engine.PThis, S, obj.Handle, n, slot);
+            Take(slot);
+            Check(err);
         }
 
         /// <summary>

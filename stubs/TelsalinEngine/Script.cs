@@ -38,6 +38,10 @@ namespace TelsalinEngine
         public ClassDef Base;
         public Workspace Workspace;
         public List<FieldDef> Fields = new List<FieldDef>();
+        /// <summary>
+        /// The events: their names and delegate types (Type null: System.EventHandler).
+        /// </summary>
+        public List<FieldDef> Events = new List<FieldDef>();
         public Dictionary<string, FnDef> Functions = new Dictionary<string, FnDef>();
         public List<string> Using = new List<string>();
         public int Index;
@@ -80,7 +84,8 @@ namespace TelsalinEngine
 
         /// <summary>
         /// Reads a class script: :Namespace/:EndNamespace, :Class Name : Base,Interfaces/:EndClass,
-        /// :Using, :Field [Public|Private] [Shared] [Type] Name[←expr], and ∇ functions with
+        /// :Using, :Field [Public|Private] [Shared] [Type] Name[←expr], :Event [Public] [Type] Name,
+        /// and ∇ functions with
         /// :Access, :Implements Constructor and :Signature. A class's own :Access line and
         /// comments after a field are passed over.
         /// </summary>
@@ -145,6 +150,9 @@ namespace TelsalinEngine
                         break;
                     case ":field":
                         cls.Fields.Add(ParseField(rest));
+                        break;
+                    case ":event":
+                        cls.Events.Add(ParseField(rest));
                         break;
                     case ":access":
                         break;

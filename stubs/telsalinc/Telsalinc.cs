@@ -146,7 +146,8 @@ unsafe static class Telsalinc
     }
 
     /// <summary>
-    /// Writes the assembly: a workspace, then for each class its public functions and fields.
+    /// Writes the assembly: a workspace, then for each class its public functions and fields and
+    /// its events.
     /// </summary>
     static void Emit(string output, string script, List<string> refs)
     {
@@ -185,6 +186,8 @@ unsafe static class Telsalinc
             ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)Fn(20))(pThis, s, ws, ns, Slot(new Arr(new[] { defs.Length }, defs, 0.0)));
             foreach (FieldDef f in c.Fields.Where(x => x.Public))
                 ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, ulong, int>)Fn(21))(pThis, s, ws, ns, Slot(Arr.Vector(Arr.String(f.Name), Arr.String(f.Type ?? "System.Object"))), f.Shared ? 1UL : 0UL);
+            foreach (FieldDef e in c.Events)
+                ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int>)Fn(22))(pThis, s, ws, ns, Slot(Arr.Vector(Arr.String(e.Name), Arr.String(e.Type ?? "System.EventHandler"))));
             ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, int>)Fn(25))(pThis, s, ns, Slot(null));
         }
         fixed (char* name = assembly)
