@@ -254,7 +254,9 @@ namespace TelsalinEngine
                 ? ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, int, int>)engine.Callback(CB_RUNMOPERATOR))(engine.PThis, S, args, rr.Handle, glyph)
                 : ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, IntPtr, int, int>)engine.Callback(CB_RUNOPERATOR))(engine.PThis, S, args, null == lr ? IntPtr.Zero : lr.Handle, null == rr ? IntPtr.Zero : rr.Handle, result, glyph);
             Arr monadic = Take(args), dyadic = Take(result), got = null == l ? monadic : dyadic;
-            if (0 != err || null == got) throw new AplError(0 == err || 11 == err ? 11 : err, 0 == err || 11 == err ? "DOMAIN ERROR" : engine.LastMessage);
+            // 11: no operator fits the operands.
+            if (11 == err || 0 == err && null == got) throw new AplError(11, "DOMAIN ERROR");
+            Check(err);
             return got.AsItem();
         }
 
