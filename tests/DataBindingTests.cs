@@ -69,6 +69,19 @@ namespace Telsalin.Tests
             rows.Add(lima);
             Assert.Equal("Reset,Remove,Add", string.Join(",", events));
             Assert.Equal("Lima", Probe.Call("Cell", typeof(string), new[] { 4, 1 }));
+
+            // The generic list too removes a row not read since APL's last change.
+            Probe.Call("AddCity", null, new object[] { "Bergen", 9 });
+            rows.GetType().GetMethod("GenericRemoveAt").Invoke(rows, new object[] { 0 });
+            Assert.Equal("Cairo", Probe.Call("Cell", typeof(string), new[] { 1, 1 }));
+        }
+
+        [Fact]
+        public void ListTakesANullAsNull()
+        {
+            IList towns = (IList)Probe.Call("TownList", typeof(object));
+            towns.Insert(1, null);
+            Assert.Equal(new object[] { "Oslo", null, "Rome" }, (object[])Probe.Call("TownsNow", typeof(object[])));
         }
 
         [Fact]

@@ -56,6 +56,17 @@ namespace Telsalin.Tests
         }
 
         [Fact]
+        public void ConstructorsReadUnsignedWordsAndTheDecimalScale()
+        {
+            // Decimal's bits: three unsigned words, the scale dividing by a power of ten.
+            int[] bits = decimal.GetBits(-79228162514264337593543950.335m);
+            Assert.Equal(D("-79228162514264337593543950.335"), new Dec128(bits[0], bits[1], bits[2], bits[3] < 0, (short)((bits[3] >> 16) & 0xFF)));
+            Assert.Equal(D("18446744073709551615"), new Dec128(ulong.MaxValue));
+            Dec128 implicitly = ulong.MaxValue;
+            Assert.Equal(D("18446744073709551615"), implicitly);
+        }
+
+        [Fact]
         public void ParseAndToStringRoundTrip()
         {
             Assert.Equal("12345678901234567890.123456789", D("12345678901234567890.123456789").ToString(null, Inv));

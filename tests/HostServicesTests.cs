@@ -30,6 +30,7 @@ namespace Telsalin.Tests
             Assert.Contains("String members To*: ToLower ToLowerInvariant ToUpper ToUpperInvariant ToCharArray ToString", output.Value);
             Assert.Contains("Display form: String Join(Char separator, String[] value)", output.Value);
             Assert.Contains("Metadata installed for StringBuilder: True", output.Value);
+            Assert.Contains("Member flags of String.Join (0x40 static, 0x1 public): 65", output.Value);
             Assert.Matches(@"Class tree of ArrayList, 2 levels: \(System\.Collections\.ArrayList [^)]*System\.Collections\.IList[^)]*\) \(System\.Object\)", output.Value);
         }
 
@@ -37,6 +38,7 @@ namespace Telsalin.Tests
         public void AutocompleteFindsTheNamespace()
         {
             Assert.Matches("Autocomplete: [1-9][0-9]* names, first System.Collections.Generic", output.Value);
+            Assert.Matches(@"Autocomplete: (\d+) names.*\nAutocomplete with no namespace list: \1 names", output.Value);
         }
 
         [Fact]

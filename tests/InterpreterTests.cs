@@ -60,6 +60,11 @@ namespace Telsalin.Tests
             broken.Syserror = 999;
             Assert.Throws<TelsalinHadSyserrorException>(() => tb.Call("IndexGen", null, k, 1, 2, typeof(int[]), false));
             Assert.Throws<TelsalinHadSyserrorException>(() => tb.InstanceCreate(new object(), null));
+            // The refused count leaves the interpreter unlocked for other threads.
+            Assert.Throws<TelsalinHadSyserrorException>(() => broken.InternalAddInstance());
+            var other = new Thread(() => broken.InternalRemoveInstance()) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000));
         }
     }
 }

@@ -117,6 +117,14 @@ namespace Telsalin.Tests
         }
 
         [Fact]
+        public void AClassMissingFromItsWorkspaceLeavesTheSharedEngineRunning()
+        {
+            Assert.Equal(5, Probe.Call("Echo", typeof(int), 5));
+            Assert.Throws<TelsalinLoadException>(() => new ToTelsalin(typeof(Probe).Assembly, "Telsalin.Tests", "Missing", 1, typeof(Probe), null, null, null));
+            Assert.Equal(6, Probe.Call("Echo", typeof(int), 6));
+        }
+
+        [Fact]
         public void NewChoosesTheConstructorTheArgumentFits()
         {
             var bySize = (System.Text.StringBuilder)Probe.Call("Builder", typeof(object), 64);

@@ -115,6 +115,10 @@ unsafe static class HostServices
         fixed (char* name = "System.Text.StringBuilder")
             n = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, char*, int>)Fn(38))(pThis, s, name);
         Console.WriteLine("Metadata installed for StringBuilder: " + (n > 0));
+        uint flags;
+        fixed (char* name = "Join")
+            flags = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, char*, ulong, uint>)Fn(79))(pThis, s, str, name, 4);
+        Console.WriteLine("Member flags of String.Join (0x40 static, 0x1 public): " + flags);
 
         // A class tree: each class from the type down to Object, with the interfaces it adds.
         lp = Block(64);
@@ -128,6 +132,9 @@ unsafe static class HostServices
             n = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, char*, int>)Fn(88))(pThis, s, ac, lp, usings, part);
         Arr hits = Pockets.ToArr(engine, Marshal.ReadIntPtr(lp));
         Console.WriteLine("Autocomplete: " + n + " names, first " + Arr.FormatItem(hits.Items[0]));
+        fixed (char* part = "System.Collections.Gen")
+            n = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, char*, int>)Fn(88))(pThis, s, ac, Block(64), null, part);
+        Console.WriteLine("Autocomplete with no namespace list: " + n + " names");
 
         // A DataTable filled from an APL matrix and read back.
         IntPtr table = New("System.Data.DataTable", null), columns = Get(table, "Columns");

@@ -933,14 +933,13 @@ public partial class AppDomainThunksImplementation
     }
 
     /// <summary>
-    /// Always returns 0 whatever happens in _SetDefaultProperty.
+    /// 0, or the error number of the exception the setter threw.
     /// </summary>
     unsafe private static int SetDefaultProperty(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, LOCALP* lp)
     {
         object o = Module1.GetSavedObject(handle);
         Type t = Module1.GetSavedType(o, type);
-        Module1._SetDefaultProperty(sdyalog, o, t, lp);
-        return 0;
+        return Module1._SetDefaultProperty(sdyalog, o, t, lp);
     }
 
     unsafe private static tagGCHANDLE* FindNetDefaultProp(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE** handle, tagGCHANDLE* type, uint* fnsyn)

@@ -17,8 +17,8 @@ class MetadataReader : IDisposable
         
     unsafe void unsafe_dispose()
     {
-        // Frees the handle only when it is non-null. The field is not cleared afterwards, so a
-        // second call passes the same pointer again.
+        // Frees the handle only when it is non-null; Dispose clears the field afterwards, so a
+        // second call frees nothing.
         if (null != sdyalog)
             Module1.ProcessFree(sdyalog);
     }
@@ -96,6 +96,7 @@ class MetadataReader : IDisposable
         }
         else
             unsafe_dispose();
+        sdyalog = null;
     }
     public void Dispose()
     {

@@ -84,7 +84,7 @@ internal partial class Module1
                     // Clears this frame and up to six frames above it. Near the top of the array
                     // the count is capped by j, so that Array.Clear never starts below index 0.
                     sublen = (j < 6) ? (j) : (6);
-                    Array.Clear(stack_parts, j - sublen, sublen);
+                    Array.Clear(stack_parts, j - sublen, sublen + 1);
                     continue;
                 }
                 if (stack_parts[j].StartsWith(ToDy_Delegates))
@@ -294,7 +294,7 @@ internal partial class Module1
         ty = GetSavedObject(type);
         method_name = AVToString(name, nlen);
         mf = 0;
-        ma = ((Type)ty).FindMembers(MemberTypes.Method, BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic, Type.FilterName, method_name);
+        ma = ((Type)ty).FindMembers(MemberTypes.Method, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic, Type.FilterName, method_name);
         if (ma.Length > 0)
         {
             // Only the first matching overload is examined. Flags are 0x8000 for virtual, 0x40 for

@@ -124,15 +124,15 @@ internal partial class Module1
 		char[] ch;
 		int flen;
 		byte[] bom = new byte[2] { 0, 0 };
-		System.IO.Stream f;
 		ch = null;
         try {
-            f = System.IO.File.Open(file, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            using System.IO.Stream f = System.IO.File.Open(file, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 			if (null != f) {
 				buf = null;
 				flen = (int)f.Length;
 				// Files under two bytes leave bom as zeros, so they, and files with neither
-				// byte-order mark, return null. Any I/O exception also returns null.
+				// byte-order mark, return null. Any I/O exception also returns null, and the file
+				// is closed either way.
 				if (flen >= 2) {
 					f.Read(bom, 0, 2);
 				}
@@ -300,7 +300,7 @@ internal partial class Module1
 		return wcstol(cp, ep, @base);
 	}
 	internal static unsafe ulong gstrtoumax(char* cp, char** ep, int  @base) {
-		return wcstoul(cp, ep, @base);
+		return wcstoumax(cp, ep, @base);
 	}
 
 	internal static void NoOperation1() {
@@ -627,8 +627,8 @@ internal partial class Module1
 			}
 			catch (Exception ex)
 			{
-				// The inner exception is not reported, and the result stays null.
-				Module1.GetInnerException(ex);
+				// The inner exception goes to the engine, and the result stays null.
+				Module1.ReturnException(sdyalog, Module1.GetInnerException(ex));
 			}
 		}
 		return result;

@@ -471,7 +471,8 @@ using h = CrtImplementationDetails;
             {
                 v5 = new System.Collections.Generic.List<string>();
 
-                v6 = namespaces;
+                // No namespace list searches sName unqualified once.
+                v6 = namespaces ?? new string[1];
                 v4 = 0;
                 while (v4 < v6.Length)
                 {
@@ -696,7 +697,7 @@ using h = CrtImplementationDetails;
 
         internal unsafe static void LoadWorkspace(sTelsalinInterfaces* sdyalog, string d_path, string name)
         {
-            System.IO.FileStream v0 = System.IO.File.OpenRead(d_path);
+            using System.IO.FileStream v0 = System.IO.File.OpenRead(d_path);
             // The whole file is read into one buffer sized from Length, so the file length must
             // fit in an int.
             byte[] v1 = new byte[((int)v0.Length)];

@@ -781,7 +781,7 @@ internal partial class Module1
         return;
     }
 
-    internal static unsafe void _SetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, Type t, LOCALP* lp)
+    internal static unsafe int _SetDefaultProperty(sTelsalinInterfaces* sdyalog, object o, Type t, LOCALP* lp)
     {
         PropertyInfo info;
 
@@ -802,10 +802,10 @@ internal partial class Module1
         }
         catch (Exception e1)
         {
-            //ignore
+            return ReturnException(sdyalog, GetInnerException(e1));
         }
 
-        return;
+        return 0;
     }
 
     /// <summary>

@@ -239,12 +239,15 @@ public partial class ToTelsalin : INamespaceDisposer, IDisposable
 				}
 				catch (System.Exception e)
 				{
-					// The library is released only when this object loaded it on its own; a host
-					// interpreter keeps its engine.
+					// The library is released only when this object loaded it on its own (local
+					// isolation); a host interpreter or a shared engine keeps running. The block
+					// allocated above is freed, so the registered disposer does nothing later.
 					if (null == Interpreter)
 					{
-						Module1.FreeLibrary(_hTelsalin);
+						if (tagISOLATION._LocalIsolation == _isolation)
+							Module1.FreeLibrary(_hTelsalin);
 						this._hTelsalin = null;
+						Free_sdyalog();
 					}
 					throw e;
 				}

@@ -373,6 +373,13 @@ internal partial class Module1
 		return negative ? unchecked((uint)-(int)r) : r;
 	}
 
+	internal static unsafe ulong wcstoumax(char* s, char** end, int radix)
+	{
+		bool negative;
+		ulong v = ParseInteger(s, end, radix, out negative);
+		return negative ? unchecked(0 - v) : v;
+	}
+
 	internal static unsafe double wcstod(char* s, char** end)
 	{
 		string text = new string(s);

@@ -53,24 +53,23 @@ namespace Telsalin {
 
         /// <summary>
         /// The value is built as ((hi * awf + mid) * awf + lo), then negated if sign is set, then
-        /// scaled by scale. Any NaN result throws ArgumentOutOfRangeException, so an invalid scale
-        /// never produces a stored value.
+        /// divided by ten to the scale, as decimal bits encode it. Any NaN result throws
+        /// ArgumentOutOfRangeException, so an invalid scale never produces a stored value.
         /// </summary>
         public Dec128(int lo, int mid, int hi, [MarshalAs(UnmanagedType.U1)] bool sign, short scale)
         {
-            // Each word goes through the signed int32 conversion, so a word with its top bit set
-            // counts as a negative part and is not read as 32 unsigned bits.
-            BID_UINT128 t1 = Module1.decf_from_int32(hi);
+            // Each word is read as 32 unsigned bits.
+            BID_UINT128 t1 = Module1.decf_from_uint32((uint)hi);
             t1 = Module1.decf_mul(t1, Module1.awf);
-            BID_UINT128 t3 = Module1.decf_from_int32(mid);
+            BID_UINT128 t3 = Module1.decf_from_uint32((uint)mid);
             t1 = Module1.decf_add(t1, t3);
             t1 = Module1.decf_mul(t1, Module1.awf);
-            BID_UINT128 t2 = Module1.decf_from_int32(lo);
+            BID_UINT128 t2 = Module1.decf_from_uint32((uint)lo);
             t1 = Module1.decf_add(t1, t2);
             // Negation comes before scaling, so the sign goes with the whole magnitude and not
             // with one word.
             if (sign) t1 = Module1.decf_negate(t1);
-            t1 = Module1.scalbnd128(t1, scale);
+            t1 = Module1.scalbnd128(t1, -scale);
             if (0 != Module1.decf_isnan(t1))
             {
                 throw new System.ArgumentOutOfRangeException();
@@ -81,9 +80,7 @@ namespace Telsalin {
 
         public Dec128(ulong value)
         {
-            // The cast to long reinterprets the bits, so a value above long.MaxValue becomes
-            // negative. For example, ulong.MaxValue is stored as -1.
-            BID_UINT128 t = Module1.decf_from_int64((long)value);
+            BID_UINT128 t = Module1.decf_from_uint64(value);
             _dvalue = t;
         }
 
@@ -139,9 +136,7 @@ namespace Telsalin {
         [return: MarshalAs(UnmanagedType.U1)]
         bool _IsDec128(Object obj)
         {
-            // IsSubclassOf is false for the type itself, so a boxed Dec128 of the same type gives
-            // false.
-            return obj.GetType().IsSubclassOf(this.GetType());
+            return obj is Dec128;
         }
 
         public static Int32[] GetBits(Dec128 d)
@@ -494,9 +489,7 @@ namespace Telsalin {
         public static implicit operator Dec128(ulong value)
         {
             Dec128 c = new Dec128();
-            // The same reinterpreting cast as the ulong constructor: values above long.MaxValue
-            // wrap to negative.
-            BID_UINT128 t = Module1.decf_from_int64((long)value);
+            BID_UINT128 t = Module1.decf_from_uint64(value);
             c._dvalue = t;
             return c;
         }

@@ -70,17 +70,17 @@ namespace Telsalin
         /// </summary>
         public void InternalAddInstance(){
             CheckThreadAccess();
-            // The monitor is not released if CheckSyserror throws, so the lock stays held on that
-            // thread.
+            // The monitor is released even when CheckSyserror throws.
             Monitor.Enter(this);
-
-            unsafe{
-                // A pending system error stops the count from being increased.
-                Module1.CheckSyserror((int)syserror_);
+            try {
+                unsafe{
+                    // A pending system error stops the count from being increased.
+                    Module1.CheckSyserror((int)syserror_);
+                }
+                instance_count_++;
+            } finally {
+                Monitor.Exit(this);
             }
-            instance_count_++;
-            
-            Monitor.Exit(this);
         }
 
         /// <summary>

@@ -115,7 +115,7 @@ namespace Telsalin.Data
             int r;
             // Handlers are not passed across directly; only their id and token reference goes to
             // the interpreter.
-            if (typeof(DataBoundHandler).IsAssignableFrom(value.GetType()))
+            if (value is DataBoundHandler)
             {
                 DataBoundHandler temp = (DataBoundHandler)value;
                 value = new DataBoundNamespaceReference(temp._id,   temp._token);

@@ -126,7 +126,7 @@ namespace Telsalin.Markup
             IProvideValueTarget service = (IProvideValueTarget)serviceProvider.GetService(typeof(IProvideValueTarget));
             if (service != null)
             {
-                System.Reflection.EventInfo target = (System.Reflection.EventInfo)service.TargetProperty;
+                System.Reflection.EventInfo target = service.TargetProperty as System.Reflection.EventInfo;
                 if (target != null)
                 {
                     type = target.EventHandlerType;
