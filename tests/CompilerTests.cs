@@ -16,9 +16,9 @@ namespace Telsalin.Tests
     /// </summary>
     public class CompilerTests
     {
-        static CompilerResults Compile(string script)
+        static CompilerResults Compile(string script, string folder = "telsalin-compile-")
         {
-            string dir = Path.Combine(Path.GetTempPath(), "telsalin-compile-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), folder + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "Script.apl");
             File.WriteAllText(file, script);
@@ -45,6 +45,31 @@ namespace Telsalin.Tests
         }
 
         [Fact]
+        public void GeneratorWritesOperatorsSettersAndBareReturns()
+        {
+            CodeTypeDeclaration counter = new CodeTypeDeclaration("Counter");
+            CodeMemberMethod step = new CodeMemberMethod { Name = "Step", Attributes = MemberAttributes.Public | MemberAttributes.Final };
+            CodeVariableReferenceExpression a = new CodeVariableReferenceExpression("a"), b = new CodeVariableReferenceExpression("b");
+            step.Statements.Add(new CodeAssignStatement(a, new CodeBinaryOperatorExpression(a, CodeBinaryOperatorType.BitwiseOr, b)));
+            step.Statements.Add(new CodeAssignStatement(a, new CodeBinaryOperatorExpression(a, CodeBinaryOperatorType.Modulus, b)));
+            step.Statements.Add(new CodeAssignStatement(a, new CodePrimitiveExpression("x\r\n")));
+            step.Statements.Add(new CodeMethodReturnStatement());
+            counter.Members.Add(step);
+            counter.Members.Add(new CodeMemberProperty { Name = "Total", Type = new CodeTypeReference(typeof(int)), Attributes = MemberAttributes.Public | MemberAttributes.Final, HasSet = true });
+            StringWriter text = new StringWriter();
+            TelsalinCodeProvider provider = new TelsalinCodeProvider();
+            provider.GenerateCodeFromType(counter, text, new CodeGeneratorOptions());
+            Assert.Contains("(a∨b)", text.ToString());
+            // a % b is b|a: residue with its operands commuted.
+            Assert.Contains("(a|⍨b)", text.ToString());
+            Assert.Contains("'x',(⎕UCS 13),(⎕UCS 10)", text.ToString());
+            Assert.Contains(":Return", text.ToString());
+            Assert.Contains(":Signature set_Total System.Int32 value", text.ToString());
+            Assert.Equal("Total", provider.CreateValidIdentifier("Total"));
+            Assert.Equal("Total", provider.CreateEscapedIdentifier("Total"));
+        }
+
+        [Fact]
         public void EmittedClassCallsAplAndItsBase()
         {
             CompilerResults results = Compile(string.Join("\n",
@@ -66,6 +91,16 @@ namespace Telsalin.Tests
             object adder = Activator.CreateInstance(results.CompiledAssembly.GetType("Emitted.Adder"));
             Assert.Equal(42, adder.GetType().GetMethod("Add2").Invoke(adder, new object[] { 40 }));
             Assert.Equal("APL Emitted.Adder", adder.ToString());
+        }
+
+        [Fact]
+        public void SnippetWithoutLinePragmaCompiles()
+        {
+            CodeSnippetCompileUnit unit = new CodeSnippetCompileUnit(":Namespace Emitted\n:Class Echo\n    ∇ r←Same x\n      :Access Public\n      :Signature System.Int32←Same System.Int32 x\n      r←x\n    ∇\n:EndClass\n:EndNamespace\n");
+            CompilerResults results = new TelsalinCodeProvider().CreateCompiler().CompileAssemblyFromDom(new CompilerParameters { GenerateInMemory = true }, unit);
+            Assert.False(results.Errors.HasErrors, string.Join("\n", results.Output.Cast<string>()));
+            object echo = Activator.CreateInstance(results.CompiledAssembly.GetType("Emitted.Echo"));
+            Assert.Equal(7, echo.GetType().GetMethod("Same").Invoke(echo, new object[] { 7 }));
         }
 
         [Fact]
@@ -97,7 +132,8 @@ namespace Telsalin.Tests
         [Fact]
         public void CompilerErrorsCarryFileLineAndNumber()
         {
-            CompilerResults results = Compile(":Class Broken\n    ∇ r←Say\n      r←'unclosed\n    ∇\n:EndClass");
+            // The script's folder name holds parentheses.
+            CompilerResults results = Compile(":Class Broken\n    ∇ r←Say\n      r←'unclosed\n    ∇\n:EndClass", "telsalin (errors) ");
             CompilerError error = Assert.Single(results.Errors.Cast<CompilerError>());
             Assert.EndsWith("Script.apl", error.FileName);
             Assert.Equal(3, error.Line);

@@ -18,7 +18,8 @@ namespace Telsalin.Compiler
 
 		private int UsingInitted;
 
-		private static Regex outputReg = new Regex(": error");
+		// file(line[,column]): error CODE: text; the file may hold parentheses, the text colons.
+		private static Regex outputReg = new Regex(@"^(.*)\((\d+)(?:,\d+)?\): error ([^:\s]*):(.*)$");
 
 		private bool Is64Bit()
 		{
@@ -79,7 +80,7 @@ namespace Telsalin.Compiler
 		protected override CompilerResults FromDom(CompilerParameters p,CodeCompileUnit e) {
 			if(e is CodeSnippetCompileUnit) {
 				CodeSnippetCompileUnit f = (CodeSnippetCompileUnit)e;
-				if(IsWorkspace(f.LinePragma.FileName)) return FromFile(p,f.LinePragma.FileName);
+				if(null != f.LinePragma && IsWorkspace(f.LinePragma.FileName)) return FromFile(p,f.LinePragma.FileName);
 			}
 
 			return base.FromDom(p,e);
@@ -114,6 +115,7 @@ namespace Telsalin.Compiler
 						consecNonAPL++;
 						b.Append(",");
 					}
+					else if(0 != nonAplStreakLen) b.Append(",");
 					b.Append(AV.Indexed(AV.CR,true));
 					nonAplStreakLen = 1;
 					break;
@@ -124,6 +126,7 @@ namespace Telsalin.Compiler
 						consecNonAPL++;
 						b.Append(",");
 					}
+					else if(0 != nonAplStreakLen) b.Append(",");
 					b.Append(AV.Indexed(AV.TAB,true));
 					nonAplStreakLen = 1;
 					break;
@@ -134,6 +137,7 @@ namespace Telsalin.Compiler
 						consecNonAPL++;
 						b.Append(",");
 					}
+					else if(0 != nonAplStreakLen) b.Append(",");
 					b.Append(AV.Indexed(AV.NUL,true));
 					nonAplStreakLen = 1;
 					break;
@@ -144,6 +148,7 @@ namespace Telsalin.Compiler
 						consecNonAPL++;
 						b.Append(",");
 					}
+					else if(0 != nonAplStreakLen) b.Append(",");
 					b.Append(AV.Indexed(AV.LF,true));
 					nonAplStreakLen = 1;
 					break;
@@ -272,16 +277,12 @@ namespace Telsalin.Compiler
 
 			arguments += " ";
 
-			arguments += options.CompilerOptions;
-
-			arguments += " ";
-
 			if(!options.IncludeDebugInformation)
 			{
 				arguments += " /runtime";
 			}
 
-			arguments += " /t:library";
+			arguments += options.GenerateExecutable ? " /t:exe" : " /t:library";
 			arguments += " /o:";
 			arguments += "\"";
 			arguments += options.OutputAssembly;
@@ -340,7 +341,7 @@ namespace Telsalin.Compiler
 				Compile(options, results, filename, ref tempFile, ref nativeReturnValue);
 				results.NativeCompilerReturnValue = nativeReturnValue;
 				{
-				FileStream fileStream = new FileStream (tempFile, FileMode.Open, FileAccess.Read);
+				using FileStream fileStream = new FileStream (tempFile, FileMode.Open, FileAccess.Read);
 				if(fileStream.Length > 0)
 				{
 					StreamReader errreader  = new StreamReader(fileStream);
@@ -348,27 +349,14 @@ namespace Telsalin.Compiler
 						results.Output.Add(filename);
 						Match match = outputReg.Match(filename);
 						if(match.Success) {
-							char[] delstr = {')'};
-
-							string[] scc1 = filename.Split(delstr);
 							CompilerError error = new CompilerError();
 
 							error.Column = 0;
 							error.IsWarning = false;
-							filename = scc1[1];
-							delstr[0] = '(';
-							string[] scc2 = scc1[0].Split(delstr);
-							error.FileName = scc2[0];
-							delstr[0] = ',';
-							scc2 = scc2[1].Split(delstr);
-							error.Line = Convert.ToInt32(scc2[0]);
-							delstr[0] = ':';
-							string[] scc3 = filename.Split(delstr);
-							delstr[0] = ' ';
-							scc2 = scc3[1].Split(delstr);
-							error.ErrorNumber = scc2[2];
-							error.ErrorText = scc3[2];
-							for(int i = 3; i < scc3.Length; i++) error.ErrorText += ":" + scc3[i];
+							error.FileName = match.Groups[1].Value;
+							error.Line = Convert.ToInt32(match.Groups[2].Value);
+							error.ErrorNumber = match.Groups[3].Value;
+							error.ErrorText = match.Groups[4].Value;
 							results.Errors.Add(error);
 						}
 					}
@@ -655,6 +643,10 @@ namespace Telsalin.Compiler
 		}
 
 		protected override void GenerateMethodReturnStatement(CodeMethodReturnStatement e) {
+			if(null == e.Expression) {
+				Output.WriteLine(":Return");
+				return;
+			}
 			AV.Write(Output,"r");
 			AV.Write(Output,AV.KBD_LEFT_ARROW);
 			GenerateExpression(e.Expression);
@@ -735,7 +727,7 @@ namespace Telsalin.Compiler
 		}
 
 		protected override void GenerateLinePragmaStart(CodeLinePragma e) {
-			if(EmitPragmas)
+			if(EmitPragmas && null != e)
 			{
 				AV.Write(Output,AV.KBD_LAMP);
 				Output.Write(":Pragma Line ");
@@ -749,7 +741,7 @@ namespace Telsalin.Compiler
 		}
 
 		protected override void GenerateLinePragmaEnd(CodeLinePragma e) {
-			if(EmitPragmas)
+			if(EmitPragmas && null != e)
 			{
 				OutputBlankLine("5");
 				AV.Write(Output,AV.KBD_LAMP);
@@ -1087,7 +1079,7 @@ namespace Telsalin.Compiler
 				newParms.Add(p);
 			}
 
-			GenerateFnHeader("set"+e.Name, e.SetStatements,newParms,e.Attributes,null);
+			GenerateFnHeader("set_"+e.Name, e.SetStatements,newParms,e.Attributes,null);
 
 
 			AV.Write(Output,":Implements PropertySet ");
@@ -1364,12 +1356,10 @@ namespace Telsalin.Compiler
 		}
 
 		protected override string CreateEscapedIdentifier(string e) {
-			OutputComment(e.ToString());
 			return e.ToString();
 		}
 
 		protected override string CreateValidIdentifier( string e ) {
-			OutputComment(e.ToString());
 			return e.ToString();
 		}
 
@@ -1404,7 +1394,7 @@ namespace Telsalin.Compiler
 				AV.Write(Output,AV.KBD_UPTACK);
 				break;
 			case CodeBinaryOperatorType.BitwiseOr:
-				AV.Write(Output,AV.KBD_UPTACK);
+				AV.Write(Output,AV.KBD_OR);
 				break;
 			case CodeBinaryOperatorType.BooleanAnd:
 				AV.Write(Output,AV.KBD_AND);
@@ -1434,7 +1424,7 @@ namespace Telsalin.Compiler
 				AV.Write(Output,AV.KBD_LESSTHANEQ);
 				break;
 			case CodeBinaryOperatorType.Modulus:
-				AV.Write(Output,AV.KBD_STAR);
+				AV.Write(Output,AV.KBD_STAR + "⍨");
 				break;
 			case CodeBinaryOperatorType.Multiply:
 				AV.Write(Output,AV.KBD_TIMES);
