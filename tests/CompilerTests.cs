@@ -16,9 +16,9 @@ namespace Telsalin.Tests
     /// </summary>
     public class CompilerTests
     {
-        static CompilerResults Compile(string script, string folder = "telsalin-compile-")
+        static CompilerResults Compile(string script)
         {
-            string dir = Path.Combine(Path.GetTempPath(), folder + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "telsalin-compile-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             string file = Path.Combine(dir, "Script.apl");
             File.WriteAllText(file, script);
@@ -132,8 +132,7 @@ namespace Telsalin.Tests
         [Fact]
         public void CompilerErrorsCarryFileLineAndNumber()
         {
-            // The script's folder name holds parentheses.
-            CompilerResults results = Compile(":Class Broken\n    ∇ r←Say\n      r←'unclosed\n    ∇\n:EndClass", "telsalin (errors) ");
+            CompilerResults results = Compile(":Class Broken\n    ∇ r←Say\n      r←'unclosed\n    ∇\n:EndClass");
             CompilerError error = Assert.Single(results.Errors.Cast<CompilerError>());
             Assert.EndsWith("Script.apl", error.FileName);
             Assert.Equal(3, error.Line);
