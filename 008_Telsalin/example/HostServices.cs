@@ -127,14 +127,16 @@ unsafe static class HostServices
 
         // Autocomplete.
         lp = Block(64);
+        int bare;
         fixed (char* usings = "")
         fixed (char* part = "System.Collections.Gen")
+        {
             n = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, char*, int>)Fn(88))(pThis, s, ac, lp, usings, part);
+            bare = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, char*, int>)Fn(88))(pThis, s, ac, Block(64), null, part);
+        }
         Arr hits = Pockets.ToArr(engine, Marshal.ReadIntPtr(lp));
         Console.WriteLine("Autocomplete: " + n + " names, first " + Arr.FormatItem(hits.Items[0]));
-        fixed (char* part = "System.Collections.Gen")
-            n = ((delegate* unmanaged[Cdecl]<IntPtr, IntPtr, IntPtr, IntPtr, char*, char*, int>)Fn(88))(pThis, s, ac, Block(64), null, part);
-        Console.WriteLine("Autocomplete with no namespace list: " + n + " names");
+        Console.WriteLine("Autocomplete with no namespace list: " + bare + " names");
 
         // A DataTable filled from an APL matrix and read back.
         IntPtr table = New("System.Data.DataTable", null), columns = Get(table, "Columns");

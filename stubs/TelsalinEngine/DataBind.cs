@@ -211,11 +211,11 @@ namespace TelsalinEngine
                         b.Store[b.Field] = null == v ? Arr.Empty : 1 == v.Rank ? v : Arr.Vector(v.AsItem());
                         return b.Store[b.Field].Count;
                     }
-                    items[i] = (v ?? Arr.Scalar(new Ref(IntPtr.Zero))).AsItem();
+                    items[i] = v.AsItem();
                     break;
                 case Insert:
                     i = i < 0 ? items.Count : i;
-                    items.Insert(i, (v ?? Arr.Scalar(new Ref(IntPtr.Zero))).AsItem());
+                    items.Insert(i, null == v ? new Ref(IntPtr.Zero) : v.AsItem());
                     b.Store[b.Field] = Arr.Like(data, items);
                     return i;
                 case Remove:
