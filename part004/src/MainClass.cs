@@ -2,10 +2,10 @@ public class MainClass {
     public static void Main() {
         APLClasses.Primitives pr = new APLClasses.Primitives();
 
-        int[] i = pr.IndexGen(10);
+        int[] numbers = pr.IndexGen(10);
         // Loop bound comes from the returned array, not the requested 10.
-        for (int j = 0; j < i.Length; j++) {
-            System.Console.WriteLine(i[j]);
+        for (int j = 0; j < numbers.Length; j++) {
+            System.Console.WriteLine(numbers[j]);
         }
     }
 }
