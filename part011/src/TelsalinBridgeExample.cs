@@ -7,14 +7,14 @@ using System.Reflection;
 /// </summary>
 public class TelsalinBridgeExample : IDisposable
 {
-    private static ToTelsalin b;
-    private ToTelsalin c;
-    private int d;
-    private bool e;
+    private static ToTelsalin staticBridge;
+    private ToTelsalin instanceBridge;
+    private int handle;
+    private bool disposed;
 
     private int GetHandle()
     {
-        return d;
+        return handle;
     }
 
     private void InstanceInit()
@@ -27,14 +27,14 @@ public class TelsalinBridgeExample : IDisposable
 
     static TelsalinBridgeExample()
     {
-        b = new ToTelsalin(Assembly.GetExecutingAssembly(), "part011", "TelsalinBridgeExample", 1, typeof(TelsalinBridgeExample), null, null, null);
+        staticBridge = new ToTelsalin(Assembly.GetExecutingAssembly(), "part011", "TelsalinBridgeExample", 1, typeof(TelsalinBridgeExample), null, null, null);
         StaticInit();
     }
 
     public TelsalinBridgeExample()
     {
-        c = b;
-        d = c.InstanceCreate(this, null);
+        instanceBridge = staticBridge;
+        handle = instanceBridge.InstanceCreate(this, null);
         InstanceInit();
     }
 
@@ -43,17 +43,17 @@ public class TelsalinBridgeExample : IDisposable
     /// </summary>
     public object[] ConvertToArray(int n, string s)
     {
-        if (e)
+        if (disposed)
             throw new TelsalinDisposedException("ConvertToArray");
-        return (object[])c.Call("ConvertToArray", null, GetHandle(), 2, new object[] { n, s }, typeof(object[]), false);
+        return (object[])instanceBridge.Call("ConvertToArray", null, GetHandle(), 2, new object[] { n, s }, typeof(object[]), false);
     }
 
     public void Dispose()
     {
-        if (!e)
+        if (!disposed)
         {
-            e = true;
-            c.InstanceRelease(d);
+            disposed = true;
+            instanceBridge.InstanceRelease(handle);
         }
     }
 }
