@@ -2,18 +2,18 @@ namespace APLClasses
 {
     public partial class Primitives
     {
-        private static ToTelsalin b;
-        private int d;
+        private static ToTelsalin staticBridge;
+        private int handle;
 
         public Primitives()
         {
-            d = b.InstanceCreate(this, null);
+            handle = staticBridge.InstanceCreate(this, null);
             InstanceSetup();
         }
 
         public int[] IndexGen(int n)
         {
-            return (int[])b.Call("IndexGen", null, ReadD(), 1, n, typeof(int[]), false);
+            return (int[])staticBridge.Call("IndexGen", null, GetHandle(), 1, n, typeof(int[]), false);
         }
 
         /// <summary>
@@ -21,10 +21,10 @@ namespace APLClasses
         /// </summary>
         public void Dispose()
         {
-            if (0 != d)
+            if (0 != handle)
             {
-                b.InstanceRelease(d);
-                d = 0;
+                staticBridge.InstanceRelease(handle);
+                handle = 0;
             }
         }
     }
