@@ -1,14 +1,3 @@
-namespace Telsalin
-{
-    using System;
-    using System.Reflection;
-
-    public class TelsalinLocalBridgeLoader
-    {
-        internal static Assembly a = null;
-    }
-}
-
 namespace APLClasses
 {
     using System;
@@ -17,11 +6,11 @@ namespace APLClasses
 
     public partial class Primitives: IDisposable
     {
-        private int __nb4e08a37812e71d5a920cacb() { return d; }
+        private int __nb4e08a37812e71d5a920cacb() { return handle; }
 
-        private void f() {}
+        private void InitializeInstance() {}
 
-        private static void g() {
+        private static void InitializeStatic() {
         }
 
         /// <summary>
@@ -30,11 +19,11 @@ namespace APLClasses
         /// </summary>
         static Primitives()
         {
-            Assembly _ = Telsalin.TelsalinLocalBridgeLoader.a;
+            _ = Telsalin.TelsalinLocalBridgeLoader.BridgeAssembly;
             // Binds this class to the interpreter by assembly and type name; the strings must
             // match the assembly and class names.
-            b = new ToTelsalin(Assembly.GetExecutingAssembly(), "aplclasses5", "APLClasses.Primitives", 1, typeof(Primitives), null, null, null);
-            g();
+            staticBridge = new ToTelsalin(Assembly.GetExecutingAssembly(), "aplclasses5", "APLClasses.Primitives", 1, typeof(Primitives), null, null, null);
+            InitializeStatic();
         }
     }
 }

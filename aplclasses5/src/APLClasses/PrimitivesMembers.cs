@@ -4,10 +4,10 @@ namespace APLClasses
 
     public partial class Primitives
     {
-        private static ToTelsalin b;
-        private ToTelsalin c;
-        private int d;
-        private bool e;
+        private static ToTelsalin staticBridge;
+        private ToTelsalin instanceBridge;
+        private int handle;
+        private bool disposed;
 
         /// <summary>
         /// An instance whose IndexGen counts from the index origin IO; the APL constructor refuses
@@ -15,25 +15,25 @@ namespace APLClasses
         /// </summary>
         public Primitives(int IO)
         {
-            c = b;
-            d = c.InstanceCreate(this, null);
+            instanceBridge = staticBridge;
+            handle = instanceBridge.InstanceCreate(this, null);
             try
             {
-                c.Call("Make", null, d, 1, IO, null, false);
+                instanceBridge.Call("Make", null, handle, 1, IO, null, false);
             }
             catch (Exception)
             {
                 Dispose();
                 throw;
             }
-            f();
+            InitializeInstance();
         }
 
         public int[] IndexGen(int n)
         {
-            if (e)
+            if (disposed)
                 throw new TelsalinDisposedException("IndexGen");
-            return (int[])c.Call("IndexGen", null, __nb4e08a37812e71d5a920cacb(), 1, n, typeof(int[]), false);
+            return (int[])instanceBridge.Call("IndexGen", null, __nb4e08a37812e71d5a920cacb(), 1, n, typeof(int[]), false);
         }
 
         /// <summary>
@@ -41,10 +41,10 @@ namespace APLClasses
         /// </summary>
         public void Dispose()
         {
-            if (!e)
+            if (!disposed)
             {
-                e = true;
-                c.InstanceRelease(d);
+                disposed = true;
+                instanceBridge.InstanceRelease(handle);
             }
         }
     }

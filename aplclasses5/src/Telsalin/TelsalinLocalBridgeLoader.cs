@@ -1,0 +1,10 @@
+namespace Telsalin
+{
+    using System;
+    using System.Reflection;
+
+    public class TelsalinLocalBridgeLoader
+    {
+        internal static Assembly BridgeAssembly = null;
+    }
+}
