@@ -2,22 +2,22 @@ namespace APLClasses
 {
     public partial class Primitives
     {
-        private static ToTelsalin b;
-        private int d;
+        private static ToTelsalin staticBridge;
+        private int handle;
 
         /// <summary>
         /// An instance whose IndexGen counts from the index origin IO.
         /// </summary>
         public Primitives(int IO)
         {
-            d = b.InstanceCreate(this, null);
-            b.Call("Make", null, d, 1, IO, null, false);
-            Cleanup();
+            handle = staticBridge.InstanceCreate(this, null);
+            staticBridge.Call("Make", null, handle, 1, IO, null, false);
+            InitializeInstance();
         }
 
         public int[] IndexGen(int n)
         {
-            return (int[])b.Call("IndexGen", null, GetInstanceId(), 1, n, typeof(int[]), false);
+            return (int[])staticBridge.Call("IndexGen", null, GetInstanceId(), 1, n, typeof(int[]), false);
         }
 
         /// <summary>
@@ -25,10 +25,10 @@ namespace APLClasses
         /// </summary>
         public void Dispose()
         {
-            if (0 != d)
+            if (0 != handle)
             {
-                b.InstanceRelease(d);
-                d = 0;
+                staticBridge.InstanceRelease(handle);
+                handle = 0;
             }
         }
     }

@@ -4,9 +4,9 @@ namespace APLClasses
     {
         private int GetInstanceId()
         {
-            return d;
+            return handle;
         }
-        private void Cleanup() { }
+        private void InitializeInstance() { }
         private static void InitializeStatic() { }
 
         static Primitives()
@@ -15,7 +15,7 @@ namespace APLClasses
             // built.
             _ = Telsalin.TelsalinLocalBridgeLoader.BridgeAssembly;
             // Built once per type, before InitializeStatic.
-            b = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "aplclasses2", "APLClasses.Primitives", 1, typeof(Primitives), null, null, null);
+            staticBridge = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "aplclasses2", "APLClasses.Primitives", 1, typeof(Primitives), null, null, null);
             InitializeStatic();
         }
     }
