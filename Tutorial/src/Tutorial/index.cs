@@ -12,10 +12,10 @@ namespace Tutorial
 
         private int __nb4e08a37812e71d5a920cacb()
         {
-            return this.value;
+            return handle;
         }
-        private int value;
-        private bool flag;
+        private int handle;
+        private bool disposed;
 
         private void InitializeInstance()
         {
@@ -24,16 +24,16 @@ namespace Tutorial
         {
         }
 
-        public virtual void __na36643f550c126d906f87486(HtmlTextWriter q)
+        public virtual void __na36643f550c126d906f87486(HtmlTextWriter writer)
         {
-            base.Render(q);
+            base.Render(writer);
         }
 
         static index()
         {
             // Reading this field forces the loader's static constructor to run before the bridge
             // is built.
-            Assembly p = Telsalin.TelsalinLocalBridgeLoader.assembly;
+            _ = Telsalin.TelsalinLocalBridgeLoader.assembly;
             // Built once per AppDomain, so every index instance shares this bridge.
             staticBridge = new ToTelsalin(Assembly.GetExecutingAssembly(), "tutorial", "Tutorial.index", 1, typeof(index), null, null, null);
             // Runs only after the shared bridge exists.

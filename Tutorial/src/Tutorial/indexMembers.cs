@@ -7,7 +7,7 @@ namespace Tutorial
         public index()
         {
             instanceBridge = staticBridge;
-            value = instanceBridge.InstanceCreate(this, null);
+            handle = instanceBridge.InstanceCreate(this, null);
             InitializeInstance();
         }
 
@@ -24,10 +24,10 @@ namespace Tutorial
         /// </summary>
         public override void Dispose()
         {
-            if (!flag)
+            if (!disposed)
             {
-                flag = true;
-                instanceBridge.InstanceRelease(value);
+                disposed = true;
+                instanceBridge.InstanceRelease(handle);
             }
             base.Dispose();
         }
