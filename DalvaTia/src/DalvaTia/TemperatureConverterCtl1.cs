@@ -12,20 +12,20 @@ namespace DalvaTia
     /// </summary>
     public partial class TemperatureConverterCtl1 : Control, INamingContainer
     {
-        private static ToTelsalin o;
-        private ToTelsalin p;
-        private int q;
-        private bool r;
+        private static ToTelsalin staticBridge;
+        private ToTelsalin instanceBridge;
+        private int handle;
+        private bool disposed;
 
         private int __nb4e08a37812e71d5a920cacb()
         {
-           return q; 
+           return handle; 
         }
 
-        private void s()
+        private void InitializeInstance()
         {
         }
-        private static void t()
+        private static void InitializeStatic()
         {
         }
 
@@ -39,13 +39,13 @@ namespace DalvaTia
         {
             // Force use of the loading mechanism (forbid linker optimisation)
             // Access it to force the static constructor to run
-            Assembly a = TelsalinLocalBridgeLoader.a;
+            _ = TelsalinLocalBridgeLoader.BridgeAssembly;
 
             // One bridge object is shared by every instance and is built once, before any instance
             // exists.
-            o = new ToTelsalin(Assembly.GetExecutingAssembly(), "temp", "DalvaTia.TemperatureConverterCtl1", 1, typeof(TemperatureConverterCtl1), null, null, null);
+            staticBridge = new ToTelsalin(Assembly.GetExecutingAssembly(), "temp", "DalvaTia.TemperatureConverterCtl1", 1, typeof(TemperatureConverterCtl1), null, null, null);
 
-            t();
+            InitializeStatic();
         }
     }
 }

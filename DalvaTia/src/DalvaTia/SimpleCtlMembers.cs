@@ -6,9 +6,9 @@ namespace DalvaTia
     {
         public SimpleCtl()
         {
-            v = u;
-            w = v.InstanceCreate(this, null);
-            y();
+            instanceBridge = staticBridge;
+            handle = instanceBridge.InstanceCreate(this, null);
+            InitializeInstance();
         }
 
         /// <summary>
@@ -16,7 +16,7 @@ namespace DalvaTia
         /// </summary>
         protected override void Render(HtmlTextWriter writer)
         {
-            v.Call("Render", null, __nb4e08a37812e71d5a920cacb(), 1, writer, null, false);
+            instanceBridge.Call("Render", null, __nb4e08a37812e71d5a920cacb(), 1, writer, null, false);
         }
 
         /// <summary>
@@ -24,10 +24,10 @@ namespace DalvaTia
         /// </summary>
         public override void Dispose()
         {
-            if (!x)
+            if (!disposed)
             {
-                x = true;
-                v.InstanceRelease(w);
+                disposed = true;
+                instanceBridge.InstanceRelease(handle);
             }
             base.Dispose();
         }

@@ -12,35 +12,35 @@ namespace DalvaTia
     {
         // Static field to hold the ToTelsalin object. It is instantiated in the
         // static constructor below.
-        private static ToTelsalin u;
+        private static ToTelsalin staticBridge;
 
-        private ToTelsalin v;
+        private ToTelsalin instanceBridge;
 
-        private int w;
-        private bool x;
+        private int handle;
+        private bool disposed;
 
         private int __nb4e08a37812e71d5a920cacb()
         {
-           return w; 
+           return handle; 
         }
 
-        private void y()
+        private void InitializeInstance()
         {
         }
 
 
         /// <summary>
-        /// Called last in the static constructor, so u is already set when it runs.
+        /// Called last in the static constructor, so staticBridge is already set when it runs.
         /// </summary>
-        private static void z()
+        private static void InitializeStatic()
         {
         }
 
         // This is for Telsalin's internal use
-        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter aa)
+        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter writer)
         {
             // Lets the bridge fall back to the standard Web Forms rendering of this control.
-            base.Render(aa);
+            base.Render(writer);
         }
 
         // Static constructor. Runs once when the class is first used.
@@ -48,13 +48,13 @@ namespace DalvaTia
         {
             // Force use of the loading mechanism (forbid linker optimisation)
             // Access it to force the static constructor to run
-            System.Reflection.Assembly a = Telsalin.TelsalinLocalBridgeLoader.a;
+            _ = Telsalin.TelsalinLocalBridgeLoader.BridgeAssembly;
 
             // Create the ToTelsalin object
-            u = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "temp", "DalvaTia.SimpleCtl", 1, typeof(SimpleCtl), null, null, null);
+            staticBridge = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "temp", "DalvaTia.SimpleCtl", 1, typeof(SimpleCtl), null, null, null);
 
-            // Runs only after u has been assigned.
-            z();
+            // Runs only after staticBridge has been assigned.
+            InitializeStatic();
         }
 
     }

@@ -9,23 +9,23 @@ namespace DalvaTia
     {
         private int __nb4e08a37812e71d5a920cacb()
         {
-           return k; 
+           return handle; 
         }
 
-        private void m()
+        private void InitializeInstance()
         {
         }
 
 
-        private static void n()
+        private static void InitializeStatic()
         {
         }
 
         // This is for Telsalin's internal use
-        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter aa)
+        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter writer)
         {
             // Lets the bridge fall back to the standard Web Forms rendering of this control.
-            base.Render(aa);
+            base.Render(writer);
         }
 
         // Static constructor. Runs once when the class is first used.
@@ -33,13 +33,13 @@ namespace DalvaTia
         {
             // Force use of the loading mechanism (forbid linker optimisation)
             // Access it to force the static constructor to run
-            System.Reflection.Assembly a = Telsalin.TelsalinLocalBridgeLoader.a;
+            _ = Telsalin.TelsalinLocalBridgeLoader.BridgeAssembly;
 
             // Create the ToTelsalin object
-            i = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "temp", "DalvaTia.TemperatureConverterCtl2", 1, typeof(TemperatureConverterCtl2), null, null, null);
+            staticBridge = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "temp", "DalvaTia.TemperatureConverterCtl2", 1, typeof(TemperatureConverterCtl2), null, null, null);
 
-            // Called last in the static constructor, so i is already set when it runs.
-            n();
+            // Called last in the static constructor, so staticBridge is already set when it runs.
+            InitializeStatic();
         }
 
     }

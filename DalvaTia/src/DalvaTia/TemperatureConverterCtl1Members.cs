@@ -4,9 +4,9 @@ namespace DalvaTia
     {
         public TemperatureConverterCtl1()
         {
-            p = o;
-            q = p.InstanceCreate(this, null);
-            s();
+            instanceBridge = staticBridge;
+            handle = instanceBridge.InstanceCreate(this, null);
+            InitializeInstance();
         }
 
         /// <summary>
@@ -14,7 +14,7 @@ namespace DalvaTia
         /// </summary>
         protected override void CreateChildControls()
         {
-            p.Call("CreateChildControls", null, __nb4e08a37812e71d5a920cacb(), 0, null, null, false);
+            instanceBridge.Call("CreateChildControls", null, __nb4e08a37812e71d5a920cacb(), 0, null, null, false);
         }
 
         /// <summary>
@@ -22,10 +22,10 @@ namespace DalvaTia
         /// </summary>
         public override void Dispose()
         {
-            if (!r)
+            if (!disposed)
             {
-                r = true;
-                p.InstanceRelease(q);
+                disposed = true;
+                instanceBridge.InstanceRelease(handle);
             }
             base.Dispose();
         }

@@ -6,12 +6,12 @@ namespace Telsalin
 {
     /// <summary>
     /// The explicit static constructor keeps this type from being marked beforefieldinit, so the
-    /// first read of a runs it.
+    /// first read of BridgeAssembly runs it.
     /// </summary>
     [DebuggerNonUserCode]
     public class TelsalinLocalBridgeLoader
     {
-        internal static Assembly a;
+        internal static Assembly BridgeAssembly;
 
         static TelsalinLocalBridgeLoader()
         {

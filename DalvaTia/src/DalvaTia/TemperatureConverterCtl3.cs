@@ -9,38 +9,38 @@ namespace DalvaTia
     {
         private int __nb4e08a37812e71d5a920cacb()
         {
-           return d; 
+           return handle; 
         }
 
-        private void g()
+        private void InitializeInstance()
         {
         }
 
 
-        private static void h()
+        private static void InitializeStatic()
         {
         }
 
         // This is for Telsalin's internal use
-        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter aa)
+        public virtual void __na36643f550c126d906f87486(System.Web.UI.HtmlTextWriter writer)
         {
-            base.Render(aa);
+            base.Render(writer);
         }
         // Event to be actioned by attached function
         public event ExportDelegate Export
         {
              // Removing any handler clears the stored one, whatever value is passed.
-             remove { f = null ; }
-             // Calling the remove accessor first clears f, so only the most recently added handler
+             remove { exportHandler = null ; }
+             // Calling the remove accessor first clears exportHandler, so only the most recently added handler
              // is ever kept.
-             add { Export -= value ; f = value ; }
+             add { Export -= value ; exportHandler = value ; }
         }
         // Raise the event
-        public void RaiseExport(object aa, ExportEventArgs ab)
+        public void RaiseExport(object sender, ExportEventArgs e)
         {
             // With no handler attached, raising the event does nothing.
-            if (f == null)return ;
-            f(aa, ab);
+            if (exportHandler == null)return ;
+            exportHandler(sender, e);
         }
 
         // Static constructor. Runs once when the class is first used.
@@ -48,13 +48,13 @@ namespace DalvaTia
         {
             // Force use of the loading mechanism (forbid linker optimisation)
             // Access it to force the static constructor to run
-            System.Reflection.Assembly a = Telsalin.TelsalinLocalBridgeLoader.a;
+            _ = Telsalin.TelsalinLocalBridgeLoader.BridgeAssembly;
 
             // Create the ToTelsalin object
-            b = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "temp", "DalvaTia.TemperatureConverterCtl3", 1, typeof(TemperatureConverterCtl3), null, null, null);
+            staticBridge = new ToTelsalin(System.Reflection.Assembly.GetExecutingAssembly(), "temp", "DalvaTia.TemperatureConverterCtl3", 1, typeof(TemperatureConverterCtl3), null, null, null);
 
-            // Runs only after b has been assigned.
-            h();
+            // Runs only after staticBridge has been assigned.
+            InitializeStatic();
         }
 
     }
