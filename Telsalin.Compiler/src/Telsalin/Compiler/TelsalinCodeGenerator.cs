@@ -1,5 +1,5 @@
-using System;using TelsalinNet;
-using System.Reflection;
+using System;
+using TelsalinNet;
 using System.Configuration;
 
 using System.CodeDom;
@@ -44,10 +44,8 @@ namespace Telsalin.Compiler
 				if(File.Exists(ffile))
 				{
 					try{
-						FileVersionInfo fileVersionInfo;
-						fileVersionInfo = FileVersionInfo.GetVersionInfo(ffile);
-						uint retval = (uint)((fileVersionInfo.ProductMajorPart<<16)+fileVersionInfo.ProductMinorPart);
-						return retval;
+						FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(ffile);
+						return (uint)((fileVersionInfo.ProductMajorPart<<16)+fileVersionInfo.ProductMinorPart);
 					}catch(Exception)
 					{
 						continue;
@@ -256,8 +254,6 @@ namespace Telsalin.Compiler
 			System.CodeDom.Compiler.CompilerResults results, 
 			string arguments, ref string outputFile, ref int nativeReturnValue)
 		{
-			string tempfile = null;
-
 			outputFile = options.TempFiles.AddExtension("out");
 	
 
@@ -345,9 +341,10 @@ namespace Telsalin.Compiler
 				if(fileStream.Length > 0)
 				{
 					StreamReader errreader  = new StreamReader(fileStream);
-					while((filename=errreader.ReadLine()) != null) {
-						results.Output.Add(filename);
-						Match match = outputReg.Match(filename);
+					string line;
+					while((line=errreader.ReadLine()) != null) {
+						results.Output.Add(line);
+						Match match = outputReg.Match(line);
 						if(match.Success) {
 							CompilerError error = new CompilerError();
 
@@ -656,7 +653,7 @@ namespace Telsalin.Compiler
 			InCondition = 1;
 			Output.Write(":If ");
 			GenerateExpression(e.Condition);
-			OutputBlankLine("1");
+			OutputCommentLine("1");
 			Indent++;
 			GenerateCodeStatements(e.TrueStatements);
 			Indent--;
@@ -713,7 +710,7 @@ namespace Telsalin.Compiler
 				if (e.InitExpression != null) {
 					AV.Write(Output,AV.KBD_LEFT_ARROW);
 					GenerateExpression(e.InitExpression);
-					OutputBlankLine("3");
+					OutputCommentLine("3");
 				}
 			} else
 			{
@@ -721,7 +718,7 @@ namespace Telsalin.Compiler
 					AV.Write(Output,e.Name);
 					AV.Write(Output,AV.KBD_LEFT_ARROW);
 					GenerateExpression(e.InitExpression);
-					OutputBlankLine("4");
+					OutputCommentLine("4");
 				}
 			}
 		}
@@ -743,7 +740,7 @@ namespace Telsalin.Compiler
 		protected override void GenerateLinePragmaEnd(CodeLinePragma e) {
 			if(EmitPragmas && null != e)
 			{
-				OutputBlankLine("5");
+				OutputCommentLine("5");
 				AV.Write(Output,AV.KBD_LAMP);
 				Output.Write(":Pragma Line End ");
 				Output.Write(e.LineNumber);
@@ -781,7 +778,7 @@ namespace Telsalin.Compiler
 		protected override void OutputMemberScopeModifier(MemberAttributes attrs) {
 			AV.Write(Output,":Scope ");
 			OutputScopeString(attrs);
-			OutputBlankLine("6");
+			OutputCommentLine("6");
 		}
 
 		private void OutputAccessString(MemberAttributes attrs) {
@@ -851,7 +848,7 @@ namespace Telsalin.Compiler
 				if (e.InitExpression != null) {
 					AV.Write(Output,AV.KBD_LEFT_ARROW);
 					GenerateExpression(e.InitExpression);
-					OutputBlankLine("8");
+					OutputCommentLine("8");
 				}
 				Output.WriteLine(",");
 			} else {
@@ -895,10 +892,6 @@ namespace Telsalin.Compiler
 			Output.WriteLine(text);
 		}
 
-		private void OutputBlankLine(string text) {
-			OutputCommentLine(text);
-		}
-
 		private void OutputBlankLine() {
 			Output.WriteLine();
 		}
@@ -938,7 +931,7 @@ namespace Telsalin.Compiler
 				{
 				 if(!first) AV.Write(Output,",");
 				 first = false;
-				 AV.Write(Output,arg.Type.BaseType.ToString());
+				 AV.Write(Output,arg.Type.BaseType);
 				 AV.Write(Output," ");
 				 AV.Write(Output,arg.Name);
 				}
@@ -1249,8 +1242,7 @@ namespace Telsalin.Compiler
 		protected override void GenerateAttachEventStatement(CodeAttachEventStatement ex) {
 			GenerateExpression((CodeExpression)ex.Event);
 			AV.Write(Output,AV.KBD_LEFT_ARROW);
-			CodeExpression e = ex.Listener;
-			GenerateExpression(e);
+			GenerateExpression(ex.Listener);
 		}
 
 		protected override void GenerateRemoveEventStatement(CodeRemoveEventStatement ex) {
@@ -1356,11 +1348,11 @@ namespace Telsalin.Compiler
 		}
 
 		protected override string CreateEscapedIdentifier(string e) {
-			return e.ToString();
+			return e;
 		}
 
 		protected override string CreateValidIdentifier( string e ) {
-			return e.ToString();
+			return e;
 		}
 
 		protected override string GetTypeOutput(CodeTypeReference e) {
