@@ -20,7 +20,7 @@ public partial class AppDomainThunksImplementation
     private static tagDelegates Fns = new tagDelegates();
 
     /// <summary>
-    /// Holds the value returned by bgi. unload_domain treats it as the address of a 64-bit slot and
+    /// Holds the value returned by BuildCallbackTable. unload_domain treats it as the address of a 64-bit slot and
     /// writes zero there.
     /// </summary>
     public static long Thunks = 0;
@@ -513,12 +513,12 @@ public partial class AppDomainThunksImplementation
 
     /// <summary>
     /// Builds one delegate per native entry point, stores each in the static Fns table and passes
-    /// them all to Module1.bgi, which fills the native callback block allocated here. The result is
+    /// them all to Module1.BuildCallbackTable, which fills the native callback block allocated here. The result is
     /// kept in Thunks.
     /// </summary>
     private unsafe static void InternalSetThunks()
     {
-        // The native block that bgi fills with the callback pointers. It is allocated once, when
+        // The native block that BuildCallbackTable fills with the callback pointers. It is allocated once, when
         // the type is initialised.
         void* cbt = Module1.@new(1);
 
@@ -817,11 +817,11 @@ public partial class AppDomainThunksImplementation
         Fns.Load = load;
         get_bridge_info = new del_GetBridgeInfo(AppDomainThunksImplementation.GetBridgeInfo);
         Fns.GetBridgeInfo = get_bridge_info;
-        // The argument order must match the parameter order of bgi exactly, since the native side
+        // The argument order must match the parameter order of BuildCallbackTable exactly, since the native side
         // fills its slots by position. It does not follow the order in which the delegates were
         // created above. Adding or removing a callback means changing the delegate declarations,
         // the Fns field and this call together.
-        Thunks = Module1.bgi((AppDomainThunksNative*)cbt, 0, Fns.GetBridgeInfo, Fns.Load, Fns.NameIsEvent, Fns.GetTypeFlags, Fns.GetTypeBuilder, Fns.IsMember, Fns.IsInterfaceMethod, Fns.Destroy, Fns.GetDesc, Fns.GetProperty, Fns.SetProperty, Fns.SetEventHandlerWeak, Fns.GetEventHandler, Fns.GetField, Fns.SetField, Fns.IsType, Fns.IsNamespace, Fns.IsTypeOrNamespace, Fns.NewWorkspace, Fns.NewNamespace, Fns.EmitFunction, Fns.EmitField, Fns.EmitEvent, Fns.RaiseEvent, Fns.GetEventArgs, Fns.FinalizeNamespace, Fns.FinalizeWorkspace, Fns.CreateTelsalinException, Fns.CreateException, Fns.CallBaseConstructor, Fns.GetMethodDisplayForm, Fns.ExecuteMethod, Fns.BridgeStop, Fns.LoadAssembly, Fns.LoadAssemblies, Fns.Cast, Fns.Compact, Fns.ListAllMetaData, Fns.InstallMetaDataForType, Fns.InUse, Fns.DisplayException, Fns.GetExceptionMessage, Fns.SameReference, Fns.GetTypeOf, Fns.ReadUnicodeFile, Fns.DupHandle, Fns._Sync, Fns._ToString, Fns.InSysError, Fns.Break, Fns.GetConstructors, Fns.SortRefArray, Fns.EmitDestroy, Fns.EnumeratorCreate, Fns.EnumeratorGetNext, Fns.EnumeratorGetAll, Fns.RunOperator, Fns.RunmOperator, Fns.GetBaseImplementation, Fns.ClearAppDomain, Fns.GetNthStackSection, Fns.delObjectToPock, Fns.FindMethodMatch, Fns.FindBaseConstructorMatch, Fns.FindPropMatch, Fns.delPockToType, Fns.delPockToTypes, Fns.CreateNetThread, Fns.AbortNetThread, Fns.SetThunks, Fns.ExitApplication, Fns.RemoveAllEvents, Fns.GetControlHandle, Fns.GetMembers, Fns.GetDefaultProperty, Fns.SetDefaultProperty, Fns.FindNetDefaultProp, Fns.GetMyType, Fns.GetClassTree, Fns.GetMemberFlags, Fns.FindOverrideTargets, Fns.CheckThreadAbort, Fns.SetUnicodeTable, Fns.ClassImplementsMember, Fns.NetControlLoad, Fns.NetControlGetIUnknown, Fns.SetDataTableContents, Fns.GetDataTableContents, Fns.SenseSearch, Fns.CreateTypedDelegate, Fns.NewDataBoundHandler, Fns.DataBoundSendChanged, Fns.GetAppDomainHandle, Fns.CallDispose, Fns.DumpObjectsToPocket, Fns.ReleaseSemaphore, Fns.OutputDebugText, 0);
+        Thunks = Module1.BuildCallbackTable((AppDomainThunksNative*)cbt, 0, Fns.GetBridgeInfo, Fns.Load, Fns.NameIsEvent, Fns.GetTypeFlags, Fns.GetTypeBuilder, Fns.IsMember, Fns.IsInterfaceMethod, Fns.Destroy, Fns.GetDesc, Fns.GetProperty, Fns.SetProperty, Fns.SetEventHandlerWeak, Fns.GetEventHandler, Fns.GetField, Fns.SetField, Fns.IsType, Fns.IsNamespace, Fns.IsTypeOrNamespace, Fns.NewWorkspace, Fns.NewNamespace, Fns.EmitFunction, Fns.EmitField, Fns.EmitEvent, Fns.RaiseEvent, Fns.GetEventArgs, Fns.FinalizeNamespace, Fns.FinalizeWorkspace, Fns.CreateTelsalinException, Fns.CreateException, Fns.CallBaseConstructor, Fns.GetMethodDisplayForm, Fns.ExecuteMethod, Fns.BridgeStop, Fns.LoadAssembly, Fns.LoadAssemblies, Fns.Cast, Fns.Compact, Fns.ListAllMetaData, Fns.InstallMetaDataForType, Fns.InUse, Fns.DisplayException, Fns.GetExceptionMessage, Fns.SameReference, Fns.GetTypeOf, Fns.ReadUnicodeFile, Fns.DupHandle, Fns._Sync, Fns._ToString, Fns.InSysError, Fns.Break, Fns.GetConstructors, Fns.SortRefArray, Fns.EmitDestroy, Fns.EnumeratorCreate, Fns.EnumeratorGetNext, Fns.EnumeratorGetAll, Fns.RunOperator, Fns.RunmOperator, Fns.GetBaseImplementation, Fns.ClearAppDomain, Fns.GetNthStackSection, Fns.delObjectToPock, Fns.FindMethodMatch, Fns.FindBaseConstructorMatch, Fns.FindPropMatch, Fns.delPockToType, Fns.delPockToTypes, Fns.CreateNetThread, Fns.AbortNetThread, Fns.SetThunks, Fns.ExitApplication, Fns.RemoveAllEvents, Fns.GetControlHandle, Fns.GetMembers, Fns.GetDefaultProperty, Fns.SetDefaultProperty, Fns.FindNetDefaultProp, Fns.GetMyType, Fns.GetClassTree, Fns.GetMemberFlags, Fns.FindOverrideTargets, Fns.CheckThreadAbort, Fns.SetUnicodeTable, Fns.ClassImplementsMember, Fns.NetControlLoad, Fns.NetControlGetIUnknown, Fns.SetDataTableContents, Fns.GetDataTableContents, Fns.SenseSearch, Fns.CreateTypedDelegate, Fns.NewDataBoundHandler, Fns.DataBoundSendChanged, Fns.GetAppDomainHandle, Fns.CallDispose, Fns.DumpObjectsToPocket, Fns.ReleaseSemaphore, Fns.OutputDebugText, 0);
     }
 
     static System.Reflection.Assembly assembly_resolve(object sender, ResolveEventArgs args)

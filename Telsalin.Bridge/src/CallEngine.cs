@@ -498,7 +498,7 @@ internal partial class Module1
 	/// in args; a number fits a numeric parameter, and two plain numbers use Decimal's operators.
 	/// = and ≠ without an operator method compare with Equals. Null when nothing fits.
 	/// </summary>
-	internal unsafe static object bdp(sTelsalinInterfaces* sdyalog, LOCALP* args, tagGCHANDLE* l, tagGCHANDLE* r, char* opname, int fn)
+	internal unsafe static object RunOperator(sTelsalinInterfaces* sdyalog, LOCALP* args, tagGCHANDLE* l, tagGCHANDLE* r, char* opname, int fn)
 	{
 		string name = new string(opname);
 		object value = null != args && 0 != *(long*)args ? PockToObject(sdyalog, *(long*)args) : null;

@@ -12,7 +12,7 @@ internal partial class Module1
 	/// <summary>
 	/// 2^32, the base of the words Dec128(lo, mid, hi, ...) is built from.
 	/// </summary>
-	internal static readonly BID_UINT128 awf = bid128_from_int64(0x100000000L);
+	internal static readonly BID_UINT128 DecfWordBase = bid128_from_int64(0x100000000L);
 
 	internal static BID_UINT128 decf_from_double(double x)
 	{

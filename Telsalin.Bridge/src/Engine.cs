@@ -147,14 +147,14 @@ internal partial class Module1
 	}
 
 	/// <summary>
-	/// File name of the engine, set by bed from the flavour (bits, release, unicode).
+	/// File name of the engine, set by SelectEngineFlavour from the flavour (bits, release, unicode).
 	/// </summary>
 	static string engineFileName = "TelsalinEngine.dll";
 
 	/// <summary>
 	/// The engine comes in one release build; bits and character width pick its file.
 	/// </summary>
-	internal static void bed(int bits, int intel, int unicode)
+	internal static void SelectEngineFlavour(int bits, int intel, int unicode)
 	{
 		engineFileName = "TelsalinEngine" + (64 == bits ? "" : bits.ToString()) + (0 != unicode ? "" : "_classic") + ".dll";
 	}

@@ -7,8 +7,6 @@ using System.Data;
 using System.Data.Common;
 using Telsalin;
 
-using sDC = TelsalinNet.Utils;
-
 internal partial class Module1 {
     /// <summary>
     /// Family, Virtual and HideBySig make the method protected and overridable, with overloads
@@ -215,7 +213,7 @@ internal partial class Module1 {
         object o = NSRtoObject(sdyalog, p);
         // A ByRef wrapper passed for a by-reference or array parameter is always accepted at full
         // score.
-        if ((t.IsByRef || sDC.Type_IsArray(t))) {
+        if ((t.IsByRef || TelsalinNet.Utils.Type_IsArray(t))) {
             Telsalin.ByRef b = Telsalin.ByRef.Convert(o);
             if ((null != b)) {
                 object v = b.Value;
@@ -235,7 +233,7 @@ internal partial class Module1 {
         if (t.IsInstanceOfType(o)) {
             // An instance of the parameter type scores 200. A plain object parameter matches
             // everything, so it gets only 4 and any specific overload beats it.
-            return (t.Equals(sDC.typeof_Object()) ? 4 : 200);
+            return (t.Equals(TelsalinNet.Utils.typeof_Object()) ? 4 : 200);
         }
         // Values that need a conversion score 2. This is the lowest nonzero score, so any direct
         // match is preferred.

@@ -1,10 +1,10 @@
-using h = CrtImplementationDetails;
+using CrtImplementationDetails;
     internal partial class Module1
     {
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         internal unsafe static bool BignumLessThan(double_conversion.Bignum* a, double_conversion.Bignum* b)
         {
-            return ((byte)((byte)(((byte)((bhn(a, b) < 0 ? 1 : 0))) != 0 ? 1 : 0)) != 0);
+            return ((byte)((byte)(((byte)((BignumCompare(a, b) < 0 ? 1 : 0))) != 0 ? 1 : 0)) != 0);
         }
 
         internal unsafe static ulong DoubleAsUInt64(double_conversion.Double* a)
@@ -159,51 +159,51 @@ using h = CrtImplementationDetails;
 
         internal unsafe static void InitialScaledStartValuesPositiveExponent(ulong significand, int exponent, int estimated_power, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool need_boundary_deltas, double_conversion.Bignum* numerator, double_conversion.Bignum* denominator, double_conversion.Bignum* delta_minus, double_conversion.Bignum* delta_plus)
         {
-            bgu(numerator, significand);
-            bhd(numerator, exponent);
-            bhi(denominator, 10, estimated_power);
+            BignumAssignUInt64(numerator, significand);
+            BignumShiftLeft(numerator, exponent);
+            BignumAssignPowerUInt16(denominator, 10, estimated_power);
             if (need_boundary_deltas)
             {
-                bhd(denominator, 1);
-                bhd(numerator, 1);
-                bgt(delta_plus, 1);
-                bhd(delta_plus, exponent);
-                bgt(delta_minus, 1);
-                bhd(delta_minus, exponent);
+                BignumShiftLeft(denominator, 1);
+                BignumShiftLeft(numerator, 1);
+                BignumAssignUInt16(delta_plus, 1);
+                BignumShiftLeft(delta_plus, exponent);
+                BignumAssignUInt16(delta_minus, 1);
+                BignumShiftLeft(delta_minus, exponent);
             }
         }
 
         internal unsafe static void InitialScaledStartValuesNegativeExponentPositivePower(ulong significand, int exponent, int estimated_power, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool need_boundary_deltas, double_conversion.Bignum* numerator, double_conversion.Bignum* denominator, double_conversion.Bignum* delta_minus, double_conversion.Bignum* delta_plus)
         {
-            bgu(numerator, significand);
-            bhi(denominator, 10, estimated_power);
-            bhd(denominator, -exponent);
+            BignumAssignUInt64(numerator, significand);
+            BignumAssignPowerUInt16(denominator, 10, estimated_power);
+            BignumShiftLeft(denominator, -exponent);
             if (need_boundary_deltas)
             {
-                bhd(denominator, 1);
-                bhd(numerator, 1);
-                bgt(delta_plus, 1);
-                bgt(delta_minus, 1);
+                BignumShiftLeft(denominator, 1);
+                BignumShiftLeft(numerator, 1);
+                BignumAssignUInt16(delta_plus, 1);
+                BignumAssignUInt16(delta_minus, 1);
             }
         }
 
         internal unsafe static void InitialScaledStartValuesNegativeExponentNegativePower(ulong significand, int exponent, int estimated_power, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool need_boundary_deltas, double_conversion.Bignum* numerator, double_conversion.Bignum* denominator, double_conversion.Bignum* delta_minus, double_conversion.Bignum* delta_plus)
         {
-            // Order matters: the deltas are set from numerator while it holds only what bhi
-            // produced from 10 and -estimated_power, before bhf is applied to numerator.
-            bhi(numerator, 10, -estimated_power);
+            // Order matters: the deltas are set from numerator while it holds only what BignumAssignPowerUInt16
+            // produced from 10 and -estimated_power, before BignumMultiplyByUInt64 is applied to numerator.
+            BignumAssignPowerUInt16(numerator, 10, -estimated_power);
             if (need_boundary_deltas)
             {
-                bgv(delta_plus, numerator);
-                bgv(delta_minus, numerator);
+                BignumAssignBignum(delta_plus, numerator);
+                BignumAssignBignum(delta_minus, numerator);
             }
-            bhf(numerator, significand);
-            bgt(denominator, 1);
-            bhd(denominator, -exponent);
+            BignumMultiplyByUInt64(numerator, significand);
+            BignumAssignUInt16(denominator, 1);
+            BignumShiftLeft(denominator, -exponent);
             if (need_boundary_deltas)
             {
-                bhd(numerator, 1);
-                bhd(denominator, 1);
+                BignumShiftLeft(numerator, 1);
+                BignumShiftLeft(denominator, 1);
             }
         }
 
@@ -220,29 +220,29 @@ using h = CrtImplementationDetails;
                 // These are the same steps as
                 // InitialScaledStartValuesNegativeExponentPositivePower, written inline; a change
                 // to one must be made to the other.
-                bgu(numerator, significand);
-                bhi(denominator, 10, estimated_power);
-                bhd(denominator, -exponent);
+                BignumAssignUInt64(numerator, significand);
+                BignumAssignPowerUInt16(denominator, 10, estimated_power);
+                BignumShiftLeft(denominator, -exponent);
                 if (need_boundary_deltas)
                 {
-                    bhd(denominator, 1);
-                    bhd(numerator, 1);
-                    bgt(delta_plus, 1);
-                    bgt(delta_minus, 1);
+                    BignumShiftLeft(denominator, 1);
+                    BignumShiftLeft(numerator, 1);
+                    BignumAssignUInt16(delta_plus, 1);
+                    BignumAssignUInt16(delta_minus, 1);
                 }
             }
             else
             {
                 InitialScaledStartValuesNegativeExponentNegativePower(significand, exponent, estimated_power, need_boundary_deltas, numerator, denominator, delta_minus, delta_plus);
             }
-            // This runs after whichever branch was taken. delta_plus gets the extra bhd call and
+            // This runs after whichever branch was taken. delta_plus gets the extra BignumShiftLeft call and
             // delta_minus does not, so the two deltas are no longer treated alike; FixupMultiply10
             // tests whether they are equal.
             if (need_boundary_deltas && lower_boundary_is_closer)
             {
-                bhd(denominator, 1);
-                bhd(numerator, 1);
-                bhd(delta_plus, 1);
+                BignumShiftLeft(denominator, 1);
+                BignumShiftLeft(numerator, 1);
+                BignumShiftLeft(delta_plus, 1);
             }
         }
 
@@ -250,11 +250,11 @@ using h = CrtImplementationDetails;
         {
             bool v2;
             // is_even decides whether reaching the bound exactly counts: with an even significand
-            // the test is bho(...) >= 0, otherwise it is > 0.
+            // the test is BignumPlusCompare(...) >= 0, otherwise it is > 0.
             if (is_even)
             {
                 int v3;
-                if (bho(numerator, delta_plus, denominator) < 0)
+                if (BignumPlusCompare(numerator, delta_plus, denominator) < 0)
                 {
                     v3 = 0;
                 }
@@ -267,11 +267,11 @@ using h = CrtImplementationDetails;
             }
             else
             {
-                v2 = ((byte)(bho(numerator, delta_plus, denominator) > 0 ? 1 : 0)) != 0;
+                v2 = ((byte)(BignumPlusCompare(numerator, delta_plus, denominator) > 0 ? 1 : 0)) != 0;
             }
             // If the test passes, decimal_point is one more than the estimate. Otherwise
             // decimal_point stays at the estimate, and numerator and the deltas are each passed to
-            // bhe with 10.
+            // BignumMultiplyByUInt32 with 10.
             if (v2)
             {
                 *decimal_point = estimated_power + 1;
@@ -279,23 +279,23 @@ using h = CrtImplementationDetails;
             else
             {
                 *decimal_point = estimated_power;
-                bhe(numerator, 10);
-                if (((byte)(((bhn(delta_minus, delta_plus) == 0) ? 1 : 0)) != 0))
+                BignumMultiplyByUInt32(numerator, 10);
+                if (((byte)(((BignumCompare(delta_minus, delta_plus) == 0) ? 1 : 0)) != 0))
                 {
-                    bhe(delta_minus, 10);
-                    bgv(delta_plus, delta_minus);
+                    BignumMultiplyByUInt32(delta_minus, 10);
+                    BignumAssignBignum(delta_plus, delta_minus);
                 }
                 else
                 {
-                    bhe(delta_minus, 10);
-                    bhe(delta_plus, 10);
+                    BignumMultiplyByUInt32(delta_minus, 10);
+                    BignumMultiplyByUInt32(delta_plus, 10);
                 }
             }
         }
 
-        internal unsafe static byte* VectorElementAt(double_conversion.jn* a, int index)
+        internal unsafe static byte* VectorElementAt(double_conversion.CharVector* a, int index)
         {
-            // The first 8 bytes of the jn are read as a pointer, and index is added to it as a
+            // The first 8 bytes of the CharVector are read as a pointer, and index is added to it as a
             // byte offset.
             return (byte*)(*((long*)a)) + index;
         }
@@ -977,22 +977,22 @@ using h = CrtImplementationDetails;
 
         internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException)
         {
-            throw new h.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+            throw new ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
         }
 
         internal static void ThrowModuleLoadException(string errorMessage)
         {
-            throw new h.ModuleLoadException(errorMessage);
+            throw new ModuleLoadException(errorMessage);
         }
 
         internal static void ThrowModuleLoadException(string errorMessage, System.Exception innerException)
         {
-            throw new h.ModuleLoadException(errorMessage, innerException);
+            throw new ModuleLoadException(errorMessage, innerException);
         }
 
         internal static void AddModuleUninitializerHandler(System.EventHandler handler)
         {
-            h.ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
+            ModuleUninitializer._ModuleUninitializer.AddHandler(handler);
         }
 
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
@@ -1025,7 +1025,7 @@ using h = CrtImplementationDetails;
         internal unsafe static bool NeedsInitialization()
         {
             int v1;
-            if (((byte)(((((byte)((blu() ? 1 : 0)) != 0) && !(azw)) || (((byte)((blv() ? 1 : 0)) != 0) && !(bac)) && (__scrt_current_native_startup_state == 0)) ? 1 : 0)) != 0)
+            if (((byte)(((((byte)((HasPerProcess() ? 1 : 0)) != 0) && !(initializedPerProcess)) || (((byte)((HasNative() ? 1 : 0)) != 0) && !(initializedNative)) && (__scrt_current_native_startup_state == 0)) ? 1 : 0)) != 0)
             {
                 v1 = 1;
             }
@@ -1040,41 +1040,41 @@ using h = CrtImplementationDetails;
         [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
         internal static bool NeedsUninitialization()
         {
-            return azu;
+            return uninitializationNeeded;
         }
 
         internal static void ResetFirstCounter()
         {
-            azy = 0;
+            firstCounter = 0;
         }
 
         internal static void ResetSecondCounter()
         {
-            azp = 0;
+            secondCounter = 0;
         }
 
         internal static void ClearNativeFlag()
         {
-            baa = false;
+            nativeFlag = false;
         }
 
         internal static void ResetFirstProgress()
         {
-            bab = 0;
+            firstProgress = 0;
         }
 
         internal static void ResetSecondProgress()
         {
-            azr = 0;
+            secondProgress = 0;
         }
 
         internal static void ResetThirdProgress()
         {
-            bad = 0;
+            thirdProgress = 0;
         }
 
         internal static void ResetFourthProgress()
         {
-            azt = 0;
+            fourthProgress = 0;
         }
     }

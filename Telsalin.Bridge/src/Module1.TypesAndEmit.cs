@@ -1,16 +1,14 @@
 using System.Diagnostics;
-using System; using DA = System.Diagnostics.Debug;
-using System.Collections.Generic; using CG = System.Collections.Generic;
-using System.Text; using SB = System.Text.StringBuilder;
+using System;
+using System.Collections.Generic;
+using System.Text;
 using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
 using System.Threading;
-using System.Runtime.InteropServices; using MI = System.Runtime.InteropServices.MarshalAsAttribute;
-using UT = System.Runtime.InteropServices.UnmanagedType;
+using System.Runtime.InteropServices;
 using Telsalin;
 #pragma warning disable 162, 414, 219
-using Integer = System.Int32; using APLChar = System.Char;
 internal partial class Module1
 {
     /// <summary>
@@ -812,9 +810,9 @@ internal partial class Module1
                 fields = new FieldBuilder[6];
                 toTelsalinType = typeof(ToTelsalin);
                 fields[0] = typeBuilder.DefineField("$ToTelsalin", toTelsalinType, FieldAttributes.Private);
-                fields[1] = typeBuilder.DefineField("$inst", typeof(Integer), FieldAttributes.Private);
+                fields[1] = typeBuilder.DefineField("$inst", typeof(int), FieldAttributes.Private);
                 fields[2] = typeBuilder.DefineField("$FnName", typeof(string), FieldAttributes.Private);
-                fields[3] = typeBuilder.DefineField("$cls", typeof(Integer), FieldAttributes.Private);
+                fields[3] = typeBuilder.DefineField("$cls", typeof(int), FieldAttributes.Private);
                 fields[4] = typeBuilder.DefineField("$owner", typeof(object), FieldAttributes.Private);
                 fields[5] = typeBuilder.DefineField("$weaks", typeof(object), FieldAttributes.Private);
                 EmitDelegateConstructor(typeBuilder, fields);

@@ -1485,7 +1485,7 @@ internal partial class Module1
         int to_return = 0;
         try
         {
-            var v = Module1.bdp(sdyalog, args, hl, hr, name, fn);
+            var v = Module1.RunOperator(sdyalog, args, hl, hr, name, fn);
 
             // A null result leaves rslt unchanged and returns 11.
             if (null == v)
@@ -1509,7 +1509,7 @@ internal partial class Module1
         try
         {
             // Unlike RunBinaryOperator, a null result is passed on to ObjectToPock.
-            var v = Module1.bdp(sdyalog, args, hl, hr, name, fn);
+            var v = Module1.RunOperator(sdyalog, args, hl, hr, name, fn);
             *(long*)rslt = ObjectToPock(sdyalog, v);
         }
 

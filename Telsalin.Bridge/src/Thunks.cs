@@ -28,7 +28,7 @@ internal partial class Module1
 	/// table's bounds markers, both 0. Returns the block's address; zeroing its first slot
 	/// invalidates it.
 	/// </summary>
-	internal static unsafe long bgi(AppDomainThunksNative* native, int first,
+	internal static unsafe long BuildCallbackTable(AppDomainThunksNative* native, int first,
 		del_GetBridgeInfo GetBridgeInfo,
 		del_Load Load,
 		del_NameIsEvent NameIsEvent,

@@ -187,7 +187,7 @@ public partial class ToTelsalin : INamespaceDisposer, IDisposable
 
 			// Release mode (dbg of 0) passes 1 and any debug level passes 0.
 			int intel = ((0 == dbg) ? 1 : 0);
-			Module1.bed(64, intel, 1); // 64 bit UNICODE
+			Module1.SelectEngineFlavour(64, intel, 1); // 64 bit UNICODE
 
 			error_value = null;
 			this._isolation = GetIsolationSetting(ass);

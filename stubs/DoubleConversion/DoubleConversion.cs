@@ -1,5 +1,5 @@
 // Replacement for the double-conversion library: the types Module1 uses (namespace
-// double_conversion) and the Bignum operations it calls under short names. A Bignum holds
+// double_conversion) and the Bignum operations it calls. A Bignum holds
 // its value in 28-bit bigits, least significant first, times 2^(28 * exponent_).
 using System;
 
@@ -17,7 +17,7 @@ namespace double_conversion
 	/// <summary>
 	/// Vector&lt;char&gt;: its first 8 bytes are the start pointer.
 	/// </summary>
-	internal unsafe struct jn
+	internal unsafe struct CharVector
 	{
 		public byte* start_;
 		public int length_;
@@ -112,7 +112,7 @@ internal partial class Module1
 	/// <summary>
 	/// AssignUInt64.
 	/// </summary>
-	internal static unsafe void bgu(double_conversion.Bignum* b, ulong value)
+	internal static unsafe void BignumAssignUInt64(double_conversion.Bignum* b, ulong value)
 	{
 		BignumZero(b);
 		uint* d = Bigits(b);
@@ -123,15 +123,15 @@ internal partial class Module1
 	/// <summary>
 	/// AssignUInt16.
 	/// </summary>
-	internal static unsafe void bgt(double_conversion.Bignum* b, ushort value)
+	internal static unsafe void BignumAssignUInt16(double_conversion.Bignum* b, ushort value)
 	{
-		bgu(b, value);
+		BignumAssignUInt64(b, value);
 	}
 
 	/// <summary>
 	/// AssignBignum: dst becomes a copy of src.
 	/// </summary>
-	internal static unsafe void bgv(double_conversion.Bignum* dst, double_conversion.Bignum* src)
+	internal static unsafe void BignumAssignBignum(double_conversion.Bignum* dst, double_conversion.Bignum* src)
 	{
 		BignumZero(dst);
 		uint* d = Bigits(dst), s = Bigits(src);
@@ -143,7 +143,7 @@ internal partial class Module1
 	/// <summary>
 	/// ShiftLeft: whole bigits go into the exponent, the rest shifts the bigits.
 	/// </summary>
-	internal static unsafe void bhd(double_conversion.Bignum* b, int shift)
+	internal static unsafe void BignumShiftLeft(double_conversion.Bignum* b, int shift)
 	{
 		if (0 == b->used_digits_) return;
 		b->exponent_ += shift / double_conversion.Bignum.kBigitSize;
@@ -162,7 +162,7 @@ internal partial class Module1
 	/// <summary>
 	/// MultiplyByUInt64 (the factor fits any 64-bit value).
 	/// </summary>
-	internal static unsafe void bhf(double_conversion.Bignum* b, ulong factor)
+	internal static unsafe void BignumMultiplyByUInt64(double_conversion.Bignum* b, ulong factor)
 	{
 		if (0 == factor)
 		{
@@ -198,23 +198,18 @@ internal partial class Module1
 	/// <summary>
 	/// MultiplyByUInt32 (Times10 calls it with 10).
 	/// </summary>
-	internal static unsafe void bhe(double_conversion.Bignum* b, uint factor)
-	{
-		bhf(b, factor);
-	}
-
 	internal static unsafe void BignumMultiplyByUInt32(double_conversion.Bignum* b, uint factor)
 	{
-		bhf(b, factor);
+		BignumMultiplyByUInt64(b, factor);
 	}
 
 	/// <summary>
 	/// AssignPowerUInt16: base^exponent.
 	/// </summary>
-	internal static unsafe void bhi(double_conversion.Bignum* b, ushort @base, int exponent)
+	internal static unsafe void BignumAssignPowerUInt16(double_conversion.Bignum* b, ushort @base, int exponent)
 	{
-		bgu(b, 1);
-		for (int i = 0; i < exponent; i++) bhf(b, @base);
+		BignumAssignUInt64(b, 1);
+		for (int i = 0; i < exponent; i++) BignumMultiplyByUInt64(b, @base);
 	}
 
 	/// <summary>
@@ -234,7 +229,7 @@ internal partial class Module1
 	/// <summary>
 	/// Compare: -1, 0 or 1.
 	/// </summary>
-	internal static unsafe int bhn(double_conversion.Bignum* a, double_conversion.Bignum* b)
+	internal static unsafe int BignumCompare(double_conversion.Bignum* a, double_conversion.Bignum* b)
 	{
 		int la = BigitLength(a), lb = BigitLength(b);
 		if (la != lb) return la < lb ? -1 : 1;
@@ -246,15 +241,10 @@ internal partial class Module1
 		return 0;
 	}
 
-	internal static unsafe int BignumCompare(double_conversion.Bignum* a, double_conversion.Bignum* b)
-	{
-		return bhn(a, b);
-	}
-
 	/// <summary>
 	/// PlusCompare: compares a + b with c.
 	/// </summary>
-	internal static unsafe int bho(double_conversion.Bignum* a, double_conversion.Bignum* b, double_conversion.Bignum* c)
+	internal static unsafe int BignumPlusCompare(double_conversion.Bignum* a, double_conversion.Bignum* b, double_conversion.Bignum* c)
 	{
 		int low = Math.Min(Math.Min(a->exponent_, b->exponent_), c->exponent_);
 		int high = Math.Max(Math.Max(BigitLength(a), BigitLength(b)), BigitLength(c)) + 1;

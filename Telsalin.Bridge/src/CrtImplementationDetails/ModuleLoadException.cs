@@ -39,13 +39,13 @@ internal partial class Module1
 {
     internal static uint __scrt_native_dllmain_reason = uint.MaxValue;
     internal static int __scrt_current_native_startup_state = 0;
-    internal static bool azw, bac, azu, baa;
-    internal static int azy, azp, bab, azr, bad, azt;
+    internal static bool initializedPerProcess, initializedNative, uninitializationNeeded, nativeFlag;
+    internal static int firstCounter, secondCounter, firstProgress, secondProgress, thirdProgress, fourthProgress;
 
     /// <summary>
     /// Whether the module has per-process managed globals to initialise.
     /// </summary>
-    internal static bool blu()
+    internal static bool HasPerProcess()
     {
         return false;
     }
@@ -53,7 +53,7 @@ internal partial class Module1
     /// <summary>
     /// Whether the module has native globals to initialise.
     /// </summary>
-    internal static bool blv()
+    internal static bool HasNative()
     {
         return false;
     }

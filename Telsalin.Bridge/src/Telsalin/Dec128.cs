@@ -52,7 +52,7 @@ namespace Telsalin {
         public static Dec128 Zero = new Dec128(0);
 
         /// <summary>
-        /// The value is built as ((hi * awf + mid) * awf + lo), then negated if sign is set, then
+        /// The value is built as ((hi * DecfWordBase + mid) * DecfWordBase + lo), then negated if sign is set, then
         /// divided by ten to the scale, as decimal bits encode it. Any NaN result throws
         /// ArgumentOutOfRangeException, so an invalid scale never produces a stored value.
         /// </summary>
@@ -60,10 +60,10 @@ namespace Telsalin {
         {
             // Each word is read as 32 unsigned bits.
             BID_UINT128 t1 = Module1.decf_from_uint32((uint)hi);
-            t1 = Module1.decf_mul(t1, Module1.awf);
+            t1 = Module1.decf_mul(t1, Module1.DecfWordBase);
             BID_UINT128 t3 = Module1.decf_from_uint32((uint)mid);
             t1 = Module1.decf_add(t1, t3);
-            t1 = Module1.decf_mul(t1, Module1.awf);
+            t1 = Module1.decf_mul(t1, Module1.DecfWordBase);
             BID_UINT128 t2 = Module1.decf_from_uint32((uint)lo);
             t1 = Module1.decf_add(t1, t2);
             // Negation comes before scaling, so the sign goes with the whole magnitude and not
