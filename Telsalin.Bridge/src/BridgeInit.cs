@@ -400,56 +400,56 @@ public struct ThreadMap
 /// interface block of the calling interpreter; the parameter order must match the native
 /// declarations exactly.
 /// </summary>
-internal unsafe delegate int del_AbortNetThread(void* pThis, sTelsalinInterfaces* __unnamed001, void* __unnamed002, int __unnamed003);
-internal unsafe delegate int del_Break(void* pThis, sTelsalinInterfaces* __unnamed001, char* __unnamed002);
-internal unsafe delegate int del_BridgeStop(void* pThis, sTelsalinInterfaces* __unnamed001);
-internal unsafe delegate int del_CallBaseConstructor(void* pThis, sTelsalinInterfaces* __unnamed001, strExecuteMethodArgs* args);
+internal unsafe delegate int del_AbortNetThread(void* pThis, sTelsalinInterfaces* sdyalog, void* map, int del);
+internal unsafe delegate int del_Break(void* pThis, sTelsalinInterfaces* sdyalog, char* str);
+internal unsafe delegate int del_BridgeStop(void* pThis, sTelsalinInterfaces* sdyalog);
+internal unsafe delegate int del_CallBaseConstructor(void* pThis, sTelsalinInterfaces* sdyalog, strExecuteMethodArgs* args);
 /// <summary>
 /// handles points to an array of n handles.
 /// </summary>
-internal unsafe delegate int del_CallDispose(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE** handles, ulong n);
-internal unsafe delegate tagGCHANDLE* del_Cast(void* pThis, sTelsalinInterfaces* __unnamed001, int __unnamed002, tagGCHANDLE* __unnamed003, tagGCHANDLE* __unnamed004, LOCALP* __unnamed005);
-internal unsafe delegate int del_ClearAppDomain(void* pThis, sTelsalinInterfaces* __unnamed001);
-internal unsafe delegate int del_Compact(void* pThis, sTelsalinInterfaces* __unnamed001);
-internal unsafe delegate tagGCHANDLE* del_CreateException(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* __unnamed002);
-internal unsafe delegate tagGCHANDLE* del_CreateTelsalinException(void* pThis, sTelsalinInterfaces* __unnamed001, int __unnamed002, char* __unnamed003, char* __unnamed004, char* __unnamed005, tagGCHANDLE* __unnamed006);
-internal unsafe delegate int del_CreateNetThread(void* pThis, sTelsalinInterfaces* __unnamed001, void* __unnamed002);
-internal unsafe delegate int del_CreateTypedDelegate(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* t, LOCALP* __unnamed003, int __unnamed004);
-internal unsafe delegate int del_CheckThreadAbort(void* pThis, sTelsalinInterfaces* __unnamed001);
+internal unsafe delegate int del_CallDispose(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE** handles, ulong n);
+internal unsafe delegate tagGCHANDLE* del_Cast(void* pThis, sTelsalinInterfaces* sdyalog, int code, tagGCHANDLE* type, tagGCHANDLE* handle, LOCALP* args);
+internal unsafe delegate int del_ClearAppDomain(void* pThis, sTelsalinInterfaces* sdyalog);
+internal unsafe delegate int del_Compact(void* pThis, sTelsalinInterfaces* sdyalog);
+internal unsafe delegate tagGCHANDLE* del_CreateException(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp);
+internal unsafe delegate tagGCHANDLE* del_CreateTelsalinException(void* pThis, sTelsalinInterfaces* sdyalog, int error, char* msg, char* stack, char* source, tagGCHANDLE* inner);
+internal unsafe delegate int del_CreateNetThread(void* pThis, sTelsalinInterfaces* sdyalog, void* map);
+internal unsafe delegate int del_CreateTypedDelegate(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* t, LOCALP* lp, int n);
+internal unsafe delegate int del_CheckThreadAbort(void* pThis, sTelsalinInterfaces* sdyalog);
 /// <summary>
 /// The bool is marshalled as one byte to match a native one-byte bool rather than the 4-byte
 /// default.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
-internal unsafe delegate bool del_ClassImplementsMember(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004, ulong __unnamed005);
-internal unsafe delegate int del_DataBoundSendChanged(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* handler, DATA_HANDLER_UPDATE* __unnamed003);
-internal unsafe delegate int del_Destroy(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
-internal unsafe delegate int del_DisplayException(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, int __unnamed003);
+internal unsafe delegate bool del_ClassImplementsMember(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* cType, tagGCHANDLE* iType, char* name, ulong n_len);
+internal unsafe delegate int del_DataBoundSendChanged(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handler, DATA_HANDLER_UPDATE* info);
+internal unsafe delegate int del_Destroy(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle);
+internal unsafe delegate int del_DisplayException(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, int debug);
 internal unsafe delegate int del_DumpObjectsToPocket(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp);
-internal unsafe delegate tagGCHANDLE* del_DupHandle(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
+internal unsafe delegate tagGCHANDLE* del_DupHandle(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle);
 internal unsafe delegate void del_EmitDestroy(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* hEmit);
-internal unsafe delegate int del_EmitEvent(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
-internal unsafe delegate int del_EmitField(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004, ulong __unnamed005);
-internal unsafe delegate int del_EmitFunction(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
-internal unsafe delegate tagGCHANDLE* del_EnumeratorCreate(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
-internal unsafe delegate int del_EnumeratorGetAll(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003);
-internal unsafe delegate int del_EnumeratorGetNext(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003);
-internal unsafe delegate int del_ExecuteMethod(void* pThis, sTelsalinInterfaces* __unnamed001, strExecuteMethodArgs* __unnamed002);
-internal unsafe delegate int del_ExitApplication(void* pThis, sTelsalinInterfaces* __unnamed001, int __unnamed002);
-internal unsafe delegate int del_FinalizeNamespace(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003);
-internal unsafe delegate tagGCHANDLE* del_FinalizeWorkspace(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, char* __unnamed004, char* __unnamed005);
-internal unsafe delegate int del_FindBaseConstructorMatch(void* pThis, sTelsalinInterfaces* __unnamed001, tagNET_FROM_APL* __unnamed002);
-internal unsafe delegate int del_FindMethodMatch(void* pThis, sTelsalinInterfaces* __unnamed001, tagNET_FROM_APL* __unnamed002);
+internal unsafe delegate int del_EmitEvent(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ws, tagGCHANDLE* ns, LOCALP* @event);
+internal unsafe delegate int del_EmitField(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ws, tagGCHANDLE* ns, LOCALP* fld, ulong flags);
+internal unsafe delegate int del_EmitFunction(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ws, tagGCHANDLE* ns, LOCALP* Fn);
+internal unsafe delegate tagGCHANDLE* del_EnumeratorCreate(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle);
+internal unsafe delegate int del_EnumeratorGetAll(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, LOCALP* lp);
+internal unsafe delegate int del_EnumeratorGetNext(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, LOCALP* lp);
+internal unsafe delegate int del_ExecuteMethod(void* pThis, sTelsalinInterfaces* sdyalog, strExecuteMethodArgs* args);
+internal unsafe delegate int del_ExitApplication(void* pThis, sTelsalinInterfaces* sdyalog, int n);
+internal unsafe delegate int del_FinalizeNamespace(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* hEmit, LOCALP* Class);
+internal unsafe delegate tagGCHANDLE* del_FinalizeWorkspace(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* hEmit, char* name, char* resource, char* wsid);
+internal unsafe delegate int del_FindBaseConstructorMatch(void* pThis, sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl);
+internal unsafe delegate int del_FindMethodMatch(void* pThis, sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl);
 /// <summary>
 /// Returns a handle and also writes through the uint pointer; callers must supply valid storage for
 /// it.
 /// </summary>
-internal unsafe delegate tagGCHANDLE* del_FindNetDefaultProp(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE** __unnamed002, tagGCHANDLE* __unnamed003, uint* __unnamed004);
-internal unsafe delegate uint del_FindOverrideTargets(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
-internal unsafe delegate int del_FindPropMatch(void* pThis, sTelsalinInterfaces* __unnamed001, tagNET_FROM_APL* __unnamed002);
-internal unsafe delegate tagGCHANDLE* del_GetAppDomainHandle(void* pThis, sTelsalinInterfaces* __unnamed001);
-internal unsafe delegate tagGCHANDLE* del_GetBaseImplementation(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003);
-internal unsafe delegate uint del_GetBridgeInfo(void* pThis, sTelsalinInterfaces* __unnamed001, BRIDGE_INFO* info);
-internal unsafe delegate int del_GetClassTree(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
-internal unsafe delegate tagGCHANDLE* del_GetConstructors(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, int* __unnamed003);
-internal unsafe delegate long del_GetControlHandle(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
+internal unsafe delegate tagGCHANDLE* del_FindNetDefaultProp(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE** handle, tagGCHANDLE* type, uint* fnsyn);
+internal unsafe delegate uint del_FindOverrideTargets(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* type, tagGCHANDLE* asms, LOCALP* Fn);
+internal unsafe delegate int del_FindPropMatch(void* pThis, sTelsalinInterfaces* sdyalog, tagNET_FROM_APL* from_apl);
+internal unsafe delegate tagGCHANDLE* del_GetAppDomainHandle(void* pThis, sTelsalinInterfaces* sdyalog);
+internal unsafe delegate tagGCHANDLE* del_GetBaseImplementation(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type);
+internal unsafe delegate uint del_GetBridgeInfo(void* pThis, sTelsalinInterfaces* sdyalog, BRIDGE_INFO* info);
+internal unsafe delegate int del_GetClassTree(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, LOCALP* rslt);
+internal unsafe delegate tagGCHANDLE* del_GetConstructors(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* type, int* flags);
+internal unsafe delegate long del_GetControlHandle(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle);

@@ -5,9 +5,9 @@ using System.Runtime.InteropServices;
 /// No calling convention is given on any of these delegates, so marshaling uses the platform
 /// default. The native function pointers must be built for that same convention.
 /// </summary>
-internal unsafe delegate int del__Sync(void* pThis, sTelsalinInterfaces* __unnamed001, void* __unnamed002);
+internal unsafe delegate int del__Sync(void* pThis, sTelsalinInterfaces* sdyalog, void* s);
 
-internal unsafe delegate int del__ToString(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del__ToString(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, LOCALP* lp);
 
 /// <summary>
 /// Unlike most callbacks here, this one takes no pThis and no interface block.
@@ -45,7 +45,7 @@ internal unsafe delegate int del_ConstCopyStructure(void* pThis, LOCALP* __unnam
 
 internal unsafe delegate int del_ConstDeleteLocalPocket(void* pThis, LOCALP* __unnamed001);
 
-internal unsafe delegate int del_ConstGetIndexProperty(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* __unnamed002, LOCALP* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_ConstGetIndexProperty(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* __unnamed002, LOCALP* __unnamed003, LOCALP* __unnamed004);
 
 internal unsafe delegate int del_ConstGetRank(void* pThis, LOCALP* arg1, LOCALP* rank);
 
@@ -73,7 +73,7 @@ internal unsafe delegate int del_ConstMemCopy(void* pThis, LOCALP* lp, byte* mem
 /// <summary>
 /// Same as del_ConstMemCopy, with the interface block passed first.
 /// </summary>
-internal unsafe delegate int del_ConstMemCopyX(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* lp, byte* mem, ulong n);
+internal unsafe delegate int del_ConstMemCopyX(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, byte* mem, ulong n);
 
 internal unsafe delegate int del_ConstPocketToType(void* pThis, LOCALP* __unnamed001, LOCALP* tutils, int ec);
 
@@ -83,7 +83,7 @@ internal unsafe delegate tagGCHANDLE* del_CreatePHTaskException(void* pThis, LOC
 
 internal unsafe delegate int del_CrtToGeneral(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, tagGCHANDLE** handle, tagGCHANDLE* type);
 
-internal unsafe delegate int del_ErrorFound(void* pThis, sTelsalinInterfaces* __unnamed001, int __unnamed002, int __unnamed003);
+internal unsafe delegate int del_ErrorFound(void* pThis, sTelsalinInterfaces* sdyalog, int __unnamed002, int __unnamed003);
 
 /// <summary>
 /// numtargets is an out-parameter written through the pointer, and the result is returned as an int
@@ -97,17 +97,17 @@ internal unsafe delegate int del_FreeNetThread(void* pThis);
 
 internal unsafe delegate int del_Get(void* pThis, sTelsalinInterfaces* sdyalog, PopupModeInfo* info, int isnew);
 
-internal unsafe delegate tagGCHANDLE* del_GetBridge_IDispatch_Interface(void* pThis, sTelsalinInterfaces* __unnamed001);
+internal unsafe delegate tagGCHANDLE* del_GetBridge_IDispatch_Interface(void* pThis, sTelsalinInterfaces* sdyalog);
 
-internal unsafe delegate int del_GetDataTableContents(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_GetDataTableContents(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, LOCALP* data, LOCALP* flags);
 
-internal unsafe delegate int del_GetDefaultProperty(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_GetDefaultProperty(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, LOCALP* lp);
 
-internal unsafe delegate int del_GetDesc(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004, int __unnamed005, int __unnamed006);
+internal unsafe delegate int del_GetDesc(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, char* cp, int len, int full);
 
-internal unsafe delegate int del_GetEventArgs(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, LOCALP* __unnamed004, tagGCHANDLE** __unnamed005, tagGCHANDLE** __unnamed006);
+internal unsafe delegate int del_GetEventArgs(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, char* name, LOCALP* args, tagGCHANDLE** iargs, tagGCHANDLE** imethod);
 
-internal unsafe delegate int del_GetEventHandler(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, int __unnamed003, tagGCHANDLE* __unnamed004, char* __unnamed005);
+internal unsafe delegate int del_GetEventHandler(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, int idx, tagGCHANDLE* events, char* name);
 
 /// <summary>
 /// The char* buffer holds 2-byte units. elsize and mlen are passed through as given; this
@@ -115,126 +115,126 @@ internal unsafe delegate int del_GetEventHandler(void* pThis, sTelsalinInterface
 /// </summary>
 internal unsafe delegate int del_GetExceptionMessage(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, char* cp, uint elsize, int mlen);
 
-internal unsafe delegate int del_GetField(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_GetField(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* method, LOCALP* args);
 
 /// <summary>
 /// The ulong parameter is 64 bits wide whatever the process bitness.
 /// </summary>
-internal unsafe delegate uint del_GetMemberFlags(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, ulong __unnamed004);
+internal unsafe delegate uint del_GetMemberFlags(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, char* name, ulong len);
 
 internal unsafe delegate int del_GetMembers(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, LOCALP* lp, int classes, int NonPublic, char* cp);
 
-internal unsafe delegate int del_GetMethodDisplayForm(void* pThis, sTelsalinInterfaces* __unnamed001, GetMethodDisplayFormArgs* args);
+internal unsafe delegate int del_GetMethodDisplayForm(void* pThis, sTelsalinInterfaces* sdyalog, GetMethodDisplayFormArgs* args);
 
-internal unsafe delegate tagGCHANDLE* del_GetMyType(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004);
+internal unsafe delegate tagGCHANDLE* del_GetMyType(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ptype, tagGCHANDLE* ac, char* name);
 
-internal unsafe delegate int del_GetNthStackSection(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* __unnamed002, int __unnamed003);
+internal unsafe delegate int del_GetNthStackSection(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, int n);
 
-internal unsafe delegate int del_GetProperty(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_GetProperty(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* method, LOCALP* args);
 
-internal unsafe delegate tagGCHANDLE* del_GetTypeBuilder(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
+internal unsafe delegate tagGCHANDLE* del_GetTypeBuilder(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle);
 
-internal unsafe delegate uint del_GetTypeFlags(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
+internal unsafe delegate uint del_GetTypeFlags(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle);
 
-internal unsafe delegate tagGCHANDLE* del_GetTypeOf(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003);
+internal unsafe delegate tagGCHANDLE* del_GetTypeOf(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ac, char* name);
 
-internal unsafe delegate int del_InSysError(void* pThis, sTelsalinInterfaces* __unnamed001, int __unnamed002, int __unnamed003);
+internal unsafe delegate int del_InSysError(void* pThis, sTelsalinInterfaces* sdyalog, int code, int err);
 
-internal unsafe delegate int del_InUse(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002);
+internal unsafe delegate int del_InUse(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle);
 
-internal unsafe delegate int del_InstallMetaDataForType(void* pThis, sTelsalinInterfaces* __unnamed001, char* __unnamed002);
+internal unsafe delegate int del_InstallMetaDataForType(void* pThis, sTelsalinInterfaces* sdyalog, char* type);
 
-internal unsafe delegate int del_IsInterfaceMethod(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003);
+internal unsafe delegate int del_IsInterfaceMethod(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* type, char* name);
 
-internal unsafe delegate int del_IsMember(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004, int* __unnamed005, tagGCHANDLE** __unnamed006, int __unnamed007);
+internal unsafe delegate int del_IsMember(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, char* name, int* fnsyn, tagGCHANDLE** list, int flags);
 
 /// <summary>
 /// Without U1 a bool return from a delegate marshals as a 4-byte Win32 BOOL. U1 makes it a single
 /// byte, which must match the width the native caller reads.
 /// </summary>
 [return: MarshalAs(UnmanagedType.U1)]
-internal unsafe delegate bool del_IsNamespace(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003);
+internal unsafe delegate bool del_IsNamespace(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ac, char* name);
 
-internal unsafe delegate int del_IsType(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, tagGCHANDLE** __unnamed004);
+internal unsafe delegate int del_IsType(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ac, char* cp, tagGCHANDLE** handle);
 
-internal unsafe delegate int del_IsTypeOrNamespace(void* pThis, sTelsalinInterfaces* __unnamed001, char* __unnamed002);
+internal unsafe delegate int del_IsTypeOrNamespace(void* pThis, sTelsalinInterfaces* sdyalog, char* list);
 
-internal unsafe delegate int del_ListAllMetaData(void* pThis, sTelsalinInterfaces* __unnamed001);
+internal unsafe delegate int del_ListAllMetaData(void* pThis, sTelsalinInterfaces* sdyalog);
 
-internal unsafe delegate tagGCHANDLE* del_Load(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, tagGCHANDLE* __unnamed004, LOCALP* __unnamed005);
+internal unsafe delegate tagGCHANDLE* del_Load(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ac, char* name, tagGCHANDLE* type, LOCALP* Args);
 
-internal unsafe delegate tagGCHANDLE* del_LoadAssemblies(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004);
+internal unsafe delegate tagGCHANDLE* del_LoadAssemblies(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* domain, tagGCHANDLE* ac, char* names);
 
-internal unsafe delegate int del_LoadAssembly(void* pThis, sTelsalinInterfaces* __unnamed001, char* __unnamed002, int __unnamed003, char* __unnamed004, ulong __unnamed005);
+internal unsafe delegate int del_LoadAssembly(void* pThis, sTelsalinInterfaces* sdyalog, char* file, int read, char* ebuf, ulong elen);
 
-internal unsafe delegate int del_NameIsEvent(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, char* __unnamed004);
+internal unsafe delegate int del_NameIsEvent(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, char* name);
 
-internal unsafe delegate int del_NetControlGetIUnknown(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, IUnknown** __unnamed003);
+internal unsafe delegate int del_NetControlGetIUnknown(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, IUnknown** ptr);
 
-internal unsafe delegate tagGCHANDLE* del_NetControlLoad(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, LOCALP* __unnamed004, tagGCHANDLE** __unnamed005);
+internal unsafe delegate tagGCHANDLE* del_NetControlLoad(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ac, char* name, LOCALP* args, tagGCHANDLE** Inner);
 
-internal unsafe delegate int del_NewDataBoundHandler(void* pThis, sTelsalinInterfaces* __unnamed001, DATA_HANDLER_INFO* __unnamed002);
+internal unsafe delegate int del_NewDataBoundHandler(void* pThis, sTelsalinInterfaces* sdyalog, DATA_HANDLER_INFO* info);
 
-internal unsafe delegate tagGCHANDLE* del_NewNamespace(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004, int __unnamed005, char* __unnamed006, char* __unnamed007, char* __unnamed008, char* __unnamed009, tagGCHANDLE* __unnamed010, uint __unnamed011);
+internal unsafe delegate tagGCHANDLE* del_NewNamespace(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* hWS, tagGCHANDLE* hNS, LOCALP* Class, int id, char* name, char* @base, char* ints, char* file, tagGCHANDLE* asms, uint flags);
 
 /// <summary>
 /// The long is always 64 bits in C#, matching a 64-bit native integer.
 /// </summary>
-internal unsafe delegate tagGCHANDLE* del_NewWorkspace(void* pThis, sTelsalinInterfaces* __unnamed001, tagDYALOGWORKSPACEINFO* __unnamed002, long __unnamed003);
+internal unsafe delegate tagGCHANDLE* del_NewWorkspace(void* pThis, sTelsalinInterfaces* sdyalog, tagDYALOGWORKSPACEINFO* info, long ptrs);
 
 internal unsafe delegate int del_OutputDebugText(void* pThis, sTelsalinInterfaces* sdyalog, char* sp);
 
-internal unsafe delegate int del_RaiseEvent(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, char* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_RaiseEvent(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, char* name, LOCALP* args);
 
 /// <summary>
 /// Returns a Pocket pointer. Pocket's layout is declared elsewhere, and this signature only passes
 /// the address through.
 /// </summary>
-internal unsafe delegate Pocket* del_ReadUnicodeFile(void* pThis, sTelsalinInterfaces* __unnamed001, char* __unnamed002, int __unnamed003);
+internal unsafe delegate Pocket* del_ReadUnicodeFile(void* pThis, sTelsalinInterfaces* sdyalog, char* file, int bytes_to_read);
 
 internal unsafe delegate int del_ReleaseSemaphore(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* semaphore);
 
-internal unsafe delegate int del_RemoveAllEvents(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003);
+internal unsafe delegate int del_RemoveAllEvents(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* events);
 
-internal unsafe delegate int del_RunOperator(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* args, tagGCHANDLE* hl, tagGCHANDLE* hr, LOCALP* res, int fn);
+internal unsafe delegate int del_RunOperator(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* args, tagGCHANDLE* hl, tagGCHANDLE* hr, LOCALP* res, int fn);
 
-internal unsafe delegate int del_RunmOperator(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* args, tagGCHANDLE* hr, int fn);
+internal unsafe delegate int del_RunmOperator(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* args, tagGCHANDLE* hr, int fn);
 
-internal unsafe delegate int del_SameReference(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003);
+internal unsafe delegate int del_SameReference(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* id1, tagGCHANDLE* id2);
 
-internal unsafe delegate int del_SenseSearch(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* ac, LOCALP* __unnamed003, char* quns, char* sp);
+internal unsafe delegate int del_SenseSearch(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* ac, LOCALP* lp, char* quns, char* sp);
 
-internal unsafe delegate int del_SetDataTableContents(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, LOCALP* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_SetDataTableContents(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, LOCALP* data, LOCALP* flags);
 
-internal unsafe delegate int del_SetDefaultProperty(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_SetDefaultProperty(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* type, LOCALP* lp);
 
 /// <summary>
 /// Both WEAK_REFERENCE parameters are passed by value, so their full size is copied onto the call.
 /// </summary>
-internal unsafe delegate int del_SetEventHandlerWeak(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, int __unnamed003, tagGCHANDLE* __unnamed004, WEAK_REFERENCE __unnamed005, WEAK_REFERENCE __unnamed006, byte* __unnamed007, byte* __unnamed008);
+internal unsafe delegate int del_SetEventHandlerWeak(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, int idx, tagGCHANDLE* events, WEAK_REFERENCE space, WEAK_REFERENCE classdef, byte* name, byte* fn);
 
-internal unsafe delegate int del_SetField(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004);
+internal unsafe delegate int del_SetField(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* method, LOCALP* args);
 
-internal unsafe delegate int del_SetProperty(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE* __unnamed002, tagGCHANDLE* __unnamed003, LOCALP* __unnamed004, int __unnamed005);
+internal unsafe delegate int del_SetProperty(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE* handle, tagGCHANDLE* method, LOCALP* args, int indexable);
 
 /// <summary>
 /// Takes a single 64-bit value and returns nothing, so no status comes back from this call.
 /// </summary>
 internal delegate void del_SetThunks(long idyalog);
 
-internal unsafe delegate int del_SetUnicodeTable(void* pThis, sTelsalinInterfaces* __unnamed001, char* __unnamed002);
+internal unsafe delegate int del_SetUnicodeTable(void* pThis, sTelsalinInterfaces* sdyalog, char* table);
 
 /// <summary>
 /// handle is an array of handle pointers. The ulong is a 64-bit count, and indexing steps 8 bytes
 /// per entry in a 64-bit process.
 /// </summary>
-internal unsafe delegate int del_SortRefArray(void* pThis, sTelsalinInterfaces* __unnamed001, tagGCHANDLE** handle, ulong __unnamed003, int __unnamed004);
+internal unsafe delegate int del_SortRefArray(void* pThis, sTelsalinInterfaces* sdyalog, tagGCHANDLE** handle, ulong len, int up);
 
-internal unsafe delegate int del_delObjectToPock(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* __unnamed002, tagGCHANDLE* __unnamed003, int __unnamed004);
+internal unsafe delegate int del_delObjectToPock(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, tagGCHANDLE* handle, int destroy);
 
-internal unsafe delegate tagGCHANDLE* del_delPockToType(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* __unnamed002, tagGCHANDLE* __unnamed003, int raise);
+internal unsafe delegate tagGCHANDLE* del_delPockToType(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, tagGCHANDLE* type, int raise);
 
-internal unsafe delegate tagGCHANDLE* del_delPockToTypes(void* pThis, sTelsalinInterfaces* __unnamed001, LOCALP* __unnamed002, tagGCHANDLE* __unnamed003, int raise);
+internal unsafe delegate tagGCHANDLE* del_delPockToTypes(void* pThis, sTelsalinInterfaces* sdyalog, LOCALP* lp, tagGCHANDLE* types, int raise);
 
 /// <summary>
 /// Without a StructLayout attribute a C# struct is sequential, and since every field is a pointer
