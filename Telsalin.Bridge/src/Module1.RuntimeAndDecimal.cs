@@ -646,11 +646,11 @@ internal partial class Module1
 	/// Zero is excluded whatever its sign, so -0 has signbit 1 but isnegative 0.
 	/// </summary>
 	internal static uint decf_isnegative(BID_UINT128 x){
-		return ((bid128_isSigned(x) != 0) && bid128_isZero(x)==0) ? (uint)1: (uint)0;
+		return ((bid128_isSigned(x) != 0) && bid128_isZero(x)==0) ? 1u : 0u;
 	}
 
 	internal static uint decf_ispositive(BID_UINT128 x){
-		return ((bid128_isSigned(x) == 0) && bid128_isZero(x)==0) ? (uint)1 : (uint)0;
+		return ((bid128_isSigned(x) == 0) && bid128_isZero(x)==0) ? 1u : 0u;
 	}
 
 	internal static uint decf_isnan(BID_UINT128 x) {

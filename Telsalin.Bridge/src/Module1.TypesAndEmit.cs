@@ -335,12 +335,12 @@ internal partial class Module1
 
     internal unsafe static long ObjectToPock(sTelsalinInterfaces* sdyalog, object obj)
     {
-        return (long)ObjectToPockCore(sdyalog, obj, (int)1, (uint)0);
+        return (long)ObjectToPockCore(sdyalog, obj, 1, 0);
     }
 
     internal unsafe static Pocket* ObjectToNewPock(sTelsalinInterfaces* sdyalog, object obj, uint gchandle_flags)
     {
-        return ObjectToPockCore(sdyalog, obj, (int)0, gchandle_flags);
+        return ObjectToPockCore(sdyalog, obj, 0, gchandle_flags);
     }
 
     internal unsafe static string AVToString(char* buf, ulong len)
@@ -443,7 +443,7 @@ internal partial class Module1
 
     internal unsafe static void ProcessFree(void* ptr)
     {
-        HeapFree(GetProcessHeap(), (uint)0, ptr);
+        HeapFree(GetProcessHeap(), 0, ptr);
     }
     internal unsafe static tagGCHANDLE* AllocHandle()
     {
@@ -746,7 +746,7 @@ internal partial class Module1
         il.Emit(OpCodes.Ldarg_3);
         // The constructor's own third int (argument 4) is not passed on; 0 takes its place.
         // Argument 4 is stored in fields[1] ($inst) instead.
-        il.Emit(OpCodes.Ldc_I4, (int)0);
+        il.Emit(OpCodes.Ldc_I4, 0);
         il.Emit(OpCodes.Ldarg, (int)7);
         il.Emit(OpCodes.Newobj, toTelsalinCtor);
         il.Emit(OpCodes.Stfld, (FieldInfo)(fields[0]));
@@ -900,7 +900,7 @@ internal partial class Module1
                     il.Emit(OpCodes.Ldtoken, method.ReturnType);
                     il.Emit(OpCodes.Call, getTypeFromHandle);
                 }
-                il.Emit(OpCodes.Ldc_I4, (int)0);
+                il.Emit(OpCodes.Ldc_I4, 0);
                 il.Emit(OpCodes.Callvirt, toTelsalinType.GetMethod("Call"));
                 // Call always leaves an object on the stack. For void the object is popped, and
                 // for value types it is unboxed. Reference types are returned as they are, with no

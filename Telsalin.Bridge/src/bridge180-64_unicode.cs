@@ -271,7 +271,7 @@ public unsafe struct sTelsalinInterfaces
 [NativeCppClass]
 internal struct mn
 {
-    private long bzr;
+    private long alignment;
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 8)]
@@ -288,7 +288,7 @@ internal struct del_CallBaseConstructor_del_unnamed007
 [UnsafeValueType]
 internal struct stat
 {
-    private long bpq;
+    private long alignment;
 }
 
 /// <summary>
@@ -299,7 +299,7 @@ internal struct stat
 [NativeCppClass]
 internal struct strExecuteMethodArgs
 {
-    private long bpk;
+    private long alignment;
 }
 
 /// <summary>
@@ -310,7 +310,7 @@ internal struct strExecuteMethodArgs
 [NativeCppClass]
 internal struct tagDISPPARAMS
 {
-    private long bvj;
+    private long alignment;
 }
 
 /// <summary>
@@ -321,7 +321,7 @@ internal struct tagDISPPARAMS
 [NativeCppClass]
 internal struct tagDYALOGWORKSPACEINFO
 {
-    private long brl;
+    private long alignment;
 }
 
 /// <summary>
@@ -437,7 +437,7 @@ internal struct tagDelegates
 [NativeCppClass]
 internal struct tagEXCEPINFO
 {
-    private long bvo;
+    private long alignment;
 }
 
 /// <summary>
@@ -448,7 +448,7 @@ internal struct tagEXCEPINFO
 [NativeCppClass]
 public struct tagGCHANDLE
 {
-    private long bnx;
+    private long alignment;
 }
 
 /// <summary>
@@ -459,7 +459,7 @@ public struct tagGCHANDLE
 [NativeCppClass]
 internal struct tagMSG
 {
-    private long bof;
+    private long alignment;
 }
 
 /// <summary>
@@ -469,7 +469,7 @@ internal struct tagMSG
 [NativeCppClass]
 internal struct tagNET_FROM_APL
 {
-    private long bpc;
+    private long alignment;
 }
 
 /// <summary>
